@@ -1,0 +1,7 @@
+using System.Windows.Controls;
+
+namespace SoldeNia.ReviewStudio.Features.Export;
+
+public partial class ReportOptionsControl : UserControl
+{
+}

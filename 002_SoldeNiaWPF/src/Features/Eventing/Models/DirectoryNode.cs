@@ -1,0 +1,84 @@
+using GalaSoft.MvvmLight;
+
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
+
+namespace SoldeNia.WPF.Features.Eventing.Models;
+
+public sealed class DirectoryNode : ObservableObject
+{
+    private bool hasLoadedChildren;
+
+    private bool isExpanded;
+
+    private bool isSelected;
+
+    public DirectoryNode(DirectoryInfo directory)
+    {
+        Directory = directory ?? throw new ArgumentNullException(nameof(directory));
+        Children = new ObservableCollection<DirectoryNode>();
+        LoadChildren();
+    }
+
+    public ObservableCollection<DirectoryNode> Children { get; }
+
+    public DirectoryInfo Directory { get; }
+
+    public bool IsExpanded
+    {
+        get => this.isExpanded;
+
+        set
+        {
+            if (Set(nameof(IsExpanded), ref this.isExpanded, value) && value)
+                LoadChildren();
+        }
+    }
+
+    public bool IsSelected
+    {
+        get => this.isSelected;
+        set => Set(nameof(IsSelected), ref this.isSelected, value);
+    }
+
+    public string Name => string.IsNullOrWhiteSpace(Directory.Name) ? Directory.FullName : Directory.Name;
+
+    public void LoadChildren()
+    {
+        if (this.hasLoadedChildren)
+            return;
+
+        this.hasLoadedChildren = true;
+        Children.Clear();
+
+        try
+        {
+            foreach (DirectoryInfo subDirectory in Directory.EnumerateDirectories().OrderBy(x => x.Name))
+            {
+                Children.Add(new DirectoryNode(subDirectory));
+            }
+        }
+        catch
+        {
+        }
+    }
+
+    public void RefreshChildren()
+    {
+        this.hasLoadedChildren = false;
+        LoadChildren();
+    }
+
+    private static bool HasSubdirectories(DirectoryInfo directory)
+    {
+        try
+        {
+            return directory.EnumerateDirectories().Any();
+        }
+        catch
+        {
+            return false;
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using System.Reflection;
+
+namespace SoldeNia.WPF.Infrastructure.Communication;
+
+[Obfuscation(Exclude = true)]
+public class NamedObservableUDPBroadcaster : ObservableUDPBroadcaster {
+
+    private string name;
+    public string Name {
+        get => name;
+        set => this.Set(nameof(Name), ref name, value);
+    }
+
+    public override string ToString() {
+        return Name ?? base.ToString();
+    }
+}

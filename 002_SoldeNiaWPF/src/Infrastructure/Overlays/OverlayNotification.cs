@@ -1,0 +1,3 @@
+namespace SoldeNia.WPF.Infrastructure.Overlays;
+
+public record OverlayNotification(string tag, string value);

@@ -1,0 +1,9 @@
+/*
+ * Sending side of notifications: raises Notify with NotifyEventArgs.
+ */
+namespace SoldeNia.WPF.Shared.Notifications;
+
+public interface INotifier
+{
+    event EventHandler<NotifyEventArgs> Notify;
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace SoldeNia.WPF.Shared.TimeSource;
+
+public interface ITimeSourceService
+{
+    DateTimeOffset Now();
+}
