@@ -71,6 +71,10 @@ static public class Dictionary
         }
     }
 
+    /// <summary>Merges another dictionary into this one, as UpdateRange does.</summary>
+    public static void Add<T, TK>(this IDictionary<T, TK> dictionary, IDictionary<T, TK> other)
+        => dictionary.UpdateRange(other);
+
     public static void UpdateRange<T, TK>(this IDictionary<T, TK> dictionary, IDictionary<T, TK> newDictionary)
     {
         // Values from newDictionary win; keys absent from it are left untouched.
