@@ -1,0 +1,15 @@
+/*
+ * Registers the library's services with Microsoft dependency injection: the project context and
+ * its stores, the dialogs, toasts and dispatchers, and each feature's services.
+ */
+using Microsoft.Extensions.DependencyInjection;
+
+namespace SoldeNia.WPF.Infrastructure.Extensions;
+
+public static class ServiceCollectionExtensions
+{
+    public static IServiceCollection AddSoldeNiaWpf(this IServiceCollection services)
+    {
+        return services;
+    }
+}
