@@ -85,6 +85,61 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, INotifyPropertyC
     public bool IsUnknownVersion
         => isUnknownVersion;
 
+    public MainWindow(SoldeNia.WPF.Infrastructure.Licensing.LicenseService licenseService, SignInService signInService,
+        SoldeNia.WPF.Infrastructure.Versioning.UpdateService updateService,
+        SoldeNia.WPF.Infrastructure.Versioning.IVersionService versionService,
+        SoldeNia.WPF.Shared.Projects.IProjectContext projectContext, Wpf.Ui.INavigationService navigationService)
+    {
+        this.licenseService = licenseService;
+        this.signInService = signInService;
+        this.updateService = updateService;
+        VersionService = versionService;
+        ProjectContext = projectContext;
+
+        SignInCmd = signInCmd = new RelayCommand(() => RunSignInAsync(signInService.SignInAsync), () => !isAuthBusy && !isSignedIn);
+        SignOutCmd = signOutCmd = new RelayCommand(() => RunSignInAsync(signInService.SignOutAsync), () => !isAuthBusy && isSignedIn);
+        DownloadCmd = downloadCmd = new RelayCommand(async () => await updateService.DownloadUpdateAsync(), () => isUpdateAvailable);
+
+        InitializeComponent();
+        Title = Services.SKUService.ApplicationTitle;
+        navigationService.SetNavigationControl(RootNavigation);
+        Loaded += OnLoaded;
+        Loaded += (_, _) => navigationService.Navigate(typeof(Features.Project.ProjectPage));
+    }
+
+    private void SetApplicationTheme(ApplicationTheme theme)
+        => ApplicationThemeManager.Apply(theme);
+
+    private void RaisePropertyChanged(params string[] names)
+    {
+        foreach (var name in names)
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+    }
+
+    /// <summary>Runs a sign-in or sign-out; a failure (no sign-in server here) leaves the state as it was.</summary>
+    private async void RunSignInAsync(Func<Task> action)
+    {
+        isAuthBusy = true;
+        RaisePropertyChanged(nameof(IsAuthBusy));
+        try
+        {
+            await action();
+        }
+        catch (Exception ex)
+        {
+            System.Diagnostics.Debug.WriteLine(ex);
+        }
+        finally
+        {
+            isAuthBusy = false;
+            isSignedIn = signInService.IsCached;
+            displayName = signInService.DisplayName;
+            RaisePropertyChanged(nameof(IsAuthBusy), nameof(IsSignedIn), nameof(DisplayName));
+            signInCmd.NotifyCanExecuteChanged();
+            signOutCmd.NotifyCanExecuteChanged();
+        }
+    }
+
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
         // Unsubscribing first makes the initialisation run only on the first Loaded, even if the
@@ -119,6 +174,8 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, INotifyPropertyC
             // The update check runs last, so an exception from any earlier step skips it and
             // leaves isUpdateAvailable unchanged.
             isUpdateAvailable = await updateService.HasUpdateAsync();
+            if (isUpdateAvailable)
+                latestVersion = (await updateService.GetLatestVersionAsync())?.ToString() ?? string.Empty;
         }
         catch (InvalidOperationException ex)
         {
@@ -143,6 +200,8 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, INotifyPropertyC
         }
         finally
         {
+            RaisePropertyChanged(nameof(IsCorrectVersion), nameof(IsLicenseOutdated), nameof(IsUnknownVersion),
+                nameof(IsSignedIn), nameof(DisplayName), nameof(IsAuthBusy), nameof(IsUpdateAvailable), nameof(LatestVersion));
             // Requery commands so the view refreshes CanExecute
             signInCmd.NotifyCanExecuteChanged();
             // These run in finally, so the commands reflect whatever state was set before any

@@ -1,9 +1,8 @@
 /*
  * Stand-in for WPF-UI's appearance: applying a theme sets the application's background and text
- * brushes under the keys that WPF-UI's theme dictionaries use.
+ * brushes of that theme over the application's resources.
  */
 using System.Windows;
-using System.Windows.Media;
 
 namespace Wpf.Ui.Appearance
 {
@@ -27,9 +26,7 @@ namespace Wpf.Ui.Appearance
                 return;
             }
 
-            bool light = theme == ApplicationTheme.Light;
-            application.Resources["ApplicationBackgroundBrush"] = light ? Brushes.WhiteSmoke : new SolidColorBrush(Color.FromRgb(32, 32, 32));
-            application.Resources["TextFillColorPrimaryBrush"] = light ? Brushes.Black : Brushes.White;
+            application.Resources.MergedDictionaries.Add(new Markup.ThemesDictionary { Theme = theme });
         }
     }
 }
