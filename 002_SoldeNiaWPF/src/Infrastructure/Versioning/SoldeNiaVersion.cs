@@ -173,8 +173,10 @@ public class SoldeNiaVersion: IEquatable<SoldeNiaVersion>, IComparable<SoldeNiaV
                     ? 0
                     : Convert.ToInt32(semVerMatch.Groups[4].Value, CultureInfo.InvariantCulture);
 
+                // The candidate comes from the prerelease ("rc.2"), not the build metadata.
+                var candidate = Regex.Match(semVerMatch.Groups[5].Value, @"^rc\.(\d+)", RegexOptions.IgnoreCase);
                 result =
-                    string.IsNullOrEmpty(semVerMatch.Groups[7].Value)
+                    !candidate.Success
                         ? new SoldeNiaVersion(
                             Convert.ToInt32(semVerMatch.Groups[1].Value),
                             Convert.ToInt32(semVerMatch.Groups[2].Value),
@@ -188,7 +190,7 @@ public class SoldeNiaVersion: IEquatable<SoldeNiaVersion>, IComparable<SoldeNiaV
                             Convert.ToInt32(semVerMatch.Groups[3].Value),
                             build,
                             ParseEnvironment(semVerMatch.Groups[5].Value),
-                            Convert.ToInt32(semVerMatch.Groups[7].Value)
+                            Convert.ToInt32(candidate.Groups[1].Value, CultureInfo.InvariantCulture)
                         );
             }
             catch

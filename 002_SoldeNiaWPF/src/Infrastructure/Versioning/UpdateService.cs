@@ -17,27 +17,30 @@ public class UpdateService : ObservableObject
     private const string VersionFullPattern = @"(\d+)\.(\d+)\.(\d+)(?:\.(\d+))?(?:-(\w+))?";
 
     private const string VersionNumberPattern = @"(\d+)\.(\d+)\.(\d+)(?:\.(\d+))?";
-    private readonly SoldeNia.WPF.Infrastructure.Communication.DeploymentEnvironments environment;
-    private readonly Uri restAddress = new Uri("https://downloads.example");
+    public const string DefaultAddress = "https://downloads.example";
+    private SoldeNia.WPF.Infrastructure.Communication.DeploymentEnvironments environment = DeploymentEnvironments.Production;
+    private readonly Uri restAddress = new Uri(DefaultAddress);
     private readonly IToasterService toaster;
     private readonly SoldeNiaVersion version;
-    private string container;
+    private readonly string container;
 
     private RelayCommand downloadUpdateCmd;
     private RelayCommand<DateTime> downloadUpdateEndDateCmd;
     private bool isChecking;
 
 
-    public UpdateService(string container, string version, IToasterService toaster)
+    public UpdateService(string container, string version, IToasterService toaster, Uri? restAddress = null)
     {
+        this.restAddress = restAddress ?? this.restAddress;
         if (!SoldeNiaVersion.TryParse(version, out this.version))
             throw new ArgumentException("Invalid version: " + version);
         this.container = container;
         this.toaster = toaster;
     }
 
-    public UpdateService(string container, IVersionService versionService, IToasterService toaster)
+    public UpdateService(string container, IVersionService versionService, IToasterService toaster, Uri? restAddress = null)
     {
+        this.restAddress = restAddress ?? this.restAddress;
         if (!SoldeNiaVersion.TryParse(versionService.Version, out version))
             throw new ArgumentException("Invalid version: " + versionService.Version);
         this.container = container;
@@ -49,6 +52,14 @@ public class UpdateService : ObservableObject
 
     public RelayCommand<DateTime> DownloadUpdateEndDateCmd =>
         downloadUpdateEndDateCmd ?? (downloadUpdateEndDateCmd = new RelayCommand<DateTime>(async x => { await DownloadUpdateAsync(x); }, _ => !IsChecking));
+
+    // The container the calls use: the product's, with the environment's suffix.
+    private string Container => environment switch
+    {
+        DeploymentEnvironments.Dev => container + "-develop",
+        DeploymentEnvironments.ReleaseCandidate => container + "-release",
+        _ => container
+    };
 
     public bool IsChecking
     {
@@ -78,7 +89,7 @@ public class UpdateService : ObservableObject
         using var http = new HttpClient { BaseAddress = this.restAddress };
         try
         {
-            var response = await http.GetAsync($"/api/v2/getlinktolatest/{container}/{endepoch}");
+            var response = await http.GetAsync($"/api/v2/getlinktolatest/{Container}/{endepoch}");
             if (!response.IsSuccessStatusCode) return null;
             var match = MatchVersionNumber(await response.Content.ReadAsStringAsync(), VersionFullPattern, out _);
             return !match.Success ? null : SoldeNiaVersion.TryParse(match.Value, out var v) ? v : null;
@@ -95,7 +106,7 @@ public class UpdateService : ObservableObject
         var maxVersionStr =
             $"{maximumVersion.Major}.{maximumVersion.Minor}.{maximumVersion.Revision}.{maximumVersion.Build}";
         using var http = new HttpClient { BaseAddress = this.restAddress };
-        var response = await http.GetAsync("/api/v2/getlinktolatestmax/" + container + "/" + maxVersionStr);
+        var response = await http.GetAsync("/api/v2/getlinktolatestmax/" + Container + "/" + maxVersionStr);
         if (!response.IsSuccessStatusCode) return null;
         var match = MatchVersionNumber(await response.Content.ReadAsStringAsync(), VersionFullPattern, out _);
         return !match.Success ? null : SoldeNiaVersion.TryParse(match.Value, out var v) ? v : null;
@@ -135,11 +146,12 @@ public class UpdateService : ObservableObject
         return await IsUpdateAvailableAsync(end);
     }
 
+    // The form MainWindow calls: true only when the server names a newer build.
+    public async Task<bool> HasUpdateAsync()
+        => await IsUpdateAvailableAsync() == true;
+
     public void SetEnvironment(DeploymentEnvironments env)
-    {
-        if (env == DeploymentEnvironments.Dev) container += "-develop";
-        if (env == DeploymentEnvironments.ReleaseCandidate) container += "-release";
-    }
+        => environment = env;
 
     private static bool IsLaterThan(string installer1, string installer2)
     {
@@ -218,7 +230,7 @@ public class UpdateService : ObservableObject
             try
             {
                 SystemCommandHelper.OpenUrlInBrowser(
-                    await (await http.GetAsync("/api/getlinktolatest/" + container)).Content.ReadAsStringAsync());
+                    await (await http.GetAsync("/api/getlinktolatest/" + Container)).Content.ReadAsStringAsync());
             }
             catch
             {
