@@ -2,7 +2,9 @@
  * Registers the library's services with Microsoft dependency injection: the project context and
  * its stores, the dialogs, toasts and dispatchers, and each feature's services.
  */
+using System.IO;
 using Microsoft.Extensions.DependencyInjection;
+using SoldeNia.WPF.Infrastructure.Settings;
 
 namespace SoldeNia.WPF.Infrastructure.Extensions;
 
@@ -10,6 +12,16 @@ public static class ServiceCollectionExtensions
 {
     public static IServiceCollection AddSoldeNiaWpf(this IServiceCollection services)
     {
+        // Settings that persist: one JSON file in the per-user folder; each owner is added as
+        // ISetting (services.AddSingleton<ISetting>(sp => sp.GetRequiredService<Owner>())) and is
+        // loaded at start and saved on change by SettingsHostedService.
+        services.AddSingleton(_ => new JSONFileCRUD(new FileInfo(Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SoldeNia", "ReviewStudio", "settings.json"))));
+        services.AddSingleton<IFileCRUD>(sp => sp.GetRequiredService<JSONFileCRUD>());
+        services.AddSingleton<ICRUD>(sp => sp.GetRequiredService<JSONFileCRUD>());
+        services.AddSingleton(sp => new SettingsService(sp.GetRequiredService<ICRUD>()));
+        services.AddHostedService<SettingsHostedService>();
+
         return services;
     }
 }

@@ -7,10 +7,14 @@ public sealed class AutoSettingJsonConverterFactory : JsonConverterFactory
 {
     private const string AutoNotSpecifiedString = "<Auto/Not Specified>";
     private const string AutoString = "Auto";
+    // The type whose value is being read or written beneath this factory's own converter.
+    private readonly Type? skip;
+
+    public AutoSettingJsonConverterFactory(Type? skip = null) => this.skip = skip;
 
     public override bool CanConvert(Type typeToConvert)
     {
-        return typeToConvert != typeof(string);
+        return typeToConvert != typeof(string) && typeToConvert != skip;
     }
 
     public override JsonConverter CreateConverter(
@@ -54,9 +58,11 @@ public sealed class AutoSettingJsonConverterFactory : JsonConverterFactory
         {
             var clone = new JsonSerializerOptions(options);
 
+            // Mended: removing the factory here kept "Auto" from reaching the properties; now it
+            // only skips T, so that T's own members still read and write "Auto".
             for (var i = clone.Converters.Count - 1; i >= 0; i--)
                 if (clone.Converters[i] is AutoSettingJsonConverterFactory)
-                    clone.Converters.RemoveAt(i);
+                    clone.Converters[i] = new AutoSettingJsonConverterFactory(typeof(T));
 
             return clone;
         }

@@ -19,7 +19,7 @@ namespace SoldeNia.WPF.Infrastructure.Settings;
 /// typeRemapper is consulted only after the direct and by-name type lookups fail; converters are
 /// added after the built-in ones.
 /// </summary>
-public class JSONFileCRUD(FileInfo file, Func<string, TypeResolveResult>? typeRemapper = null, params JsonConverter[] converters) : IFileCRUD
+public class JSONFileCRUD(FileInfo file, Func<string, JSONFileCRUD.TypeResolveResult>? typeRemapper = null, params JsonConverter[] converters) : IFileCRUD
 {
 	private readonly JsonSerializerOptions jsonOptions = CreateOptions(converters);
 	private readonly Func<string, TypeResolveResult>?  typeRemapper = typeRemapper;

@@ -1,5 +1,6 @@
 /*
- * Offers ContainsAttribute as another name for HasAttribute, giving the same attribute check.
+ * HasAttribute tells whether a member (type or property) carries an attribute; ContainsAttribute is
+ * another name for it on properties, giving the same attribute check.
  */
 using System;
 using System.Reflection;
@@ -8,6 +9,9 @@ namespace SoldeNia.WPF.Infrastructure.Settings;
 
 public static class PropertyExtensions
 {
+	public static bool HasAttribute<T>(this MemberInfo member) where T : Attribute
+		=> Attribute.IsDefined(member, typeof(T));
+
 	public static bool ContainsAttribute<T>(this PropertyInfo property) where T : Attribute
 	{
 		return property.HasAttribute<T>();

@@ -3,6 +3,7 @@ using System.Timers;
 using System.Threading.Tasks;
 using System.IO;
 using System.Diagnostics;
+using Timer = System.Timers.Timer;
 
 namespace SoldeNia.WPF.Infrastructure.Settings;
 
