@@ -6,6 +6,8 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using SoldeNia.WPF.Infrastructure.Versioning;
 using SoldeNia.WPF.Shared.Toasts;
+using System.IO;
+using SoldeNia.WPF.Infrastructure.Settings;
 
 namespace SoldeNia.WPF.Infrastructure.Extensions;
 
@@ -21,6 +23,15 @@ public static class ServiceCollectionExtensions
                 sp.GetRequiredService<IVersionService>(), sp.GetRequiredService<IToasterService>(),
                 new Uri(configuration["UpdateServer:BaseAddress"] ?? UpdateService.DefaultAddress));
         });
+        // Settings that persist: one JSON file in the per-user folder; each owner is added as
+        // ISetting (services.AddSingleton<ISetting>(sp => sp.GetRequiredService<Owner>())) and is
+        // loaded at start and saved on change by SettingsHostedService.
+        services.AddSingleton(_ => new JSONFileCRUD(new FileInfo(Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SoldeNia", "ReviewStudio", "settings.json"))));
+        services.AddSingleton<IFileCRUD>(sp => sp.GetRequiredService<JSONFileCRUD>());
+        services.AddSingleton<ICRUD>(sp => sp.GetRequiredService<JSONFileCRUD>());
+        services.AddSingleton(sp => new SettingsService(sp.GetRequiredService<ICRUD>()));
+        services.AddHostedService<SettingsHostedService>();
 
         return services;
     }
