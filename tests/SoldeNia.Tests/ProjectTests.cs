@@ -4,12 +4,19 @@
  * filters, removes and clears recent projects.
  */
 using Microsoft.EntityFrameworkCore;
+using SoldeNia.ReviewStudio.Features.Project;
 using SoldeNia.WPF.Features.DataDefinition;
 using SoldeNia.WPF.Features.DataLogging;
 using SoldeNia.WPF.Features.Eventing.Models;
 using SoldeNia.WPF.Shared.Abstractions;
+using SoldeNia.WPF.Shared.Dialogs;
+using SoldeNia.WPF.Shared.Media;
 using SoldeNia.WPF.Shared.Projects;
 using SoldeNia.WPF.Shared.Projects.Persistence;
+using SoldeNia.WPF.Shared.Toasts;
+using System.Reflection;
+using Wpf.Ui;
+using Wpf.Ui.Controls;
 
 namespace SoldeNia.Tests;
 
@@ -17,7 +24,18 @@ public sealed class ProjectTests : IDisposable
 {
     private readonly DirectoryInfo root = Directory.CreateTempSubdirectory("project");
 
-    public void Dispose() => root.Delete(true);
+    private readonly RecentProjectsService recent = new("ReviewStudioTests-" + Guid.NewGuid().ToString("N"));
+    private readonly Fakes fakes = new();
+
+    public void Dispose()
+    {
+        root.Delete(true);
+        var recentFile = (string)typeof(RecentProjectsService).GetField("filePath", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(recent)!;
+        Directory.Delete(Path.GetDirectoryName(recentFile)!, true);
+    }
+
+    private ProjectVM NewVM() => new(fakes, fakes, new ProjectContext(new ProjectStoresFactory(), recent),
+        new ProjectMediaRepairService(new MFileMetaDataService()), new ProjectThumbnailService(DispatchProxy.Create<IThumbnailService, NoRenderer>(), new ProjectStoresFactory()), recent, fakes);
 
     private async Task<IProjectStores> NewStoresAsync()
     {
@@ -121,5 +139,110 @@ public sealed class ProjectTests : IDisposable
         var evt = Assert.Single(category.InspectionEvents);
         Assert.Equal(("C", "I", "E", 2, false), (category.Name, category.Icon, evt.Name, evt.Severity, evt.TakeStill));
         Assert.Equal(["a", "b"], evt.Fields);
+    }
+
+    // ProjectVM's StartActivation (the open commands) names the details page's type, a WPF Page that
+    // cannot load here, so activation is run through the project context that it calls.
+    [Fact]
+    public async Task ActivatedProjectIsListedAsRecentByProjectVM()
+    {
+        var folder = Path.Combine(root.FullName, "Dive 2");
+        var earlier = new ProjectContext(new ProjectStoresFactory());
+        await earlier.InitializeAsync(new DirectoryInfo(folder));
+        await earlier.Media.AddVideoAsync(new VideoInfo { Created = DateTimeOffset.UtcNow, Path = "clip.mp4" });
+        var vm = NewVM();
+
+        await vm.ProjectContext.ActivateProjectAsync(vm, Path.Combine(folder, "project.sproj"));
+        await vm.LoadRecentCommand.ExecuteAsync(null);
+
+        Assert.True(vm.ProjectContext.IsLoaded);
+        var item = Assert.Single(vm.FilteredRecentProjects);
+        Assert.Equal((Path.Combine(folder, "project.sproj"), "Dive 2"), (item.Path, item.Name));
+        Assert.Equal(Path.Combine(folder, "clip.mp4"), item.Thumbnail);
+        Assert.True(item.HasMissingVideos);
+        Assert.Empty(fakes.Errors);
+    }
+
+    [Fact]
+    public async Task AFileThatIsNoProjectIsNotActivatedNorListed()
+    {
+        var file = Path.Combine(root.FullName, "notes.txt");
+        File.WriteAllText(file, "not a project");
+        var context = new ProjectContext(new ProjectStoresFactory(), recent);
+
+        await Assert.ThrowsAnyAsync<Exception>(() => context.ActivateProjectAsync(this, file));
+        Assert.False(context.IsLoaded);
+        Assert.Empty(await recent.GetAsync());
+    }
+
+    [Fact]
+    public async Task ProjectVMFiltersRemovesAndClearsRecentProjects()
+    {
+        foreach (var name in new[] { "Alpha", "Beta", "Alphabet" })
+        {
+            await recent.AddOrPromoteAsync(Path.Combine(root.FullName, name, "project.sproj"));
+        }
+        var vm = NewVM();
+        await vm.LoadRecentCommand.ExecuteAsync(null);
+        Assert.Equal("Recent Projects (3 loaded)", Assert.Single(fakes.Completes));
+
+        vm.SearchText = "ALPHA";
+        Assert.Equal(["Alphabet", "Alpha"], vm.FilteredRecentProjects.Select(p => p.Name));
+        Assert.Equal(["Alphabet", "Alpha"], vm.SearchSuggestions);
+
+        await vm.RemoveRecentCommand.ExecuteAsync(vm.FilteredRecentProjects[1]);
+        Assert.Equal("Alphabet", Assert.Single(vm.FilteredRecentProjects).Name);
+        Assert.Equal(2, (await recent.GetAsync()).Count);
+
+        await vm.ClearRecentCommand.ExecuteAsync(null);
+        Assert.Empty(vm.RecentProjects);
+        Assert.Empty(vm.FilteredRecentProjects);
+        Assert.Empty(await recent.GetAsync());
+    }
+
+    /// <summary>
+    /// The dialog, navigation and toasts of the start page.
+    /// </summary>
+    private sealed class Fakes : IFileDialogService, INavigationService, IToasterService
+    {
+        public List<string> Completes = [], Errors = [];
+        public List<Type> Pages = [];
+
+        public Task<string?> OpenProjectFileAsync() => Task.FromResult<string?>(null);
+        public Task<string?> OpenEventsFileAsync() => Task.FromResult<string?>(null);
+        public bool SaveFileDialog(out string path, string title, string defaultFilename, string filter, string defaultExtension) => throw new NotSupportedException();
+        public string OpenFileDialog(string title, string filter) => throw new NotSupportedException();
+        public string[] OpenFilesDialog(string title, string filter) => throw new NotSupportedException();
+
+        public bool Navigate(Type pageType)
+        {
+            Pages.Add(pageType);
+            return true;
+        }
+
+        public void SetNavigationControl(INavigationView navigation) { }
+
+        public void ShowError(string message) => Errors.Add(message);
+        public void ShowInformation(string message) => Completes.Add(message);
+        public void ShowWarning(string message) { }
+        public Task ErrorAsync(string title, string message, CancellationToken ct) => ErrorAsync(t => (t.Title, t.Content) = (title, message), ct);
+        public Task ErrorAsync(Action<Toast> configure, CancellationToken ct) => Record(Errors, configure);
+        public Task CompleteAsync(Action<Toast> configure, CancellationToken ct) => Record(Completes, configure);
+
+        private static Task Record(List<string> list, Action<Toast> configure)
+        {
+            var toast = new Toast();
+            configure(toast);
+            list.Add(toast.ToString());
+            return Task.CompletedTask;
+        }
+    }
+
+    /// <summary>
+    /// Thumbnails need the video renderer, which is not here; these tests never reach it.
+    /// </summary>
+    public class NoRenderer : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) => throw new NotSupportedException();
     }
 }

@@ -1,6 +1,7 @@
 /*
  * Code-behind for the project page, holding its ProjectVM and an isDisposing flag that starts
- * false.
+ * false. The recent list is loaded each time the page is shown, and the view model is disposed when
+ * the page is unloaded.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -13,4 +14,25 @@ public partial class ProjectPage : UserControl
 {
     private readonly ProjectVM projectVM;
     private bool isDisposing = false;
+
+    public ProjectPage(ProjectVM projectVM)
+    {
+        this.projectVM = projectVM;
+        DataContext = projectVM;
+        InitializeComponent();
+        Loaded += OnLoaded;
+        Unloaded += OnUnloaded;
+    }
+
+    private void OnLoaded(object sender, RoutedEventArgs e)
+    {
+        if (!isDisposing)
+            projectVM.LoadRecentCommand.Execute(null);
+    }
+
+    private void OnUnloaded(object sender, RoutedEventArgs e)
+    {
+        isDisposing = true;
+        projectVM.Dispose();
+    }
 }

@@ -11,10 +11,10 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SoldeNia.WPF.Shared.Abstractions;
 using SoldeNia.WPF.Shared.Dialogs;
-using SoldeNia.WPF.Shared.Project;
 using SoldeNia.WPF.Shared.Projects;
 using SoldeNia.WPF.Shared.Projects.Persistence;
 using SoldeNia.WPF.Shared.Toasts;
+using SoldeNia.WPF.Shared.Extensions;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
@@ -49,14 +49,68 @@ public partial class ProjectVM : ObservableObject, IDisposable, IAsyncDisposable
 
     private string? searchText;
 
+    public ProjectVM(
+        IFileDialogService fileDialogService,
+        INavigationService navigationService,
+        IProjectContext projectContext,
+        IProjectMediaRepairService projectMediaRepairService,
+        IProjectThumbnailService projectThumbnailService,
+        IRecentProjectsService recent,
+        IToasterService toasterService)
+    {
+        this.fileDialogService = fileDialogService;
+        this.navigationService = navigationService;
+        this.projectMediaRepairService = projectMediaRepairService;
+        this.projectThumbnailService = projectThumbnailService;
+        this.recent = recent;
+        this.toasterService = toasterService;
+        ProjectContext = projectContext;
+        RecentProjects = [];
+        SearchSuggestions = [];
+    }
+
     public string? SearchText
-        => searchText;
+    {
+        get => searchText;
+        set
+        {
+            if (SetProperty(ref searchText, value))
+                OnSearchTextChanged();
+        }
+    }
 
     public ObservableCollection<RecentProjectItemVM> FilteredRecentProjects { get; } = [];
 
     private void OnSearchTextChanged()
     {
         ApplyRecentProjectFilter();
+    }
+
+    /// <summary>
+    /// Shows the recent projects whose name or path contains the search text; with updateSuggestions
+    /// their names become the search suggestions.
+    /// </summary>
+    public void ApplyRecentProjectFilter(bool updateSuggestions = true)
+    {
+        var text = SearchText?.Trim() ?? string.Empty;
+        var matches = RecentProjects
+            .Where(p => p.Name.Contains(text, StringComparison.OrdinalIgnoreCase) || p.Path.Contains(text, StringComparison.OrdinalIgnoreCase))
+            .ToList();
+        FilteredRecentProjects.MakeEqualTo(matches);
+
+        if (updateSuggestions)
+            SearchSuggestions.MakeEqualTo(matches.Select(p => p.Name).Distinct());
+    }
+
+    /// <summary>
+    /// Fills in missing video durations of the loaded project, if any.
+    /// </summary>
+    public async Task RepairMediaLinksIfNeeded(CancellationToken cancellationToken)
+    {
+        if (!ProjectContext.IsLoaded)
+            return;
+
+        await projectMediaRepairService.EnsureVideoDurationsAsync(ProjectContext.ProjectDirectory, ProjectContext.Media, cancellationToken);
     }
 
     [RelayCommand]
@@ -246,15 +300,15 @@ public partial class ProjectVM : ObservableObject, IDisposable, IAsyncDisposable
                 if (item.ThumbnailImage is not null || string.IsNullOrWhiteSpace(e.Thumbnail))
                     continue;
 
-                var videos = await projectThumbnailService.GetVideosAsync(e.Thumbnail, cancellationToken)
-                    .ConfigureAwait(false);
+                // No ConfigureAwait(false) in this loop: the items and the filtered list are bound,
+                // so they are changed on the calling (UI) context.
+                var videos = await projectThumbnailService.GetVideosAsync(e.Thumbnail, cancellationToken);
                 // An entry whose thumbnail value yields no videos keeps a null image.
                 if (videos.Count is 0)
                     continue;
 
                 var thumbnailImage =
-                    await projectThumbnailService.GetOrCreateThumbnailImageAsync(e.Path, videos, cancellationToken)
-                        .ConfigureAwait(false);
+                    await projectThumbnailService.GetOrCreateThumbnailImageAsync(e.Path, videos, cancellationToken);
                 if (thumbnailImage is not null)
                     item.ThumbnailImage = thumbnailImage;
 
@@ -264,8 +318,7 @@ public partial class ProjectVM : ObservableObject, IDisposable, IAsyncDisposable
                 for (var videoIndex = 1; videoIndex < videos.Count; videoIndex++)
                 {
                     _ = await projectThumbnailService
-                        .GetOrCreateThumbnailImageAsync(e.Path, [videos[0], videos[videoIndex]], cancellationToken)
-                        .ConfigureAwait(false);
+                        .GetOrCreateThumbnailImageAsync(e.Path, [videos[0], videos[videoIndex]], cancellationToken);
                 }
             }
 

@@ -1,7 +1,8 @@
 /*
  * View model for the project details page that holds navigation, the project context and the
  * details object. Details is required and init-only, so it must be supplied when the object is
- * created and cannot be replaced afterwards.
+ * created and cannot be replaced afterwards. Each edit of the details asks the project context to
+ * save; GoToPlayer takes the user on to the player page.
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -25,9 +26,47 @@ public partial class ProjectDetailsVM : ObservableObject, IDisposable, IAsyncDis
     [ObservableProperty]
     private bool isConnected;
 
+    public ProjectDetailsVM(INavigationService navigationService, IProjectContext projectContext)
+    {
+        this.navigationService = navigationService;
+        this.projectContext = projectContext;
+    }
+
     public required SoldeNia.WPF.Features.ProjectDetails.ProjectDetails Details
     {
         get => details;
-        init => details = value;
+        init
+        {
+            details = value;
+            details.PropertyChanged += OnDetailsChanged;
+            foreach (var detail in details.CustomDetails)
+                detail.PropertyChanged += OnDetailsChanged;
+        }
+    }
+
+    private void OnDetailsChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+        => projectContext.RequestSave();
+
+    /// <summary>
+    /// The player page belongs to the player feature; it is looked up by name so this page builds without it.
+    /// </summary>
+    [RelayCommand]
+    private void GoToPlayer()
+    {
+        if (Type.GetType("SoldeNia.ReviewStudio.Features.Player.PlayerPage") is { } playerPage)
+            navigationService.Navigate(playerPage);
+    }
+
+    public void Dispose()
+    {
+        details.PropertyChanged -= OnDetailsChanged;
+        foreach (var detail in details.CustomDetails)
+            detail.PropertyChanged -= OnDetailsChanged;
+    }
+
+    public ValueTask DisposeAsync()
+    {
+        Dispose();
+        return ValueTask.CompletedTask;
     }
 }

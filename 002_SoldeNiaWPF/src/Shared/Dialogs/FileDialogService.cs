@@ -1,7 +1,7 @@
 /*
  * Wraps the Win32 save and open file dialogs, each shown modally, and reports cancellation without
  * exceptions. The save method returns false with an empty path, and the open methods return an
- * empty string or an empty array.
+ * empty string or an empty array (null from the project and events file dialogs).
  */
 using Microsoft.Win32;
 
@@ -47,6 +47,15 @@ public sealed class FileDialogService : IFileDialogService
 
         return dialog.FileName;
     }
+
+    public Task<string?> OpenProjectFileAsync()
+        => Task.FromResult(NullIfEmpty(OpenFileDialog("Open Project", "Review Studio project (*.sproj)|*.sproj")));
+
+    public Task<string?> OpenEventsFileAsync()
+        => Task.FromResult(NullIfEmpty(OpenFileDialog("Open Events File")));
+
+    private static string? NullIfEmpty(string path)
+        => string.IsNullOrEmpty(path) ? null : path;
 
     public string[] OpenFilesDialog(string title = "Open File", string filter = "All files (*.*)|*.*")
     {

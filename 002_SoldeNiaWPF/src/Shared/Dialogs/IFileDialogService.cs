@@ -1,6 +1,6 @@
 /*
  * File dialogs. Save returns success along with the chosen path and defaults to an Excel file.
- * Open returns either one path or several.
+ * Open returns either one path or several; the project and events file dialogs return null when cancelled.
  */
 namespace SoldeNia.WPF.Shared.Dialogs;
 
@@ -10,4 +10,7 @@ public interface IFileDialogService
 
     string OpenFileDialog(string title = "Open Files", string filter = "All files (*.*)|*.*");
     string[] OpenFilesDialog(string title = "Open File", string filter = "All files (*.*)|*.*");
+
+    Task<string?> OpenProjectFileAsync();
+    Task<string?> OpenEventsFileAsync();
 }

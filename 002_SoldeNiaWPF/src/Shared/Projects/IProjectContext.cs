@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using SoldeNia.WPF.Shared.Projects.Persistence;
 
@@ -24,4 +25,9 @@ public interface IProjectContext
 
     Task InitializeAsync(DirectoryInfo directory);
     Task InitializeAsync(FileInfo file);
+
+    /// <summary>
+    /// Opens the project file at path, or creates a project in the folder at path, and records it in the recent list.
+    /// </summary>
+    Task ActivateProjectAsync(object owner, string path, CancellationToken cancellationToken = default);
 }

@@ -17,6 +17,8 @@ namespace SoldeNia.WPF.Shared.Projects
 
         private readonly IProjectStoresFactory projectStoresFactory;
 
+        private readonly IRecentProjectsService? recentProjectsService;
+
         private readonly object saveLock = new();
 
         private readonly SemaphoreSlim saveSemaphore = new(1, 1);
@@ -27,9 +29,10 @@ namespace SoldeNia.WPF.Shared.Projects
 
         private bool isLoaded;
 
-        public ProjectContext(IProjectStoresFactory projectStoresFactory)
+        public ProjectContext(IProjectStoresFactory projectStoresFactory, IRecentProjectsService? recentProjectsService = null)
         {
             this.projectStoresFactory = projectStoresFactory ?? throw new ArgumentNullException(nameof(projectStoresFactory));
+            this.recentProjectsService = recentProjectsService;
         }
 
         public event EventHandler<IProject>? ProjectChanged;
@@ -63,6 +66,32 @@ namespace SoldeNia.WPF.Shared.Projects
 
                 return Path.GetDirectoryName(Project.ProjectFilePath) ?? string.Empty;
             }
+        }
+
+        public async Task ActivateProjectAsync(object owner, string path, CancellationToken cancellationToken = default)
+        {
+            ArgumentException.ThrowIfNullOrWhiteSpace(path);
+            cancellationToken.ThrowIfCancellationRequested();
+
+            // A file (the project file or an events file) is opened; any other path is a project folder.
+            if (File.Exists(path))
+            {
+                await InitializeAsync(new FileInfo(path));
+            }
+            else
+            {
+                await InitializeAsync(new DirectoryInfo(path));
+            }
+
+            if (recentProjectsService is null)
+            {
+                return;
+            }
+
+            // The recent entry keeps the project's videos, ";"-separated, for its thumbnail.
+            var videos = await Media.GetVideosAsync(cancellationToken);
+            var thumbnail = string.Join(";", videos.Select(v => Path.Combine(ProjectDirectory, v.Path)));
+            await recentProjectsService.AddOrPromoteAsync(Project!.ProjectFilePath, thumbnail, cancellationToken);
         }
 
         public async Task InitializeAsync(DirectoryInfo directory)

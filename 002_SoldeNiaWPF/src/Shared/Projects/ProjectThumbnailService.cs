@@ -57,6 +57,41 @@ namespace SoldeNia.WPF.Shared.Projects
             return thumbnailPath;
         }
 
+        public Task<IReadOnlyList<string>> GetVideosAsync(string thumbnail, CancellationToken ct = default)
+        {
+            IReadOnlyList<string> videos = (thumbnail ?? string.Empty)
+                .Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                .Where(File.Exists)
+                .ToList();
+            return Task.FromResult(videos);
+        }
+
+        public async Task<string?> GetOrCreateThumbnailImageAsync(string projectPath, IReadOnlyList<string> videos, CancellationToken ct = default)
+        {
+            var projectDirectory = Path.GetDirectoryName(projectPath);
+            if (string.IsNullOrWhiteSpace(projectDirectory) || videos.Count == 0)
+            {
+                return null;
+            }
+
+            // The first video's image is named as GetOrCreateThumbnailAsync names it; each further video adds its name.
+            var name = Path.GetFileNameWithoutExtension(projectPath) + string.Concat(videos.Skip(1).Select(v => "-" + Path.GetFileNameWithoutExtension(v)));
+            var thumbnailPath = Path.Combine(projectDirectory, name + ".png");
+            if (File.Exists(thumbnailPath))
+            {
+                return thumbnailPath;
+            }
+
+            var thumb = await thumbnailService.GetThumbnailAsync(videos[^1], ct).ConfigureAwait(false);
+            if (thumb is null)
+            {
+                return null;
+            }
+
+            thumb.Save(thumbnailPath);
+            return thumbnailPath;
+        }
+
         private static async Task<string?> GetRepresentativeMediaPathAsync(IProjectStores repository, string projectDirectory, CancellationToken cancellationToken)
         {
             var firstVideo = await repository.Media.GetFirstVideoAsync(cancellationToken);

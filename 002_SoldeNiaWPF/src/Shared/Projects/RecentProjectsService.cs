@@ -10,30 +10,39 @@ namespace SoldeNia.WPF.Shared.Projects
 
         public string Path { get; set; } = string.Empty;
 
-        public string? ThumbnailPath { get; init; }
+        /// <summary>
+        /// The project's videos, ";"-separated.
+        /// </summary>
+        public string? Thumbnail { get; init; }
+
+        public string? ThumbnailImage { get; init; }
     }
 
-    public class RecentProjectItemVM : ObservableObject
+    public partial class RecentProjectItemVM : ObservableObject
     {
-        public DateTimeOffset Created => Project.Created;
-
-        public string Folder
+        public RecentProjectItemVM(string path)
         {
-            get
-            {
-                return System.IO.Path.GetDirectoryName(Project.ProjectFilePath) ?? string.Empty;
-            }
+            Path = path;
         }
+
+        public string Folder => System.IO.Path.GetDirectoryName(Path) ?? string.Empty;
+
+        [ObservableProperty]
+        public partial bool HasMissingVideos { get; set; }
 
         public DateTimeOffset LastOpened { get; init; }
 
-        public string Name => Project.Name;
+        public string Name => System.IO.Path.GetFileName(Folder);
 
-        public string Path => Project.ProjectFilePath;
+        [ObservableProperty]
+        [NotifyPropertyChangedFor(nameof(Folder), nameof(Name))]
+        public partial string Path { get; set; }
 
-        public required IProject Project { get; init; }
+        [ObservableProperty]
+        public partial string? Thumbnail { get; set; }
 
-        public string? ThumbnailPath { get; set; }
+        [ObservableProperty]
+        public partial string? ThumbnailImage { get; set; }
     }
 
     public sealed class RecentProjectsService : IRecentProjectsService
@@ -53,7 +62,7 @@ namespace SoldeNia.WPF.Shared.Projects
             filePath = Path.Combine(folder, "recent-projects.json");
         }
 
-        public async Task AddOrPromoteAsync(string projectPath, string? thumbnailPath = null, CancellationToken ct = default)
+        public async Task AddOrPromoteAsync(string projectPath, string? thumbnail = null, CancellationToken ct = default)
         {
             if (string.IsNullOrWhiteSpace(projectPath))
             {
@@ -61,13 +70,15 @@ namespace SoldeNia.WPF.Shared.Projects
             }
 
             var current = await ReadAsync(ct).ConfigureAwait(false);
+            var image = current.FirstOrDefault(x => string.Equals(x.Path, projectPath, StringComparison.OrdinalIgnoreCase))?.ThumbnailImage;
             current.RemoveAll(x => string.Equals(x.Path, projectPath, StringComparison.OrdinalIgnoreCase));
 
             current.Insert(0, new RecentProjectEntry
             {
                 Path = projectPath,
                 LastOpened = DateTimeOffset.Now,
-                ThumbnailPath = thumbnailPath
+                Thumbnail = thumbnail,
+                ThumbnailImage = image
             });
 
             if (current.Count > MaxItems)
@@ -124,7 +135,8 @@ namespace SoldeNia.WPF.Shared.Projects
             {
                 Path = existing.Path,
                 LastOpened = existing.LastOpened,
-                ThumbnailPath = thumbnailPath
+                Thumbnail = existing.Thumbnail,
+                ThumbnailImage = thumbnailPath
             };
 
             await WriteAsync(current, ct).ConfigureAwait(false);

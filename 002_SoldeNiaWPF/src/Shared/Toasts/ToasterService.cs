@@ -51,6 +51,28 @@ public class ToasterService : IToasterService, IDisposable
         dispatcher.Invoke(() => { GetNotifier().ShowWarning(message, displayOptions); });
     }
 
+    public Task ErrorAsync(string title, string message, CancellationToken ct = default)
+        => ErrorAsync(toast => { toast.Title = title; toast.Content = message; }, ct);
+
+    public Task ErrorAsync(Action<Toast> configure, CancellationToken ct = default)
+    {
+        ShowError(Build(configure).ToString());
+        return Task.CompletedTask;
+    }
+
+    public Task CompleteAsync(Action<Toast> configure, CancellationToken ct = default)
+    {
+        ShowInformation(Build(configure).ToString());
+        return Task.CompletedTask;
+    }
+
+    private static Toast Build(Action<Toast> configure)
+    {
+        var toast = new Toast();
+        configure(toast);
+        return toast;
+    }
+
     private Notifier GetNotifier()
     {
         return notifier ??= new Notifier(cfg =>
