@@ -8,6 +8,10 @@ using SoldeNia.WPF.Infrastructure.Versioning;
 using SoldeNia.WPF.Shared.Toasts;
 using System.IO;
 using SoldeNia.WPF.Infrastructure.Settings;
+using SoldeNia.WPF.Shared.Dialogs;
+using SoldeNia.WPF.Shared.Media;
+using SoldeNia.WPF.Shared.Projects;
+using SoldeNia.WPF.Shared.Projects.Persistence;
 
 namespace SoldeNia.WPF.Infrastructure.Extensions;
 
@@ -32,6 +36,14 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<ICRUD>(sp => sp.GetRequiredService<JSONFileCRUD>());
         services.AddSingleton(sp => new SettingsService(sp.GetRequiredService<ICRUD>()));
         services.AddHostedService<SettingsHostedService>();
+        // Projects: the open project, its stores, the recent list, thumbnails, media repair and file dialogs.
+        services.AddSingleton<IProjectStoresFactory, ProjectStoresFactory>();
+        services.AddSingleton<IRecentProjectsService>(_ => new RecentProjectsService());
+        services.AddSingleton<IProjectContext, ProjectContext>();
+        services.AddSingleton<IProjectThumbnailService, ProjectThumbnailService>();
+        services.AddSingleton<IVideoMetadataService, MFileMetaDataService>();
+        services.AddSingleton<IProjectMediaRepairService, ProjectMediaRepairService>();
+        services.AddSingleton<IFileDialogService, FileDialogService>();
 
         return services;
     }
