@@ -198,7 +198,8 @@ namespace SoldeNia.WPF.Infrastructure.Communication
             {
                 if (dataReceivedTimer != null)
                 {
-                    dataReceivedTimer.Restart();
+                    dataReceivedTimer.Stop();
+                    dataReceivedTimer.Start();
                 }
             }
             catch (ObjectDisposedException)

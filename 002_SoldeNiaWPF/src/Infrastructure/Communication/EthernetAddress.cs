@@ -28,11 +28,11 @@ namespace SoldeNia.WPF.Infrastructure.Communication
         {
             Address = address;
             Port = port;
-            // An empty description falls back to the object's own ToString text.
-            PortDescription = string.IsNullOrEmpty(portDescription) ? ToString() : portDescription;
-
             Add(@"Address", Address.ToString());
             Add(@"Port", $"{Port.ToString(CultureInfo.InvariantCulture)}");
+            // An empty description falls back to the object's own ToString text, built from the
+            // entries above (it was built before them and read "{}").
+            PortDescription = string.IsNullOrEmpty(portDescription) ? ToString() : portDescription;
             Add(@"PortDescription", PortDescription);
         }
 

@@ -40,8 +40,8 @@ namespace SoldeNia.WPF.Infrastructure.Communication
 
         public override void Write(Utf8JsonWriter writer, EthernetAddress value, JsonSerializerOptions options)
         {
-            // Read can restore this only when ToString yields the address:port form.
-            writer.WriteStringValue(value?.ToString());
+            // Written in the address:port form that Read parses (ToString's form read back as the default).
+            writer.WriteStringValue(value is null ? null : $"{value.Address}:{value.Port}");
         }
     }
 }

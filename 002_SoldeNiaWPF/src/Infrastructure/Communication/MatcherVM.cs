@@ -5,7 +5,7 @@ namespace SoldeNia.WPF.Infrastructure.Communication {
 
     public class MatcherVM : SavableObject, IMatcher {
 
-        private readonly IMatcher matcher = new Matcher();
+        private readonly IMatcher matcher = new NmeaMatcher([]);
         private string latestMatch = string.Empty;
         private int savedOffset;
         private string cellsToMatch = string.Empty;

@@ -16,7 +16,6 @@ namespace SoldeNia.WPF.Infrastructure.Communication
 
         public List<NmeaField> Fields { get; } = new();
 
-        [JsonConstructor]
         public NmeaDefinition(string header, IEnumerable<string> fieldNames) {
             Header = header;
             Fields = fieldNames.Select(f => new NmeaField(f)).ToList();
@@ -33,7 +32,7 @@ namespace SoldeNia.WPF.Infrastructure.Communication
             set => Set(nameof(Header), ref header, value); }
 
         public void SetFieldNames(IEnumerable<string> names) {
-            Fields.SetElementsTo(names.Select(f => new NmeaField(f)).ToList());
+            Fields.MakeEqualTo(names.Select(f => new NmeaField(f)).ToList());
         }
 
         public override string ToString()

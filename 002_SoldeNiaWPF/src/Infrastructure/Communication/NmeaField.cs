@@ -40,7 +40,6 @@ namespace SoldeNia.WPF.Infrastructure.Communication
             }
         }
 
-        [JsonConverter(typeof(RegexJsonConverter))]
         public string Regex { get => regex;
             set => Set(nameof(Regex), ref regex, value); }
 

@@ -66,7 +66,7 @@ public class ObservableUDPBroadcaster : ObservableObject, ICommunicator, ICommun
         if (port == 0) {
             throw new InvalidOperationException("Port must be set before sending.");
         }
-        var bytes = Encoding.UTF8.GetBytes(data.ToString());
+        var bytes = Encoding.UTF8.GetBytes(Prepend + data + Append);
         return udpClient.SendAsync(bytes, bytes.Length, new IPEndPoint(address, port));
     }
 

@@ -18,8 +18,9 @@ public class SavableObject(ISettingsService settings, IDispatcher dispatcher, bo
         ISettingsService settings,
         string id,
         IDispatcher dispatcher,
-        bool nest = false)
-        : this(settings, new SettingsID(id), dispatcher, nest)
+        bool nest = false,
+        bool deferInit = true)
+        : this(settings, new SettingsID(id), dispatcher, nest, deferInit)
     {
     }
 
@@ -27,10 +28,18 @@ public class SavableObject(ISettingsService settings, IDispatcher dispatcher, bo
         ISettingsService settings,
         SettingsID id,
         IDispatcher dispatcher,
-        bool nest = false)
+        bool nest = false,
+        bool deferInit = true)
         : this(settings, dispatcher, nest)
     {
         SettingsID = id;
+
+        // Without deferInit the saved values are in place when the constructor returns; with it
+        // they wait for LoadSettingsAsync.
+        if (!deferInit)
+        {
+            LoadSettings();
+        }
     }
 
     public string ID => SettingsID.ID;
@@ -102,7 +111,8 @@ public class SavableObject(ISettingsService settings, IDispatcher dispatcher, bo
         SoldeNiaPropertySettings.LoadSettings(
             this, settings,
             dispatcher,
-            nest ? $"{ID}\\" : string.Empty,
-            this.SettingsID.ID);
+            // Prefix and Suffix are read as Save writes them (they were left out).
+            (nest ? $"{ID}\\" : string.Empty) + this.SettingsID.Prefix,
+            this.SettingsID.ID + this.SettingsID.Suffix);
     }
 }

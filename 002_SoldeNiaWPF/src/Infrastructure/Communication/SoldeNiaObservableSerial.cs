@@ -52,10 +52,10 @@ public class SoldeNiaObservableSerial : ObservableObject, ICommunicator, ICommun
         Terminator = serial.Terminator;
         Append = serial.Append;
        
-        serial.DataReceived += (s, e) => { DataReceived?.Invoke(s, e); };
+        serial.DataReceived += (s, e) => { DataReceived?.Invoke(this, e); };
         serial.IsConnectedChanged += (s, e) => { IsConnected = e; };
         serial.IsSendingChanged += (s, e) => { IsSending = e; };
-        serial.Notify += (s, e) => { Notify?.Invoke(s, e); };
+        serial.Notify += (s, e) => { Notify?.Invoke(this, e); };
     }
 
     private readonly SoldeNiaSerial serial;

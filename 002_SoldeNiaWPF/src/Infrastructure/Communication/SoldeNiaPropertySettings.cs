@@ -3,8 +3,7 @@
  * static LoadSettings finds them by reflection, sorts them by the attribute's Order, builds each
  * key as prefix + SaveAsName or property name + suffix, converts the stored string with a
  * TypeConverter and assigns it, through a dispatcher if given. An instance binds one object and
- * service: its LoadSettings passes ID as the prefix, while SaveSettings appends ID to the property
- * name.
+ * service: SaveSettings appends ID to the property name and its LoadSettings reads it back so.
  */
 using System;
 using System.Collections.Generic;
@@ -134,7 +133,8 @@ namespace SoldeNia.WPF.Infrastructure.Communication
         public void LoadSettings()
         {
             // No dispatcher is passed, so setters run on the calling thread.
-            LoadSettings(saveableClass, settings, null, ID);
+            // ID is a suffix, as SaveSettings writes it (it was passed as the prefix).
+            LoadSettings(saveableClass, settings, null, string.Empty, ID);
         }
 
         public void SaveSettings()

@@ -6,6 +6,7 @@
  * unsubscribes. The connect and disconnect commands check IsConnected to decide which of them can
  * run.
  */
+using GalaSoft.MvvmLight.CommandWpf;
 using SoldeNia.WPF.Shared.Notifications;
 
 using System.Text.Json.Serialization;
@@ -13,7 +14,7 @@ using System.Threading.Tasks;
 
 namespace SoldeNia.WPF.Infrastructure.Communication
 {
-    public class SubCUDPBroadcastListener : GalaSoft.MvvmLight.ObservableObject, INotifier, ISenderReceiver<CommunicationData>, IDisposable
+    public class SubCUDPBroadcastListener : GalaSoft.MvvmLight.ObservableObject, INotifier, ICommunicator, IDisposable
     {
         private SubCUDPListener udpListener;
         private RelayCommand? connectCmd;
@@ -93,7 +94,6 @@ namespace SoldeNia.WPF.Infrastructure.Communication
                 udpListener.DataReceived += UpdListener_DataReceived!;
                 udpListener.StartAsync();
                 IsConnected = true;
-                IsConnectedChanged?.Invoke(this, true);
             }
             catch
             {
@@ -121,7 +121,6 @@ namespace SoldeNia.WPF.Infrastructure.Communication
             udpListener.Stop();
             udpListener.DataReceived -= UpdListener_DataReceived!;
             IsConnected = false;
-            IsConnectedChanged?.Invoke(this, false);
         }
 
         public void Dispose()
@@ -151,13 +150,13 @@ namespace SoldeNia.WPF.Infrastructure.Communication
 
         /// <summary>
         /// This runs on the listener's thread-pool receive loop, not the UI thread, so WPF handlers
-        /// must marshal to the UI thread before touching controls. The sender passed on is the
-        /// SubCUDPListener, not this object.
+        /// must marshal to the UI thread before touching controls. The sender passed on is this
+        /// source (it was the SubCUDPListener), so the relay names the source the data came from.
         /// </summary>
         private void UpdListener_DataReceived(object? sender, (System.Net.IPEndPoint, string) e)
         {
-            DataReceived?.Invoke(sender, e.Item2);
-            Notify?.Invoke(sender, new NotifyEventArgs(e.Item2, MessageTypes.Receive));
+            DataReceived?.Invoke(this, e.Item2);
+            Notify?.Invoke(this, new NotifyEventArgs(e.Item2, MessageTypes.Receive));
         }
     }
 }

@@ -27,6 +27,8 @@ namespace SoldeNia.WPF.Infrastructure.Communication
 
         public void Dispose()
         {
+            // Ending the loop first keeps it from binding the port again once the client is closed.
+            tokenSource.Cancel();
             try
             {
                 udpClient.Close();
@@ -61,7 +63,7 @@ namespace SoldeNia.WPF.Infrastructure.Communication
                         // loop then checks the token again and ends once it is cancelled.
                         var result = await udpClient.ReceiveAsync(token);
                         DataReceived?.Invoke(this, (result.RemoteEndPoint, Encoding.ASCII.GetString(result.Buffer)));
-                    } catch (ObjectDisposedException)
+                    } catch (ObjectDisposedException) when (!token.IsCancellationRequested)
                     {
                         // A closed client, as after Stop followed by a new start, is replaced by a
                         // new one bound to the same port, so the loop keeps receiving.

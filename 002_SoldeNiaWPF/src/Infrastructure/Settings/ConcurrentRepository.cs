@@ -35,9 +35,11 @@ public class ConcurrentRepository<T>
         return entries.ContainsKey(id);
     }
 
-    public async Task Delete(int id)
+    public Task Delete(int id)
     {
-        while (!entries.TryRemove(id, out _)) await Task.Delay(10).ConfigureAwait(false);
+        // TryRemove fails only for a missing id, which retrying never ended; it is a no-op now.
+        entries.TryRemove(id, out _);
+        return Task.CompletedTask;
     }
 
     public IEnumerable<T> GetEntries()
