@@ -21,8 +21,9 @@ namespace SoldeNia.WPF.Infrastructure.Communication
             Fields = fieldNames.Select(f => new NmeaField(f)).ToList();
         }
 
+        // The one constructor JSON uses (there were two), its fields typed as the property is.
         [JsonConstructor]
-        public NmeaDefinition(string header, IEnumerable<NmeaField> fields) {
+        public NmeaDefinition(string header, List<NmeaField> fields) {
             Header = header;
             Fields = fields.ToList();
         }

@@ -103,14 +103,18 @@ public class NmeaMatcher : IMatcher, INotifyPropertyChanged {
         if (string.IsNullOrEmpty(HeaderToMatch) && !string.IsNullOrEmpty(cellsToMatch[0]) && cellsToMatch[0].StartsWith('$')) {
             HeaderToMatch = cellsToMatch[0];
         }
-        if (!string.IsNullOrEmpty(HeaderToMatch)) {
-            _ = defs.FirstOrDefault(d => d?.Header == HeaderToMatch);
-        }
+        var def = defs.FirstOrDefault(d => d?.Header == HeaderToMatch);
 
-        var unescaped = Strings.ToLiteral(Format);
+        // A new sentence shape takes every field, named by its definition, before the format is
+        // read (it was read first, and LatestMatchData never filled, so Format was reset each time).
         if (LatestMatchData.Count != FieldsCount) {
             SetFormat(FieldsCount);
+            LatestMatchData.Clear();
+            for (int i = 0; i < FieldsCount; i++) {
+                LatestMatchData.Add(new NmeaField(def?.Fields.ElementAtOrDefault(i)?.Name ?? NmeaField.DefaultName));
+            }
         }
+        var unescaped = Strings.ToLiteral(Format);
         unescaped = HeaderToMatch + "," + unescaped;
         for (int i = 1; i <= FieldsCount; i++) {
             unescaped = unescaped.Replace("{" + (i - 1) + "}", cellsToMatch[i]);
