@@ -12,6 +12,9 @@ using SoldeNia.WPF.Shared.Dialogs;
 using SoldeNia.WPF.Shared.Media;
 using SoldeNia.WPF.Shared.Projects;
 using SoldeNia.WPF.Shared.Projects.Persistence;
+using SoldeNia.WPF.Infrastructure.Communication;
+using SoldeNia.WPF.Shared.Dispatch;
+using SoldeNia.WPF.Shared.Unsorted;
 
 namespace SoldeNia.WPF.Infrastructure.Extensions;
 
@@ -44,6 +47,12 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IVideoMetadataService, MFileMetaDataService>();
         services.AddSingleton<IProjectMediaRepairService, ProjectMediaRepairService>();
         services.AddSingleton<IFileDialogService, FileDialogService>();
+        // Data sources: the relay every source feeds, the dispatcher, and the source list by id.
+        services.AddSingleton<IDispatcher>(_ => new WpfDispatcher(System.Windows.Application.Current.Dispatcher));
+        services.AddSingleton<DataRelayService>();
+        services.AddSingleton<IContainer<ISenderReceiver<CommunicationData>>>(sp => sp.GetRequiredService<DataRelayService>());
+        services.AddSingleton<Func<int, DataIOCollectionVM>>(sp => id => new DataIOCollectionVM(
+            sp.GetRequiredService<IContainer<ISenderReceiver<CommunicationData>>>(), id, sp.GetRequiredService<IDispatcher>()));
 
         return services;
     }
