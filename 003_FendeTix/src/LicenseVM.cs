@@ -13,12 +13,12 @@ using System.Windows.Controls;
 using System.Windows.Forms;
 using System.Windows.Input;
 using GalaSoft.MvvmLight.CommandWpf;
-using SoldeNia.Standard.Extensions;
+using SoldeNia.WPF.Shared.Extensions;
 using FendeTix.Models;
-using SoldeNiaTools.Encryption;
+using SoldeNia.WPF.Infrastructure.Licensing;
 using RelayCommand = GalaSoft.MvvmLight.CommandWpf.RelayCommand;
-using Container = SoldeNiaTools.Encryption.Container;
-using License = SoldeNiaTools.Encryption.License;
+using Container = SoldeNia.WPF.Infrastructure.Licensing.Container;
+using License = SoldeNia.WPF.Infrastructure.Licensing.License;
 
 namespace FendeTix;
 public class LicenseVM : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
@@ -354,7 +354,8 @@ else
 MessageBox.Show("Failed to create license container");
 }
 }
-}, IsSoldeNiaApplicationInstalled && GetFirstInstalledProduct() != null));
+// The can-execute test was passed as keepTargetAlive, so the command could always run.
+}, () => IsSoldeNiaApplicationInstalled && GetFirstInstalledProduct() != null));
     public RelayCommand CreateRaCCmd => createRaCCmd ?? (createRaCCmd = new RelayCommand(delegate
 {
 string text = $"\"{CMU32}\" --context {FirmCode} --serial {SelectedContainer.SerialNumber} --file \"{RaCPath}\"";
@@ -475,6 +476,7 @@ MessageBox.Show("Creating RaC file " + (RaCFileExists ? "succeeded" : "failed"))
     public RelayCommand GenerateCmDustCmd => generateCmDustCmd ?? (generateCmDustCmd = new RelayCommand(delegate
     {
         Directory.CreateDirectory("C:\\CmDust");
+        cmDustFilename = "C:\\CmDust\\CmDust-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".log";
 
         string text = ExecuteCommand($"\"{CMU32}\" --cmdust --file \"{cmDustFilename}\"");
         CmDustGenerated = true;
@@ -997,17 +999,21 @@ MessageBox.Show(RaCFileToolTip);
         Products = new List<Product>();
         RaCDirectory = new DirectoryInfo(Environment.GetEnvironmentVariable("USERPROFILE") + "");
         RaUDirectory = new DirectoryInfo(Environment.GetEnvironmentVariable("USERPROFILE") + "");
+        // Subscribed before the file names are set, so that RaCPath and RaUPath are built from them.
+        PropertyChanged += OnViewModelPropertyChanged;
         RaCFilename = "LicenseRequest-" + DateTime.Now.ToString("yyyyMMdd") + ".WibuCmRaC";
         RaUFilename = "LicenseRequest-" + DateTime.Now.ToString("yyyyMMdd") + ".WibuCmRaU";
         RaCFileToolTip = string.Empty;
         FirmProducts = new Dictionary<Product, string>();
         FeatureMapBitwise = new int[31];
-        PropertyChanged += OnViewModelPropertyChanged;
         Expiration = DateTime.Now.AddDays(30.0);
         MaintenancePeriod = DateTime.Now.AddMonths(6);
         FirmCode = "6001885";
         CanCreateContainer = true;
         InitializeProducts();
+        IsSoldeNiaApplicationInstalled = Products.Any((p) => p.IsInstalled);
+        IsSdkInstalled = File.Exists(CMU32) && File.Exists(CMBOXPGM_PATH);
+        WindowTitle = "FendeTix " + typeof(LicenseVM).Assembly.GetName().Version;
         CanAccessFSB = File.Exists(FSB.Replace("\"", ""));
     }
     #endregion
@@ -1247,7 +1253,8 @@ MessageBox.Show(RaCFileToolTip);
                 
                 if (text.StartsWith("Feature Map"))
                 {
-                    string input3 = MatchProperty(text, "(0x\\d+)");
+                    // Hex digits A-F too; 0x\d+ dropped them.
+                    string input3 = MatchProperty(text, "(0x[0-9A-Fa-f]+)");
                     licenseDetails.FeatureMap = Convert.ToInt32(input3, 16);
                 }
             }
@@ -1409,8 +1416,9 @@ MessageBox.Show(RaCFileToolTip);
                 }
             }
 
+            // The expiry's hour is 24-hour (HH); hh gave 12-hour without AM/PM.
             CmBoxPgm = 
-            $"\"{CMBOXPGM_PATH}\"{(IsPgmMethodLocal ? " -qs" + SelectedDongle?.SerialNumber : "")} -f{FirmCode} -fac0xffff -ft:\"SoldeNia Imaging Inc.\" -cau -p{Product?.ProductCode.ToString() ?? "ERROR!"} -pmpd{MaintenancePeriod:yyyy-MM-dd} -pfm{FeatureMap} -pt:\"{Product?.ProductName ?? "ERROR!"}\"{((!IsTemporary) ? string.Empty : (" -peta" + Expiration.ToString("yyyyMMMdd,hh:mm:ss", dtf) + "UTC"))}{(RemoveExpiry ? " -pet-" : string.Empty)} -cau{text}";
+            $"\"{CMBOXPGM_PATH}\"{(IsPgmMethodLocal ? " -qs" + SelectedDongle?.SerialNumber : "")} -f{FirmCode} -fac0xffff -ft:\"SoldeNia Imaging Inc.\" -cau -p{Product?.ProductCode.ToString() ?? "ERROR!"} -pmpd{MaintenancePeriod:yyyy-MM-dd} -pfm{FeatureMap} -pt:\"{Product?.ProductName ?? "ERROR!"}\"{((!IsTemporary) ? string.Empty : (" -peta" + Expiration.ToString("yyyyMMMdd,HH:mm:ss", dtf) + "UTC"))}{(RemoveExpiry ? " -pet-" : string.Empty)} -cau{text}";
         }
     }
 

@@ -52,6 +52,15 @@ public class CmBoxEntry2
     public CmTime ExpirationTime { get; set; }
     public CmTime MaintenancePeriodStart { get; set; }
     public CmTime MaintenancePeriodEnd { get; set; }
+    public uint FirmAccessCounter { get; set; }
+}
+
+/// <summary>One session the runtime holds on a licence, with the process that opened it.</summary>
+public class CmSessionInfo
+{
+    public uint FirmCode { get; set; }
+    public uint ProductCode { get; set; }
+    public uint ProcessId { get; set; }
 }
 
 /// <summary>The runtime calls. With no runtime reachable, every call refuses.</summary>
@@ -65,6 +74,9 @@ public class Api
 
     /// <summary>No runtime, so no licence entries in any box.</summary>
     public CmBoxEntry2[] CmGetBoxContents2(HCMSysEntry? entry, CmGetBoxContentsOption option, uint firmCode, CmBoxInfo? box) => [];
+
+    /// <summary>No runtime, so no sessions on any licence.</summary>
+    public CmSessionInfo[] CmGetSessions(HCMSysEntry? entry) => [];
 
     /// <summary>Marks a handle closed; the stand-in never opens one.</summary>
     public void CmRelease(HCMSysEntry? entry)

@@ -260,6 +260,17 @@ public record Codemeter
     }
 
     /// <summary>
+    /// The sessions the runtime holds on licences, each with the process that opened it. Without a
+    /// handle there are none.
+    /// </summary>
+    public IEnumerable<LicenseSession> GetSessions()
+    {
+        return hCmSE != null
+            ? CmApi.CmGetSessions(hCmSE).Select(s => new LicenseSession(s.FirmCode, s.ProductCode, s.ProcessId))
+            : [];
+    }
+
+    /// <summary>
     /// Clearing the field lets GetContainers reopen the handle on its next call, and a second
     /// release skips CmRelease.
     /// </summary>

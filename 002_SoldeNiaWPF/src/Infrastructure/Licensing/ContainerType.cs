@@ -7,5 +7,9 @@ public enum ContainerType
 {
     CmDongle,
     CmAct,
-    CmCloud
+    CmCloud,
+    // The names the licence tool uses for the same kinds.
+    Dongle = CmDongle,
+    Virtual = CmAct,
+    Cloud = CmCloud
 }

@@ -27,6 +27,11 @@ namespace SoldeNia.WPF.Infrastructure.Licensing
             get { return box.ProductCode; }
         }
 
+        public uint FirmAccessCounter
+        {
+            get { return box.FirmAccessCounter; }
+        }
+
         /// <summary>
         /// Gets the Activation Date of the license.
         /// </summary>
