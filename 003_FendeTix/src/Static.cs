@@ -13,7 +13,7 @@ public static class Static
 {
     public static void CopyTextToClipboard(string text)
     {
-        Clipboard.SetText(text ?? string.Empty);
+        Clipboard.SetText(text);
     }
 
     public static void CopyFileToClipboard(string path)
