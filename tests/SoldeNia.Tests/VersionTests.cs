@@ -113,5 +113,8 @@ public sealed class VersionTests : IDisposable
         public void ShowError(string message) { }
         public void ShowInformation(string message) { }
         public void ShowWarning(string message) { }
+        public Task ErrorAsync(string title, string message, CancellationToken ct = default) => Task.CompletedTask;
+        public Task ErrorAsync(Action<Toast> configure, CancellationToken ct = default) => Task.CompletedTask;
+        public Task CompleteAsync(Action<Toast> configure, CancellationToken ct = default) => Task.CompletedTask;
     }
 }

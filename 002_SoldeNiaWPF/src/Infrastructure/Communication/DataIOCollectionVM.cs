@@ -198,8 +198,7 @@ namespace SoldeNia.WPF.Infrastructure.Communication
             {
                 if (dataReceivedTimer != null)
                 {
-                    dataReceivedTimer.Stop();
-                    dataReceivedTimer.Start();
+                    dataReceivedTimer.Restart();
                 }
             }
             catch (ObjectDisposedException)
