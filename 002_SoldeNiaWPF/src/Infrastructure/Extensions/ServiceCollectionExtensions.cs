@@ -2,7 +2,19 @@
  * Registers the library's services with Microsoft dependency injection: the project context and
  * its stores, the dialogs, toasts and dispatchers, and each feature's services.
  */
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using SoldeNia.WPF.Infrastructure.Versioning;
+using SoldeNia.WPF.Shared.Toasts;
+using System.IO;
+using SoldeNia.WPF.Infrastructure.Settings;
+using SoldeNia.WPF.Shared.Dialogs;
+using SoldeNia.WPF.Shared.Media;
+using SoldeNia.WPF.Shared.Projects;
+using SoldeNia.WPF.Shared.Projects.Persistence;
+using SoldeNia.WPF.Infrastructure.Communication;
+using SoldeNia.WPF.Shared.Dispatch;
+using SoldeNia.WPF.Shared.Unsorted;
 
 namespace SoldeNia.WPF.Infrastructure.Extensions;
 
@@ -10,6 +22,38 @@ public static class ServiceCollectionExtensions
 {
     public static IServiceCollection AddSoldeNiaWpf(this IServiceCollection services)
     {
+        // Version and update check: server address and product container from appsettings.json.
+        services.AddSingleton(sp =>
+        {
+            var configuration = sp.GetRequiredService<IConfiguration>();
+            return new UpdateService(configuration.GetRequiredSection("UpdateServer:Container").Value,
+                sp.GetRequiredService<IVersionService>(), sp.GetRequiredService<IToasterService>(),
+                new Uri(configuration["UpdateServer:BaseAddress"] ?? UpdateService.DefaultAddress));
+        });
+        // Settings that persist: one JSON file in the per-user folder; each owner is added as
+        // ISetting (services.AddSingleton<ISetting>(sp => sp.GetRequiredService<Owner>())) and is
+        // loaded at start and saved on change by SettingsHostedService.
+        services.AddSingleton(_ => new JSONFileCRUD(new FileInfo(Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SoldeNia", "ReviewStudio", "settings.json"))));
+        services.AddSingleton<IFileCRUD>(sp => sp.GetRequiredService<JSONFileCRUD>());
+        services.AddSingleton<ICRUD>(sp => sp.GetRequiredService<JSONFileCRUD>());
+        services.AddSingleton(sp => new SettingsService(sp.GetRequiredService<ICRUD>()));
+        services.AddHostedService<SettingsHostedService>();
+        // Projects: the open project, its stores, the recent list, thumbnails, media repair and file dialogs.
+        services.AddSingleton<IProjectStoresFactory, ProjectStoresFactory>();
+        services.AddSingleton<IRecentProjectsService>(_ => new RecentProjectsService());
+        services.AddSingleton<IProjectContext, ProjectContext>();
+        services.AddSingleton<IProjectThumbnailService, ProjectThumbnailService>();
+        services.AddSingleton<IVideoMetadataService, MFileMetaDataService>();
+        services.AddSingleton<IProjectMediaRepairService, ProjectMediaRepairService>();
+        services.AddSingleton<IFileDialogService, FileDialogService>();
+        // Data sources: the relay every source feeds, the dispatcher, and the source list by id.
+        services.AddSingleton<IDispatcher>(_ => new WpfDispatcher(System.Windows.Application.Current.Dispatcher));
+        services.AddSingleton<DataRelayService>();
+        services.AddSingleton<IContainer<ISenderReceiver<CommunicationData>>>(sp => sp.GetRequiredService<DataRelayService>());
+        services.AddSingleton<Func<int, DataIOCollectionVM>>(sp => id => new DataIOCollectionVM(
+            sp.GetRequiredService<IContainer<ISenderReceiver<CommunicationData>>>(), id, sp.GetRequiredService<IDispatcher>()));
+
         return services;
     }
 }
