@@ -61,6 +61,7 @@ public partial class App : Application
         // StartAsync also starts registered hosted services, so the licence check begins here
         // rather than at Build.
         await host.StartAsync();
+        host.Services.GetRequiredService<MainWindow>().Show();
     }
 
     /// <summary>
