@@ -404,7 +404,7 @@ namespace SoldeNia.WPF.Features.ReportGeneration
                             TableSetValue(sheet, row, 2, (dataLog.Timestamp + timeZoneOffset).ToString("HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
                         for (var i = 3; i <= 11; i++)
                             if (IsColumnSelected(i))
-                                TableSetDoubleRowValue(sheet, row, i, string.Empty);
+                                TableSetValue(sheet, row, i, string.Empty);
                         if (IsColumnSelected(12))
                             TableSetValue(sheet, row, 12, GetData(data, dataLog.Timestamp));
                         row++;
@@ -415,7 +415,7 @@ namespace SoldeNia.WPF.Features.ReportGeneration
 
                 if (record != null && (eventTime <= operationTime || IsNearbyImageOperation(record, currentOperation)) && record != null)
                 {
-                    if (!ShowRowType(record.Severity.ToString()) && !(record.Severity == EventSeverity.NA && ShowRowType("NA")) || ShowRowType("Anomaly") && !(record.Category + record.EventName).Contains("Anomaly", StringComparison.InvariantCultureIgnoreCase))
+                    if (!ShowRowType(record.Severity.ToString()) && !(record.Severity == Severity.NotApplicable && ShowRowType("NA")) || ShowRowType("Anomaly") && !(record.Category + record.EventName).Contains("Anomaly", StringComparison.InvariantCultureIgnoreCase))
                     {
                         eventIndex++;
                         continue;

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using SoldeNia.WPF.Features.DataLogging;
 using SoldeNia.WPF.Features.Eventing;
 using SoldeNia.WPF.Features.Eventing.Models;

@@ -15,7 +15,7 @@ using System.Threading.Tasks;
 
 namespace SoldeNia.WPF.Features.ReportGeneration;
 
-public class ReportsVM : ObservableObject
+public partial class ReportsVM : ObservableObject
 {
     #region Fields
 
@@ -109,7 +109,7 @@ public class ReportsVM : ObservableObject
     {
         if (projectContext.Project == null) return;
 
-        string fileFilter = ExportFormat == ExportFormats.Excel ? "Excel files (*.xlsx)|*.xlsx"
+        string fileFilter = ExportFormat == ExportFormats.Xlsx ? "Excel files (*.xlsx)|*.xlsx"
             : ExportFormat == ExportFormats.Html ? "Hypertext (*.html)|*.html"
             : "Comma Separated Values (*.csv)|*.csv";
 
@@ -273,7 +273,7 @@ public class ReportsVM : ObservableObject
             rows["Events"] = true;
             Templates.Add(new ReportTemplate("Custom Log", rows, columns));
 
-            title = Templates.First().Name;
+            Title = Templates.First().Name;
             SelectedTemplate = Templates.First();
         });
     }

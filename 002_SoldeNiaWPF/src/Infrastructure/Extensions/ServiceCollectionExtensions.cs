@@ -10,6 +10,9 @@ public static class ServiceCollectionExtensions
 {
     public static IServiceCollection AddSoldeNiaWpf(this IServiceCollection services)
     {
+        // Reports: a new options view model for each report dialog, over the project open at that time
+        services.AddTransient<Features.ReportGeneration.ReportsVM>();
+
         return services;
     }
 }
