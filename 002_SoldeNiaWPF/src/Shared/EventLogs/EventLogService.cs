@@ -30,7 +30,12 @@ public static class EventLogService
     public static void WriteEntry(string message, EventLogEntryType severity = EventLogEntryType.Information, int verbosity = 1)
     {
         if (Verbosity < verbosity) return;
+        Write(message, severity);
+    }
 
+    // Kept apart from WriteEntry so that a call dropped by Verbosity never loads the WPF dispatcher.
+    private static void Write(string message, EventLogEntryType severity)
+    {
         string source = HasPermission ? Source : "Application";
         // CurrentDispatcher belongs to the calling thread and is created if needed, so Invoke runs
         // the write synchronously on that same thread.
