@@ -339,7 +339,8 @@ public partial class ReportsVM : ObservableObject
 
     private async Task UpdatePreview()
     {
-        if (projectContext.Project == null || isUpdatingPreview || isSelectingTemplate)
+        // The title is set before the first template is selected; a preview waits for the template.
+        if (projectContext.Project == null || SelectedTemplate == null || isUpdatingPreview || isSelectingTemplate)
         {
             return;
         }
