@@ -15,6 +15,8 @@ using SoldeNia.WPF.Shared.Projects.Persistence;
 using SoldeNia.WPF.Infrastructure.Communication;
 using SoldeNia.WPF.Shared.Dispatch;
 using SoldeNia.WPF.Shared.Unsorted;
+using SoldeNia.WPF.Features.Eventing.Interfaces;
+using SoldeNia.WPF.Features.Eventing.Services;
 
 namespace SoldeNia.WPF.Infrastructure.Extensions;
 
@@ -53,6 +55,10 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IContainer<ISenderReceiver<CommunicationData>>>(sp => sp.GetRequiredService<DataRelayService>());
         services.AddSingleton<Func<int, DataIOCollectionVM>>(sp => id => new DataIOCollectionVM(
             sp.GetRequiredService<IContainer<ISenderReceiver<CommunicationData>>>(), id, sp.GetRequiredService<IDispatcher>()));
+        // Inspection directory and recording state: one object serves both interfaces.
+        services.AddSingleton<InspectionDirectoryService>();
+        services.AddSingleton<IInspectionDirectoryService>(sp => sp.GetRequiredService<InspectionDirectoryService>());
+        services.AddSingleton<IRecorder>(sp => sp.GetRequiredService<InspectionDirectoryService>());
 
         return services;
     }
