@@ -1,7 +1,7 @@
 /*
  * Supplies definitions read from the current project's database and reloads them whenever the
  * project changes. Until the first load finishes, GetDefinitions returns the empty list set at
- * construction.
+ * construction; nothing is read while no project is loaded.
  */
 using SoldeNia.WPF.Shared.Extensions;
 using SoldeNia.WPF.Shared.Projects;
@@ -16,7 +16,12 @@ public class DBDataDefinitionProvider : IDataDefinitionProvider
     public DBDataDefinitionProvider(IProjectContext projectContext)
     {
         this.projectContext = projectContext;
-        LoadDataDefinitions();
+        // Reading before any project is open threw inside the async void load.
+        if (projectContext.IsLoaded)
+        {
+            LoadDataDefinitions();
+        }
+
         projectContext.ProjectChanged += ProjectContext_ProjectChanged;
     }
 

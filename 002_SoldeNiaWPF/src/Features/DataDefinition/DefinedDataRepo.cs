@@ -3,16 +3,17 @@
  * stamped with the current time and merged into that sender's dictionary. DataUpdated then reports
  * the sender's values, and FieldsUpdated fires if the combined field names changed. A four-second
  * timer drops any sender holding a field older than ten seconds, so a source that stops sending
- * leaves CombinedData.
+ * leaves CombinedData. As IDataDefinitionParsingService, DataDefined is DataUpdated.
  */
 namespace SoldeNia.WPF.Features.DataDefinition;
 
+using SoldeNia.WPF.Shared.DefinedData;
 using SoldeNia.WPF.Shared.Extensions;
 using SoldeNia.WPF.Shared.Unsorted;
 using System.Collections.Concurrent;
 using System.Timers;
 
-public class DefinedDataRepo : IDefinedDataRepo
+public class DefinedDataRepo : IDefinedDataRepo, IDataDefinitionParsingService
 {
     private readonly List<string> fields = new();
     private readonly TimeSpan ttl = TimeSpan.FromSeconds(10);
@@ -28,6 +29,12 @@ public class DefinedDataRepo : IDefinedDataRepo
 
     public event EventHandler<Dictionary<string, string>> DataUpdated;
     public event EventHandler FieldsUpdated;
+
+    event EventHandler<Dictionary<string, string>> IDataDefinitionParsingService.DataDefined
+    {
+        add => DataUpdated += value;
+        remove => DataUpdated -= value;
+    }
 
     public IEnumerable<KeyValuePair<string, string>> CombinedData
     {

@@ -17,6 +17,13 @@ using SoldeNia.WPF.Shared.Dispatch;
 using SoldeNia.WPF.Shared.Unsorted;
 using SoldeNia.WPF.Features.Eventing.Interfaces;
 using SoldeNia.WPF.Features.Eventing.Services;
+using SoldeNia.WPF.Features.DataDefinition;
+using SoldeNia.WPF.Features.DataLogging;
+using SoldeNia.WPF.Infrastructure.Logging;
+using SoldeNia.WPF.Shared.Abstractions;
+using SoldeNia.WPF.Shared.DefinedData;
+using SoldeNia.WPF.Shared.Notifications;
+using SoldeNia.WPF.Shared.TimeSource;
 
 namespace SoldeNia.WPF.Infrastructure.Extensions;
 
@@ -59,6 +66,29 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<InspectionDirectoryService>();
         services.AddSingleton<IInspectionDirectoryService>(sp => sp.GetRequiredService<InspectionDirectoryService>());
         services.AddSingleton<IRecorder>(sp => sp.GetRequiredService<InspectionDirectoryService>());
+        // Defined data, data logging and time sources: definitions from datadefinitions.json define
+        // the relayed lines; while recording they are logged to datalog.csv in the inspection
+        // directory and to the project; the clock is the PC's or the data's, as the setting chooses.
+        services.AddSingleton<IDataDefinitionProvider, FileDataDefinitionProvider>();
+        services.AddSingleton<DataDefiningService>();
+        services.AddSingleton<DefinedDataRepo>();
+        services.AddSingleton<IDefinedDataRepo>(sp => sp.GetRequiredService<DefinedDataRepo>());
+        services.AddSingleton<IDataDefinitionParsingService>(sp => sp.GetRequiredService<DefinedDataRepo>());
+        services.AddSingleton<HistoricalDataService>();
+        services.AddSingleton<PCTimeSource>();
+        services.AddSingleton(sp => new DataTimeSource(sp.GetRequiredService<IDataDefinitionParsingService>()));
+        services.AddSingleton(sp => new CompositeTimeSource(sp.GetRequiredService<PCTimeSource>(), sp.GetRequiredService<DataTimeSource>()));
+        services.AddSingleton<ITimeSourceService>(sp => sp.GetRequiredService<CompositeTimeSource>());
+        services.AddSingleton(sp => new TimeSourceVM(sp.GetRequiredService<CompositeTimeSource>()));
+        services.AddSingleton<ISetting>(sp => sp.GetRequiredService<TimeSourceVM>());
+        services.AddSingleton<INotifier>(sp => sp.GetRequiredService<DataRelayService>());
+        services.AddSingleton<ILogger>(_ => new FileLogger(new FileInfo(Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SoldeNia", "ReviewStudio", "log.csv"))));
+        services.AddSingleton<DataLoggingService>();
+        services.AddSingleton(sp => new DataLogger(sp.GetRequiredService<IRecorder>(),
+            () => sp.GetRequiredService<InspectionDirectoryService>().CurrentDirectory?.FullName, sp.GetRequiredService<DataLoggingService>()));
+        services.AddSingleton<InspectionDataLoggingService>();
+        services.AddHostedService<DataLoggingHostedService>();
 
         return services;
     }

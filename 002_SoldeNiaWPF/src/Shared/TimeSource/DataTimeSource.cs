@@ -52,11 +52,6 @@ public class DataTimeSource : ITimeSourceService
         var dateTimeString = string.Empty;
         var unixTicks = 0L;
 
-        if (sender != DataSource)
-        {
-            return;
-        }
-
         if (e.ContainsKey("TimestampMillis")
             && !string.IsNullOrEmpty(e["TimestampMillis"])
             && long.TryParse(e["TimestampMillis"], out unixTicks))
@@ -82,6 +77,13 @@ public class DataTimeSource : ITimeSourceService
             return;
         }
 
+        // The first source that sends a time is the one the clock follows.
+        DataSource ??= sender as SoldeNia.WPF.Infrastructure.Communication.ISenderReceiver<CommunicationData>;
+        if (sender != DataSource)
+        {
+            return;
+        }
+
         if (unixTicks < maxUnixTicks)
         {
             unixTicks = unixTicks * 1000;
@@ -95,7 +97,8 @@ public class DataTimeSource : ITimeSourceService
             time = DateTimeOffset.FromUnixTimeMilliseconds(unixTicks).DateTime;
             newTimeFound = true;
         }
-        else if (DateTime.TryParse(dateTimeString, out time))
+        // A data time without a zone is UTC, as the HHmmss path takes it.
+        else if (DateTime.TryParse(dateTimeString, null, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out time))
         {
             newTimeFound = true;
         }
@@ -139,7 +142,9 @@ public class DataTimeSource : ITimeSourceService
 
         if (newTimeFound)
         {
-            dateTimeOffset = time - DateTime.Now;
+            // time is UTC wall-clock time, so it is compared with UTC now (against local now the
+            // offset was off by the machine's UTC offset).
+            dateTimeOffset = time - DateTime.UtcNow;
             dateTimeUtcOffset = time - DateTime.UtcNow;
             DateTimeMatched?.Invoke(sender, time);
         }
