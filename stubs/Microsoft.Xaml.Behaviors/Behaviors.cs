@@ -66,7 +66,7 @@ namespace Microsoft.Xaml.Behaviors
         }
     }
 
-    public static class Interaction
+    public static partial class Interaction
     {
         private static readonly DependencyProperty BehaviorsProperty = DependencyProperty.RegisterAttached(
             "ShadowBehaviors", typeof(BehaviorCollection), typeof(Interaction));

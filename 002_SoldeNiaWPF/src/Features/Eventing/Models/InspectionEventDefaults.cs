@@ -1,9 +1,20 @@
+using System.IO;
+using System.Text.Json;
+
 namespace SoldeNia.WPF.Features.Eventing.Models;
 
 public static class InspectionEventDefaults
 {
+    /// <summary>The per-user file where EventsService.SaveEventsAsInstanceDefaults keeps the categories new projects start with.</summary>
+    public static string SavedDefaultsPath { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SoldeNia", "ReviewStudio", "EventDefaults.json");
+
     public static IReadOnlyList<InspectionEventCategory> Create()
     {
+        if (File.Exists(SavedDefaultsPath))
+        {
+            return JsonSerializer.Deserialize<List<InspectionEventCategory>>(File.ReadAllText(SavedDefaultsPath)) ?? [];
+        }
+
         return new[]
         {
             new InspectionEventCategory

@@ -23,6 +23,7 @@ public class InspectionEvent
         Fields = fields;
     }
 
+    [System.Text.Json.Serialization.JsonConstructor]
     public InspectionEvent(string name, int severity, IEnumerable<string> fields, bool takeStill) : this(name, severity, fields)
     {
         this.TakeStill = takeStill;

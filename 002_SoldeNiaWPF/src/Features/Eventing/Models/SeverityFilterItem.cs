@@ -8,6 +8,10 @@ namespace SoldeNia.WPF.Features.Eventing.Models
         private string name;
         private int v;
 
+        public SeverityFilterItem(int val, string name) : this(val, name, false)
+        {
+        }
+
         public SeverityFilterItem(int val, string name, bool chk)
         {
             v = val;

@@ -1,6 +1,9 @@
+using Microsoft.Extensions.Hosting;
+
 namespace SoldeNia.WPF.Features.Eventing.Services;
 
-public sealed class EventImageCaptureService : IDisposable
+// A hosted service only so that the host creates it at start: it subscribes in its constructor.
+public sealed class EventImageCaptureService : IDisposable, IHostedService
 {
 	private readonly IEventCaptureNotifier eventCaptureNotifier;
 	private readonly IImageCaptureService imageCaptureService;
@@ -11,6 +14,10 @@ public sealed class EventImageCaptureService : IDisposable
 		this.imageCaptureService = imageCaptureService;
 		this.eventCaptureNotifier.CaptureRequested += OnCaptureRequested;
 	}
+
+	public Task StartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+	public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 
 	public void Dispose()
 	{

@@ -103,6 +103,7 @@ public class EventsVM : ObservableObject, IDisposable, IAsyncDisposable, ISettin
         this.EventsService = eventsService;
         this.EventsService.EventsUpdated += this.EventsService_EventsUpdated;
         this.EventsService.LoggedEventsChanged += this.EventsService_LoggedEventsChanged;
+        _ = this.SetEventItemsAsync(this.EventsService.Categories);
 
         // DataFields
         this.DataFields.AddRange(this.EventsService.GetDataFields());
@@ -369,12 +370,13 @@ public class EventsVM : ObservableObject, IDisposable, IAsyncDisposable, ISettin
                                                                                                                             if (evt != null)
                                                                                                                             {
                                                                                                                                 this.lastEvent.Category = evt.Item2;
-                                                                                                                                var severity = this.EventItems.FirstOrDefault(e => e.Value == evt.Item2)?.Children?.FirstOrDefault(e => e.Value == description)?.Severity ?? 0;
+                                                                                                                                var severity = this.EventItems.FirstOrDefault(e => e.Value == evt.Item2)?.Children?.FirstOrDefault(e => e.Value == evt.Item1)?.Severity ?? 0;
                                                                                                                                 this.lastEvent.Severity = (Severity)severity;
                                                                                                                             }
 
 
-                                                                                                                            var fields = this.EventsService.GetAllEvents().FirstOrDefault(a => a.Name == description)?.Fields ?? [];
+                                                                                                                            // The definition's severity and fields are looked up by its name, not by the typed "+" text.
+                                                                                                                            var fields = this.EventsService.GetAllEvents().FirstOrDefault(a => a.Name == evt?.Item1)?.Fields ?? [];
 
                                                                                                                             var data = fields.GroupJoin(this.eventData, dataField => dataField, datum => datum.Key, (dataField, fd) => new
                                                                                                                                                                                                                                        {
@@ -658,41 +660,37 @@ public class EventsVM : ObservableObject, IDisposable, IAsyncDisposable, ISettin
     {
         this.AreEventsEmpty = this.EventsService.LoggedEvents.Count == 0;
 
-        if (!this.AllEventItems.Any(e => e.IsChecked)
-            && !this.SeverityFilterItems.Any(f => f.IsChecked)
-            && string.IsNullOrEmpty(this.SearchTerms))
-        {
-            this.FilteredEvents.MakeEqualToSorted(this.EventsService.LoggedEvents, e => e.Timestamp);
-            this.RefreshPlaybackHighlight();
-
-            return;
-        }
-
-        IEnumerable<EventRecord> loggedEvents = this.EventsService.LoggedEvents;
-
-        if (!string.IsNullOrEmpty(this.SearchTerms))
-        {
-            loggedEvents = loggedEvents.Where(e => e.EventName.Contains(this.SearchTerms) || e.Category.Contains(this.SearchTerms));
-        }
-
-        if (loggedEvents.Any())
-        {
-            if (this.SeverityFilterItems.Any(v => v.IsChecked))
-            {
-                loggedEvents = loggedEvents.Where(e => this.SeverityFilterItems.Where(v => v.IsChecked).Any(v => v.Value == (int)e.Severity));
-            }
-        }
-
-        if (loggedEvents.Any())
-        {
-            if (this.AllEventItems.Any(v => v.IsChecked))
-            {
-                loggedEvents = loggedEvents.Where(e => this.AllEventItems.Where(v => v.IsChecked).Any(v => v.Value == e.EventName));
-            }
-        }
+        var loggedEvents = Filter(this.EventsService.LoggedEvents,
+                                  this.SearchTerms,
+                                  this.SeverityFilterItems.Where(v => v.IsChecked).Select(v => v.Value).ToList(),
+                                  this.AllEventItems.Where(v => v.IsChecked).Select(v => v.Value).ToList());
 
         this.FilteredEvents.MakeEqualToSorted(loggedEvents, e => e.Timestamp);
         this.RefreshPlaybackHighlight();
+    }
+
+    /// <summary>
+    /// The log narrowed by the search terms (in the event name or category), then to the checked
+    /// severities, then to the checked event names; a filter with nothing checked keeps all.
+    /// </summary>
+    public static IEnumerable<EventRecord> Filter(IEnumerable<EventRecord> loggedEvents, string searchTerms, ICollection<int> severities, ICollection<string> eventNames)
+    {
+        if (!string.IsNullOrEmpty(searchTerms))
+        {
+            loggedEvents = loggedEvents.Where(e => e.EventName.Contains(searchTerms) || e.Category.Contains(searchTerms));
+        }
+
+        if (severities.Count > 0)
+        {
+            loggedEvents = loggedEvents.Where(e => severities.Contains((int)e.Severity));
+        }
+
+        if (eventNames.Count > 0)
+        {
+            loggedEvents = loggedEvents.Where(e => eventNames.Contains(e.EventName));
+        }
+
+        return loggedEvents;
     }
 
     private async Task DisposeManagedResources()
