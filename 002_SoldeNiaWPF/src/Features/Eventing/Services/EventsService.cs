@@ -131,7 +131,7 @@ public class EventsService
     }
 
     /// <summary>Reads the open project's event categories and logged events and announces them.</summary>
-    public async Task ReloadAsync()
+    private async Task ReloadAsync()
     {
         var cats = await this.projectContext.EventDefinitions.GetCategoriesAsync().ConfigureAwait(false);
         var logged = await this.projectContext.Events.GetAllAsync().ConfigureAwait(false);

@@ -660,37 +660,13 @@ public class EventsVM : ObservableObject, IDisposable, IAsyncDisposable, ISettin
     {
         this.AreEventsEmpty = this.EventsService.LoggedEvents.Count == 0;
 
-        var loggedEvents = Filter(this.EventsService.LoggedEvents,
-                                  this.SearchTerms,
-                                  this.SeverityFilterItems.Where(v => v.IsChecked).Select(v => v.Value).ToList(),
-                                  this.AllEventItems.Where(v => v.IsChecked).Select(v => v.Value).ToList());
+        var loggedEvents = EventLogFilter.Filter(this.EventsService.LoggedEvents,
+                                                 this.SearchTerms,
+                                                 this.SeverityFilterItems.Where(v => v.IsChecked).Select(v => v.Value).ToList(),
+                                                 this.AllEventItems.Where(v => v.IsChecked).Select(v => v.Value).ToList());
 
         this.FilteredEvents.MakeEqualToSorted(loggedEvents, e => e.Timestamp);
         this.RefreshPlaybackHighlight();
-    }
-
-    /// <summary>
-    /// The log narrowed by the search terms (in the event name or category), then to the checked
-    /// severities, then to the checked event names; a filter with nothing checked keeps all.
-    /// </summary>
-    public static IEnumerable<EventRecord> Filter(IEnumerable<EventRecord> loggedEvents, string searchTerms, ICollection<int> severities, ICollection<string> eventNames)
-    {
-        if (!string.IsNullOrEmpty(searchTerms))
-        {
-            loggedEvents = loggedEvents.Where(e => e.EventName.Contains(searchTerms) || e.Category.Contains(searchTerms));
-        }
-
-        if (severities.Count > 0)
-        {
-            loggedEvents = loggedEvents.Where(e => severities.Contains((int)e.Severity));
-        }
-
-        if (eventNames.Count > 0)
-        {
-            loggedEvents = loggedEvents.Where(e => eventNames.Contains(e.EventName));
-        }
-
-        return loggedEvents;
     }
 
     private async Task DisposeManagedResources()
