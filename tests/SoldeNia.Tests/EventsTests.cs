@@ -74,7 +74,7 @@ public class EventsTests : IDisposable
         Assert.Contains(announced!, c => c.Name == "Pipeline");
         Assert.Equal(2, service.GetAllEvents().Single(e => e.Name == "Free Span").Severity);
 
-        Assert.Throws<InvalidOperationException>(() => service.DeleteCategory("Pipeline"));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.DeleteCategory("Pipeline"));
 
         await service.DeleteEvent("Free Span", "Pipeline");
         await service.DeleteCategory("Pipeline");
@@ -86,10 +86,10 @@ public class EventsTests : IDisposable
     {
         var (service, _) = await this.OpenAsync();
 
-        Assert.Throws<ArgumentException>(() => service.CreateEventCategory("Camera", "CameraPath"));
-        Assert.Throws<ArgumentException>(() => service.CreateEventCategory(" ", "CameraPath"));
-        Assert.Throws<ArgumentException>(() => service.CreateEvent("Obscured Target", "Camera", 0, []));
-        Assert.Throws<InvalidOperationException>(() => service.CreateEvent("Glare", "No such category", 0, []));
+        await Assert.ThrowsAsync<ArgumentException>(() => service.CreateEventCategory("Camera", "CameraPath"));
+        await Assert.ThrowsAsync<ArgumentException>(() => service.CreateEventCategory(" ", "CameraPath"));
+        await Assert.ThrowsAsync<ArgumentException>(() => service.CreateEvent("Obscured Target", "Camera", 0, []));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.CreateEvent("Glare", "No such category", 0, []));
     }
 
     [Fact]
