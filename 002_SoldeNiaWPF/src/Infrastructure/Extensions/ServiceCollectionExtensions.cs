@@ -16,9 +16,7 @@ using SoldeNia.WPF.Infrastructure.Communication;
 using SoldeNia.WPF.Shared.Dispatch;
 using SoldeNia.WPF.Shared.Unsorted;
 using SoldeNia.WPF.Features.Eventing.Services;
-using SoldeNia.WPF.Features.Eventing.ViewModels;
 using SoldeNia.WPF.Shared.Graphics;
-using SoldeNia.WPF.Shared.Abstractions;
 
 namespace SoldeNia.WPF.Infrastructure.Extensions;
 
@@ -59,13 +57,12 @@ public static class ServiceCollectionExtensions
             sp.GetRequiredService<IContainer<ISenderReceiver<CommunicationData>>>(), id, sp.GetRequiredService<IDispatcher>()));
         // Inspection events: log, classify, define, filter, list and capture. EventImageCaptureService
         // is also a hosted service so that the host creates it at start (it subscribes in its constructor).
+        // EventsVM is registered by the program: naming it here would load WPF wherever this method runs.
         services.AddSingleton<EventsService>();
         services.AddSingleton<IEventCaptureNotifier, EventCaptureNotifier>();
         services.AddSingleton<IEventSelectionService, EventSelectionService>();
         services.AddSingleton<IPlaybackEventHighlighter, PlaybackEventHighlighter>();
         services.AddSingleton<IconProvider>();
-        services.AddSingleton<EventsVM>();
-        services.AddSingleton<ISetting>(sp => sp.GetRequiredService<EventsVM>());
         services.AddSingleton<EventImageCaptureService>();
         services.AddHostedService(sp => sp.GetRequiredService<EventImageCaptureService>());
 
