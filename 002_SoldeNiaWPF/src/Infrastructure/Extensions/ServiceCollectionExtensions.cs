@@ -65,6 +65,8 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IconProvider>();
         services.AddSingleton<EventImageCaptureService>();
         services.AddHostedService(sp => sp.GetRequiredService<EventImageCaptureService>());
+        // Reports: a new options view model for each report dialog, over the project open at that time
+        services.AddTransient<Features.ReportGeneration.ReportsVM>();
 
         return services;
     }
