@@ -11,6 +11,13 @@ using SoldeNia.WPF.Shared.Projects.Persistence;
 
 namespace SoldeNia.Tests;
 
+[CollectionDefinition(nameof(EventsTests), DisableParallelization = true)]
+public class EventsTestsCollection
+{
+}
+
+// Not run beside other tests: one test points the per-user defaults file at its own folder.
+[Collection(nameof(EventsTests))]
 public class EventsTests : IDisposable
 {
     private readonly DirectoryInfo folder = Directory.CreateTempSubdirectory("events-");
@@ -90,6 +97,29 @@ public class EventsTests : IDisposable
         await Assert.ThrowsAsync<ArgumentException>(() => service.CreateEventCategory(" ", "CameraPath"));
         await Assert.ThrowsAsync<ArgumentException>(() => service.CreateEvent("Obscured Target", "Camera", 0, []));
         await Assert.ThrowsAsync<InvalidOperationException>(() => service.CreateEvent("Glare", "No such category", 0, []));
+    }
+
+    [Fact]
+    public async Task SavedInstanceDefaultsSeedTheNextNewProject()
+    {
+        var (service, _) = await this.OpenAsync();
+        await service.CreateEventCategory("Pipeline", "Waves");
+        await service.CreateEvent("Free Span", "Pipeline", 2, ["KP"]);
+        var original = InspectionEventDefaults.SavedDefaultsPath;
+        InspectionEventDefaults.SavedDefaultsPath = Path.Combine(this.folder.FullName, "defaults", "EventDefaults.json");
+        try
+        {
+            service.SaveEventsAsInstanceDefaults();
+            var next = new ProjectContext(new ProjectStoresFactory());
+            await next.InitializeAsync(this.folder.CreateSubdirectory("next"));
+
+            var freeSpan = (await next.EventDefinitions.GetCategoriesAsync()).Single(c => c.Name == "Pipeline").InspectionEvents.Single();
+            Assert.Equal(("Free Span", 2, "KP"), (freeSpan.Name, freeSpan.Severity, freeSpan.Fields.Single()));
+        }
+        finally
+        {
+            InspectionEventDefaults.SavedDefaultsPath = original;
+        }
     }
 
     [Fact]
