@@ -15,7 +15,7 @@ using System.Threading.Tasks;
 
 namespace SoldeNia.WPF.Features.ReportGeneration;
 
-public class ReportsVM : ObservableObject
+public partial class ReportsVM : ObservableObject
 {
     #region Fields
 
@@ -109,7 +109,7 @@ public class ReportsVM : ObservableObject
     {
         if (projectContext.Project == null) return;
 
-        string fileFilter = ExportFormat == ExportFormats.Excel ? "Excel files (*.xlsx)|*.xlsx"
+        string fileFilter = ExportFormat == ExportFormats.Xlsx ? "Excel files (*.xlsx)|*.xlsx"
             : ExportFormat == ExportFormats.Html ? "Hypertext (*.html)|*.html"
             : "Comma Separated Values (*.csv)|*.csv";
 
@@ -273,7 +273,7 @@ public class ReportsVM : ObservableObject
             rows["Events"] = true;
             Templates.Add(new ReportTemplate("Custom Log", rows, columns));
 
-            title = Templates.First().Name;
+            Title = Templates.First().Name;
             SelectedTemplate = Templates.First();
         });
     }
@@ -339,7 +339,8 @@ public class ReportsVM : ObservableObject
 
     private async Task UpdatePreview()
     {
-        if (projectContext.Project == null || isUpdatingPreview || isSelectingTemplate)
+        // The title is set before the first template is selected; a preview waits for the template.
+        if (projectContext.Project == null || SelectedTemplate == null || isUpdatingPreview || isSelectingTemplate)
         {
             return;
         }

@@ -15,6 +15,16 @@ using SoldeNia.WPF.Shared.Projects.Persistence;
 using SoldeNia.WPF.Infrastructure.Communication;
 using SoldeNia.WPF.Shared.Dispatch;
 using SoldeNia.WPF.Shared.Unsorted;
+using SoldeNia.WPF.Features.Eventing.Interfaces;
+using SoldeNia.WPF.Features.Eventing.Services;
+using SoldeNia.WPF.Features.DataDefinition;
+using SoldeNia.WPF.Features.DataLogging;
+using SoldeNia.WPF.Infrastructure.Logging;
+using SoldeNia.WPF.Shared.Abstractions;
+using SoldeNia.WPF.Shared.DefinedData;
+using SoldeNia.WPF.Shared.Notifications;
+using SoldeNia.WPF.Shared.TimeSource;
+using SoldeNia.WPF.Shared.Graphics;
 
 namespace SoldeNia.WPF.Infrastructure.Extensions;
 
@@ -53,6 +63,45 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IContainer<ISenderReceiver<CommunicationData>>>(sp => sp.GetRequiredService<DataRelayService>());
         services.AddSingleton<Func<int, DataIOCollectionVM>>(sp => id => new DataIOCollectionVM(
             sp.GetRequiredService<IContainer<ISenderReceiver<CommunicationData>>>(), id, sp.GetRequiredService<IDispatcher>()));
+        // Inspection events: log, classify, define, filter, list and capture. EventImageCaptureService
+        // is also a hosted service so that the host creates it at start (it subscribes in its constructor).
+        // EventsVM is registered by the program: naming it here would load WPF wherever this method runs.
+        services.AddSingleton<EventsService>();
+        services.AddSingleton<IEventCaptureNotifier, EventCaptureNotifier>();
+        services.AddSingleton<IEventSelectionService, EventSelectionService>();
+        services.AddSingleton<IPlaybackEventHighlighter, PlaybackEventHighlighter>();
+        services.AddSingleton<IconProvider>();
+        services.AddSingleton<EventImageCaptureService>();
+        services.AddHostedService(sp => sp.GetRequiredService<EventImageCaptureService>());
+        // Reports: a new options view model for each report dialog, over the project open at that time
+        services.AddTransient<Features.ReportGeneration.ReportsVM>();
+        // Inspection directory and recording state: one object serves both interfaces.
+        services.AddSingleton<InspectionDirectoryService>();
+        services.AddSingleton<IInspectionDirectoryService>(sp => sp.GetRequiredService<InspectionDirectoryService>());
+        services.AddSingleton<IRecorder>(sp => sp.GetRequiredService<InspectionDirectoryService>());
+        // Defined data, data logging and time sources: definitions from datadefinitions.json define
+        // the relayed lines; while recording they are logged to datalog.csv in the inspection
+        // directory and to the project; the clock is the PC's or the data's, as the setting chooses.
+        services.AddSingleton<IDataDefinitionProvider, FileDataDefinitionProvider>();
+        services.AddSingleton<DataDefiningService>();
+        services.AddSingleton<DefinedDataRepo>();
+        services.AddSingleton<IDefinedDataRepo>(sp => sp.GetRequiredService<DefinedDataRepo>());
+        services.AddSingleton<IDataDefinitionParsingService>(sp => sp.GetRequiredService<DefinedDataRepo>());
+        services.AddSingleton<HistoricalDataService>();
+        services.AddSingleton<PCTimeSource>();
+        services.AddSingleton(sp => new DataTimeSource(sp.GetRequiredService<IDataDefinitionParsingService>()));
+        services.AddSingleton(sp => new CompositeTimeSource(sp.GetRequiredService<PCTimeSource>(), sp.GetRequiredService<DataTimeSource>()));
+        services.AddSingleton<ITimeSourceService>(sp => sp.GetRequiredService<CompositeTimeSource>());
+        services.AddSingleton(sp => new TimeSourceVM(sp.GetRequiredService<CompositeTimeSource>()));
+        services.AddSingleton<ISetting>(sp => sp.GetRequiredService<TimeSourceVM>());
+        services.AddSingleton<INotifier>(sp => sp.GetRequiredService<DataRelayService>());
+        services.AddSingleton<ILogger>(_ => new FileLogger(new FileInfo(Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SoldeNia", "ReviewStudio", "log.csv"))));
+        services.AddSingleton<DataLoggingService>();
+        services.AddSingleton(sp => new DataLogger(sp.GetRequiredService<IRecorder>(),
+            () => sp.GetRequiredService<InspectionDirectoryService>().CurrentDirectory?.FullName, sp.GetRequiredService<DataLoggingService>()));
+        services.AddSingleton<InspectionDataLoggingService>();
+        services.AddHostedService<DataLoggingHostedService>();
 
         return services;
     }
