@@ -32,6 +32,11 @@ public static class ServiceCollectionExtensions
 {
     public static IServiceCollection AddSoldeNiaWpf(this IServiceCollection services)
     {
+        // The UI dispatcher, toasts and the text input dialog.
+        services.AddSingleton<IUiDispatcher>(_ => new WpfUiDispatcher(System.Windows.Application.Current.Dispatcher));
+        services.AddSingleton(new ToastNotifications.Core.MessageOptions { FreezeOnMouseEnter = true });
+        services.AddSingleton<IToasterService, ToasterService>();
+        services.AddSingleton<IInputDialog, InputDialogService>();
         // Version and update check: server address and product container from appsettings.json.
         services.AddSingleton(sp =>
         {
