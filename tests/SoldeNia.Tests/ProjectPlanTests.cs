@@ -1,6 +1,7 @@
 /*
  * Project plan: the import validator accepts a plan of plain folders and refuses invalid names
- * and paths that are too long, with its reasons.
+ * and paths that are too long, with its reasons; a tree exported to Excel and imported into an
+ * empty root recreates its folders.
  */
 using SoldeNia.WPF.Features.Eventing.Models;
 using SoldeNia.WPF.Features.Eventing.Services;
@@ -36,5 +37,45 @@ public sealed class ProjectPlanTests : IDisposable
         {
             source.Delete(true);
         }
+    }
+
+    private static string[] Folders(DirectoryInfo dir) =>
+        [.. dir.EnumerateDirectories("*", SearchOption.AllDirectories).Select(d => Path.GetRelativePath(dir.FullName, d.FullName)).Order()];
+
+    [Fact]
+    public void ExportedTreeImportedIntoAnEmptyRootRecreatesTheFolders()
+    {
+        Directory.CreateDirectory(Path.Combine(root.FullName, "plan", "Site A", "Pipe 1", "Weld 3"));
+        Directory.CreateDirectory(Path.Combine(root.FullName, "plan", "Site A", "Pipe 2"));
+        Directory.CreateDirectory(Path.Combine(root.FullName, "plan", "Site B"));
+        var file = Path.Combine(root.FullName, "plan.xlsx");
+        var excel = new DirectoryTreeExcelService();
+        excel.Export(file, new DirectoryNode(root.CreateSubdirectory("plan")).Children);
+
+        var target = root.CreateSubdirectory("empty");
+        var imported = excel.ImportValidated(file, target.FullName);
+        Assert.True(new DirectoryTreeImportValidator().Validate(imported, target.FullName).IsValid);
+        foreach (var node in imported)
+            DirectoryTreeExcelService.CreateDirectoriesFromPlan(node);
+
+        Assert.Equal(Folders(new DirectoryInfo(Path.Combine(root.FullName, "plan"))), Folders(target));
+    }
+
+    [Fact]
+    public void ImportOfAnOverlongNameOrPathIsRefusedWithTheValidatorsReasons()
+    {
+        var site = new DirectoryNode(new DirectoryInfo(Path.Combine(root.FullName, "gone", new string('s', 200))));
+        site.Children.Add(new DirectoryNode(new DirectoryInfo(Path.Combine(site.Directory.FullName, new string('p', 100)))));
+        var file = Path.Combine(root.FullName, "bad.xlsx");
+        var excel = new DirectoryTreeExcelService();
+        excel.Export(file, [site, new DirectoryNode(new DirectoryInfo(Path.Combine(root.FullName, "gone", new string('n', 256))))]);
+
+        var target = root.CreateSubdirectory("empty");
+        var result = new DirectoryTreeImportValidator().Validate(excel.ImportValidated(file, target.FullName), target.FullName);
+
+        Assert.False(result.IsValid);
+        Assert.Contains(result.Errors, e => e == $"'{new string('n', 256)}' exceeds the 255-character folder-name limit.");
+        Assert.Contains(result.Errors, e => e.StartsWith("Path exceeds 260 characters: " + Path.Combine(target.FullName, new string('s', 200))));
+        Assert.Empty(target.GetDirectories());
     }
 }

@@ -15,6 +15,7 @@ using SoldeNia.WPF.Shared.Projects.Persistence;
 using SoldeNia.WPF.Infrastructure.Communication;
 using SoldeNia.WPF.Shared.Dispatch;
 using SoldeNia.WPF.Shared.Unsorted;
+using SoldeNia.WPF.Features.Eventing.ViewModels;
 
 namespace SoldeNia.WPF.Infrastructure.Extensions;
 
@@ -53,6 +54,10 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IContainer<ISenderReceiver<CommunicationData>>>(sp => sp.GetRequiredService<DataRelayService>());
         services.AddSingleton<Func<int, DataIOCollectionVM>>(sp => id => new DataIOCollectionVM(
             sp.GetRequiredService<IContainer<ISenderReceiver<CommunicationData>>>(), id, sp.GetRequiredService<IDispatcher>()));
+        // Project plan: message boxes and text input, and the plan's folder tree view model.
+        services.AddSingleton<IDialogService, DialogService>();
+        services.AddSingleton(typeof(IDialogService<>), typeof(DialogService<>));
+        services.AddSingleton<ProjectPlanVM>();
 
         return services;
     }

@@ -308,16 +308,16 @@ public sealed class ProjectPlanVM : ObservableObject, IOverlayNotifier
 
         d.Children.Clear();
 
-        foreach (var root in RootNodes)
-        {
-            root.RefreshChildren();
-        }
-
-        var directoryName = d.Name.Trim();
-        var path = Path.Combine(d.Directory.FullName, directoryName);
+        // Mended: this deleted a same-named child (FullName + Name) after refreshing; it deletes the folder itself, then refreshes.
+        var path = d.Directory.FullName;
         if (Directory.Exists(path))
         {
             Directory.Delete(path, true);
+        }
+
+        foreach (var root in RootNodes)
+        {
+            root.RefreshChildren();
         }
     }
 
