@@ -1,10 +1,14 @@
 /*
  * Project plan: the import validator accepts a plan of plain folders and refuses invalid names
  * and paths that are too long, with its reasons; a tree exported to Excel and imported into an
- * empty root recreates its folders.
+ * empty root recreates its folders; selecting a folder in the plan sets the inspection directory,
+ * and deleting a folder removes it. The plan's root is added to RootNodes directly: SetRootDirectory
+ * also requeries the commands through WPF's CommandManager, which can't load here, and the dialog
+ * service (WPF message boxes) is not reached on these paths.
  */
 using SoldeNia.WPF.Features.Eventing.Models;
 using SoldeNia.WPF.Features.Eventing.Services;
+using SoldeNia.WPF.Features.Eventing.ViewModels;
 
 namespace SoldeNia.Tests;
 
@@ -77,5 +81,38 @@ public sealed class ProjectPlanTests : IDisposable
         Assert.Contains(result.Errors, e => e == $"'{new string('n', 256)}' exceeds the 255-character folder-name limit.");
         Assert.Contains(result.Errors, e => e.StartsWith("Path exceeds 260 characters: " + Path.Combine(target.FullName, new string('s', 200))));
         Assert.Empty(target.GetDirectories());
+    }
+
+    private ProjectPlanVM Plan(InspectionDirectoryService inspection)
+    {
+        root.CreateSubdirectory("Site A/Pipe 1");
+        root.CreateSubdirectory("Site A/Pipe 2");
+        var vm = new ProjectPlanVM(inspection, null!);
+        vm.RootNodes.Add(new DirectoryNode(root));
+        return vm;
+    }
+
+    [Fact]
+    public void SelectingAFolderSetsTheInspectionDirectory()
+    {
+        var inspection = new InspectionDirectoryService();
+        var vm = Plan(inspection);
+
+        Assert.True(vm.TrySelectDirectory(Path.Combine(root.Name, "Site A", "Pipe 2")));
+
+        Assert.Equal(Path.Combine(root.FullName, "Site A", "Pipe 2"), inspection.CurrentDirectory?.FullName);
+        Assert.Equal(Path.Combine(root.Name, "Site A", "Pipe 2"), vm.LastNotification["${ProjectPlanItem}"]);
+    }
+
+    [Fact]
+    public void DeletingAFolderRemovesThatFolderAndRefreshesTheTree()
+    {
+        var vm = Plan(new InspectionDirectoryService());
+        var site = vm.RootNodes[0].Children.Single();
+
+        vm.DeleteDirectoryCmd.Execute(site.Children[0]);
+
+        Assert.False(Directory.Exists(Path.Combine(root.FullName, "Site A", "Pipe 1")));
+        Assert.Equal(["Pipe 2"], vm.RootNodes[0].Children.Single().Children.Select(n => n.Name));
     }
 }
