@@ -24,6 +24,7 @@ using SoldeNia.WPF.Shared.Abstractions;
 using SoldeNia.WPF.Shared.DefinedData;
 using SoldeNia.WPF.Shared.Notifications;
 using SoldeNia.WPF.Shared.TimeSource;
+using SoldeNia.WPF.Shared.Graphics;
 using SoldeNia.WPF.Features.Eventing.ViewModels;
 
 namespace SoldeNia.WPF.Infrastructure.Extensions;
@@ -63,6 +64,16 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IContainer<ISenderReceiver<CommunicationData>>>(sp => sp.GetRequiredService<DataRelayService>());
         services.AddSingleton<Func<int, DataIOCollectionVM>>(sp => id => new DataIOCollectionVM(
             sp.GetRequiredService<IContainer<ISenderReceiver<CommunicationData>>>(), id, sp.GetRequiredService<IDispatcher>()));
+        // Inspection events: log, classify, define, filter, list and capture. EventImageCaptureService
+        // is also a hosted service so that the host creates it at start (it subscribes in its constructor).
+        // EventsVM is registered by the program: naming it here would load WPF wherever this method runs.
+        services.AddSingleton<EventsService>();
+        services.AddSingleton<IEventCaptureNotifier, EventCaptureNotifier>();
+        services.AddSingleton<IEventSelectionService, EventSelectionService>();
+        services.AddSingleton<IPlaybackEventHighlighter, PlaybackEventHighlighter>();
+        services.AddSingleton<IconProvider>();
+        services.AddSingleton<EventImageCaptureService>();
+        services.AddHostedService(sp => sp.GetRequiredService<EventImageCaptureService>());
         // Reports: a new options view model for each report dialog, over the project open at that time
         services.AddTransient<Features.ReportGeneration.ReportsVM>();
         // Inspection directory and recording state: one object serves both interfaces.
