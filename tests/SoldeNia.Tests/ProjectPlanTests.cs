@@ -6,9 +6,14 @@
  * also requeries the commands through WPF's CommandManager, which can't load here, and the dialog
  * service (WPF message boxes) is not reached on these paths.
  */
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
 using SoldeNia.WPF.Features.Eventing.Models;
 using SoldeNia.WPF.Features.Eventing.Services;
 using SoldeNia.WPF.Features.Eventing.ViewModels;
+using SoldeNia.WPF.Infrastructure.Extensions;
+using SoldeNia.WPF.Shared.Dispatch;
+using SoldeNia.WPF.Shared.Projects;
 
 namespace SoldeNia.Tests;
 
@@ -93,15 +98,35 @@ public sealed class ProjectPlanTests : IDisposable
     }
 
     [Fact]
-    public void SelectingAFolderSetsTheInspectionDirectory()
+    public async Task SelectingAFolderSetsTheInspectionDirectoryAndTheNextLoggedEventCarriesIt()
     {
-        var inspection = new InspectionDirectoryService();
+        using var services = new ServiceCollection().AddSoldeNiaWpf().AddSingleton<IUiDispatcher, InlineDispatcher>().BuildServiceProvider();
+        var inspection = services.GetRequiredService<InspectionDirectoryService>();
+        var events = services.GetRequiredService<EventsService>();
+        await services.GetRequiredService<IProjectContext>().InitializeAsync(root.CreateSubdirectory("project"));
         var vm = Plan(inspection);
 
         Assert.True(vm.TrySelectDirectory(Path.Combine(root.Name, "Site A", "Pipe 2")));
+        var logged = await events.LogEventAsync(DateTimeOffset.UtcNow, "Camera", "Obscured Target", Severity.NotApplicable, "");
 
-        Assert.Equal(Path.Combine(root.FullName, "Site A", "Pipe 2"), inspection.CurrentDirectory?.FullName);
+        var pipe = Path.Combine(root.FullName, "Site A", "Pipe 2");
+        Assert.Equal(pipe, inspection.CurrentDirectory?.FullName);
+        Assert.Equal(pipe, logged.ProjectPlanItem);
         Assert.Equal(Path.Combine(root.Name, "Site A", "Pipe 2"), vm.LastNotification["${ProjectPlanItem}"]);
+        SqliteConnection.ClearAllPools();
+    }
+
+    private sealed class InlineDispatcher : IUiDispatcher
+    {
+        public void Invoke(Action action) => action();
+
+        public Task InvokeAsync(Action action)
+        {
+            action();
+            return Task.CompletedTask;
+        }
+
+        public Task<T> InvokeAsync<T>(Func<T> func) => Task.FromResult(func());
     }
 
     [Fact]

@@ -6,6 +6,7 @@
 using System.IO;
 using System.Text.Json;
 using SoldeNia.WPF.Features.DataDefinition;
+using SoldeNia.WPF.Features.Eventing.Interfaces;
 using SoldeNia.WPF.Features.Eventing.Models;
 using SoldeNia.WPF.Shared.Dispatch;
 using SoldeNia.WPF.Shared.Projects;
@@ -21,8 +22,10 @@ public class EventsService
     private readonly SemaphoreSlim saveLock = new(1, 1);
     private List<InspectionEventCategory> categories = new();
 
-    public EventsService(IProjectContext projectContext, IDefinedDataRepo definedDataRepo, IUiDispatcher dispatcher)
+    public EventsService(IProjectContext projectContext, IDefinedDataRepo definedDataRepo, IUiDispatcher dispatcher, IInspectionDirectoryService inspectionDirectory)
     {
+        // The folder selected in the project plan (the inspection directory) is the plan item of the events logged next.
+        inspectionDirectory.DirectorySet += (_, directory) => this.ProjectPlanItem = directory.FullName;
         this.projectContext = projectContext;
         this.definedDataRepo = definedDataRepo;
         this.dispatcher = dispatcher;
