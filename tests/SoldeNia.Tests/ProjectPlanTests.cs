@@ -2,6 +2,7 @@
  * Project plan: the import validator accepts a plan of plain folders and refuses invalid names
  * and paths that are too long, with its reasons; a tree exported to Excel and imported into an
  * empty root recreates its folders; selecting a folder in the plan sets the inspection directory,
+ * which the next logged event carries as its plan item (as AddSoldeNiaWpf joins them),
  * and deleting a folder removes it. The plan's root is added to RootNodes directly: SetRootDirectory
  * also requeries the commands through WPF's CommandManager, which can't load here, and the dialog
  * service (WPF message boxes) is not reached on these paths.
