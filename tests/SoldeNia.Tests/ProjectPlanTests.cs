@@ -1,9 +1,20 @@
 /*
  * Project plan: the import validator accepts a plan of plain folders and refuses invalid names
- * and paths that are too long, with its reasons.
+ * and paths that are too long, with its reasons; a tree exported to Excel and imported into an
+ * empty root recreates its folders; selecting a folder in the plan sets the inspection directory,
+ * which the next logged event carries as its plan item (as AddSoldeNiaWpf joins them),
+ * and deleting a folder removes it. The plan's root is added to RootNodes directly: SetRootDirectory
+ * also requeries the commands through WPF's CommandManager, which can't load here, and the dialog
+ * service (WPF message boxes) is not reached on these paths.
  */
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
 using SoldeNia.WPF.Features.Eventing.Models;
 using SoldeNia.WPF.Features.Eventing.Services;
+using SoldeNia.WPF.Features.Eventing.ViewModels;
+using SoldeNia.WPF.Infrastructure.Extensions;
+using SoldeNia.WPF.Shared.Dispatch;
+using SoldeNia.WPF.Shared.Projects;
 
 namespace SoldeNia.Tests;
 
@@ -36,5 +47,98 @@ public sealed class ProjectPlanTests : IDisposable
         {
             source.Delete(true);
         }
+    }
+
+    private static string[] Folders(DirectoryInfo dir) =>
+        [.. dir.EnumerateDirectories("*", SearchOption.AllDirectories).Select(d => Path.GetRelativePath(dir.FullName, d.FullName)).Order()];
+
+    [Fact]
+    public void ExportedTreeImportedIntoAnEmptyRootRecreatesTheFolders()
+    {
+        Directory.CreateDirectory(Path.Combine(root.FullName, "plan", "Site A", "Pipe 1", "Weld 3"));
+        Directory.CreateDirectory(Path.Combine(root.FullName, "plan", "Site A", "Pipe 2"));
+        Directory.CreateDirectory(Path.Combine(root.FullName, "plan", "Site B"));
+        var file = Path.Combine(root.FullName, "plan.xlsx");
+        var excel = new DirectoryTreeExcelService();
+        excel.Export(file, new DirectoryNode(root.CreateSubdirectory("plan")).Children);
+
+        var target = root.CreateSubdirectory("empty");
+        var imported = excel.ImportValidated(file, target.FullName);
+        Assert.True(new DirectoryTreeImportValidator().Validate(imported, target.FullName).IsValid);
+        foreach (var node in imported)
+            DirectoryTreeExcelService.CreateDirectoriesFromPlan(node);
+
+        Assert.Equal(Folders(new DirectoryInfo(Path.Combine(root.FullName, "plan"))), Folders(target));
+    }
+
+    [Fact]
+    public void ImportOfAnOverlongNameOrPathIsRefusedWithTheValidatorsReasons()
+    {
+        var site = new DirectoryNode(new DirectoryInfo(Path.Combine(root.FullName, "gone", new string('s', 200))));
+        site.Children.Add(new DirectoryNode(new DirectoryInfo(Path.Combine(site.Directory.FullName, new string('p', 100)))));
+        var file = Path.Combine(root.FullName, "bad.xlsx");
+        var excel = new DirectoryTreeExcelService();
+        excel.Export(file, [site, new DirectoryNode(new DirectoryInfo(Path.Combine(root.FullName, "gone", new string('n', 256))))]);
+
+        var target = root.CreateSubdirectory("empty");
+        var result = new DirectoryTreeImportValidator().Validate(excel.ImportValidated(file, target.FullName), target.FullName);
+
+        Assert.False(result.IsValid);
+        Assert.Contains(result.Errors, e => e == $"'{new string('n', 256)}' exceeds the 255-character folder-name limit.");
+        Assert.Contains(result.Errors, e => e.StartsWith("Path exceeds 260 characters: " + Path.Combine(target.FullName, new string('s', 200))));
+        Assert.Empty(target.GetDirectories());
+    }
+
+    private ProjectPlanVM Plan(InspectionDirectoryService inspection)
+    {
+        root.CreateSubdirectory("Site A/Pipe 1");
+        root.CreateSubdirectory("Site A/Pipe 2");
+        var vm = new ProjectPlanVM(inspection, null!);
+        vm.RootNodes.Add(new DirectoryNode(root));
+        return vm;
+    }
+
+    [Fact]
+    public async Task SelectingAFolderSetsTheInspectionDirectoryAndTheNextLoggedEventCarriesIt()
+    {
+        using var services = new ServiceCollection().AddSoldeNiaWpf().AddSingleton<IUiDispatcher, InlineDispatcher>().BuildServiceProvider();
+        var inspection = services.GetRequiredService<InspectionDirectoryService>();
+        var events = services.GetRequiredService<EventsService>();
+        await services.GetRequiredService<IProjectContext>().InitializeAsync(root.CreateSubdirectory("project"));
+        var vm = Plan(inspection);
+
+        Assert.True(vm.TrySelectDirectory(Path.Combine(root.Name, "Site A", "Pipe 2")));
+        var logged = await events.LogEventAsync(DateTimeOffset.UtcNow, "Camera", "Obscured Target", Severity.NotApplicable, "");
+
+        var pipe = Path.Combine(root.FullName, "Site A", "Pipe 2");
+        Assert.Equal(pipe, inspection.CurrentDirectory?.FullName);
+        Assert.Equal(pipe, logged.ProjectPlanItem);
+        Assert.Equal(Path.Combine(root.Name, "Site A", "Pipe 2"), vm.LastNotification["${ProjectPlanItem}"]);
+        SqliteConnection.ClearAllPools();
+    }
+
+    private sealed class InlineDispatcher : IUiDispatcher
+    {
+        public void Invoke(Action action) => action();
+
+        public Task InvokeAsync(Action action)
+        {
+            action();
+            return Task.CompletedTask;
+        }
+
+        public Task<T> InvokeAsync<T>(Func<T> func) => Task.FromResult(func());
+    }
+
+    [Fact]
+    public void DeletingAFolderRemovesThatFolderAndRefreshesTheTree()
+    {
+        var vm = Plan(new InspectionDirectoryService());
+        var site = vm.RootNodes[0].Children.Single();
+
+        vm.DeleteDirectoryCmd.Execute(site.Children[0]);
+
+        Assert.False(Directory.Exists(Path.Combine(root.FullName, "Site A", "Pipe 1")));
+        Assert.Equal(["Pipe 2"], vm.RootNodes[0].Children.Single().Children.Select(n => n.Name));
     }
 }

@@ -25,6 +25,7 @@ using SoldeNia.WPF.Shared.DefinedData;
 using SoldeNia.WPF.Shared.Notifications;
 using SoldeNia.WPF.Shared.TimeSource;
 using SoldeNia.WPF.Shared.Graphics;
+using SoldeNia.WPF.Features.Eventing.ViewModels;
 
 namespace SoldeNia.WPF.Infrastructure.Extensions;
 
@@ -107,6 +108,10 @@ public static class ServiceCollectionExtensions
             () => sp.GetRequiredService<InspectionDirectoryService>().CurrentDirectory?.FullName, sp.GetRequiredService<DataLoggingService>()));
         services.AddSingleton<InspectionDataLoggingService>();
         services.AddHostedService<DataLoggingHostedService>();
+        // Project plan: message boxes and text input, and the plan's folder tree view model.
+        services.AddSingleton<IDialogService, DialogService>();
+        services.AddSingleton(typeof(IDialogService<>), typeof(DialogService<>));
+        services.AddSingleton<ProjectPlanVM>();
 
         return services;
     }
