@@ -18,12 +18,6 @@ public class DataSourcesTests
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
 
-    // Stands in for the WPF dispatcher, which needs a window thread.
-    private sealed class InlineDispatcher : IDispatcher
-    {
-        public void Invoke(Action action) => action();
-        public T Invoke<T>(Func<T> func) => func();
-    }
 
     private sealed class Probe(ISettingsService settings, SettingsID id, bool deferInit)
         : SavableObject(settings, id, null!, false, deferInit)

@@ -152,18 +152,6 @@ public class EventsTests : IDisposable
         return (service, context);
     }
 
-    private sealed class InlineDispatcher : IUiDispatcher
-    {
-        public void Invoke(Action action) => action();
-
-        public Task InvokeAsync(Action action)
-        {
-            action();
-            return Task.CompletedTask;
-        }
-
-        public Task<T> InvokeAsync<T>(Func<T> func) => Task.FromResult(func());
-    }
 
     private sealed class NoDefinedData : IDefinedDataRepo
     {

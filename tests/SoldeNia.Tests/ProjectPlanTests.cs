@@ -117,18 +117,6 @@ public sealed class ProjectPlanTests : IDisposable
         SqliteConnection.ClearAllPools();
     }
 
-    private sealed class InlineDispatcher : IUiDispatcher
-    {
-        public void Invoke(Action action) => action();
-
-        public Task InvokeAsync(Action action)
-        {
-            action();
-            return Task.CompletedTask;
-        }
-
-        public Task<T> InvokeAsync<T>(Func<T> func) => Task.FromResult(func());
-    }
 
     [Fact]
     public void DeletingAFolderRemovesThatFolderAndRefreshesTheTree()
