@@ -2,8 +2,6 @@
  * Keeps one loaded playlist per player channel, keyed by channel number, so other code can read
  * what each channel has loaded through VideoInputs; Clear empties the whole record at once.
  */
-using SoldeNia.WPF.Shared.Projects;
-
 namespace SoldeNia.ReviewStudio.Features.Player;
 
 public interface IPlayerCaptureState

@@ -3,9 +3,6 @@
  * replaced.
  */
 using SoldeNia.WPF.Shared.Abstractions;
-using SoldeNia.WPF.Shared.Eventing.Abstractions;
-using SoldeNia.WPF.Shared.Player;
-using SoldeNia.WPF.Shared.Project;
 
 namespace SoldeNia.ReviewStudio.Features.Player;
 

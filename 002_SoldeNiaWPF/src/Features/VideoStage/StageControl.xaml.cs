@@ -202,8 +202,7 @@ public partial class StageControl : UserControl
 
     static System.Windows.Controls.Primitives.Thumb? FindResizeThumb(VideoWindow item)
     {
-        return item.FindName("ResizeHandleElement") as System.Windows.Controls.Primitives.Thumb
-            ?? item.FindName("ResizeHandle") as System.Windows.Controls.Primitives.Thumb;
+        return item.FindName("ResizeThumb") as System.Windows.Controls.Primitives.Thumb;
     }
 
     static (int X, int Y, int Width, int Height) GetSnapRect(SnapMode mode)
@@ -838,7 +837,7 @@ public partial class StageControl : UserControl
         foreach (var tile in ordered)
         {
             tile.ZIndex = z;
-            Panel.SetZIndex(tile, z);
+            if (TilesPresenter.ItemContainerGenerator.ContainerFromItem(tile) is UIElement container) Panel.SetZIndex(container, z);
             z++;
         }
     }

@@ -4,6 +4,7 @@
  */
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using SoldeNia.WPF.Infrastructure.Overlays;
 using SoldeNia.WPF.Infrastructure.Versioning;
 using SoldeNia.WPF.Shared.Toasts;
 
@@ -21,6 +22,11 @@ public static class ServiceCollectionExtensions
                 sp.GetRequiredService<IVersionService>(), sp.GetRequiredService<IToasterService>(),
                 new Uri(configuration["UpdateServer:BaseAddress"] ?? UpdateService.DefaultAddress));
         });
+
+        // Project header overlay over the video stage: its toggle and the notifiers' last lines.
+        services.AddSingleton<ProjectHeaderOverlayService>();
+        services.AddSingleton<IProjectHeaderOverlayService>(sp => sp.GetRequiredService<ProjectHeaderOverlayService>());
+        services.AddTransient<ShowProjectHeaderOverlayVM>();
 
         return services;
     }

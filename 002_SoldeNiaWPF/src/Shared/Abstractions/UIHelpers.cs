@@ -10,7 +10,7 @@ public static class UIHelpers
     /// <typeparam name="T">The type of element to find.</typeparam>
     /// <param name="start">The visual element from which to start the search.</param>
     /// <returns>The first ancestor of the specified type, or null if no such element exists.</returns>
-    public static T? FindAncestor<T>(DependencyObject? start) where T : DependencyObject
+    public static T? FindAncestor<T>(this DependencyObject? start) where T : DependencyObject
     {
         while (start != null)
         {

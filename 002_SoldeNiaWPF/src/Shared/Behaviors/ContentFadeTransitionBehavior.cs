@@ -8,6 +8,7 @@
  * first content change reaches it first.
  */
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;

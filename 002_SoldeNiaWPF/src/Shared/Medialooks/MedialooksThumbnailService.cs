@@ -73,7 +73,7 @@ public class MedialooksThumbnailService : IThumbnailService
                 MFrame mFrame = null;
                 // Fetches the frame at offset 0 into mFrame, which the converter then scales to
                 // 160x90.
-                mFile.FileFrameGet(0, 0, ref mFrame);
+                mFile.FileFrameGet(0, 0, out mFrame);
                 var thumbnail = MedialooksFrameConverter.MFrame2Bitmap(ref mFrame, out _, 160, 90);
 
                 return thumbnail;
@@ -96,7 +96,7 @@ public class MedialooksThumbnailService : IThumbnailService
         var mFile = new MFileClass();
         mFile.FileNameSet(videoPath, "");
         MFrame mFrame = null;
-        mFile.FileFrameGet(0, 0, ref mFrame);
+        mFile.FileFrameGet(0, 0, out mFrame);
         var thumbnail = MedialooksFrameConverter.MFrame2Bitmap(ref mFrame, out _, 160, 90);
         Marshal.ReleaseComObject(mFile);
 
