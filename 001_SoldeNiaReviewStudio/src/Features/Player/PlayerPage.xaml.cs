@@ -7,18 +7,17 @@
 using SoldeNia.WPF.Features.Eventing.Controls;
 using SoldeNia.WPF.Features.Eventing.Services;
 using SoldeNia.WPF.Features.Eventing.ViewModels;
+using SoldeNia.WPF.Features.VideoInputs;
 using SoldeNia.WPF.Features.VideoStage;
-using SoldeNia.WPF.Infrastructure.Extensions;
-using SoldeNia.WPF.Shared.Eventing.Abstractions;
-using SoldeNia.WPF.Shared.Player;
-using System.Diagnostics.CodeAnalysis;
+using SoldeNia.WPF.Infrastructure.Overlays;
+using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 
 namespace SoldeNia.ReviewStudio.Features.Player;
 
-public partial class PlayerPage : UserControl
+public partial class PlayerPage : UserControl, IAsyncDisposable
 {
     private readonly IEventCaptureNotifier eventCaptureNotifier;
     private readonly EventsService eventsService;
@@ -26,6 +25,61 @@ public partial class PlayerPage : UserControl
     public PlayerVM PlayerViewModel { get; }
     private Storyboard? captureRequestedAnimation;
     private bool isDisposing;
+
+    public PlayerPage(EventsVM eventsViewModel, PlayerVM playerViewModel, EventsService eventsService,
+                      IEventCaptureNotifier eventCaptureNotifier, ProjectHeaderOverlayService projectHeaderOverlay)
+    {
+        this.EventsViewModel = eventsViewModel;
+        this.PlayerViewModel = playerViewModel;
+        this.eventsService = eventsService;
+        this.eventCaptureNotifier = eventCaptureNotifier;
+        this.ProjectHeaderOverlay = projectHeaderOverlay;
+        this.LayoutModes = Enum.GetValues<LayoutModes>();
+
+        InitializeComponent();
+        DataContext = this;
+        Loaded += PlayerPage_Loaded;
+        Unloaded += PlayerPage_Unloaded;
+    }
+
+    public ProjectHeaderOverlayService ProjectHeaderOverlay { get; }
+
+    /// <summary>The stage's tiles: one per playlist channel, and those drawn on the stage.</summary>
+    public ObservableCollection<VideoWindow> Tiles { get; } = [];
+
+    /// <summary>Stops playback and lets go of the tiles and the events view model; runs once.</summary>
+    public async ValueTask DisposeAsync()
+    {
+        if (isDisposing) return;
+        isDisposing = true;
+        captureRequestedAnimation?.Stop(this);
+        PlayerViewModel.Stop();
+        Tiles.Clear();
+        await EventsViewModel.DisposeAsync();
+    }
+
+    /// <summary>Flashes the stage and asks for an image of every channel at the playback time.</summary>
+    private void PlayCaptureAnimation()
+    {
+        captureRequestedAnimation ??= (Storyboard)Resources["CaptureRequestedStoryboard"];
+        captureRequestedAnimation.Begin(this, true);
+        eventCaptureNotifier.RequestCapture();
+    }
+
+    private async void PlayerPage_Loaded(object sender, RoutedEventArgs e)
+    {
+        await PlayerViewModel.LoadAsync();
+        Tiles.Clear();
+        foreach (var playlist in PlayerViewModel.Playlists)
+        {
+            Tiles.Add(new VideoWindow { Title = playlist.ToString() });
+        }
+    }
+
+    private async void PlayerPage_Unloaded(object sender, RoutedEventArgs e) => await DisposeAsync();
+
+    private void Stage_CreateTileRequested(object? sender, StageControl.CreateTileEventArgs e) =>
+        Tiles.Add(new VideoWindow { CellX = e.CellX, CellY = e.CellY, CellsWide = e.CellsWide, CellsHigh = e.CellsHigh, Title = $"Tile {Tiles.Count + 1}" });
 
     private void TakeImageButton_Click(object sender, RoutedEventArgs e) =>
         PlayCaptureAnimation();
