@@ -47,15 +47,15 @@ public partial class PlayerPage : UserControl, IAsyncDisposable
     /// <summary>The stage's tiles: one per playlist channel, and those drawn on the stage.</summary>
     public ObservableCollection<VideoWindow> Tiles { get; } = [];
 
-    /// <summary>Stops playback and lets go of the tiles and the events view model; runs once.</summary>
-    public async ValueTask DisposeAsync()
+    /// <summary>Stops playback and the capture flash and lets go of the tiles (the view models are shared); runs once per load.</summary>
+    public ValueTask DisposeAsync()
     {
-        if (isDisposing) return;
+        if (isDisposing) return ValueTask.CompletedTask;
         isDisposing = true;
         captureRequestedAnimation?.Stop(this);
         PlayerViewModel.Stop();
         Tiles.Clear();
-        await EventsViewModel.DisposeAsync();
+        return ValueTask.CompletedTask;
     }
 
     /// <summary>Flashes the stage and asks for an image of every channel at the playback time.</summary>
@@ -68,7 +68,9 @@ public partial class PlayerPage : UserControl, IAsyncDisposable
 
     private async void PlayerPage_Loaded(object sender, RoutedEventArgs e)
     {
+        isDisposing = false;
         await PlayerViewModel.LoadAsync();
+        await eventsService.ReloadAsync();
         Tiles.Clear();
         foreach (var playlist in PlayerViewModel.Playlists)
         {
