@@ -16,14 +16,14 @@ namespace SoldeNia.WPF.Infrastructure.Communication
 
         public List<NmeaField> Fields { get; } = new();
 
-        [JsonConstructor]
         public NmeaDefinition(string header, IEnumerable<string> fieldNames) {
             Header = header;
             Fields = fieldNames.Select(f => new NmeaField(f)).ToList();
         }
 
+        // The one constructor JSON uses (there were two), its fields typed as the property is.
         [JsonConstructor]
-        public NmeaDefinition(string header, IEnumerable<NmeaField> fields) {
+        public NmeaDefinition(string header, List<NmeaField> fields) {
             Header = header;
             Fields = fields.ToList();
         }
@@ -33,7 +33,7 @@ namespace SoldeNia.WPF.Infrastructure.Communication
             set => Set(nameof(Header), ref header, value); }
 
         public void SetFieldNames(IEnumerable<string> names) {
-            Fields.SetElementsTo(names.Select(f => new NmeaField(f)).ToList());
+            Fields.MakeEqualTo(names.Select(f => new NmeaField(f)).ToList());
         }
 
         public override string ToString()
