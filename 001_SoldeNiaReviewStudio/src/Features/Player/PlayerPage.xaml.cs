@@ -70,7 +70,6 @@ public partial class PlayerPage : UserControl, IAsyncDisposable
     {
         isDisposing = false;
         await PlayerViewModel.LoadAsync();
-        await eventsService.ReloadAsync();
         Tiles.Clear();
         foreach (var playlist in PlayerViewModel.Playlists)
         {
