@@ -26,6 +26,7 @@ using SoldeNia.WPF.Shared.DefinedData;
 using SoldeNia.WPF.Shared.Notifications;
 using SoldeNia.WPF.Shared.TimeSource;
 using SoldeNia.WPF.Shared.Graphics;
+using SoldeNia.WPF.Features.Eventing.ViewModels;
 
 namespace SoldeNia.WPF.Infrastructure.Extensions;
 
@@ -103,6 +104,10 @@ public static class ServiceCollectionExtensions
             () => sp.GetRequiredService<InspectionDirectoryService>().CurrentDirectory?.FullName, sp.GetRequiredService<DataLoggingService>()));
         services.AddSingleton<InspectionDataLoggingService>();
         services.AddHostedService<DataLoggingHostedService>();
+        // Project plan: message boxes and text input, and the plan's folder tree view model.
+        services.AddSingleton<IDialogService, DialogService>();
+        services.AddSingleton(typeof(IDialogService<>), typeof(DialogService<>));
+        services.AddSingleton<ProjectPlanVM>();
 
         // Project header overlay over the video stage: its toggle and the notifiers' last lines.
         services.AddSingleton<ProjectHeaderOverlayService>();
