@@ -4,6 +4,7 @@
  */
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using SoldeNia.WPF.Infrastructure.Overlays;
 using SoldeNia.WPF.Infrastructure.Versioning;
 using SoldeNia.WPF.Shared.Toasts;
 using System.IO;
@@ -112,6 +113,11 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IDialogService, DialogService>();
         services.AddSingleton(typeof(IDialogService<>), typeof(DialogService<>));
         services.AddSingleton<ProjectPlanVM>();
+
+        // Project header overlay over the video stage: its toggle and the notifiers' last lines.
+        services.AddSingleton<ProjectHeaderOverlayService>();
+        services.AddSingleton<IProjectHeaderOverlayService>(sp => sp.GetRequiredService<ProjectHeaderOverlayService>());
+        services.AddTransient<ShowProjectHeaderOverlayVM>();
 
         return services;
     }
