@@ -1,17 +1,23 @@
 /*
  * Registers the app's own services and its views: the main window as a singleton, so every
- * resolve returns the same window instance, and the pages that navigation resolves.
+ * resolve returns the same window instance, the pages that navigation resolves and the view
+ * models that hold WPF types.
  */
 using Microsoft.Extensions.DependencyInjection;
 using SoldeNia.ReviewStudio.Features.MSAL;
+using SoldeNia.ReviewStudio.Features.Player;
 using SoldeNia.ReviewStudio.Features.Project;
 using SoldeNia.ReviewStudio.Features.ProjectDetails;
 using SoldeNia.ReviewStudio.Services;
+using SoldeNia.WPF.Features.Eventing.Services;
 using SoldeNia.WPF.Features.Eventing.ViewModels;
+using SoldeNia.WPF.Features.Player;
 using SoldeNia.WPF.Infrastructure.Communication;
+using SoldeNia.WPF.Infrastructure.Licensing;
 using SoldeNia.WPF.Infrastructure.Versioning;
 using SoldeNia.WPF.Shared.Abstractions;
 using SoldeNia.WPF.Shared.Dispatch;
+using SoldeNia.WPF.Shared.Projects;
 using Wpf.Ui;
 
 namespace SoldeNia.ReviewStudio;
@@ -26,9 +32,17 @@ public static class ServiceCollectionExtensions
         _ = services.AddSingleton<IAppStateService, AppStateService>();
         // The start page disposes its view model when it unloads, so each visit gets a new one.
         _ = services.AddTransient<ProjectVM>();
-        // The events and the data sources are settings owners, loaded at start by the settings service.
-        _ = services.AddSingleton<EventsVM>();
-        _ = services.AddSingleton<ISetting>(sp => sp.GetRequiredService<EventsVM>());
+        // Licence check over CodeMeter for this product's codes, run at start by LicensingHostedService.
+        _ = services.AddSingleton(_ => new LicenseService(true, SKUService.CodemeterProductCode));
+        // Player: the playback clock, capture state, image capture, the video time source and the page.
+        _ = services.AddSingleton<PlayerVM>();
+        _ = services.AddSingleton<IVideoPlaybackClock>(sp => sp.GetRequiredService<PlayerVM>());
+        _ = services.AddSingleton<IPlayerCaptureState, PlayerCaptureState>();
+        _ = services.AddSingleton<VideoTimeSourceService>();
+        _ = services.AddSingleton<IImageCaptureService>(sp => new PlayerImageCaptureService(
+            sp.GetRequiredService<IPlayerCaptureState>(), sp.GetRequiredService<IProjectContext>(),
+            sp.GetRequiredService<VideoTimeSourceService>()));
+        // The data sources are a settings owner, loaded at start by the settings service.
         _ = services.AddSingleton(sp => sp.GetRequiredService<Func<int, DataIOCollectionVM>>()(0));
         _ = services.AddSingleton<ISetting>(sp => sp.GetRequiredService<DataIOCollectionVM>());
         return services;
@@ -37,9 +51,14 @@ public static class ServiceCollectionExtensions
     public static IServiceCollection AddAppViews(this IServiceCollection services)
     {
         _ = services.AddSingleton<MainWindow>();
+        // The events view model, shown on the player, logs events at the playback time; it is a
+        // settings owner, loaded at start by the settings service.
+        _ = services.AddSingleton(sp => ActivatorUtilities.CreateInstance<EventsVM>(sp, sp.GetRequiredService<VideoTimeSourceService>()));
+        _ = services.AddSingleton<ISetting>(sp => sp.GetRequiredService<EventsVM>());
         _ = services.AddTransient<ProjectPage>();
         // The details page reads the open project when it is made.
         _ = services.AddTransient<ProjectDetailsPage>();
+        _ = services.AddTransient<PlayerPage>();
         return services;
     }
 }

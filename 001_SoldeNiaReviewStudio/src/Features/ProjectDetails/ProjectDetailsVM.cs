@@ -47,14 +47,10 @@ public partial class ProjectDetailsVM : ObservableObject, IDisposable, IAsyncDis
     private void OnDetailsChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         => projectContext.RequestSave();
 
-    /// <summary>
-    /// The player page belongs to the player feature; it is looked up by name so this page builds without it.
-    /// </summary>
     [RelayCommand]
     private void GoToPlayer()
     {
-        if (Type.GetType("SoldeNia.ReviewStudio.Features.Player.PlayerPage") is { } playerPage)
-            navigationService.Navigate(playerPage);
+        navigationService.Navigate(typeof(Player.PlayerPage));
     }
 
     public void Dispose()

@@ -39,6 +39,8 @@ public static class ServiceCollectionExtensions
         services.AddSingleton(new ToastNotifications.Core.MessageOptions { FreezeOnMouseEnter = true });
         services.AddSingleton<IToasterService, ToasterService>();
         services.AddSingleton<IInputDialog, InputDialogService>();
+        // MediaLooks licences, refreshed in the background.
+        services.AddHostedService<MLProtect.MlProtectRefreshService>();
         // Version and update check: server address and product container from appsettings.json.
         services.AddSingleton(sp =>
         {
@@ -61,6 +63,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IRecentProjectsService>(_ => new RecentProjectsService());
         services.AddSingleton<IProjectContext, ProjectContext>();
         services.AddSingleton<IProjectThumbnailService, ProjectThumbnailService>();
+        services.AddSingleton<IThumbnailService>(_ => new Shared.Medialooks.MedialooksThumbnailService());
         services.AddSingleton<IVideoMetadataService, MFileMetaDataService>();
         services.AddSingleton<IProjectMediaRepairService, ProjectMediaRepairService>();
         services.AddSingleton<IFileDialogService, FileDialogService>();

@@ -61,6 +61,11 @@ public record Codemeter
         FirmCodes.Add(6000010, "Testing Firm");
     }
 
+    /// <summary>
+    /// Whether the CodeMeter runtime answered: access gave a handle.
+    /// </summary>
+    public bool IsRuntimeReachable => hCmSE != null;
+
     public void CreateHandle()
     {
         try
@@ -141,6 +146,7 @@ public record Codemeter
         if (box == null)
         {
             yield return 0;
+            yield break;
         }
 
         foreach (var firm in FirmCodes)
@@ -164,6 +170,7 @@ public record Codemeter
         if (box == null)
         {
             yield return 0;
+            yield break;
         }
 
         // Unlike the one-argument overload, the firm code comes from the caller and need not be in
@@ -218,6 +225,7 @@ public record Codemeter
         if (hCmSE == null)
         {
             yield return null;
+            yield break;
         }
 
         foreach (var box in CmApi.CmGetBoxes(hCmSE))

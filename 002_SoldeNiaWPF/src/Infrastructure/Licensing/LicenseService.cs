@@ -3,12 +3,14 @@
  * A licence must match a product code and must not be an expired trial. Its maintenance end must
  * also be no earlier than the time SystemCommandHelper.GetLinkerTime returns for the entry
  * assembly. HasValidEdgeLicense and SelectLicense apply these rules again later, to the raw
- * licences and to the kept values.
+ * licences and to the kept values. Status tells the outcome of the check, and StatusChanged
+ * publishes it to whoever waits for it.
  */
 using CodeMeter;
 using SoldeNia.WPF.Shared.EventLogs;
 using SoldeNia.WPF.Shared.Extensions;
 using SoldeNia.WPF.Shared.Helpers;
+using SoldeNia.WPF.Shared.Notifications;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -31,6 +33,7 @@ namespace SoldeNia.WPF.Infrastructure.Licensing
                 try
                 {
                     Codemeter codemeter = new Codemeter();
+                    runtimeReachable = codemeter.IsRuntimeReachable;
                     foreach (uint productCode in productCodes)
                         licenses.AddRange(codemeter.GetLicenses(VendorFirmCode, productCode));
 
@@ -69,7 +72,27 @@ namespace SoldeNia.WPF.Infrastructure.Licensing
                     }
                 }
             }
+
+            Status = !runtimeReachable ? LicenseServiceStatus.NoCodemeter
+                : ValidLicenses.Count > 0 ? LicenseServiceStatus.IsActive
+                : licenses.Any(l => productCodes.Contains(l.ProductCode) && !IsExpiredTrial(l) && IsPastMaintenancePeriod(l))
+                    ? LicenseServiceStatus.LicenseOutdated
+                    : LicenseServiceStatus.NoLicense;
+            statusChanged.Publish(Status);
         }
+
+        public enum LicenseServiceStatus
+        {
+            NotChecked,
+            IsActive,
+            LicenseOutdated,
+            NoLicense,
+            NoCodemeter
+        }
+
+        public LicenseServiceStatus Status { get; }
+
+        public IObservable<LicenseServiceStatus> StatusChanged => statusChanged;
         public List<LicenseInfo> ValidLicenses { get; } = new();
         public LicenseInfo SelectedLicense { get; private set; }
         /// <summary>
@@ -144,6 +167,9 @@ namespace SoldeNia.WPF.Infrastructure.Licensing
         }
 
         private const uint VendorFirmCode = 0u;
+
+        private readonly LatestValueObservable<LicenseServiceStatus> statusChanged = new();
+        private readonly bool runtimeReachable;
 
         private readonly IEnumerable<uint> productCodes;
         /// <summary>

@@ -241,7 +241,7 @@ public class UpdateService : ObservableObject
         }
     }
 
-    private async Task DownloadUpdateAsync()
+    public async Task DownloadUpdateAsync()
     {
         var end = DateTime.MaxValue - TimeSpan.FromDays(365);
         await DownloadUpdateAsync(end);

@@ -93,7 +93,12 @@ public static class EventLogService
     public static void WriteCustomEntry(string source, string message, EventLogEntryType severity = EventLogEntryType.Information, int verbosity = 1)
     {
         if (Verbosity < verbosity) return;
+        WriteCustom(source, message, severity, verbosity);
+    }
 
+    // Kept apart from WriteCustomEntry for the same reason as Write.
+    private static void WriteCustom(string source, string message, EventLogEntryType severity, int verbosity)
+    {
         var dispatcher = Dispatcher.CurrentDispatcher;
         dispatcher.Invoke(() =>
         {
