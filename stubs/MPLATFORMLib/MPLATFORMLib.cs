@@ -2,6 +2,7 @@
  * Stand-in for the MediaLooks MPlatform renderer (namespace MPLATFORMLib), holding only what the
  * code calls. Nothing is decoded or rendered: a file's duration is whatever Durations holds for
  * its name (0 when unknown), and its frames are blank buffers in the FrameFormat video format.
+ * Live capture lists the cards, lines and formats that MLiveClass.Devices holds and captures nothing.
  */
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
@@ -85,4 +86,57 @@ public class MFileClass
 
     /// <summary>Closes the file: its name is forgotten.</summary>
     public void ObjectClose() => this.fileName = string.Empty;
+}
+
+/// <summary>
+/// A live capture object. There are no capture cards behind this stand-in: the devices it lists are
+/// those Devices holds (device name → its input lines → each line's video formats).
+/// Device types: "video" (the card), "video::line-in" (a line of the chosen card) and
+/// "video::format" (a format of the chosen line).
+/// </summary>
+public class MLiveClass
+{
+    public static readonly ConcurrentDictionary<string, IReadOnlyDictionary<string, string[]>> Devices = new(StringComparer.OrdinalIgnoreCase);
+
+    private readonly Dictionary<string, string> chosen = new();
+
+    /// <summary>How many devices of a type there are (lines and formats: of the chosen card and line).</summary>
+    public void DeviceGetCount(int index, string type, out int count) => count = this.List(type).Length;
+
+    public void DeviceGetByIndex(int index, string type, int deviceIndex, out string name, out string xml, out int busy)
+    {
+        name = this.List(type)[deviceIndex];
+        xml = string.Empty;
+        busy = 0;
+    }
+
+    /// <summary>Chooses a device of a type; a name the list of that type lacks is refused.</summary>
+    public void DeviceSet(string type, string name, string xml)
+    {
+        if (!this.List(type).Contains(name, StringComparer.OrdinalIgnoreCase))
+            throw new ArgumentException($"No {type} device '{name}'.", nameof(name));
+        this.chosen[type] = name;
+    }
+
+    public void DeviceGet(string type, out string name, out string xml)
+    {
+        name = this.chosen.GetValueOrDefault(type, string.Empty);
+        xml = string.Empty;
+    }
+
+    /// <summary>Nothing is captured: there is no device behind this stand-in.</summary>
+    public void ObjectStart(object? reserved)
+    {
+    }
+
+    public void ObjectClose() => this.chosen.Clear();
+
+    private string[] List(string type) => type switch
+    {
+        "video" => Devices.Keys.Order(StringComparer.OrdinalIgnoreCase).ToArray(),
+        "video::line-in" => Devices.TryGetValue(this.chosen.GetValueOrDefault("video", string.Empty), out var lines) ? lines.Keys.ToArray() : [],
+        "video::format" => Devices.TryGetValue(this.chosen.GetValueOrDefault("video", string.Empty), out var lines)
+            && lines.TryGetValue(this.chosen.GetValueOrDefault("video::line-in", string.Empty), out var formats) ? formats : [],
+        _ => throw new ArgumentException($"Unknown device type '{type}'.", nameof(type)),
+    };
 }

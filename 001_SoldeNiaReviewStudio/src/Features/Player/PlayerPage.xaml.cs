@@ -25,10 +25,13 @@ public partial class PlayerPage : UserControl, IAsyncDisposable
     public PlayerVM PlayerViewModel { get; }
     private Storyboard? captureRequestedAnimation;
     private bool isDisposing;
+    private readonly IVideoInputFactory videoInputFactory;
 
     public PlayerPage(EventsVM eventsViewModel, PlayerVM playerViewModel, EventsService eventsService,
-                      IEventCaptureNotifier eventCaptureNotifier, ProjectHeaderOverlayService projectHeaderOverlay)
+                      IEventCaptureNotifier eventCaptureNotifier, ProjectHeaderOverlayService projectHeaderOverlay,
+                      IVideoInputFactory videoInputFactory)
     {
+        this.videoInputFactory = videoInputFactory;
         this.EventsViewModel = eventsViewModel;
         this.PlayerViewModel = playerViewModel;
         this.eventsService = eventsService;
@@ -80,7 +83,7 @@ public partial class PlayerPage : UserControl, IAsyncDisposable
     private async void PlayerPage_Unloaded(object sender, RoutedEventArgs e) => await DisposeAsync();
 
     private void Stage_CreateTileRequested(object? sender, StageControl.CreateTileEventArgs e) =>
-        Tiles.Add(new VideoWindow { CellX = e.CellX, CellY = e.CellY, CellsWide = e.CellsWide, CellsHigh = e.CellsHigh, Title = $"Tile {Tiles.Count + 1}" });
+        Tiles.Add(new VideoWindow { CellX = e.CellX, CellY = e.CellY, CellsWide = e.CellsWide, CellsHigh = e.CellsHigh, Title = $"Tile {Tiles.Count + 1}", VideoInputFactory = videoInputFactory });
 
     private void TakeImageButton_Click(object sender, RoutedEventArgs e) =>
         PlayCaptureAnimation();

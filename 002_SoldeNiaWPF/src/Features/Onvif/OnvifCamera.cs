@@ -18,8 +18,8 @@ namespace SoldeNia.WPF.Features.Onvif
         {
             get
             {
-                int idx = Name.IndexOf(" v", StringComparison.OrdinalIgnoreCase);
-                if (idx < 0 || idx + 2 >= Name.Length)
+                int idx = VersionIndex;
+                if (idx < 0)
                 {
                     return string.Empty;
                 }
@@ -31,8 +31,23 @@ namespace SoldeNia.WPF.Features.Onvif
         {
             get
             {
-                int idx = Name.IndexOf(" v", StringComparison.OrdinalIgnoreCase);
+                int idx = VersionIndex;
                 return idx < 0 ? Name : Name[..idx].Trim();
+            }
+        }
+        // The version marker is the first " v" followed by a digit ("Rayfin Video Camera v2.3" is
+        // version 2.3); a bare " v" ("Video") is part of the name.
+        private int VersionIndex
+        {
+            get
+            {
+                int idx = Name.IndexOf(" v", StringComparison.OrdinalIgnoreCase);
+                while (idx >= 0 && (idx + 2 >= Name.Length || !char.IsDigit(Name[idx + 2])))
+                {
+                    idx = Name.IndexOf(" v", idx + 1, StringComparison.OrdinalIgnoreCase);
+                }
+
+                return idx;
             }
         }
         public string VersionDisplay =>

@@ -3,11 +3,10 @@ using System.Net.Http;
 using System.Text.Json.Serialization;
 using System.Windows;
 using System.Windows.Controls;
-using SoldeNia.WPF.Features.Messages;
-using SoldeNia.WPF.Features.RayfinInputs.Models;
-using SoldeNia.WPF.Features.VideoInputs.Models;
+using Microsoft.Extensions.DependencyInjection;
+using SoldeNia.WPF.Features.Onvif;
+using SoldeNia.WPF.Features.VideoInputs.MediaLooks;
 using SoldeNia.WPF.Shared.Abstractions;
-using SoldeNia.WPF.Shared.Services;
 
 namespace SoldeNia.WPF.Features.VideoInputs
 {
@@ -22,7 +21,29 @@ namespace SoldeNia.WPF.Features.VideoInputs
 
         public IVideoInput Create(VideoInputKind kind)
         {
-            throw new ArgumentOutOfRangeException(nameof(kind), kind, "Unknown video input kind.");
+            var mediaLooks = services.GetRequiredService<IMediaLooksVideoInputService>();
+            switch (kind)
+            {
+                case VideoInputKind.Rayfin:
+                    return mediaLooks.Open(Rtsp(FindCamera(camera => camera.IsRayfin, "Rayfin camera")));
+                case VideoInputKind.IpCamera:
+                    return mediaLooks.Open(Rtsp(FindCamera(camera => !camera.IsRayfin, "IP camera")));
+                case VideoInputKind.CaptureCard:
+                    CaptureDeviceConfiguration device = mediaLooks.GetCaptureDeviceConfigurations().FirstOrDefault()
+                        ?? throw new InvalidOperationException("No capture card found.");
+                    CaptureLineConfiguration? line = device.Inputs.FirstOrDefault();
+                    return mediaLooks.Open(new MediaLooksInputConfiguration(MediaLooksInputType.CaptureDevice, device.Name,
+                        line?.Name ?? string.Empty, line?.Formats.FirstOrDefault() ?? string.Empty));
+                default:
+                    throw new ArgumentOutOfRangeException(nameof(kind), kind, "Unknown video input kind.");
+            }
         }
+
+        private static MediaLooksInputConfiguration Rtsp(OnvifCamera camera) =>
+            new(MediaLooksInputType.Rtsp, $"rtsp://{camera.IP}/");
+
+        private OnvifCamera FindCamera(Func<OnvifCamera, bool> match, string what) =>
+            services.GetRequiredService<IOnvifCameraRegistry>().Cameras.FirstOrDefault(match)
+                ?? throw new InvalidOperationException($"No {what} has been found on the network.");
     }
 }

@@ -82,7 +82,7 @@ namespace SoldeNia.WPF.Features.VideoInputs
 
         public static readonly DependencyProperty SelectedInputTypeProperty =
             DependencyProperty.Register(nameof(SelectedInputType), typeof(VideoInputKind), typeof(VideoWindow),
-                new PropertyMetadata(VideoInputKind.None));
+                new PropertyMetadata(VideoInputKind.None, SelectedInputType_Changed));
 
         public static readonly DependencyProperty TitleProperty =
             DependencyProperty.Register(nameof(Title), typeof(string), typeof(VideoWindow),
@@ -249,8 +249,49 @@ namespace SoldeNia.WPF.Features.VideoInputs
             storyboard.Clone().Begin(this, true);
         }
 
+        // A tile that becomes selected comes to the front of the stage.
         private static void IsSelected_Changed(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
+            if (d is VideoWindow { IsSelected: true } tile)
+            {
+                tile.BringToFrontRequested?.Invoke(tile, EventArgs.Empty);
+            }
+        }
+
+        // Another input type: the old input is let go, and the factory opens the new one for the tile.
+        // A kind the factory refuses, or no camera or card to open, leaves the tile without video.
+        private static async void SelectedInputType_Changed(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            var tile = (VideoWindow)d;
+            var kind = (VideoInputKind)e.NewValue;
+            IVideoInput old = tile.SelectedInput;
+            tile.SelectedInput = null;
+            tile.HasVideo = false;
+
+            if (old != null)
+            {
+                try
+                {
+                    await old.DisposeAsync();
+                }
+                catch (Exception)
+                {
+                }
+            }
+
+            if (kind == VideoInputKind.None || tile.VideoInputFactory == null || tile.SelectedInputType != kind)
+            {
+                return;
+            }
+
+            try
+            {
+                tile.SelectedInput = tile.VideoInputFactory.Create(kind);
+                tile.HasVideo = true;
+            }
+            catch (Exception ex) when (ex is InvalidOperationException or ArgumentException)
+            {
+            }
         }
 
         private void BringToFrontMenuItem_Click(object sender, RoutedEventArgs e)

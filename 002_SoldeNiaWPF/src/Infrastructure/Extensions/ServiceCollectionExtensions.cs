@@ -27,6 +27,9 @@ using SoldeNia.WPF.Shared.Notifications;
 using SoldeNia.WPF.Shared.TimeSource;
 using SoldeNia.WPF.Shared.Graphics;
 using SoldeNia.WPF.Features.Eventing.ViewModels;
+using SoldeNia.WPF.Features.Onvif;
+using SoldeNia.WPF.Features.VideoInputs;
+using SoldeNia.WPF.Features.VideoInputs.MediaLooks;
 
 namespace SoldeNia.WPF.Infrastructure.Extensions;
 
@@ -113,6 +116,15 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<ProjectHeaderOverlayService>();
         services.AddSingleton<IProjectHeaderOverlayService>(sp => sp.GetRequiredService<ProjectHeaderOverlayService>());
         services.AddTransient<ShowProjectHeaderOverlayVM>();
+
+        // Live video inputs in a stage tile: cameras found by multicast DNS (looked for once at start)
+        // in the registry, and the factory opening cameras and capture cards through MediaLooks.
+        services.AddSingleton<IOnvifCameraRegistry, OnvifCameraRegistry>();
+        services.AddSingleton<IZeroConfDetector, ZeroConfDetector>();
+        services.AddSingleton<OnvifCameraDiscovery>();
+        services.AddHostedService(sp => sp.GetRequiredService<OnvifCameraDiscovery>());
+        services.AddSingleton<IMediaLooksVideoInputService, MediaLooksVideoInputService>();
+        services.AddSingleton<IVideoInputFactory, VideoInputFactory>();
 
         return services;
     }

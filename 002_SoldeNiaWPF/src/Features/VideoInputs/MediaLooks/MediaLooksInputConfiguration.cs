@@ -3,7 +3,6 @@
  * Default is the zero value.
  */
 using System.Windows;
-using SoldeNia.WPF.Shared.Iterators;
 
 namespace SoldeNia.WPF.Features.VideoInputs.MediaLooks;
 

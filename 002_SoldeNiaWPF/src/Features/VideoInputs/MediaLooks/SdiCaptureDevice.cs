@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using SoldeNia.WPF.Features.VideoInputs.Models;
 using SoldeNia.WPF.Shared.Abstractions;
 
 namespace SoldeNia.WPF.Features.VideoInputs.MediaLooks
