@@ -131,17 +131,4 @@ public sealed class VideoInputsTests : IDisposable
             return Task.FromResult<IEnumerable<CameraInfo>>([new("Rayfin v2.0", "10.0.0.5"), new("Dome", "10.0.0.6")]);
         }
     }
-
-    private sealed class InlineDispatcher : IUiDispatcher
-    {
-        public void Invoke(Action action) => action();
-
-        public Task InvokeAsync(Action action)
-        {
-            action();
-            return Task.CompletedTask;
-        }
-
-        public Task<T> InvokeAsync<T>(Func<T> func) => Task.FromResult(func());
-    }
 }
