@@ -99,7 +99,7 @@ public sealed class DefinedDataTests : IDisposable
         await inspection.StartAsync();
         Assert.Equal("Recording", inspection.GetStatus());
         sensor.Push("$HEHDT,2.0,T");
-        await Until(async () => file.Exists && (await context.DataLogs.GetAllAsync()).Count == 1);
+        await Until(async () => File.Exists(file.FullName) && (await context.DataLogs.GetAllAsync()).Count == 1);
         var line = Assert.Single(File.ReadAllLines(file.FullName));
         Assert.True(DataLog.TryParse(line, out var logged));
         Assert.Equal("$HEHDT,2.0,T", logged.Data);

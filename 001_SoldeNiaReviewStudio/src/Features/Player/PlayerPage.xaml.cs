@@ -4,15 +4,18 @@
  * goes straight to PlayCaptureAnimation. The captureRequestedAnimation and isDisposing fields hold
  * the control's own animation and teardown state.
  */
+using CommunityToolkit.Mvvm.Input;
 using SoldeNia.WPF.Features.Eventing.Controls;
 using SoldeNia.WPF.Features.Eventing.Services;
 using SoldeNia.WPF.Features.Eventing.ViewModels;
+using SoldeNia.WPF.Features.ReportGeneration;
 using SoldeNia.WPF.Features.VideoInputs;
 using SoldeNia.WPF.Features.VideoStage;
 using SoldeNia.WPF.Infrastructure.Overlays;
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media.Animation;
 
 namespace SoldeNia.ReviewStudio.Features.Player;
@@ -29,8 +32,15 @@ public partial class PlayerPage : UserControl, IAsyncDisposable
 
     public PlayerPage(EventsVM eventsViewModel, PlayerVM playerViewModel, EventsService eventsService,
                       IEventCaptureNotifier eventCaptureNotifier, ProjectHeaderOverlayService projectHeaderOverlay,
-                      IVideoInputFactory videoInputFactory)
+                      IVideoInputFactory videoInputFactory, ReportsVM reportsViewModel, ProjectPlanVM projectPlanViewModel)
     {
+        this.ReportsViewModel = reportsViewModel;
+        this.ProjectPlanViewModel = projectPlanViewModel;
+        this.OpenReportOptionsCommand = new RelayCommand(() => new Window
+        {
+            Title = "Report", Owner = Window.GetWindow(this), Width = 900, Height = 700,
+            Content = new Export.ReportOptionsControl { DataContext = reportsViewModel }
+        }.Show());
         this.videoInputFactory = videoInputFactory;
         this.EventsViewModel = eventsViewModel;
         this.PlayerViewModel = playerViewModel;
@@ -46,6 +56,13 @@ public partial class PlayerPage : UserControl, IAsyncDisposable
     }
 
     public ProjectHeaderOverlayService ProjectHeaderOverlay { get; }
+
+    /// <summary>The report options of the events log, opened in a window of their own.</summary>
+    public ReportsVM ReportsViewModel { get; }
+
+    public ICommand OpenReportOptionsCommand { get; }
+
+    public ProjectPlanVM ProjectPlanViewModel { get; }
 
     /// <summary>The stage's tiles: one per playlist channel, and those drawn on the stage.</summary>
     public ObservableCollection<VideoWindow> Tiles { get; } = [];

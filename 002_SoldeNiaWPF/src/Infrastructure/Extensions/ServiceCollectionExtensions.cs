@@ -121,8 +121,11 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<ProjectPlanVM>();
 
         // Project header overlay over the video stage: its toggle and the notifiers' last lines.
-        services.AddSingleton<ProjectHeaderOverlayService>();
-        services.AddSingleton<IProjectHeaderOverlayService>(sp => sp.GetRequiredService<ProjectHeaderOverlayService>());
+        // The overlay shows the open project's details and the plan item: made anew for each player page.
+        services.AddSingleton<IOverlayNotifier>(sp => sp.GetRequiredService<ProjectPlanVM>());
+        services.AddTransient<IOverlayNotifier>(sp => sp.GetRequiredService<IProjectContext>().Project.ProjectDetails);
+        services.AddTransient<ProjectHeaderOverlayService>();
+        services.AddTransient<IProjectHeaderOverlayService>(sp => sp.GetRequiredService<ProjectHeaderOverlayService>());
         services.AddTransient<ShowProjectHeaderOverlayVM>();
 
         // Live video inputs in a stage tile: cameras found by multicast DNS (looked for once at start)
