@@ -3,6 +3,7 @@
  * resolve returns the same window instance, the pages that navigation resolves and the view
  * models that hold WPF types.
  */
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using SoldeNia.ReviewStudio.Features.MSAL;
 using SoldeNia.ReviewStudio.Features.Player;
@@ -18,6 +19,7 @@ using SoldeNia.WPF.Infrastructure.Versioning;
 using SoldeNia.WPF.Shared.Abstractions;
 using SoldeNia.WPF.Shared.Dispatch;
 using SoldeNia.WPF.Shared.Projects;
+using SoldeNia.WPF.Shared.Toasts;
 using Wpf.Ui;
 
 namespace SoldeNia.ReviewStudio;
@@ -32,6 +34,10 @@ public static class ServiceCollectionExtensions
         _ = services.AddSingleton<IAppStateService, AppStateService>();
         // The start page disposes its view model when it unloads, so each visit gets a new one.
         _ = services.AddTransient<ProjectVM>();
+        // Update check for this product's container; the server address comes from appsettings.json.
+        _ = services.AddSingleton(sp => new UpdateService(SKUService.Container, sp.GetRequiredService<IVersionService>(),
+            sp.GetRequiredService<IToasterService>(),
+            new Uri(sp.GetRequiredService<IConfiguration>()["UpdateServer:BaseAddress"] ?? UpdateService.DefaultAddress)));
         // Licence check over CodeMeter for this product's codes, run at start by LicensingHostedService.
         _ = services.AddSingleton(_ => new LicenseService(true, SKUService.CodemeterProductCode));
         // Player: the playback clock, capture state, image capture, the video time source and the page.

@@ -2,10 +2,8 @@
  * Registers the library's services with Microsoft dependency injection: the project context and
  * its stores, the dialogs, toasts and dispatchers, and each feature's services.
  */
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using SoldeNia.WPF.Infrastructure.Overlays;
-using SoldeNia.WPF.Infrastructure.Versioning;
 using SoldeNia.WPF.Shared.Toasts;
 using System.IO;
 using SoldeNia.WPF.Infrastructure.Settings;
@@ -44,14 +42,6 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IInputDialog, InputDialogService>();
         // MediaLooks licences, refreshed in the background.
         services.AddHostedService<MLProtect.MlProtectRefreshService>();
-        // Version and update check: server address and product container from appsettings.json.
-        services.AddSingleton(sp =>
-        {
-            var configuration = sp.GetRequiredService<IConfiguration>();
-            return new UpdateService(configuration.GetRequiredSection("UpdateServer:Container").Value,
-                sp.GetRequiredService<IVersionService>(), sp.GetRequiredService<IToasterService>(),
-                new Uri(configuration["UpdateServer:BaseAddress"] ?? UpdateService.DefaultAddress));
-        });
         // Settings that persist: one JSON file in the per-user folder; each owner is added as
         // ISetting (services.AddSingleton<ISetting>(sp => sp.GetRequiredService<Owner>())) and is
         // loaded at start and saved on change by SettingsHostedService.
