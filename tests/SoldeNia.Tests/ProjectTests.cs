@@ -164,15 +164,29 @@ public sealed class ProjectTests : IDisposable
     }
 
     [Fact]
-    public async Task AFileThatIsNoProjectIsNotActivatedNorListed()
+    public async Task AnEventsFileOpensTheProjectOfItsFolderAndAMissingProjectFileIsRefused()
     {
-        var file = Path.Combine(root.FullName, "notes.txt");
-        File.WriteAllText(file, "not a project");
+        var folder = root.CreateSubdirectory("Survey C").FullName;
+        var eventsFile = Path.Combine(folder, "events.csv");
+        File.WriteAllText(eventsFile, "not a project");
         var context = new ProjectContext(new ProjectStoresFactory(), recent);
+        var changed = new List<string?>();
+        context.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
 
-        await Assert.ThrowsAnyAsync<Exception>(() => context.ActivateProjectAsync(this, file));
-        Assert.False(context.IsLoaded);
-        Assert.Empty(await recent.GetAsync());
+        await context.ActivateProjectAsync(this, eventsFile);
+        var projectFile = Path.Combine(folder, "project.sproj");
+        Assert.Equal(("Survey C", projectFile), (context.Project.Name, context.Project.ProjectFilePath));
+        Assert.Contains(nameof(IProjectContext.Project), changed);
+        Assert.Equal(projectFile, Assert.Single(await recent.GetAsync()).Path);
+
+        var created = context.Project.Created;
+        await context.ActivateProjectAsync(this, eventsFile);
+        Assert.Equal(created, context.Project.Created);
+
+        var missing = Path.Combine(root.FullName, "Survey D", "project.sproj");
+        await Assert.ThrowsAsync<FileNotFoundException>(() => context.ActivateProjectAsync(this, missing));
+        Assert.False(Directory.Exists(Path.GetDirectoryName(missing)));
+        Assert.Equal(projectFile, Assert.Single(await recent.GetAsync()).Path);
     }
 
     [Fact]

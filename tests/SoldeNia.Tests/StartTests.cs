@@ -57,6 +57,7 @@ public sealed class StartTests
         Assert.NotNull(provider.GetRequiredService<PlayerVM>());
         Assert.NotNull(provider.GetRequiredService<ProjectPlanVM>());
         Assert.True(SoldeNiaVersion.TryParse(provider.GetRequiredService<IVersionService>().Version, out _));
+        Assert.True(File.Exists(Path.Combine(AppContext.BaseDirectory, SoldeNia.ReviewStudio.Services.SKUService.ManualFilename)));
 
         var (busy, name) = await SignInService.CacheUpdateAsync;
         Assert.False(busy);

@@ -29,6 +29,8 @@ namespace SoldeNia.WPF.Shared.Projects
 
         private bool isLoaded;
 
+        private IProject? project;
+
         public ProjectContext(IProjectStoresFactory projectStoresFactory, IRecentProjectsService? recentProjectsService = null)
         {
             this.projectStoresFactory = projectStoresFactory ?? throw new ArgumentNullException(nameof(projectStoresFactory));
@@ -53,7 +55,11 @@ namespace SoldeNia.WPF.Shared.Projects
 
         public IProjectMediaStore Media => GetStores().Media;
 
-        public IProject? Project { get; private set; }
+        public IProject? Project
+        {
+            get => project;
+            private set => SetProperty(ref project, value);
+        }
 
         public string ProjectDirectory
         {
@@ -73,14 +79,16 @@ namespace SoldeNia.WPF.Shared.Projects
             ArgumentException.ThrowIfNullOrWhiteSpace(path);
             cancellationToken.ThrowIfCancellationRequested();
 
-            // A file (the project file or an events file) is opened; any other path is a project folder.
-            if (File.Exists(path))
+            // A project file is opened and a missing one refused; any other file (an events file)
+            // opens the project of its folder, creating it there when the folder has none; any
+            // other path is a project folder.
+            if (Path.GetExtension(path).Equals(".sproj", StringComparison.OrdinalIgnoreCase))
             {
-                await InitializeAsync(new FileInfo(path));
+                await InitializeAsync(File.Exists(path) ? new FileInfo(path) : throw new FileNotFoundException("The project file does not exist.", path));
             }
             else
             {
-                await InitializeAsync(new DirectoryInfo(path));
+                await InitializeAsync(File.Exists(path) ? new FileInfo(path).Directory! : new DirectoryInfo(path));
             }
 
             if (recentProjectsService is null)
