@@ -1,7 +1,8 @@
 /*
  * Defined data, data logging and time sources, joined as AddSoldeNiaWpf joins them: lines pushed
  * through DataRelayService are defined by datadefinitions.json, logged while recording to
- * datalog.csv and the project, set the data clock in two time zones, and are found again by time.
+ * datalog.csv and the project, set the data clock in two time zones, are found again by time, and
+ * give their values to an event defined with their fields.
  */
 using System.Globalization;
 using Microsoft.Extensions.DependencyInjection;
@@ -11,6 +12,7 @@ using SoldeNia.WPF.Features.Eventing.Services;
 using SoldeNia.WPF.Infrastructure.Communication;
 using SoldeNia.WPF.Infrastructure.Extensions;
 using SoldeNia.WPF.Infrastructure.Logging;
+using SoldeNia.WPF.Shared.Dispatch;
 using SoldeNia.WPF.Shared.Projects;
 using SoldeNia.WPF.Shared.TimeSource;
 using SoldeNia.WPF.Shared.Unsorted;
@@ -25,7 +27,7 @@ public class DefinedDataCollection;
 public sealed class DefinedDataTests : IDisposable
 {
     private readonly DirectoryInfo root = Directory.CreateTempSubdirectory("defined");
-    private readonly ServiceProvider services = new ServiceCollection().AddSoldeNiaWpf().BuildServiceProvider();
+    private readonly ServiceProvider services = new ServiceCollection().AddSoldeNiaWpf().AddSingleton<IUiDispatcher, InlineDispatcher>().BuildServiceProvider();
 
     public void Dispose()
     {
@@ -166,6 +168,22 @@ public sealed class DefinedDataTests : IDisposable
 
         Assert.Equal(("20.0", "095959.10"), (data["Heading"], data["Time"]));
         Assert.Empty(await services.GetRequiredService<HistoricalDataService>().GetDefinedDataAtTime(time.AddHours(1), TimeSpan.FromSeconds(1)));
+    }
+
+    [Fact]
+    public async Task AnEventDefinedWithDataFieldsFindsTheirValuesWhenLogged()
+    {
+        await OpenProjectAsync();
+        var events = services.GetRequiredService<EventsService>();
+        await Until(() => Task.FromResult(events.Categories.Count > 0));
+        AddSensor("Gyro").Push("$HEHDT,274.07,T*03");
+
+        // The events setup offers the defined data's fields; the new event takes the ticked one.
+        Assert.Contains("Heading", events.GetDataFields());
+        await events.CreateEvent("Heading check", "Camera", 1, ["Heading"]);
+
+        var data = events.GetDataForEventRecord();
+        Assert.Equal(["274.07"], events.GetAllEvents().Single(e => e.Name == "Heading check").Fields.Select(f => data[f]));
     }
 
     [Fact]

@@ -144,7 +144,7 @@ public class EventsTests : IDisposable
     private async Task<(EventsService Service, ProjectContext Context)> OpenAsync()
     {
         var context = new ProjectContext(new ProjectStoresFactory());
-        var service = new EventsService(context, new NoDefinedData(), new InlineDispatcher(), new InspectionDirectoryService());
+        var service = new EventsService(context, new NoDefinedData(), new InlineDispatcher());
         var loaded = new TaskCompletionSource();
         service.LoggedEventsChanged += (_, _) => loaded.TrySetResult();
         await context.InitializeAsync(this.folder);

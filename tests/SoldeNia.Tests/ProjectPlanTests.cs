@@ -2,7 +2,7 @@
  * Project plan: the import validator accepts a plan of plain folders and refuses invalid names
  * and paths that are too long, with its reasons; a tree exported to Excel and imported into an
  * empty root recreates its folders; selecting a folder in the plan sets the inspection directory,
- * which the next logged event carries as its plan item (as AddSoldeNiaWpf joins them),
+ * and the next logged event carries the plan's label of it, which selects it again (as AddSoldeNiaWpf joins them),
  * and deleting a folder removes it. The plan's root is added to RootNodes directly: SetRootDirectory
  * also requeries the commands through WPF's CommandManager, which can't load here, and the dialog
  * service (WPF message boxes) is not reached on these paths.
@@ -89,31 +89,33 @@ public sealed class ProjectPlanTests : IDisposable
         Assert.Empty(target.GetDirectories());
     }
 
-    private ProjectPlanVM Plan(InspectionDirectoryService inspection)
+    private ProjectPlanVM Plan(ProjectPlanVM vm)
     {
         root.CreateSubdirectory("Site A/Pipe 1");
         root.CreateSubdirectory("Site A/Pipe 2");
-        var vm = new ProjectPlanVM(inspection, null!);
         vm.RootNodes.Add(new DirectoryNode(root));
         return vm;
     }
 
     [Fact]
-    public async Task SelectingAFolderSetsTheInspectionDirectoryAndTheNextLoggedEventCarriesIt()
+    public async Task SelectingAFolderSetsTheInspectionDirectoryAndTheNextLoggedEventCarriesItsPlanLabel()
     {
-        using var services = new ServiceCollection().AddSoldeNiaWpf().AddSingleton<IUiDispatcher, InlineDispatcher>().BuildServiceProvider();
+        using var services = new ServiceCollection().AddSoldeNiaWpf().AddSingleton<IUiDispatcher, InlineDispatcher>()
+            .AddSingleton<IDispatcher, InlineDispatcher>().BuildServiceProvider();
         var inspection = services.GetRequiredService<InspectionDirectoryService>();
         var events = services.GetRequiredService<EventsService>();
         await services.GetRequiredService<IProjectContext>().InitializeAsync(root.CreateSubdirectory("project"));
-        var vm = Plan(inspection);
+        var vm = Plan(services.GetRequiredService<ProjectPlanVM>());
 
-        Assert.True(vm.TrySelectDirectory(Path.Combine(root.Name, "Site A", "Pipe 2")));
+        var label = Path.Combine(root.Name, "Site A", "Pipe 2");
+        Assert.True(vm.TrySelectDirectory(label));
         var logged = await events.LogEventAsync(DateTimeOffset.UtcNow, "Camera", "Obscured Target", Severity.NotApplicable, "");
 
-        var pipe = Path.Combine(root.FullName, "Site A", "Pipe 2");
-        Assert.Equal(pipe, inspection.CurrentDirectory?.FullName);
-        Assert.Equal(pipe, logged.ProjectPlanItem);
-        Assert.Equal(Path.Combine(root.Name, "Site A", "Pipe 2"), vm.LastNotification["${ProjectPlanItem}"]);
+        Assert.Equal(Path.Combine(root.FullName, "Site A", "Pipe 2"), inspection.CurrentDirectory?.FullName);
+        Assert.Equal((label, label), (logged.ProjectPlanItem, vm.LastNotification["${ProjectPlanItem}"]));
+        Assert.True(vm.TrySelectDirectory(Path.Combine(root.Name, "Site A", "Pipe 1")));
+        Assert.True(vm.TrySelectDirectory(logged.ProjectPlanItem));
+        Assert.Equal("Pipe 2", vm.SelectedNode?.Name);
         SqliteConnection.ClearAllPools();
     }
 
@@ -121,7 +123,7 @@ public sealed class ProjectPlanTests : IDisposable
     [Fact]
     public void DeletingAFolderRemovesThatFolderAndRefreshesTheTree()
     {
-        var vm = Plan(new InspectionDirectoryService());
+        var vm = Plan(new ProjectPlanVM(new InspectionDirectoryService(), null!));
         var site = vm.RootNodes[0].Children.Single();
 
         vm.DeleteDirectoryCmd.Execute(site.Children[0]);

@@ -8,6 +8,7 @@ using CommunityToolkit.Mvvm.Input;
 using SoldeNia.WPF.Features.Eventing.Controls;
 using SoldeNia.WPF.Features.Eventing.Services;
 using SoldeNia.WPF.Features.Eventing.ViewModels;
+using SoldeNia.WPF.Features.Eventing.Views;
 using SoldeNia.WPF.Features.ReportGeneration;
 using SoldeNia.WPF.Features.VideoInputs;
 using SoldeNia.WPF.Features.VideoStage;
@@ -41,6 +42,11 @@ public partial class PlayerPage : UserControl, IAsyncDisposable
             Title = "Report", Owner = Window.GetWindow(this), Width = 900, Height = 700,
             Content = new Export.ReportOptionsControl { DataContext = reportsViewModel }
         }.Show());
+        this.OpenFiltersCommand = new RelayCommand(() => new Window
+        {
+            Title = "Filters", Owner = Window.GetWindow(this), SizeToContent = SizeToContent.WidthAndHeight,
+            Content = new EventsFiltersControl { DataContext = eventsViewModel }
+        }.Show());
         this.videoInputFactory = videoInputFactory;
         this.EventsViewModel = eventsViewModel;
         this.PlayerViewModel = playerViewModel;
@@ -61,6 +67,9 @@ public partial class PlayerPage : UserControl, IAsyncDisposable
     public ReportsVM ReportsViewModel { get; }
 
     public ICommand OpenReportOptionsCommand { get; }
+
+    /// <summary>The events log's filters, for the same events view model, in a window of their own.</summary>
+    public ICommand OpenFiltersCommand { get; }
 
     public ProjectPlanVM ProjectPlanViewModel { get; }
 

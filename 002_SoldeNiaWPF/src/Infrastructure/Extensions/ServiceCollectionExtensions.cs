@@ -108,7 +108,14 @@ public static class ServiceCollectionExtensions
         // Project plan: message boxes and text input, and the plan's folder tree view model.
         services.AddSingleton<IDialogService, DialogService>();
         services.AddSingleton(typeof(IDialogService<>), typeof(DialogService<>));
-        services.AddSingleton<ProjectPlanVM>();
+        // The plan's label of its selected folder is the plan item of the events logged next.
+        services.AddSingleton(sp =>
+        {
+            var plan = ActivatorUtilities.CreateInstance<ProjectPlanVM>(sp);
+            var events = sp.GetRequiredService<EventsService>();
+            plan.Notify += (_, notification) => events.ProjectPlanItem = notification["${ProjectPlanItem}"];
+            return plan;
+        });
 
         // Project header overlay over the video stage: its toggle and the notifiers' last lines.
         // The overlay shows the open project's details and the plan item: made anew for each player page.

@@ -6,7 +6,6 @@
 using System.IO;
 using System.Text.Json;
 using SoldeNia.WPF.Features.DataDefinition;
-using SoldeNia.WPF.Features.Eventing.Interfaces;
 using SoldeNia.WPF.Features.Eventing.Models;
 using SoldeNia.WPF.Shared.Dispatch;
 using SoldeNia.WPF.Shared.Projects;
@@ -22,10 +21,8 @@ public class EventsService
     private readonly SemaphoreSlim saveLock = new(1, 1);
     private List<InspectionEventCategory> categories = new();
 
-    public EventsService(IProjectContext projectContext, IDefinedDataRepo definedDataRepo, IUiDispatcher dispatcher, IInspectionDirectoryService inspectionDirectory)
+    public EventsService(IProjectContext projectContext, IDefinedDataRepo definedDataRepo, IUiDispatcher dispatcher)
     {
-        // The folder selected in the project plan (the inspection directory) is the plan item of the events logged next.
-        inspectionDirectory.DirectorySet += (_, directory) => this.ProjectPlanItem = directory.FullName;
         this.projectContext = projectContext;
         this.definedDataRepo = definedDataRepo;
         this.dispatcher = dispatcher;
@@ -48,7 +45,7 @@ public class EventsService
 
     public IReadOnlyList<EventRecord> LoggedEvents => this.loggedEvents;
 
-    /// <summary>The current project-plan item, set by the project plan; each logged event takes it.</summary>
+    /// <summary>The current project-plan item, the plan's label of its selected folder; each logged event takes it.</summary>
     public string ProjectPlanItem { get; set; } = string.Empty;
 
     public Task CreateEvent(string name, string category, int severity, IEnumerable<string> fields)

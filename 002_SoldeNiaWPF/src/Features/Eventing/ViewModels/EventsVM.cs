@@ -302,6 +302,7 @@ public class EventsVM : ObservableObject, IDisposable, IAsyncDisposable, ISettin
                                                                                                     }
 
                                                                                                     this.editingLoggedEvent = false;
+                                                                                                    this.lastEvent.Severity = (Severity)this.GetSeverity(this.lastEvent);
                                                                                                     await this.EventsService.UpdateLoggedEventAsync(this.lastEvent).ConfigureAwait(false);
                                                                                                 });
 

@@ -6,6 +6,8 @@ namespace SoldeNia.WPF.Features.Eventing.Views
         public NewEventControl()
         {
             InitializeComponent();
+            // Each event starts with no fields ticked (adding one clears the selected data fields).
+            IsVisibleChanged += (_, _) => DataFieldsList.UnselectAll();
         }
     }
 }
