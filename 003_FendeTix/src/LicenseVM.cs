@@ -354,7 +354,6 @@ else
 MessageBox.Show("Failed to create license container");
 }
 }
-// The can-execute test was passed as keepTargetAlive, so the command could always run.
 }, () => IsSoldeNiaApplicationInstalled && GetFirstInstalledProduct() != null));
     public RelayCommand CreateRaCCmd => createRaCCmd ?? (createRaCCmd = new RelayCommand(delegate
 {
@@ -1253,7 +1252,7 @@ MessageBox.Show(RaCFileToolTip);
                 
                 if (text.StartsWith("Feature Map"))
                 {
-                    // Hex digits A-F too; 0x\d+ dropped them.
+                    // The feature map is hexadecimal, digits A-F included.
                     string input3 = MatchProperty(text, "(0x[0-9A-Fa-f]+)");
                     licenseDetails.FeatureMap = Convert.ToInt32(input3, 16);
                 }
@@ -1416,7 +1415,7 @@ MessageBox.Show(RaCFileToolTip);
                 }
             }
 
-            // The expiry's hour is 24-hour (HH); hh gave 12-hour without AM/PM.
+            // The expiry's hour is on the 24-hour clock (HH).
             CmBoxPgm = 
             $"\"{CMBOXPGM_PATH}\"{(IsPgmMethodLocal ? " -qs" + SelectedDongle?.SerialNumber : "")} -f{FirmCode} -fac0xffff -ft:\"SoldeNia Imaging Inc.\" -cau -p{Product?.ProductCode.ToString() ?? "ERROR!"} -pmpd{MaintenancePeriod:yyyy-MM-dd} -pfm{FeatureMap} -pt:\"{Product?.ProductName ?? "ERROR!"}\"{((!IsTemporary) ? string.Empty : (" -peta" + Expiration.ToString("yyyyMMMdd,HH:mm:ss", dtf) + "UTC"))}{(RemoveExpiry ? " -pet-" : string.Empty)} -cau{text}";
         }
