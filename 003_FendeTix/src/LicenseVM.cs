@@ -136,7 +136,7 @@ if (RaCSlideIndex == 2 && SelectedContainer.IsCmAct)
 FirmCode = cmActFirmCode.ToString();
 }
 RaCSlideIndex++;
-}));
+}, () => RaCSlideIndex != 2 || SelectedContainer != null));
 
     private RelayCommand racSlidePreviousCmd;
     public RelayCommand RaCSlidePreviousCmd => racSlidePreviousCmd ?? (racSlidePreviousCmd = new RelayCommand(delegate
@@ -266,7 +266,7 @@ RaCSlideIndex = i;
             this.SetProperty(ref this.consoleOutput, value, "ConsoleOutput");
         }
     }
-    public List<Container> Containers { get; }
+    public ObservableCollection<Container> Containers { get; }
     public RelayCommand CopyRaCCmdCmd => copyRaCCmdCmd ?? (copyRaCCmdCmd = new RelayCommand(delegate
 {
 Static.CopyTextToClipboard($"\"{CMU32}\" --context {FirmCode} --serial {SelectedContainer.SerialNumber} --file \"{RaCPath}\"");
@@ -991,7 +991,7 @@ MessageBox.Show(RaCFileToolTip);
             FullDateTimePattern = "yyyy MM dd, HH':'mm':'ss"
         };
         FSB = "\"C:\\Program Files (x86)\\Kestrel\\FendeTix\\fsbsetup.exe\"";
-        Containers = new List<Container>();
+        Containers = new ObservableCollection<Container>();
         DisplayProducts = new ObservableCollection<Product>();
         ExistingLicenses = new List<LicenseDetails>();
         LicenseDetails = new ObservableCollection<StringTreeViewItem>();
@@ -1007,9 +1007,9 @@ MessageBox.Show(RaCFileToolTip);
         FeatureMapBitwise = new int[31];
         Expiration = DateTime.Now.AddDays(30.0);
         MaintenancePeriod = DateTime.Now.AddMonths(6);
+        InitializeProducts();
         FirmCode = "6001885";
         CanCreateContainer = true;
-        InitializeProducts();
         IsSoldeNiaApplicationInstalled = Products.Any((p) => p.IsInstalled);
         IsSdkInstalled = File.Exists(CMU32) && File.Exists(CMBOXPGM_PATH);
         WindowTitle = "FendeTix " + typeof(LicenseVM).Assembly.GetName().Version;

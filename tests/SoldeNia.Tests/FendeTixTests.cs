@@ -1,10 +1,13 @@
 /*
- * FendeTix: LicenseVM's feature map and its bits, the parse of a product listed by CmBoxPgm, and
+ * FendeTix: the window compiled where App.xaml's StartupUri looks for it, Next on the RaC container
+ * slide, LicenseVM's feature map and its bits, the parse of a product listed by CmBoxPgm, and
  * no containers, sessions or licences with the CodeMeter stand-in. LicenseVM's constructor and its
  * property-changed handler (where the CmBoxPgm line is built) call Windows Forms, which cannot load
  * here, so the view model is made without its constructor and its private rules are called.
  */
+using System.Collections;
 using System.Reflection;
+using System.Resources;
 using System.Runtime.CompilerServices;
 using FendeTix;
 using SoldeNia.WPF.Infrastructure.Licensing;
@@ -17,6 +20,24 @@ public sealed class FendeTixTests
 
     private object? Call(string rule, params object[] args) =>
         typeof(LicenseVM).GetMethod(rule, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(vm, args);
+
+    [Fact]
+    public void WindowIsCompiledWhereTheStartupUriLooks()
+    {
+        using var reader = new ResourceReader(typeof(LicenseVM).Assembly.GetManifestResourceStream("FendeTix.g.resources")!);
+
+        Assert.Contains("mainwindow.baml", reader.Cast<DictionaryEntry>().Select(e => (string)e.Key));
+    }
+
+    [Fact]
+    public void NextOnTheContainerSlideWaitsForAContainer()
+    {
+        vm.RaCSlideIndex = 2;
+        Assert.False(vm.RaCSlideNextCmd.CanExecute(null));
+
+        vm.RaCSlideIndex = 1;
+        Assert.True(vm.RaCSlideNextCmd.CanExecute(null));
+    }
 
     [Fact]
     public void FeatureMapSetsItsBitsAndBitsSetChannelsAndEdge()
