@@ -136,7 +136,7 @@ if (RaCSlideIndex == 2 && SelectedContainer.IsCmAct)
 FirmCode = cmActFirmCode.ToString();
 }
 RaCSlideIndex++;
-}));
+}, () => RaCSlideIndex != 2 || SelectedContainer != null));
 
     private RelayCommand racSlidePreviousCmd;
     public RelayCommand RaCSlidePreviousCmd => racSlidePreviousCmd ?? (racSlidePreviousCmd = new RelayCommand(delegate
@@ -266,7 +266,7 @@ RaCSlideIndex = i;
             this.SetProperty(ref this.consoleOutput, value, "ConsoleOutput");
         }
     }
-    public List<Container> Containers { get; }
+    public ObservableCollection<Container> Containers { get; }
     public RelayCommand CopyRaCCmdCmd => copyRaCCmdCmd ?? (copyRaCCmdCmd = new RelayCommand(delegate
 {
 Static.CopyTextToClipboard($"\"{CMU32}\" --context {FirmCode} --serial {SelectedContainer.SerialNumber} --file \"{RaCPath}\"");
@@ -354,7 +354,6 @@ else
 MessageBox.Show("Failed to create license container");
 }
 }
-// The can-execute test was passed as keepTargetAlive, so the command could always run.
 }, () => IsSoldeNiaApplicationInstalled && GetFirstInstalledProduct() != null));
     public RelayCommand CreateRaCCmd => createRaCCmd ?? (createRaCCmd = new RelayCommand(delegate
 {
@@ -992,7 +991,7 @@ MessageBox.Show(RaCFileToolTip);
             FullDateTimePattern = "yyyy MM dd, HH':'mm':'ss"
         };
         FSB = "\"C:\\Program Files (x86)\\Kestrel\\FendeTix\\fsbsetup.exe\"";
-        Containers = new List<Container>();
+        Containers = new ObservableCollection<Container>();
         DisplayProducts = new ObservableCollection<Product>();
         ExistingLicenses = new List<LicenseDetails>();
         LicenseDetails = new ObservableCollection<StringTreeViewItem>();
@@ -1008,9 +1007,9 @@ MessageBox.Show(RaCFileToolTip);
         FeatureMapBitwise = new int[31];
         Expiration = DateTime.Now.AddDays(30.0);
         MaintenancePeriod = DateTime.Now.AddMonths(6);
+        InitializeProducts();
         FirmCode = "6001885";
         CanCreateContainer = true;
-        InitializeProducts();
         IsSoldeNiaApplicationInstalled = Products.Any((p) => p.IsInstalled);
         IsSdkInstalled = File.Exists(CMU32) && File.Exists(CMBOXPGM_PATH);
         WindowTitle = "FendeTix " + typeof(LicenseVM).Assembly.GetName().Version;
@@ -1253,7 +1252,7 @@ MessageBox.Show(RaCFileToolTip);
                 
                 if (text.StartsWith("Feature Map"))
                 {
-                    // Hex digits A-F too; 0x\d+ dropped them.
+                    // The feature map is hexadecimal, digits A-F included.
                     string input3 = MatchProperty(text, "(0x[0-9A-Fa-f]+)");
                     licenseDetails.FeatureMap = Convert.ToInt32(input3, 16);
                 }
@@ -1416,7 +1415,7 @@ MessageBox.Show(RaCFileToolTip);
                 }
             }
 
-            // The expiry's hour is 24-hour (HH); hh gave 12-hour without AM/PM.
+            // The expiry's hour is on the 24-hour clock (HH).
             CmBoxPgm = 
             $"\"{CMBOXPGM_PATH}\"{(IsPgmMethodLocal ? " -qs" + SelectedDongle?.SerialNumber : "")} -f{FirmCode} -fac0xffff -ft:\"SoldeNia Imaging Inc.\" -cau -p{Product?.ProductCode.ToString() ?? "ERROR!"} -pmpd{MaintenancePeriod:yyyy-MM-dd} -pfm{FeatureMap} -pt:\"{Product?.ProductName ?? "ERROR!"}\"{((!IsTemporary) ? string.Empty : (" -peta" + Expiration.ToString("yyyyMMMdd,HH:mm:ss", dtf) + "UTC"))}{(RemoveExpiry ? " -pet-" : string.Empty)} -cau{text}";
         }
