@@ -233,6 +233,21 @@ public class DataSourcesTests
     }
 
     [Fact]
+    public void MatcherVMParsesWithItsSavedHeaderAndItsFormatAsNmeaMatcherDoes()
+    {
+        const string input = "$GPGGA,120000,5000.1,00100.2\n$GPHDT,123.4,T";
+        var settings = new SubCXDoc();
+        new MatcherVM(settings, "m", new InlineDispatcher()) { HeaderToMatch = "$GPHDT", Format = "{0}" }.SaveSettings();
+        var loaded = new MatcherVM(settings, "m", new InlineDispatcher());
+        var matcher = new NmeaMatcher([]) { HeaderToMatch = "$GPHDT", Format = "{0}" };
+
+        Assert.Equal(matcher.Parse(input), loaded.Parse(input));
+        loaded.Format = matcher.Format = "{1}";
+        Assert.Equal(matcher.Parse(input), loaded.Parse(input));
+        Assert.Equal("$GPHDT,T", loaded.LatestMatch);
+    }
+
+    [Fact]
     public void NmeaDefinitionRoundTripsThroughJson()
     {
         var definition = new NmeaDefinition("$GPGGA", [new NmeaField("time", @"(\d+)"), new NmeaField("lat")]);
@@ -255,7 +270,7 @@ public class DataSourcesTests
         var loaded = new Probe(opened, "x", true);
         new SoldeNiaPropertySettings("3", loaded, opened).LoadSettings();
 
-        Assert.Equal(42, loaded.Speed);
+        Assert.Equal((42, "fast"), (loaded.Speed, loaded.Label));
         Assert.Equal("42", opened.Load("Speed3").Value);
         Assert.Equal("System.Int32", opened.Load("Speed3").Attributes["type"]);
         Assert.False(opened.TryLoad("Missing", out string _));

@@ -1,7 +1,8 @@
 /*
  * Reports: a project's events, recordings, frame grabs and data logs go into Xlsx, CSV and HTML
  * through EventsReportGenerator and CustomLogReport as ReportsVM calls them; severity and row
- * choices leave rows out; ReportsVM shows its first template's title and a preview.
+ * choices leave rows out; ReportsVM shows its first template's title and a preview, rebuilt when
+ * a template is picked.
  */
 using OfficeOpenXml;
 using SoldeNia.WPF.Features.DataDefinition;
@@ -164,6 +165,21 @@ public sealed class ReportTests : IDisposable
         Assert.Equal(["Inspection Log", "Video Log", "Photo Log", "Event Log", "Anomaly Log", "Data Log", "Custom Log"], vm.Templates.Select(t => t.Name));
         Assert.False(vm.CustomReportColumns.First(c => c.Key == "Ch3").Value);
         Assert.Contains(">Pipeline / Crack</td>", vm.PreviewHTML);
+    }
+
+    [Fact]
+    public async Task PickingARowRebuildsThePreviewWithTheCustomLogTitle()
+    {
+        var vm = new ReportsVM(context, new NoDialog(), await OpenAsync(withRecords: true));
+        for (var i = 0; i < 200 && !vm.PreviewHTML.Contains("Inspection Log"); i++)
+            await Task.Delay(50);
+
+        vm.RowClickedCmd.Execute(null);
+        for (var i = 0; i < 200 && !vm.PreviewHTML.Contains("Custom Log"); i++)
+            await Task.Delay(50);
+
+        Assert.Equal("Custom Log", vm.Title);
+        Assert.Contains(">Custom Log<", vm.PreviewHTML);
     }
 
     [Fact]

@@ -305,6 +305,7 @@ public partial class ReportsVM : ObservableObject
         if (SelectedTemplate.Name == "Custom Log")
         {
             isSelectingTemplate = false;
+            UpdatePreview();
             return;
         }
 

@@ -33,11 +33,11 @@ namespace SoldeNia.WPF.Infrastructure.Communication {
 
         [Savable]
         public string Format { get => format;
-            set => Set(nameof(Format), ref format, value); }
+            set { Set(nameof(Format), ref format, value); matcher.Format = value; } }
 
         [Savable]
         public string HeaderToMatch { get => headerToMatch; 
-            set=> this.Set(nameof(HeaderToMatch), ref headerToMatch, value); }
+            set { this.Set(nameof(HeaderToMatch), ref headerToMatch, value); matcher.HeaderToMatch = value; } }
 
         public string LatestMatch { get => latestMatch; private set {
                 if (this.Set(nameof(LatestMatch), ref latestMatch, value)) {

@@ -3,7 +3,8 @@
  * static LoadSettings finds them by reflection, sorts them by the attribute's Order, builds each
  * key as prefix + SaveAsName or property name + suffix, converts the stored string with a
  * TypeConverter and assigns it, through a dispatcher if given. An instance binds one object and
- * service: SaveSettings appends ID to the property name and its LoadSettings reads it back so.
+ * service: SaveSettings appends ID to the SaveAsName or property name and its LoadSettings reads it
+ * back so.
  */
 using System;
 using System.Collections.Generic;
@@ -133,14 +134,14 @@ namespace SoldeNia.WPF.Infrastructure.Communication
         public void LoadSettings()
         {
             // No dispatcher is passed, so setters run on the calling thread.
-            // ID is a suffix, as SaveSettings writes it (it was passed as the prefix).
+            // ID is a suffix, as SaveSettings writes it.
             LoadSettings(saveableClass, settings, null, string.Empty, ID);
         }
 
         public void SaveSettings()
         {
-            // This lookup also accepts attributes derived from Savable, and keys use the property
-            // name only, not SaveAsName.
+            // This lookup also accepts attributes derived from Savable; keys use SaveAsName when it
+            // is set, as LoadSettings reads them.
             foreach (var prop in saveableClass.GetType().GetProperties().Where(p => p.GetCustomAttributes(true).OfType<Savable>().Any()))
             {
                 var value = prop.GetValue(saveableClass);
@@ -148,8 +149,9 @@ namespace SoldeNia.WPF.Infrastructure.Communication
                 // Null values are skipped; otherwise ToString text is stored under name plus ID
                 // (Speed with ID "3" gives "Speed3"), with the runtime type name as "type"
                 // metadata.
+                var saveAsName = prop.GetCustomAttributes(true).OfType<Savable>().First().SaveAsName;
                 if (value != null)
-                    settings.Update(prop.Name + (ID ?? string.Empty), value.ToString(), new Dictionary<string, string> { { "type", value.GetType().ToString() } }, true);
+                    settings.Update((string.IsNullOrEmpty(saveAsName) ? prop.Name : saveAsName) + (ID ?? string.Empty), value.ToString(), new Dictionary<string, string> { { "type", value.GetType().ToString() } }, true);
             }
         }
     }
