@@ -16,7 +16,7 @@ public class DBDataDefinitionProvider : IDataDefinitionProvider
     public DBDataDefinitionProvider(IProjectContext projectContext)
     {
         this.projectContext = projectContext;
-        // Reading before any project is open threw inside the async void load.
+        // Definitions are read only once a project is open.
         if (projectContext.IsLoaded)
         {
             LoadDataDefinitions();

@@ -31,7 +31,7 @@ namespace SoldeNia.WPF.Infrastructure.Communication
             Add(@"Address", Address.ToString());
             Add(@"Port", $"{Port.ToString(CultureInfo.InvariantCulture)}");
             // An empty description falls back to the object's own ToString text, built from the
-            // entries above (it was built before them and read "{}").
+            // entries above.
             PortDescription = string.IsNullOrEmpty(portDescription) ? ToString() : portDescription;
             Add(@"PortDescription", PortDescription);
         }

@@ -40,7 +40,7 @@ namespace SoldeNia.WPF.Infrastructure.Communication
 
         public override void Write(Utf8JsonWriter writer, EthernetAddress value, JsonSerializerOptions options)
         {
-            // Written in the address:port form that Read parses (ToString's form read back as the default).
+            // Written in the address:port form that Read parses.
             writer.WriteStringValue(value is null ? null : $"{value.Address}:{value.Port}");
         }
     }

@@ -21,7 +21,7 @@ namespace SoldeNia.WPF.Infrastructure.Communication
             Fields = fieldNames.Select(f => new NmeaField(f)).ToList();
         }
 
-        // The one constructor JSON uses (there were two), its fields typed as the property is.
+        // The one constructor JSON uses, its fields typed as the property is.
         [JsonConstructor]
         public NmeaDefinition(string header, List<NmeaField> fields) {
             Header = header;

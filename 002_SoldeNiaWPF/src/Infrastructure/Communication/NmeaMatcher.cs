@@ -105,8 +105,7 @@ public class NmeaMatcher : IMatcher, INotifyPropertyChanged {
         }
         var def = defs.FirstOrDefault(d => d?.Header == HeaderToMatch);
 
-        // A new sentence shape takes every field, named by its definition, before the format is
-        // read (it was read first, and LatestMatchData never filled, so Format was reset each time).
+        // A new sentence shape takes every field, named by its definition, before the format is read.
         if (LatestMatchData.Count != FieldsCount) {
             SetFormat(FieldsCount);
             LatestMatchData.Clear();

@@ -111,7 +111,7 @@ public class SavableObject(ISettingsService settings, IDispatcher dispatcher, bo
         SoldeNiaPropertySettings.LoadSettings(
             this, settings,
             dispatcher,
-            // Prefix and Suffix are read as Save writes them (they were left out).
+            // Prefix and Suffix are read as Save writes them.
             (nest ? $"{ID}\\" : string.Empty) + this.SettingsID.Prefix,
             this.SettingsID.ID + this.SettingsID.Suffix);
     }

@@ -151,7 +151,7 @@ namespace SoldeNia.WPF.Infrastructure.Communication
         /// <summary>
         /// This runs on the listener's thread-pool receive loop, not the UI thread, so WPF handlers
         /// must marshal to the UI thread before touching controls. The sender passed on is this
-        /// source (it was the SubCUDPListener), so the relay names the source the data came from.
+        /// source, so the relay names the source the data came from.
         /// </summary>
         private void UpdListener_DataReceived(object? sender, (System.Net.IPEndPoint, string) e)
         {

@@ -117,8 +117,8 @@ public class OperationLogger : Logging.ILogger
             // whatever the user's locale.
             var lineWithTimestamp = $"{timeSource.Now().ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)},{data}";
             var task = logger.LogAsync(lineWithTimestamp, file);
-            // Awaiting a faulted task throws, which ended the loop at the first fault: the fault is
-            // caught so that task.Exception decides whether to retry.
+            // Awaiting a faulted task throws: the fault is caught so that task.Exception decides
+            // whether to retry.
             try
             {
                 await task;

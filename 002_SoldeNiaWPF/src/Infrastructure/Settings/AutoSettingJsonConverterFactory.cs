@@ -58,8 +58,7 @@ public sealed class AutoSettingJsonConverterFactory : JsonConverterFactory
         {
             var clone = new JsonSerializerOptions(options);
 
-            // Mended: removing the factory here kept "Auto" from reaching the properties; now it
-            // only skips T, so that T's own members still read and write "Auto".
+            // The factory only skips T, so that T's own members still read and write "Auto".
             for (var i = clone.Converters.Count - 1; i >= 0; i--)
                 if (clone.Converters[i] is AutoSettingJsonConverterFactory)
                     clone.Converters[i] = new AutoSettingJsonConverterFactory(typeof(T));

@@ -37,7 +37,7 @@ public class ConcurrentRepository<T>
 
     public Task Delete(int id)
     {
-        // TryRemove fails only for a missing id, which retrying never ended; it is a no-op now.
+        // TryRemove fails only for a missing id, whose delete is then a no-op.
         entries.TryRemove(id, out _);
         return Task.CompletedTask;
     }

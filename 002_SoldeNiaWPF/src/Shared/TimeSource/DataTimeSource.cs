@@ -142,8 +142,7 @@ public class DataTimeSource : ITimeSourceService
 
         if (newTimeFound)
         {
-            // time is UTC wall-clock time, so it is compared with UTC now (against local now the
-            // offset was off by the machine's UTC offset).
+            // time is UTC wall-clock time, so it is compared with UTC now.
             dateTimeOffset = time - DateTime.UtcNow;
             dateTimeUtcOffset = time - DateTime.UtcNow;
             DateTimeMatched?.Invoke(sender, time);

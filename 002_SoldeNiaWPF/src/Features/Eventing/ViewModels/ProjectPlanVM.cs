@@ -308,7 +308,7 @@ public sealed class ProjectPlanVM : ObservableObject, IOverlayNotifier
 
         d.Children.Clear();
 
-        // Mended: this deleted a same-named child (FullName + Name) after refreshing; it deletes the folder itself, then refreshes.
+        // The folder itself is deleted, then the tree refreshes.
         var path = d.Directory.FullName;
         if (Directory.Exists(path))
         {
