@@ -1,8 +1,8 @@
 /*
  * Stand-in for the Microsoft.Xaml.Behaviors library: a Behavior<T> attaches to one element through
  * the Interaction.Behaviors attached collection, with OnAttached/OnDetaching as its hooks.
+ * Behaviours are Freezables in a Freezable collection so that their bindings find the element's tree.
  */
-using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Windows;
 using System.Windows.Markup;
@@ -11,7 +11,7 @@ using System.Windows.Markup;
 
 namespace Microsoft.Xaml.Behaviors
 {
-    public abstract class Behavior : DependencyObject
+    public abstract class Behavior : Freezable
     {
         public DependencyObject? AssociatedObjectBase { get; private set; }
 
@@ -34,6 +34,8 @@ namespace Microsoft.Xaml.Behaviors
         protected virtual void OnDetaching()
         {
         }
+
+        protected override Freezable CreateInstanceCore() => (Freezable)Activator.CreateInstance(GetType())!;
     }
 
     public abstract class Behavior<T> : Behavior where T : DependencyObject
@@ -42,28 +44,9 @@ namespace Microsoft.Xaml.Behaviors
     }
 
     /// <summary>The behaviours of one element: adding one attaches it, removing one detaches it.</summary>
-    public sealed class BehaviorCollection : ObservableCollection<Behavior>
+    public sealed class BehaviorCollection : FreezableCollection<Behavior>
     {
-        internal DependencyObject? Owner { get; set; }
-
-        protected override void OnCollectionChanged(NotifyCollectionChangedEventArgs e)
-        {
-            base.OnCollectionChanged(e);
-            if (Owner is null)
-            {
-                return;
-            }
-
-            foreach (Behavior old in e.OldItems ?? Array.Empty<Behavior>())
-            {
-                old.Detach();
-            }
-
-            foreach (Behavior added in e.NewItems ?? Array.Empty<Behavior>())
-            {
-                added.Attach(Owner);
-            }
-        }
+        protected override Freezable CreateInstanceCore() => new BehaviorCollection();
     }
 
     public static partial class Interaction
@@ -75,8 +58,20 @@ namespace Microsoft.Xaml.Behaviors
         {
             if (obj.GetValue(BehaviorsProperty) is not BehaviorCollection behaviors)
             {
-                behaviors = new BehaviorCollection { Owner = obj };
+                behaviors = new BehaviorCollection();
                 obj.SetValue(BehaviorsProperty, behaviors);
+                ((INotifyCollectionChanged)behaviors).CollectionChanged += (_, e) =>
+                {
+                    foreach (Behavior old in e.OldItems ?? Array.Empty<Behavior>())
+                    {
+                        old.Detach();
+                    }
+
+                    foreach (Behavior added in e.NewItems ?? Array.Empty<Behavior>())
+                    {
+                        added.Attach(obj);
+                    }
+                };
             }
 
             return behaviors;

@@ -93,7 +93,7 @@ public partial class PlayerPage : UserControl, IAsyncDisposable
         Tiles.Clear();
         foreach (var playlist in PlayerViewModel.Playlists)
         {
-            Tiles.Add(new VideoWindow { Title = playlist.ToString() });
+            Tiles.Add(new VideoWindow { Title = playlist.ToString(), SelectedInput = playlist, VideoInputFactory = videoInputFactory });
         }
     }
 

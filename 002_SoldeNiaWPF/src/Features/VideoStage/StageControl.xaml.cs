@@ -662,7 +662,7 @@ public partial class StageControl : UserControl
             return;
         }
 
-        if (!item.CanModify) return;
+        if (!CanModify || !item.CanModify) return;
 
         if (IsFromResizeThumb(e.OriginalSource as DependencyObject, item)) return;
         if (UIHelpers.IsFromElement(e.OriginalSource as DependencyObject, item.CloseButton)) return;
