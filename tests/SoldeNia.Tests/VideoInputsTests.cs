@@ -3,8 +3,11 @@
  * stand-in: the factory gives each kind its input (cameras from the registry, cards from the
  * cached device list) or refuses; RTSP streams and capture cards open; the registry upserts and
  * reports discovery; camera names split from their versions. The cameras are OnvifCamera values
- * and a detector fake: multicast DNS itself is not run here (no multicast on loopback).
+ * and a detector fake: multicast DNS itself is not run here (no multicast on loopback); an
+ * announcement's camera is read from its records as the detector reads it.
  */
+using System.Net;
+using Makaretu.Dns;
 using Microsoft.Extensions.DependencyInjection;
 using MPLATFORMLib;
 using SoldeNia.WPF.Features.Onvif;
@@ -110,6 +113,25 @@ public sealed class VideoInputsTests : IDisposable
         Assert.Equal(3, changes);
         registry.Upsert(new OnvifCamera("Dome", "10.0.0.6"));
         Assert.Equal(3, changes);
+    }
+
+    [Fact]
+    public void ACameraAnnouncedWithAnIPv6AndAnIPv4RecordIsReachedAtItsIPv4Address()
+    {
+        var announcement = new ServiceInstanceDiscoveryEventArgs
+        {
+            ServiceInstanceName = new DomainName("Dome v1._rtsp._tcp.local"),
+            Message = new Message
+            {
+                Answers = { AddressRecord.Create("dome.local", IPAddress.Parse("fe80::1")) },
+                AdditionalRecords = { AddressRecord.Create("dome.local", IPAddress.Parse("10.0.0.6")) },
+            },
+        };
+
+        var camera = ZeroConfDetector.CameraOf(announcement)!;
+        services.GetRequiredService<IOnvifCameraRegistry>().Upsert(new OnvifCamera(camera.Name, camera.IP));
+
+        Assert.Equal("rtsp://10.0.0.6/", Uri(services.GetRequiredService<IVideoInputFactory>().Create(VideoInputKind.IpCamera)));
     }
 
     [Theory]

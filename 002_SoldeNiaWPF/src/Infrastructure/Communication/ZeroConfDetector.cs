@@ -1,6 +1,6 @@
 /*
  * Finds cameras by multicast DNS: asks for RTSP service instances and, for a while, gathers each
- * answer that carries an address (one camera per IP).
+ * answer that carries an IPv4 address (one camera per IP).
  */
 using System.Collections.Concurrent;
 using Makaretu.Dns;
@@ -26,10 +26,9 @@ public sealed class ZeroConfDetector : IZeroConfDetector
         using var discovery = new ServiceDiscovery(mdns);
         discovery.ServiceInstanceDiscovered += (_, e) =>
         {
-            var address = e.Message.Answers.Concat(e.Message.AdditionalRecords).OfType<AddressRecord>().FirstOrDefault();
-            if (address != null)
+            if (CameraOf(e) is { } camera)
             {
-                found[address.Address.ToString()] = new CameraInfo(e.ServiceInstanceName.Labels[0], address.Address.ToString());
+                found[camera.IP] = camera;
             }
         };
         mdns.Start();
@@ -37,5 +36,12 @@ public sealed class ZeroConfDetector : IZeroConfDetector
         await Task.Delay(listenTime).ConfigureAwait(false);
         mdns.Stop();
         return found.Values.ToList();
+    }
+
+    /// <summary>The camera an answer announces, at its IPv4 address; null when the answer carries none.</summary>
+    public static CameraInfo? CameraOf(ServiceInstanceDiscoveryEventArgs e)
+    {
+        var address = e.Message.Answers.Concat(e.Message.AdditionalRecords).OfType<ARecord>().FirstOrDefault();
+        return address is null ? null : new CameraInfo(e.ServiceInstanceName.Labels[0], address.Address.ToString());
     }
 }
