@@ -48,6 +48,9 @@ public static class ServiceCollectionExtensions
         _ = services.AddSingleton<IImageCaptureService>(sp => new PlayerImageCaptureService(
             sp.GetRequiredService<IPlayerCaptureState>(), sp.GetRequiredService<IProjectContext>(),
             sp.GetRequiredService<VideoTimeSourceService>()));
+        // The project's data log replayed at the playback time, a source of the data relay from the start.
+        _ = services.AddSingleton<RecordedDataSender>();
+        _ = services.AddHostedService<RecordedDataHostedService>();
         // The data sources are a settings owner, loaded at start by the settings service.
         _ = services.AddSingleton(sp => sp.GetRequiredService<Func<int, DataIOCollectionVM>>()(0));
         _ = services.AddSingleton<ISetting>(sp => sp.GetRequiredService<DataIOCollectionVM>());

@@ -1,16 +1,23 @@
 /*
  * Player: a project's recordings load into one playlist per channel, play, pause, seek and stop
  * move the playback clock, the event nearest the playback time is highlighted, a taken image is
- * stored at the playback time, the video time source follows the clock, and the project header
- * overlay toggles and shows the notifiers' last values.
+ * stored at the playback time, the video time source follows the clock, an event logged during
+ * playback takes the recorded data of that time (the host's services as AddAppServices joins them),
+ * and the project header overlay toggles and shows the notifiers' last values.
  */
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using MPLATFORMLib;
+using SoldeNia.ReviewStudio;
 using SoldeNia.ReviewStudio.Features.Player;
+using SoldeNia.WPF.Features.DataLogging;
 using SoldeNia.WPF.Features.Eventing.Models;
 using SoldeNia.WPF.Features.Eventing.Services;
 using SoldeNia.WPF.Features.ProjectDetails;
+using SoldeNia.WPF.Infrastructure.Extensions;
 using SoldeNia.WPF.Infrastructure.Overlays;
 using SoldeNia.WPF.Shared.Abstractions;
+using SoldeNia.WPF.Shared.Dispatch;
 using SoldeNia.WPF.Shared.Projects;
 using SoldeNia.WPF.Shared.Projects.Persistence;
 
@@ -109,6 +116,34 @@ public sealed class PlayerTests : IAsyncLifetime
         var bytes = await File.ReadAllBytesAsync(Path.Combine(folder.FullName, image.Path));
         Assert.Equal("BM"u8.ToArray(), bytes[..2]);
         Assert.Equal(54 + MFileClass.FrameFormat.nWidth * 4 * MFileClass.FrameFormat.nHeight, bytes.Length);
+    }
+
+    [Fact]
+    public async Task AnEventLoggedDuringPlaybackTakesTheRecordedDataAtThePlaybackTime()
+    {
+        using var host = Host.CreateDefaultBuilder().ConfigureServices(s => s.AddSoldeNiaWpf().AddAppServices()
+            .AddSingleton<IUiDispatcher, InlineDispatcher>().AddSingleton<IDispatcher, InlineDispatcher>()).Build();
+        var services = host.Services;
+        await services.GetServices<IHostedService>().OfType<RecordedDataHostedService>().Single().StartAsync(default);
+        var events = services.GetRequiredService<EventsService>();
+        var project = services.GetRequiredService<IProjectContext>();
+        await project.InitializeAsync(folder.CreateSubdirectory("reviewed"));
+        MFileClass.Durations[Path.Combine(project.ProjectDirectory, "r.mp4")] = 60;
+        await project.Media.AddVideoAsync(new VideoInfo { ChannelNumber = 1, Created = T0, Path = "r.mp4", SessionId = Guid.NewGuid() });
+        await project.DataLogs.AddRangeAsync([new DataLog(T0.AddSeconds(20), "$HEHDT,20.0,T"), new DataLog(T0.AddSeconds(40.3), "$HEHDT,40.0,T")]);
+        var player = services.GetRequiredService<PlayerVM>();
+        await player.LoadAsync();
+
+        player.Seek(TimeSpan.FromSeconds(40));
+        player.Play();
+        for (var i = 0; i < 50 && !events.GetDataForEventRecord().ContainsKey("Heading"); i++) await Task.Delay(100);
+        player.Pause();
+        var data = events.GetDataForEventRecord();
+        await events.LogEventAsync(services.GetRequiredService<VideoTimeSourceService>().Now(), "Event", "Anomaly", Severity.Low, $"Heading,{data["Heading"]}");
+
+        var logged = Assert.Single(await project.Events.GetAllAsync());
+        Assert.Equal("Heading,40.0", logged.Data);
+        Assert.InRange(logged.Timestamp, T0.AddSeconds(40), T0.AddSeconds(42));
     }
 
     [Fact]
