@@ -128,6 +128,9 @@ RemoveExpiryIsEnabled = licenseDetails.IsTemporary;
 
     private int racSlideIndex;
 
+    // The RaC slides run from "1. Start" (0) to "5. Done".
+    private const int RaCLastSlideIndex = 4;
+
     private RelayCommand racSlideNextCmd;
     public RelayCommand RaCSlideNextCmd => racSlideNextCmd ?? (racSlideNextCmd = new RelayCommand(delegate
 {
@@ -136,13 +139,13 @@ if (RaCSlideIndex == 2 && SelectedContainer.IsCmAct)
 FirmCode = cmActFirmCode.ToString();
 }
 RaCSlideIndex++;
-}, () => RaCSlideIndex != 2 || SelectedContainer != null));
+}, () => RaCSlideIndex < RaCLastSlideIndex && (RaCSlideIndex != 2 || SelectedContainer != null)));
 
     private RelayCommand racSlidePreviousCmd;
     public RelayCommand RaCSlidePreviousCmd => racSlidePreviousCmd ?? (racSlidePreviousCmd = new RelayCommand(delegate
 {
 RaCSlideIndex--;
-}));
+}, () => RaCSlideIndex > 0));
 
     private GalaSoft.MvvmLight.CommandWpf.RelayCommand<int> racSlideSetCmd;
     public GalaSoft.MvvmLight.CommandWpf.RelayCommand<int> RaCSlideSetCmd => racSlideSetCmd ?? (racSlideSetCmd = new GalaSoft.MvvmLight.CommandWpf.RelayCommand<int>(delegate(int i)

@@ -59,6 +59,7 @@ public class MFileClass
     public static M_VID_PROPS FrameFormat = new() { nWidth = 1920, nHeight = 1080, nRowBytes = 1920 * 4 };
 
     private string fileName = string.Empty;
+    private double position;
 
     public void FileNameSet(string name, string options) => this.fileName = name ?? string.Empty;
 
@@ -73,6 +74,9 @@ public class MFileClass
     public void FilePlayStop(double delay)
     {
     }
+
+    /// <summary>Keeps the position, in seconds, that playing starts from.</summary>
+    public void FilePosSet(double position, double maxDelay) => this.position = position;
 
     /// <summary>In point 0, out point and length both the known duration of the open file (0 when unknown).</summary>
     public void FileInOutGet(out double inPoint, out double outPoint, out double duration)

@@ -224,7 +224,7 @@ public class DataSourcesTests
         var definition = new NmeaDefinition("$GPGGA", ["time", "lat", "lon"]);
         var matcher = new NmeaMatcher([definition]) { HeaderToMatch = "$GPGGA" };
 
-        Assert.Equal("$GPGGA,120000,5000.1,00100.2", matcher.Parse("$GPHDT,1\n$GPGGA,120000,5000.1,00100.2"));
+        Assert.Equal("$GPGGA,120000", matcher.Parse("$GPHDT,1\n$GPGGA,120000,5000.1,00100.2"));
         Assert.Equal(new[] { "time", "lat", "lon" }, matcher.LatestMatchData.Select(f => f.Name));
 
         matcher.Format = @"{2}\t{0}";
@@ -233,18 +233,16 @@ public class DataSourcesTests
     }
 
     [Fact]
-    public void MatcherVMParsesWithItsSavedHeaderAndItsFormatAsNmeaMatcherDoes()
+    public void MatcherVMKeepsItsLoadedFormatUntilASentenceWithAnotherFieldCount()
     {
-        const string input = "$GPGGA,120000,5000.1,00100.2\n$GPHDT,123.4,T";
         var settings = new SubCXDoc();
         new MatcherVM(settings, "m", new InlineDispatcher()) { HeaderToMatch = "$GPHDT", Format = "{0}" }.SaveSettings();
         var loaded = new MatcherVM(settings, "m", new InlineDispatcher());
-        var matcher = new NmeaMatcher([]) { HeaderToMatch = "$GPHDT", Format = "{0}" };
 
-        Assert.Equal(matcher.Parse(input), loaded.Parse(input));
-        loaded.Format = matcher.Format = "{1}";
-        Assert.Equal(matcher.Parse(input), loaded.Parse(input));
-        Assert.Equal("$GPHDT,T", loaded.LatestMatch);
+        Assert.Equal("$GPHDT,77.7", loaded.Parse("$GPGGA,120000,5000.1,00100.2\n$GPHDT,77.7,T"));
+        Assert.Equal("$GPHDT,78.0", loaded.Parse("$GPHDT,78.0,T"));
+        Assert.Equal("$GPHDT,78.1,T,1", loaded.Parse("$GPHDT,78.1,T,1"));
+        Assert.Equal("$GPHDT,78.1,T,1", loaded.LatestMatch);
     }
 
     [Fact]

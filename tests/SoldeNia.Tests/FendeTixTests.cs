@@ -1,6 +1,7 @@
 /*
  * FendeTix: the window compiled where App.xaml's StartupUri looks for it, Next on the RaC container
- * slide, LicenseVM's feature map and its bits, the parse of a product listed by CmBoxPgm, and
+ * slide, Back and Next within the RaC slides, LicenseVM's feature map and its bits, the parse of a
+ * product listed by CmBoxPgm, and
  * no containers, sessions or licences with the CodeMeter stand-in. LicenseVM's constructor and its
  * property-changed handler (where the CmBoxPgm line is built) call Windows Forms, which cannot load
  * here, so the view model is made without its constructor and its private rules are called.
@@ -30,13 +31,18 @@ public sealed class FendeTixTests
     }
 
     [Fact]
-    public void NextOnTheContainerSlideWaitsForAContainer()
+    public void RaCWizardStaysWithinItsSlidesAndNextOnTheContainerSlideWaitsForAContainer()
     {
+        vm.RaCSlideIndex = 0;
+        Assert.False(vm.RaCSlidePreviousCmd.CanExecute(null));
+        vm.RaCSlideIndex = 1;
+        Assert.True(vm.RaCSlideNextCmd.CanExecute(null));
         vm.RaCSlideIndex = 2;
         Assert.False(vm.RaCSlideNextCmd.CanExecute(null));
 
-        vm.RaCSlideIndex = 1;
-        Assert.True(vm.RaCSlideNextCmd.CanExecute(null));
+        vm.RaCSlideIndex = 4;
+        Assert.True(vm.RaCSlidePreviousCmd.CanExecute(null));
+        Assert.False(vm.RaCSlideNextCmd.CanExecute(null));
     }
 
     [Fact]

@@ -2,7 +2,7 @@
  * Reports: a project's events, recordings, frame grabs and data logs go into Xlsx, CSV and HTML
  * through EventsReportGenerator and CustomLogReport as ReportsVM calls them; severity and row
  * choices leave rows out; ReportsVM shows its first template's title and a preview, rebuilt when
- * a template is picked.
+ * a template is picked, a row is clicked during a build, or the time zone changes.
  */
 using OfficeOpenXml;
 using SoldeNia.WPF.Features.DataDefinition;
@@ -168,18 +168,25 @@ public sealed class ReportTests : IDisposable
     }
 
     [Fact]
-    public async Task PickingARowRebuildsThePreviewWithTheCustomLogTitle()
+    public async Task RowClickDuringAPreviewBuildLeavesTheCustomLogPreviewAndTimeZoneRebuildsIt()
     {
         var vm = new ReportsVM(context, new NoDialog(), await OpenAsync(withRecords: true));
         for (var i = 0; i < 200 && !vm.PreviewHTML.Contains("Inspection Log"); i++)
             await Task.Delay(50);
 
+        // As ReportOptionsControl's row check box does: the row change starts a build, then the click.
+        vm.CustomReportRows["Images"] = false;
         vm.RowClickedCmd.Execute(null);
         for (var i = 0; i < 200 && !vm.PreviewHTML.Contains("Custom Log"); i++)
             await Task.Delay(50);
 
         Assert.Equal("Custom Log", vm.Title);
         Assert.Contains(">Custom Log<", vm.PreviewHTML);
+
+        vm.SelectedTimeZone = TimeZoneInfo.FindSystemTimeZoneById("Asia/Tokyo");
+        for (var i = 0; i < 200 && !vm.PreviewHTML.Contains("Time (+09:00)"); i++)
+            await Task.Delay(50);
+        Assert.Contains("Time (+09:00)", vm.PreviewHTML);
     }
 
     [Fact]

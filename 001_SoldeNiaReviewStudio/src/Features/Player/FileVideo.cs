@@ -39,6 +39,9 @@ public class FileVideo : VideoInput
         return frame;
     }
 
+    /// <summary>Moves the file to an offset into it.</summary>
+    public void SetPosition(TimeSpan offset) => fileClass?.FilePosSet(offset.TotalSeconds, 0);
+
     public override async ValueTask DisposeAsync()
     {
         await base.DisposeAsync();

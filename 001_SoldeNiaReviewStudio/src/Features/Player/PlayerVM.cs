@@ -146,7 +146,7 @@ public partial class PlayerVM : ObservableObject, IVideoPlaybackClock, IAsyncDis
             if (this.PlayState == PlayStates.Stopped) this.PlayState = PlayStates.Paused;
         }
 
-        this.Publish(this.Position);
+        this.Publish(this.Position, jumped: true);
     }
 
     /// <summary>The recorded time at a playback position, or null when there is nothing to play.</summary>
@@ -206,10 +206,10 @@ public partial class PlayerVM : ObservableObject, IVideoPlaybackClock, IAsyncDis
         this.ticker.Change(Timeout.Infinite, Timeout.Infinite);
     }
 
-    private void Publish(TimeSpan position)
+    private void Publish(TimeSpan position, bool jumped = false)
     {
         var time = this.RecordedTimeAt(position);
-        foreach (var playlist in this.Playlists) playlist.PlayAt(this.PlayState == PlayStates.Playing ? time : null);
+        foreach (var playlist in this.Playlists) playlist.PlayAt(this.PlayState == PlayStates.Playing ? time : null, jumped);
         if (time.HasValue) this.Update(time.Value); else this.Clear();
         this.OnPropertyChanged(nameof(this.Position));
         this.OnPropertyChanged(nameof(this.PositionSeconds));

@@ -1,6 +1,6 @@
 /*
  * One player channel's recordings in recording order: finds the one, and the offset into it, that
- * covers a recorded time, and plays that one alone.
+ * covers a recorded time, and plays that one alone from that offset.
  */
 using SoldeNia.WPF.Features.VideoInputs;
 
@@ -19,12 +19,18 @@ public sealed class SoldeNiaPlaylist(int channelNumber, IEnumerable<FileVideo> v
         return video is not null;
     }
 
-    /// <summary>Plays the recording that covers time (none when time is null or in a gap) and stops the others.</summary>
-    public void PlayAt(DateTimeOffset? time)
+    /// <summary>
+    /// Plays the recording that covers time (none when time is null or in a gap) and stops the others.
+    /// The recording is set to its offset when it starts playing or when the position jumped.
+    /// </summary>
+    public void PlayAt(DateTimeOffset? time, bool jumped = false)
     {
-        FileVideo? current = time is { } t && TryGetVideoAt(t, out var video, out _) ? video : null;
+        var offset = TimeSpan.Zero;
+        FileVideo? current = time is { } t && TryGetVideoAt(t, out var video, out offset) ? video : null;
         foreach (var other in Videos.Where(v => v != current)) other.Stop();
-        current?.Play();
+        if (current is null) return;
+        if (jumped || !current.IsStarted) current.SetPosition(offset);
+        current.Play();
     }
 
     public override string ToString() => $"Channel {ChannelNumber}";

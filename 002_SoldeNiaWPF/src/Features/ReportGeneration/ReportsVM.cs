@@ -24,6 +24,7 @@ public partial class ReportsVM : ObservableObject
     private readonly EventsReportGenerator reportGenerator;
     private readonly CustomLogReport reportObject;
     private bool isUpdatingPreview = false;
+    private bool isPreviewPending = false;
     private bool isSelectingTemplate = false;
 
     [ObservableProperty]
@@ -285,7 +286,7 @@ public partial class ReportsVM : ObservableObject
             SelectTemplate();
         }
 
-        if (e.PropertyName is nameof(Title) or nameof(SubTitle))
+        if (e.PropertyName is nameof(Title) or nameof(SubTitle) or nameof(SelectedTimeZone))
         {
             UpdatePreview();
         }
@@ -341,20 +342,32 @@ public partial class ReportsVM : ObservableObject
     private async Task UpdatePreview()
     {
         // The title is set before the first template is selected; a preview waits for the template.
-        if (projectContext.Project == null || SelectedTemplate == null || isUpdatingPreview || isSelectingTemplate)
+        if (projectContext.Project == null || SelectedTemplate == null || isSelectingTemplate)
         {
+            return;
+        }
+
+        // A change asked for during a build is previewed once more when that build ends.
+        if (isUpdatingPreview)
+        {
+            isPreviewPending = true;
             return;
         }
 
         isUpdatingPreview = true;
 
-        var previewHtml = await reportGenerator.GeneratePreview(reportObject,
-            SelectedTemplate?.Name ?? string.Empty, Title, SubTitle,
-            projectContext.Project.ProjectDetails, projectContext,
-            SelectedTimeZone!, CustomReportColumns.ToDictionary(), CustomReportRows.ToDictionary(),
-            CustomReportDefined.Where(c => c.Value).Select(c => c.Key), 70);
+        do
+        {
+            isPreviewPending = false;
+            var previewHtml = await reportGenerator.GeneratePreview(reportObject,
+                SelectedTemplate?.Name ?? string.Empty, Title, SubTitle,
+                projectContext.Project.ProjectDetails, projectContext,
+                SelectedTimeZone!, CustomReportColumns.ToDictionary(), CustomReportRows.ToDictionary(),
+                CustomReportDefined.Where(c => c.Value).Select(c => c.Key), 70);
 
-        PreviewHTML = previewHtml;
+            PreviewHTML = previewHtml;
+        }
+        while (isPreviewPending);
 
         isUpdatingPreview = false;
     }

@@ -105,9 +105,12 @@ public class NmeaMatcher : IMatcher, INotifyPropertyChanged {
         }
         var def = defs.FirstOrDefault(d => d?.Header == HeaderToMatch);
 
-        // A new sentence shape takes every field, named by its definition, before the format is read.
+        // A sentence whose field count differs from the one matched before it takes every field (the
+        // first keeps the format it was given); its fields are named by its definition.
         if (LatestMatchData.Count != FieldsCount) {
-            SetFormat(FieldsCount);
+            if (LatestMatchData.Count > 0) {
+                SetFormat(FieldsCount);
+            }
             LatestMatchData.Clear();
             for (int i = 0; i < FieldsCount; i++) {
                 LatestMatchData.Add(new NmeaField(def?.Fields.ElementAtOrDefault(i)?.Name ?? NmeaField.DefaultName));
