@@ -1,10 +1,10 @@
 /*
  * FendeTix: the window compiled where App.xaml's StartupUri looks for it, Next on the RaC container
  * slide, Back and Next within the RaC slides, LicenseVM's feature map and its bits, the parse of a
- * product listed by CmBoxPgm, and
- * no containers, sessions or licences with the CodeMeter stand-in. LicenseVM's constructor and its
- * property-changed handler (where the CmBoxPgm line is built) call Windows Forms, which cannot load
- * here, so the view model is made without its constructor and its private rules are called.
+ * product listed by CmBoxPgm, and no containers, sessions or licences with the CodeMeter stand-in.
+ * LicenseVM's constructor and its property-changed handler (where the CmBoxPgm line is built) call
+ * Windows Forms, which cannot load here, so the view model is made without its constructor and its
+ * private rules are called.
  */
 using System.Collections;
 using System.Reflection;
