@@ -31,7 +31,7 @@ public partial class App : Application
     // https://docs.microsoft.com/dotnet/core/extensions/dependency-injection
     // https://docs.microsoft.com/dotnet/core/extensions/configuration
     // https://docs.microsoft.com/dotnet/core/extensions/logging
-    private readonly IHost host = Host
+    private static readonly IHost host = Host
         .CreateDefaultBuilder()
         .ConfigureAppConfiguration(c => { c.SetBasePath(AppDomain.CurrentDomain.BaseDirectory); })
         .ConfigureServices((context, services) =>
@@ -48,9 +48,9 @@ public partial class App : Application
         .Build();
 
     /// <summary>
-    /// Gets services.
+    /// Gets the services of the application's host.
     /// </summary>
-    public static IServiceProvider Services { get; } = Host.CreateDefaultBuilder().Build().Services;
+    public static IServiceProvider Services { get; } = host.Services;
 
     /// <summary>
     /// Occurs when the application is loading.

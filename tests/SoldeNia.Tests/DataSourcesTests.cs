@@ -1,6 +1,7 @@
 /*
  * Data sources: TCP, UDP, UDP broadcast and serial sources feeding DataRelayService through the
- * source list, the list saved and rebuilt, the NMEA matcher and settings saved to the XML document.
+ * source list, the list saved and rebuilt, a client socket's source on a server, the NMEA matcher
+ * and settings saved to the XML document.
  */
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -118,6 +119,11 @@ public class DataSourcesTests
         Assert.Equal("answer", await reply);
         list.Remove(udp);
         Assert.False(udp.IsConnected);
+
+        // A source given its Address alone connects to it.
+        var byAddress = new NamedUDPCommunicator { Address = new EthernetAddress(IPAddress.Loopback, udp.Port) };
+        Assert.True(await byAddress.ConnectAsync()!);
+        await byAddress.DisconnectAsync()!;
     }
 
     [Fact]
@@ -139,6 +145,48 @@ public class DataSourcesTests
         Assert.True(await listener.ConnectAsync());
         await listener.DisconnectAsync();
         Assert.Equal(new[] { true, false, true, false }, changes);
+
+        // Disposing a connected listener releases its port too.
+        Assert.True(await listener.ConnectAsync());
+        listener.Dispose();
+        new UdpClient(listener.Port).Dispose();
+    }
+
+    // Stands in for the server that a client socket's source is made for.
+    private sealed class Clients : IClientCommunicator
+    {
+        public event EventHandler<Socket>? ClientConnected;
+        public event EventHandler<Socket>? ClientDisconnected;
+        public event EventHandler<Tuple<Socket, CommunicationData>>? DataReceivedFrom;
+        public IEnumerable<Socket> GetClients() => [];
+        public Task SendToAsync(CommunicationData data, Socket client) => Task.CompletedTask;
+        public void Disconnect(Socket client) => ClientDisconnected?.Invoke(this, client);
+        public void Receive(Socket client, string line) => DataReceivedFrom?.Invoke(this, Tuple.Create(client, new CommunicationData(line, 0)));
+    }
+
+    [Fact]
+    public async Task ClientSocketSourcePassesItsOwnLinesUntilItsClientDisconnects()
+    {
+        var server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        using var first = new TcpClient();
+        using var second = new TcpClient();
+        await first.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)server.LocalEndpoint).Port);
+        await second.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)server.LocalEndpoint).Port);
+        var (a, b) = (await server.AcceptSocketAsync(), await server.AcceptSocketAsync());
+        var clients = new Clients();
+        var lines = new List<string>();
+        new SocketCommunicator(clients, a).DataReceived += (_, e) => lines.Add(e);
+
+        clients.Receive(b, "other");
+        clients.Receive(a, "mine");
+        clients.Disconnect(a);
+        a.Dispose();
+        clients.Receive(b, "later");
+
+        Assert.Equal(["mine"], lines);
+        b.Dispose();
+        server.Stop();
     }
 
     [Fact]
@@ -226,6 +274,14 @@ public class DataSourcesTests
 
         Assert.Equal("$GPGGA,120000", matcher.Parse("$GPHDT,1\n$GPGGA,120000,5000.1,00100.2"));
         Assert.Equal(new[] { "time", "lat", "lon" }, matcher.LatestMatchData.Select(f => f.Name));
+
+        // The definition takes the names given to the latest match's fields.
+        NmeaDefinition? updated = null;
+        matcher.DefinitionUpdated += (_, d) => updated = d;
+        matcher.LatestMatchData[1].Name = "latitude";
+        matcher.UpdateDefCmd.Execute(null);
+        Assert.Same(definition, updated);
+        Assert.Equal(new[] { "time", "latitude", "lon" }, definition.Fields.Select(f => f.Name));
 
         matcher.Format = @"{2}\t{0}";
         Assert.Equal("$GPGGA,00100.2\t120001", matcher.Parse("$GPGGA,120001,5000.1,00100.2"));

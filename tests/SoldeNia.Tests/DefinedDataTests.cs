@@ -107,12 +107,16 @@ public sealed class DefinedDataTests : IDisposable
         Assert.Equal("$HEHDT,2.0,T", logged.Data);
         Assert.Equal("$HEHDT,2.0,T", Assert.Single(await context.DataLogs.GetAllAsync()).Data);
 
+        // A line held back within the project log's write interval is written when recording stops.
+        await Task.Delay(250);
+        sensor.Push("$HEHDT,2.5,T");
         await inspection.StopAsync();
+        await Until(async () => (await context.DataLogs.GetAllAsync()).Count == 2);
         await Task.Delay(300);
         sensor.Push("$HEHDT,3.0,T");
         await Task.Delay(500);
-        Assert.Single(File.ReadAllLines(file.FullName));
-        Assert.Single(await context.DataLogs.GetAllAsync());
+        Assert.Equal(2, File.ReadAllLines(file.FullName).Length);
+        Assert.Equal(["$HEHDT,2.0,T", "$HEHDT,2.5,T"], (await context.DataLogs.GetAllAsync()).Select(d => d.Data));
     }
 
     [Fact]
@@ -144,6 +148,10 @@ public sealed class DefinedDataTests : IDisposable
 
                 Assert.InRange(clock.Now() - ahead, TimeSpan.FromSeconds(-1), TimeSpan.FromSeconds(1));
                 Assert.Equal(TimeZoneInfo.Local.GetUtcOffset(DateTime.UtcNow), clock.Now().Offset);
+
+                // Six digits that are no time of day leave the clock as it was.
+                gps.Push("$GPZDA,996000.00,04,07,2030,00,00");
+                Assert.InRange(clock.Now() - ahead, TimeSpan.FromSeconds(-1), TimeSpan.FromSeconds(1));
             }
         }
         finally

@@ -1,7 +1,11 @@
 /*
  * Inspection events: EventsService over a real project in a temporary folder (logging, editing and
- * deleting events, defining categories and events) and EventsVM's filter rules for the log.
+ * deleting events, defining categories and events, an event the locked database refuses) and
+ * EventsVM's filter rules for the log.
  */
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using SoldeNia.WPF.Features.DataDefinition;
 using SoldeNia.WPF.Features.Eventing.Models;
 using SoldeNia.WPF.Features.Eventing.Services;
@@ -51,6 +55,18 @@ public class EventsTests : IDisposable
         await service.DeleteLoggedEventAsync(logged);
         Assert.Empty(await context.Events.GetAllAsync());
         Assert.Empty(service.LoggedEvents);
+
+        // The project's store, waiting 1 s instead of 30 on a database another connection holds
+        // through every attempt: the event is refused, not handed back as stored.
+        var database = Path.Combine(context.ProjectDirectory, context.Project!.DatabaseFileName);
+        var store = new EfCoreProjectEventStore(new PooledDbContextFactory<ReviewStudioDbContext>(
+            new DbContextOptionsBuilder<ReviewStudioDbContext>().UseSqlite($"Data Source={database};Pooling=False;Default Timeout=1").Options));
+        using var holder = new SqliteConnection($"Data Source={database};Pooling=False");
+        holder.Open();
+        using var exclusive = holder.CreateCommand();
+        exclusive.CommandText = "BEGIN EXCLUSIVE";
+        exclusive.ExecuteNonQuery();
+        await Assert.ThrowsAsync<InvalidOperationException>(() => store.AddAsync(new EventRecord(time, "Camera", "Obscured Target", Severity.NotApplicable, "", "")));
     }
 
     [Fact]

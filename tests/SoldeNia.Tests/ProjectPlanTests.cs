@@ -1,7 +1,7 @@
 /*
  * Project plan: the import validator accepts a plan of plain folders and refuses invalid names
- * and paths that are too long, with its reasons; a tree exported to Excel and imported into an
- * empty root recreates its folders; selecting a folder in the plan sets the inspection directory,
+ * and paths that are too long, with its reasons; a tree, read one level ahead of what is expanded,
+ * exported to Excel and imported into an empty root recreates its folders, and an empty one exports; selecting a folder in the plan sets the inspection directory,
  * and the next logged event carries the plan's label of it, which selects it again (as AddSoldeNiaWpf joins them),
  * and deleting a folder removes it. The plan's root is added to RootNodes directly: SetRootDirectory
  * also requeries the commands through WPF's CommandManager, which can't load here, and the dialog
@@ -60,7 +60,9 @@ public sealed class ProjectPlanTests : IDisposable
         Directory.CreateDirectory(Path.Combine(root.FullName, "plan", "Site B"));
         var file = Path.Combine(root.FullName, "plan.xlsx");
         var excel = new DirectoryTreeExcelService();
-        excel.Export(file, new DirectoryNode(root.CreateSubdirectory("plan")).Children);
+        var plan = new DirectoryNode(root.CreateSubdirectory("plan"));
+        Assert.Empty(plan.Children[0].Children);
+        excel.Export(file, plan.Children);
 
         var target = root.CreateSubdirectory("empty");
         var imported = excel.ImportValidated(file, target.FullName);
@@ -69,6 +71,9 @@ public sealed class ProjectPlanTests : IDisposable
             DirectoryTreeExcelService.CreateDirectoriesFromPlan(node);
 
         Assert.Equal(Folders(new DirectoryInfo(Path.Combine(root.FullName, "plan"))), Folders(target));
+
+        excel.Export(Path.Combine(root.FullName, "none.xlsx"), []);
+        Assert.True(File.Exists(Path.Combine(root.FullName, "none.xlsx")));
     }
 
     [Fact]
@@ -93,7 +98,7 @@ public sealed class ProjectPlanTests : IDisposable
     {
         root.CreateSubdirectory("Site A/Pipe 1");
         root.CreateSubdirectory("Site A/Pipe 2");
-        vm.RootNodes.Add(new DirectoryNode(root));
+        vm.RootNodes.Add(new DirectoryNode(root) { IsExpanded = true });
         return vm;
     }
 
@@ -105,7 +110,9 @@ public sealed class ProjectPlanTests : IDisposable
         var inspection = services.GetRequiredService<InspectionDirectoryService>();
         var events = services.GetRequiredService<EventsService>();
         await services.GetRequiredService<IProjectContext>().InitializeAsync(root.CreateSubdirectory("project"));
+        root.CreateSubdirectory("Site A/Pipe 1/Weld 3");
         var vm = Plan(services.GetRequiredService<ProjectPlanVM>());
+        Assert.True(vm.TrySelectDirectory(Path.Combine(root.Name, "Site A", "Pipe 1", "Weld 3")));
 
         var label = Path.Combine(root.Name, "Site A", "Pipe 2");
         Assert.True(vm.TrySelectDirectory(label));

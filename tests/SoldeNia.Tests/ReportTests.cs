@@ -1,7 +1,7 @@
 /*
  * Reports: a project's events, recordings, frame grabs and data logs go into Xlsx, CSV and HTML
- * through EventsReportGenerator and CustomLogReport as ReportsVM calls them; severity and row
- * choices leave rows out; ReportsVM shows its first template's title and a preview, rebuilt when
+ * through EventsReportGenerator and CustomLogReport as ReportsVM calls them; severity, row and
+ * column choices leave rows out; ReportsVM shows its first template's title and a preview, rebuilt when
  * a template is picked, a row is clicked during a build, or the time zone changes.
  */
 using OfficeOpenXml;
@@ -124,6 +124,15 @@ public sealed class ReportTests : IDisposable
 
         var anomalies = await XlsxRowsAsync(history, (_, rows) => (rows["Anomaly"], rows["Recordings"], rows["Images"]) = (true, false, false));
         Assert.Equal(["2026-01-05|10:00:30|Site B|Anomaly / Dent|00:00:30"], anomalies);
+
+        // A second channel recording from half a second later, whose columns are not chosen, leaves
+        // the first channel's row whole; its stop after an event has no video time to show.
+        await context.Media.AddVideoAsync(new VideoInfo { ChannelNumber = 2, Created = T0.AddMilliseconds(500), Duration = TimeSpan.FromSeconds(70), Path = "ch2_001.mp4", SessionId = Guid.NewGuid() });
+        await context.Events.AddAsync(new EventRecord(T0.AddSeconds(65), "General", "Surface", Severity.High, ""));
+        var ch2Hidden = await XlsxRowsAsync(history, (columns, rows) => (columns["Log Event"], columns["Video Time"], columns["Ch2"], rows["Low"], rows["Medium"], rows["NA"], rows["Images"]) = (false, false, false, false, false, false, false));
+        Assert.Equal(["2026-01-05|10:00:00|HYPERLINK(\"ch1_001.mp4\", \"vid1\")", "2026-01-05|10:00:10|Site A", "2026-01-05|10:01:00|HYPERLINK(\"ch1_001.mp4\", \"vid1\")", "2026-01-05|10:01:05"], ch2Hidden);
+        var ch2Shown = await XlsxRowsAsync(history, (_, rows) => (rows["Low"], rows["Medium"], rows["NA"], rows["Images"]) = (false, false, false, false));
+        Assert.Equal("2026-01-05|10:01:10|Stopped Recording|HYPERLINK(\"ch2_001.mp4\", \"vid2\")", ch2Shown[^1]);
     }
 
     [Fact]

@@ -50,6 +50,8 @@ public sealed class VersionTests : IDisposable
         Assert.True(Parse("1.2.3.5") > Parse("1.2.3.4"));
         Assert.True(Parse("1.0.0") > Parse("2.0.0-beta")); // the environment ranks first
         Assert.Equal(Parse("v1.2.3"), Parse("1.2.3.0"));
+        Assert.True(Parse("1.2.3").Equals(new Version(1, 2, 3)));
+        Assert.Equal(0, Parse("1.2.3").CompareTo(new Version(1, 2, 3)));
 
         foreach (var bad in new[] { "", "1.2", "1.02.3", "x.y.z", "1.2.3.4.5" })
             Assert.False(SoldeNiaVersion.TryParse(bad, out _));
@@ -68,6 +70,14 @@ public sealed class VersionTests : IDisposable
     {
         var files = new[] { "RS-1.2.3.exe", "RS-1.10.0.exe", "RS-1.9.9.9.exe" }.Select(n => new FileInfo(n));
         Assert.Equal("RS-1.10.0.exe", UpdateService.GetLatestVersion(files).Name);
+
+        // Installers without a version: the one created last, across a year's end.
+        var (older, newer) = (new FileInfo(Path.Combine(root.FullName, "Setup.exe")), new FileInfo(Path.Combine(root.FullName, "Setup new.exe")));
+        File.WriteAllText(older.FullName, "");
+        File.WriteAllText(newer.FullName, "");
+        File.SetCreationTime(older.FullName, new DateTime(2025, 12, 1));
+        File.SetCreationTime(newer.FullName, new DateTime(2026, 1, 5));
+        Assert.Equal("Setup new.exe", UpdateService.GetLatestVersion([older, newer]).Name);
     }
 
     [Fact]

@@ -26,6 +26,18 @@ namespace SoldeNia.WPF.Features.DataLogging
             lastLog = DateTime.Now;
             toLog = [];
             dataRelayService.Notify += ReceiveNotification;
+            // Entries still buffered when a recording stops are written with that recording.
+            multiChannelRecorder.IsRecordingChanged += async (_, isRecording) =>
+            {
+                if (isRecording || toLog.IsEmpty)
+                {
+                    return;
+                }
+
+                DataLog[] remaining = toLog.ToArray();
+                toLog.Clear();
+                await projectContext.DataLogs.AddRangeAsync(remaining);
+            };
             this.multiChannelRecorder = multiChannelRecorder;
             this.projectContext = projectContext;
             this.timeSourceService = timeSourceService;

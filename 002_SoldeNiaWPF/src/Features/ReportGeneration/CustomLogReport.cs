@@ -162,7 +162,7 @@ namespace SoldeNia.WPF.Features.ReportGeneration
             }
         }
 
-        private async void AddEvent(ExcelWorksheet sheet, int row, EventRecord record, DateTimeOffset videoStartTime, IReadOnlyList<DataLog> data, TimeSpan timeZoneOffset)
+        private async Task AddEvent(ExcelWorksheet sheet, int row, EventRecord record, DateTimeOffset videoStartTime, IReadOnlyList<DataLog> data, TimeSpan timeZoneOffset)
         {
             if (IsColumnSelected(1))
                 TableSetValue(sheet, row, 1, (record.Timestamp + timeZoneOffset).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
@@ -199,7 +199,7 @@ namespace SoldeNia.WPF.Features.ReportGeneration
                 ReportPalette.ApplyFill(sheet.Cells[row, 1, row, ColumnWidths.Sum()], ReportPalette.AnomalyBackground, ReportPalette.AnomalyForeground);
         }
 
-        private async void AddDoubleRowEvent(ExcelWorksheet sheet, int row, EventRecord record, DateTimeOffset videoStartTime, IReadOnlyList<DataLog> data, TimeSpan timeZoneOffset)
+        private async Task AddDoubleRowEvent(ExcelWorksheet sheet, int row, EventRecord record, DateTimeOffset videoStartTime, IReadOnlyList<DataLog> data, TimeSpan timeZoneOffset)
         {
             if (IsColumnSelected(1))
                 TableSetDoubleRowValue(sheet, row, 1, (record.Timestamp + timeZoneOffset).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
@@ -370,7 +370,7 @@ namespace SoldeNia.WPF.Features.ReportGeneration
             return true;
         }
 
-        private async void WriteRows(FileInfo file, ExcelWorksheet sheet, IReadOnlyList<EventRecord> events, IReadOnlyList<OperationRecord> operations, IReadOnlyList<DataLog> data, TimeSpan timeZoneOffset, int startRow)
+        private async Task WriteRows(FileInfo file, ExcelWorksheet sheet, IReadOnlyList<EventRecord> events, IReadOnlyList<OperationRecord> operations, IReadOnlyList<DataLog> data, TimeSpan timeZoneOffset, int startRow)
         {
             var row = startRow;
             var dataIndex = 0;
@@ -433,11 +433,11 @@ namespace SoldeNia.WPF.Features.ReportGeneration
                     {
                         if (doubleRow)
                         {
-                            AddDoubleRowEvent(sheet, row, record, videoStartTime, data, timeZoneOffset);
+                            await AddDoubleRowEvent(sheet, row, record, videoStartTime, data, timeZoneOffset);
                         }
                         else
                         {
-                            AddEvent(sheet, row, record, videoStartTime, data, timeZoneOffset);
+                            await AddEvent(sheet, row, record, videoStartTime, data, timeZoneOffset);
                         }
                         foundValue = true;
 
@@ -478,7 +478,8 @@ namespace SoldeNia.WPF.Features.ReportGeneration
                     if (IsRecordingCompleted(currentOperation))
                     {
                         logLine |= WriteOperationValue(sheet, row, 4, "Stopped " + serviceName, VideoShortName);
-                        logLine |= WriteOperationValue(sheet, row, 5, (currentOperation.Timestamp - videoStartTime).ToString(@"hh\:mm\:ss", CultureInfo.InvariantCulture), VideoShortName);
+                        if (videoStartTime > DateTimeOffset.MinValue)
+                            logLine |= WriteOperationValue(sheet, row, 5, (currentOperation.Timestamp - videoStartTime).ToString(@"hh\:mm\:ss", CultureInfo.InvariantCulture), VideoShortName);
                         logLine |= WriteOperationFormula(file, sheet, row, 5 + channel, currentOperation, $"vid{channel}", VideoShortName);
                         stopping = true;
                     }
@@ -542,6 +543,8 @@ namespace SoldeNia.WPF.Features.ReportGeneration
                         lastTimestamp = currentOperation.Timestamp;
                         row += 1;
                     }
+                    else if (lastDescription == currentOperation.Description && currentOperation.Timestamp - lastTimestamp < operationTimeTolerance)
+                        row++;
                     operationIndex++;
                 }
             }

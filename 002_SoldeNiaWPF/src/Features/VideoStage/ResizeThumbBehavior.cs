@@ -229,13 +229,21 @@ namespace SoldeNia.WPF.Features.VideoStage
             }
         }
 
+        // An unloaded thumb keeps its handlers, so it resizes again when it is loaded again; a live
+        // resize in progress is dropped.
         private void OnUnloaded(object sender, RoutedEventArgs e)
+        {
+            Cleanup();
+        }
+
+        protected override void OnDetaching()
         {
             AssociatedObject.Loaded -= OnLoaded;
             AssociatedObject.Unloaded -= OnUnloaded;
             AssociatedObject.DragStarted -= OnDragStarted;
             AssociatedObject.DragDelta -= OnDragDelta;
             AssociatedObject.DragCompleted -= OnDragCompleted;
+            base.OnDetaching();
         }
 
         /// <summary>

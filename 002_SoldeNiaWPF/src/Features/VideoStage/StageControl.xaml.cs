@@ -205,14 +205,14 @@ public partial class StageControl : UserControl
         return item.FindName("ResizeThumb") as System.Windows.Controls.Primitives.Thumb;
     }
 
-    static (int X, int Y, int Width, int Height) GetSnapRect(SnapMode mode)
+    (int X, int Y, int Width, int Height) GetSnapRect(SnapMode mode)
     {
         return mode switch
         {
-            SnapMode.Left => (X: 0, Y: 0, Width: 6, Height: 12),
-            SnapMode.Right => (X: 6, Y: 0, Width: 6, Height: 12),
-            SnapMode.Top => (X: 0, Y: 0, Width: 12, Height: 12),
-            _ => (X: 0, Y: 0, Width: 12, Height: 12),
+            SnapMode.Left => (X: 0, Y: 0, Width: GridCount / 2, Height: GridCount),
+            SnapMode.Right => (X: GridCount / 2, Y: 0, Width: GridCount - GridCount / 2, Height: GridCount),
+            SnapMode.Top => (X: 0, Y: 0, Width: GridCount, Height: GridCount),
+            _ => (X: 0, Y: 0, Width: GridCount, Height: GridCount),
         };
     }
 

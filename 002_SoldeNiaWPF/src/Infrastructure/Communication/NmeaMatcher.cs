@@ -162,6 +162,9 @@ public class NmeaMatcher : IMatcher, INotifyPropertyChanged {
                     LatestMatchData[i].Name = string.Empty;
                 }
             }
+            // The definition takes the names shown for the latest match.
+            def.SetFieldNames(LatestMatchData.Select(f => f.Name));
+            DefinitionUpdated?.Invoke(this, def);
         }
     }
 

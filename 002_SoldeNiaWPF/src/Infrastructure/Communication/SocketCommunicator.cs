@@ -1,7 +1,7 @@
 /*
  * Wraps one client socket of a shared IClientCommunicator. Sends go through the communicator
  * addressed to that socket, and incoming data from all clients is filtered so only messages from
- * this socket's remote endpoint raise DataReceived.
+ * this socket's remote endpoint raise DataReceived. Once that socket disconnects, it stops listening.
  */
 using System.Net.Sockets;
 
@@ -17,6 +17,7 @@ public class SocketCommunicator : ISenderReceiver<string>
         this.server = server;
         this.socket = socket;
         server.DataReceivedFrom += this.Server_DataReceivedFrom;
+        server.ClientDisconnected += this.Server_ClientDisconnected;
     }
 
     public event EventHandler<string>? DataReceived;
@@ -24,6 +25,15 @@ public class SocketCommunicator : ISenderReceiver<string>
     public Task SendAsync(string data)
     {
         return server.SendToAsync(data, socket);
+    }
+
+    private void Server_ClientDisconnected(object? sender, Socket e)
+    {
+        if (e == this.socket)
+        {
+            server.DataReceivedFrom -= this.Server_DataReceivedFrom;
+            server.ClientDisconnected -= this.Server_ClientDisconnected;
+        }
     }
 
     private void Server_DataReceivedFrom(object? sender, Tuple<Socket, CommunicationData> e)

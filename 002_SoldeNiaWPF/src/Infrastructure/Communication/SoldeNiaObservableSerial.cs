@@ -13,16 +13,21 @@ namespace SoldeNia.WPF.Infrastructure.Communication;
 public class StringToRegex: IConvert
 {
     public string Format => string.Empty;
-    public bool TryConvert(object data, out object? value)
-    {
-        value = new Regex(data.ToString()!);
-        return true;
-    }
+    public bool TryConvert(object data, out object? value) => TryConvert(data.ToString()!, out value);
 
+    // Text that is no valid pattern gives false and no value.
     public bool TryConvert(string data, out object? value)
     {
-        value = new Regex(data);
-        return true;
+        try
+        {
+            value = new Regex(data);
+            return true;
+        }
+        catch (ArgumentException)
+        {
+            value = null;
+            return false;
+        }
     }
 
     public bool TryConvertBack(object data, out object? value)

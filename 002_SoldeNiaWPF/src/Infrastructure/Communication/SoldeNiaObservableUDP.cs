@@ -142,9 +142,10 @@ public class SoldeNiaObservableUDP : ObservableObject, ICommunicator, ICommunica
 
     #region Function
 
+    // Connects to IP and Port when IP is set, else to the Address already set.
     public Task<bool>? ConnectAsync()
     {
-        return client.ConnectAsync(new EthernetAddress(IPAddress.Parse(IP!), Port));
+        return IPAddress.TryParse(IP, out var ip) ? client.ConnectAsync(new EthernetAddress(ip, Port)) : client.ConnectAsync();
     }
 
     public Task<bool>? ConnectAsync(CommunicatorAddress address)

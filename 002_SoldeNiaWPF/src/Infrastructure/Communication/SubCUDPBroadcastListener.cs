@@ -3,7 +3,7 @@
  * and notifier interfaces and be saved as JSON settings. ConnectAsync creates a listener on Port,
  * subscribes to its datagram event and starts its receive loop. From then on, each datagram's text
  * is raised again as DataReceived and as a Receive notice. DisconnectAsync stops the listener and
- * unsubscribes. The connect and disconnect commands check IsConnected to decide which of them can
+ * unsubscribes; Dispose unsubscribes and closes it. The connect and disconnect commands check IsConnected to decide which of them can
  * run.
  */
 using GalaSoft.MvvmLight.CommandWpf;
@@ -131,6 +131,7 @@ namespace SoldeNia.WPF.Infrastructure.Communication
             }
 
             udpListener.DataReceived -= UpdListener_DataReceived!;
+            udpListener.Dispose();
         }
 
         public Task SendAsync(CommunicationData data)

@@ -24,7 +24,8 @@ public class ConcurrentRepository<T>
         var id = GetId(entry);
         if (entries.Keys.Contains(id)) id = NextID();
 
-        while (!entries.TryAdd(id, entry)) await Task.Delay(10).ConfigureAwait(false);
+        // An id taken meanwhile by another add gives way to the next free one.
+        while (!entries.TryAdd(id, entry)) id = NextID();
 
         SetId(id, entry);
         return entry;

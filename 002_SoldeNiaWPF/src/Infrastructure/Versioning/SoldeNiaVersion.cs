@@ -49,7 +49,7 @@ public class SoldeNiaVersion: IEquatable<SoldeNiaVersion>, IComparable<SoldeNiaV
     {
         Major = baseVersion.Major;
         Minor = baseVersion.Minor;
-        Revision = baseVersion.Build;
+        Revision = Math.Max(0, baseVersion.Build);
         Environment = environment;
         Candidate = candidate;
     }
@@ -237,7 +237,7 @@ public class SoldeNiaVersion: IEquatable<SoldeNiaVersion>, IComparable<SoldeNiaV
         return other != null &&
                Major == other.Major &&
                Minor == other.Minor &&
-               Revision == other.Revision;
+               Revision == other.Build;
     }
 
     public override bool Equals(object obj)

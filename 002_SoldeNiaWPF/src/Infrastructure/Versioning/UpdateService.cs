@@ -79,7 +79,7 @@ public class UpdateService : ObservableObject
         MatchVersionNumber(cr.Name, VersionNumberPattern, out var success);
 
         if (success == false)
-            cr = files.OrderByDescending(b => b.CreationTime.ToString(CultureInfo.InvariantCulture)).FirstOrDefault();
+            cr = files.OrderByDescending(b => b.CreationTime).FirstOrDefault();
         return cr ?? new FileInfo(string.Empty);
     }
 
@@ -229,8 +229,9 @@ public class UpdateService : ObservableObject
 
             try
             {
+                // The link is to the newest build out by the end date, the one compared above.
                 SystemCommandHelper.OpenUrlInBrowser(
-                    await (await http.GetAsync("/api/getlinktolatest/" + Container)).Content.ReadAsStringAsync());
+                    await (await http.GetAsync($"/api/v2/getlinktolatest/{Container}/{new DateTimeOffset(enddate).ToUnixTimeSeconds()}")).Content.ReadAsStringAsync());
             }
             catch
             {

@@ -194,7 +194,8 @@ namespace SoldeNia.WPF.Shared.Behaviors
 
         private void RunEnterAnimation(ContentPresenter presenter)
         {
-            if (presenter == null) return;
+            // Without content there is no root to animate, now or on a later pass.
+            if (presenter?.Content == null) return;
 
             // Animate the actual content root (avoid relying on PART_ContentPresenter transforms).
             FrameworkElement root = TryGetContentRoot(presenter);

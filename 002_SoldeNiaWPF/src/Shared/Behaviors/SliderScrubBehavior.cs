@@ -278,6 +278,10 @@ public static class SliderScrubBehavior
             : 1.0 - (point.Y / slider.ActualHeight);
 
         ratio = Math.Max(0.0, Math.Min(1.0, ratio));
+        if (slider.IsDirectionReversed)
+        {
+            ratio = 1.0 - ratio;
+        }
 
         double value = slider.Minimum + ((slider.Maximum - slider.Minimum) * ratio);
 

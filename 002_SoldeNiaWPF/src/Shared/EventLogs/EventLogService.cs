@@ -42,7 +42,7 @@ public static class EventLogService
         var dispatcher = Dispatcher.CurrentDispatcher;
         dispatcher.Invoke(() =>
         {
-            var eventLog = new EventLog("Application") { Source = source };
+            using var eventLog = new EventLog("Application") { Source = source };
             bool useFallback = false;
 
             try

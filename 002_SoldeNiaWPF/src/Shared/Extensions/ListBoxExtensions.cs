@@ -3,7 +3,8 @@
  * Setting the attached flag to true hooks the list's Loaded event. On load, a preview mouse-down
  * handler is added to the owning window with handledEventsToo, so it also sees clicks that other
  * controls have already handled. Each click's original source is walked up the visual tree, and if
- * it lies outside the list and has no visual children, SelectedItem is set to null.
+ * it lies outside the list and has no visual children, SelectedItem is set to null. Unloading the
+ * list, or setting the flag back to false, removes that window handler.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -26,6 +27,10 @@ public static class ListBoxExtensions
             typeof(ListBoxExtensions),
             new PropertyMetadata(false, OnChanged));
 
+    // Removes the window handler that the list's last load added.
+    private static readonly DependencyProperty RemoveWindowHandlerProperty =
+        DependencyProperty.RegisterAttached("RemoveWindowHandler", typeof(Action), typeof(ListBoxExtensions));
+
     public static void SetClearOnOutsideClick(DependencyObject element, bool value)
         => element.SetValue(ClearOnOutsideClickProperty, value);
 
@@ -34,7 +39,7 @@ public static class ListBoxExtensions
 
     /// <summary>
     /// Elements that are not a ListBox are ignored. Setting the flag to false removes the Loaded
-    /// and Unloaded handlers, so later loads add no window handler.
+    /// and Unloaded handlers and the window handler, so later loads add no window handler.
     /// </summary>
     private static void OnChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
@@ -49,6 +54,7 @@ public static class ListBoxExtensions
             {
                 listBox.Loaded -= OnLoaded;
                 listBox.Unloaded -= OnUnloaded;
+                OnUnloaded(listBox, null!);
             }
         }
     }
@@ -62,14 +68,17 @@ public static class ListBoxExtensions
         if (window != null)
         {
             // Handle tunneling to catch all window clicks, including handled ones
-            window.AddHandler(UIElement.PreviewMouseDownEvent,
-                (MouseButtonEventHandler)((s, args) => HandleMouseDown(listBox, args)),
-                handledEventsToo: true);
+            var handler = (MouseButtonEventHandler)((s, args) => HandleMouseDown(listBox, args));
+            window.AddHandler(UIElement.PreviewMouseDownEvent, handler, handledEventsToo: true);
+            listBox.SetValue(RemoveWindowHandlerProperty, (Action)(() => window.RemoveHandler(UIElement.PreviewMouseDownEvent, handler)));
         }
     }
 
     private static void OnUnloaded(object sender, RoutedEventArgs e)
     {
+        var listBox = (ListBox)sender;
+        (listBox.GetValue(RemoveWindowHandlerProperty) as Action)?.Invoke();
+        listBox.ClearValue(RemoveWindowHandlerProperty);
     }
 
     private static void HandleMouseDown(ListBox listBox, MouseButtonEventArgs e)
@@ -104,8 +113,9 @@ public static class ListBoxExtensions
         {
             if (child == parent) return true;
 
-            // A text run is not part of the visual tree, so stop walking up here.
-            if (child is Run) return false;
+            // A text run or other content element is not part of the visual tree, so stop walking
+            // up here.
+            if (child is ContentElement) return false;
 
             child = VisualTreeHelper.GetParent(child);
         }
@@ -113,11 +123,12 @@ public static class ListBoxExtensions
     }
 
     /// <summary>
-    /// A null element is not counted as a leaf, so such a source never clears the selection.
+    /// A null element or a content element such as a text run is not counted as a leaf, so such a
+    /// source never clears the selection.
     /// </summary>
     private static bool IsVisualLeaf(DependencyObject element)
     {
-        if (element == null) return false;
+        if (element == null || element is ContentElement) return false;
         return VisualTreeHelper.GetChildrenCount(element) == 0;
     }
 }

@@ -34,10 +34,11 @@ public static class MedialooksFrameConverter
         try
         {
             // Wraps the frame's buffer using its row stride (nRowBytes). The next line draws it
-            // into a new bitmap of the requested size, for example 1920x1080 down to 160x90.
-            image = new System.Drawing.Bitmap(avProps.vidProps.nWidth, Math.Abs(avProps.vidProps.nHeight), avProps.vidProps.nRowBytes,
+            // into a new bitmap of the requested size, for example 1920x1080 down to 160x90, and
+            // the wrapping bitmap is then released.
+            using var frameImage = new System.Drawing.Bitmap(avProps.vidProps.nWidth, Math.Abs(avProps.vidProps.nHeight), avProps.vidProps.nRowBytes,
                 System.Drawing.Imaging.PixelFormat.Format32bppRgb, new IntPtr(buffer));
-            image = new System.Drawing.Bitmap(image, new System.Drawing.Size(width, height));
+            image = new System.Drawing.Bitmap(frameImage, new System.Drawing.Size(width, height));
         }
         catch (Exception)
         {

@@ -75,6 +75,7 @@ public class MedialooksThumbnailService : IThumbnailService
                 // 160x90.
                 mFile.FileFrameGet(0, 0, out mFrame);
                 var thumbnail = MedialooksFrameConverter.MFrame2Bitmap(ref mFrame, out _, 160, 90);
+                MedialooksFrameConverter.ReleaseComObj(mFrame);
 
                 return thumbnail;
             }
@@ -88,18 +89,25 @@ public class MedialooksThumbnailService : IThumbnailService
     }
 
     /// <summary>
-    /// Builds and releases its own file object on each call instead of using the stored one. The
-    /// path is not checked here, and errors are not caught, so they reach the caller.
+    /// Builds and releases its own file object and frame on each call instead of using the stored
+    /// one. The path is not checked here, and errors are not caught, so they reach the caller.
     /// </summary>
     public async Task<System.Drawing.Bitmap> GetThumbnailAsync(string videoPath, System.Threading.CancellationToken ct = default)
     {
         var mFile = new MFileClass();
-        mFile.FileNameSet(videoPath, "");
         MFrame mFrame = null;
-        mFile.FileFrameGet(0, 0, out mFrame);
-        var thumbnail = MedialooksFrameConverter.MFrame2Bitmap(ref mFrame, out _, 160, 90);
-        Marshal.ReleaseComObject(mFile);
+        try
+        {
+            mFile.FileNameSet(videoPath, "");
+            mFile.FileFrameGet(0, 0, out mFrame);
+            var thumbnail = MedialooksFrameConverter.MFrame2Bitmap(ref mFrame, out _, 160, 90);
 
-        return thumbnail;
+            return thumbnail;
+        }
+        finally
+        {
+            MedialooksFrameConverter.ReleaseComObj(mFrame);
+            Marshal.ReleaseComObject(mFile);
+        }
     }
 }

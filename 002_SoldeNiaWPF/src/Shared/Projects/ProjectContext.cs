@@ -237,7 +237,7 @@ namespace SoldeNia.WPF.Shared.Projects
                 throw new InvalidOperationException("Project is not loaded.");
             }
 
-            var path = Path.Combine(ProjectDirectory, ProjectFileName);
+            var path = Project.ProjectFilePath;
             var json = JsonSerializer.Serialize(Project, JsonSerializerOptions);
 
             await File.WriteAllTextAsync(path, json);

@@ -154,10 +154,17 @@ namespace SoldeNia.WPF.Shared.Projects
             return result ?? [];
         }
 
+        // The list is written beside the file and then put in its place, so a write that fails
+        // leaves the last list whole.
         private async Task WriteAsync(List<RecentProjectEntry> list, CancellationToken ct)
         {
-            await using var stream = File.Create(filePath);
-            await JsonSerializer.SerializeAsync(stream, list, JsonOptions, ct);
+            var temporaryPath = filePath + ".tmp";
+            await using (var stream = File.Create(temporaryPath))
+            {
+                await JsonSerializer.SerializeAsync(stream, list, JsonOptions, ct);
+            }
+
+            File.Move(temporaryPath, filePath, true);
         }
     }
 }

@@ -96,6 +96,9 @@ public static class RichTextBoxTextBinding {
             }:
                 builder.Append(suggestion.Token);
                 break;
+            case LineBreak:
+                builder.AppendLine();
+                break;
             case Span span:
                 foreach (var child in span.Inlines) {
                     AppendInlineText(builder, child);
@@ -136,14 +139,17 @@ public static class RichTextBoxTextBinding {
 
     private static string GetDocumentText(RichTextBox richTextBox) {
         var builder = new System.Text.StringBuilder();
+        var firstParagraph = true;
         foreach (var block in richTextBox.Document.Blocks) {
             if (block is not Paragraph paragraph) {
                 continue;
             }
 
-            if (builder.Length > 0) {
+            if (!firstParagraph) {
                 builder.AppendLine();
             }
+
+            firstParagraph = false;
 
             foreach (var inline in paragraph.Inlines) {
                 AppendInlineText(builder, inline);
@@ -310,7 +316,6 @@ public static class RichTextBoxTextBinding {
             return;
         }
 
-        SetIsHandlerAttached(richTextBox, false);
         EnsureHandlerAttached(richTextBox);
     }
 

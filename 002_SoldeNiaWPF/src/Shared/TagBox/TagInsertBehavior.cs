@@ -226,7 +226,7 @@ public static class TagInsertBehavior
         }
 
         var insertionPointer = RemoveTriggerCharacter(state.TriggerPointer ??
-                               richTextBox.CaretPosition) ?? 
+                               richTextBox.CaretPosition, GetTriggerText(richTextBox)) ?? 
                                richTextBox.CaretPosition;
 
         var container = new InlineUIContainer(new ContentControl
@@ -309,7 +309,7 @@ public static class TagInsertBehavior
         Keyboard.Focus(state.SuggestionListBox);
     }
 
-    private static TextPointer? RemoveTriggerCharacter(TextPointer triggerPointer)
+    private static TextPointer? RemoveTriggerCharacter(TextPointer triggerPointer, string triggerText)
     {
         var position = triggerPointer;
 
@@ -320,7 +320,7 @@ public static class TagInsertBehavior
                 break;
 
             var range = new TextRange(position, next);
-            if (range.Text == "$")
+            if (range.Text == triggerText)
             {
                 var start = range.Start;
                 range.Text = string.Empty;

@@ -66,7 +66,7 @@ public class DataTimeSource : ITimeSourceService
         }
         else if (e.ContainsKey("DateTime"))
         {
-            dateTimeString = e["DateTime"];
+            dateTimeString = e["DateTime"] ?? string.Empty;
         }
         else if (e.ContainsKey("Date") && e.ContainsKey("Time"))
         {
@@ -106,9 +106,11 @@ public class DataTimeSource : ITimeSourceService
         {
             // No standard DateTime parser recognised the string. Fall back to a plain
             // HHmmss[.cc] pattern and build a full DateTime from it, anchored on the
-            // current UTC date of this source.
+            // current UTC date of this source; six digits that are no time of day are no time.
             var match = Regex.Match(dateTimeString, @"(\d\d)(\d\d)(\d\d)(?:\.(\d\d))?");
-            if (match.Success)
+            if (match.Success && int.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture) < 24
+                && int.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture) < 60
+                && int.Parse(match.Groups[3].Value, CultureInfo.InvariantCulture) < 60)
             {
                 var utcDate = UtcNow();
                 time = match.Groups[4].Success

@@ -14,11 +14,14 @@ public sealed class DirectoryNode : ObservableObject
 
     private bool isSelected;
 
-    public DirectoryNode(DirectoryInfo directory)
+    // A node loads its own children; those children load theirs only once this node is expanded,
+    // so a tree is read one level ahead of what is shown and not walked whole.
+    public DirectoryNode(DirectoryInfo directory, bool loadChildren = true)
     {
         Directory = directory ?? throw new ArgumentNullException(nameof(directory));
         Children = new ObservableCollection<DirectoryNode>();
-        LoadChildren();
+        if (loadChildren)
+            LoadChildren();
     }
 
     public ObservableCollection<DirectoryNode> Children { get; }
@@ -32,7 +35,11 @@ public sealed class DirectoryNode : ObservableObject
         set
         {
             if (Set(nameof(IsExpanded), ref this.isExpanded, value) && value)
+            {
                 LoadChildren();
+                foreach (DirectoryNode child in Children)
+                    child.LoadChildren();
+            }
         }
     }
 
@@ -56,7 +63,7 @@ public sealed class DirectoryNode : ObservableObject
         {
             foreach (DirectoryInfo subDirectory in Directory.EnumerateDirectories().OrderBy(x => x.Name))
             {
-                Children.Add(new DirectoryNode(subDirectory));
+                Children.Add(new DirectoryNode(subDirectory, this.isExpanded));
             }
         }
         catch

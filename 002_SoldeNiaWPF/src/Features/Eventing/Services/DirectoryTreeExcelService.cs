@@ -68,7 +68,9 @@ public sealed class DirectoryTreeExcelService
             }
         }
 
-        worksheet.Cells[worksheet.Dimension.Address].AutoFitColumns();
+        // An empty plan leaves the sheet without cells, and so without a dimension to fit.
+        if (worksheet.Dimension is not null)
+            worksheet.Cells[worksheet.Dimension.Address].AutoFitColumns();
         package.SaveAs(new FileInfo(filePath));
     }
 
@@ -299,6 +301,8 @@ public sealed class DirectoryTreeExcelService
     {
         if (node is not null)
         {
+            // A folder not yet expanded in the tree has its subfolders read here.
+            node.LoadChildren();
             return node.Children.Where(x => x != null);
         }
 

@@ -107,7 +107,7 @@ public class EventsVM : ObservableObject, IDisposable, IAsyncDisposable, ISettin
 
         // DataFields
         this.DataFields.AddRange(this.EventsService.GetDataFields());
-        this.EventsService.FieldsUpdated += (_, _) => this.dispatcher.Invoke(() => this.DataFields.MakeEqualTo(this.EventsService.GetDataFields()));
+        this.EventsService.FieldsUpdated += this.EventsService_FieldsUpdated;
 
         this.ApplyFilters();
 
@@ -254,7 +254,7 @@ public class EventsVM : ObservableObject, IDisposable, IAsyncDisposable, ISettin
                                                                                                                             }
 
                                                                                                                             this.lastEvent.Category = bladeName;
-                                                                                                                            await this.EventsService.UpdateLoggedEventAsync(this.lastEvent).ConfigureAwait(false);
+                                                                                                                            await this.EventsService.UpdateLoggedEventAsync(this.lastEvent);
 
                                                                                                                             this.ApplyFilters();
                                                                                                                         });
@@ -391,7 +391,7 @@ public class EventsVM : ObservableObject, IDisposable, IAsyncDisposable, ISettin
 
                                                                                                                             this.lastEvent.EventName = description;
                                                                                                                             this.lastEvent.Data = d;
-                                                                                                                            await this.EventsService.UpdateLoggedEventAsync(this.lastEvent).ConfigureAwait(false);
+                                                                                                                            await this.EventsService.UpdateLoggedEventAsync(this.lastEvent);
 
                                                                                                                             this.ApplyFilters();
                                                                                                                         });
@@ -674,6 +674,7 @@ public class EventsVM : ObservableObject, IDisposable, IAsyncDisposable, ISettin
     {
         this.EventsService.EventsUpdated -= this.EventsService_EventsUpdated;
         this.EventsService.LoggedEventsChanged -= this.EventsService_LoggedEventsChanged;
+        this.EventsService.FieldsUpdated -= this.EventsService_FieldsUpdated;
 
         this.PropertyChanged -= this.EventsVM_PropertyChanged;
 
@@ -713,6 +714,11 @@ public class EventsVM : ObservableObject, IDisposable, IAsyncDisposable, ISettin
     private async void EventsService_EventsUpdated(object? sender, IEnumerable<InspectionEventCategory> e)
     {
         await this.SetEventItemsAsync(e);
+    }
+
+    private void EventsService_FieldsUpdated(object? sender, EventArgs e)
+    {
+        this.dispatcher.Invoke(() => this.DataFields.MakeEqualTo(this.EventsService.GetDataFields()));
     }
 
     private void EventsService_LoggedEventsChanged(object? sender, EventArgs e)
@@ -770,7 +776,10 @@ public class EventsVM : ObservableObject, IDisposable, IAsyncDisposable, ISettin
 
         await Task.Delay(100).ConfigureAwait(false);
 
-        cancellationToken.ThrowIfCancellationRequested();
+        if (cancellationToken.IsCancellationRequested)
+        {
+            return;
+        }
 
         try
         {

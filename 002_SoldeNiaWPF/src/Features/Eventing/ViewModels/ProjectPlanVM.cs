@@ -172,6 +172,7 @@ public sealed class ProjectPlanVM : ObservableObject, IOverlayNotifier
 
         foreach (var d in segments)
         {
+            node.LoadChildren();
             var child = node.Children.FirstOrDefault(child => child.Name == d);
 
             if (child is null)

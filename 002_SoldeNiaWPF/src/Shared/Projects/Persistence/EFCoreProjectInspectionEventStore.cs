@@ -40,12 +40,15 @@ public sealed class EfCoreProjectInspectionEventStore : IProjectInspectionEventS
         List<InspectionEventCategoryEntity> entities = categories.Select(ToEntity).ToList();
 
         await using ReviewStudioDbContext db = await dbContextFactory.CreateDbContextAsync(cancellationToken);
+        // The old categories go only together with the saving of the new ones.
+        await using var transaction = await db.Database.BeginTransactionAsync(cancellationToken);
 
         await db.InspectionEvents.ExecuteDeleteAsync(cancellationToken);
         await db.InspectionEventCategories.ExecuteDeleteAsync(cancellationToken);
 
         if (entities.Count == 0)
         {
+            await transaction.CommitAsync(cancellationToken);
             return;
         }
 
@@ -56,6 +59,7 @@ public sealed class EfCoreProjectInspectionEventStore : IProjectInspectionEventS
             try
             {
                 await db.SaveChangesAsync(cancellationToken);
+                await transaction.CommitAsync(cancellationToken);
                 return;
             }
             catch (DbUpdateException ex) when (ex.InnerException is Microsoft.Data.Sqlite.SqliteException sqliteEx &&
@@ -65,6 +69,7 @@ public sealed class EfCoreProjectInspectionEventStore : IProjectInspectionEventS
             }
         }
         EventLogService.WriteEntry($"Database InspectionEventStore.{nameof(SaveCategoriesAsync)}() failed. Database locked.");
+        throw new InvalidOperationException("The event categories were not saved: the database stayed locked.");
     }
 
     private static IReadOnlyList<string> DeserializeFields(string fieldsJson)

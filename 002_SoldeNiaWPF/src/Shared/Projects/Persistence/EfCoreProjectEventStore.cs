@@ -32,12 +32,19 @@ public sealed class EfCoreProjectEventStore : IProjectEventStore
             try
             {
                 await db.SaveChangesAsync(cancellationToken);
+                break;
             }
             catch (DbUpdateException ex) when (ex.InnerException is SqliteException sqliteEx &&
                                                (sqliteEx.SqliteErrorCode == 5 || sqliteEx.SqliteErrorCode == 6))
             {
                 await Task.Delay(25, cancellationToken);
             }
+        }
+
+        // A saved record has its key; without one the database stayed locked through every attempt.
+        if (entity.Id == 0)
+        {
+            throw new InvalidOperationException("The event record was not saved: the database stayed locked.");
         }
 
         eventRecord.Id = entity.Id;
