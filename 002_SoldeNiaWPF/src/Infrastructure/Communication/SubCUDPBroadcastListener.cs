@@ -3,8 +3,8 @@
  * and notifier interfaces and be saved as JSON settings. ConnectAsync creates a listener on Port,
  * subscribes to its datagram event and starts its receive loop. From then on, each datagram's text
  * is raised again as DataReceived and as a Receive notice. DisconnectAsync stops the listener and
- * unsubscribes; Dispose unsubscribes and closes it. The connect and disconnect commands check IsConnected to decide which of them can
- * run.
+ * unsubscribes; Dispose unsubscribes and closes it. The connect and disconnect commands check
+ * IsConnected to decide which of them can run.
  */
 using GalaSoft.MvvmLight.CommandWpf;
 using SoldeNia.WPF.Shared.Notifications;
