@@ -11,24 +11,24 @@ namespace SoldeNia.WPF.Shared.Dispatch;
 
 public sealed class WpfUiDispatcher : IUiDispatcher
 {
-    private Dispatcher rc;
-    public WpfUiDispatcher(Dispatcher dispatcher) => rc = dispatcher;
+    private Dispatcher dispatcher;
+    public WpfUiDispatcher(Dispatcher dispatcher) => this.dispatcher = dispatcher;
 
     public void Invoke(Action action)
     {
         // On the owning thread the action runs inline, and any exception it throws reaches the
         // caller directly.
-        if (rc.CheckAccess())
+        if (dispatcher.CheckAccess())
             action();
         else
         {
             try
             {
-                rc.Invoke(action);
+                dispatcher.Invoke(action);
             }
             catch (TaskCanceledException)
             {/* The dispatcher was shut down before the operation could complete. This is expected during app exit, so we can ignore it. */}
-            catch (InvalidOperationException) when (rc.HasShutdownStarted || rc.HasShutdownFinished)
+            catch (InvalidOperationException) when (dispatcher.HasShutdownStarted || dispatcher.HasShutdownFinished)
             {/* The dispatcher was shut down before the operation could complete. This is expected during app exit, so we can ignore it. */}
         }
     }
@@ -37,23 +37,23 @@ public sealed class WpfUiDispatcher : IUiDispatcher
     {
         // A dispatcher that is shutting down yields an already cancelled task without running
         // func, so awaiting it throws TaskCanceledException.
-        if (rc.HasShutdownStarted || rc.HasShutdownFinished)
+        if (dispatcher.HasShutdownStarted || dispatcher.HasShutdownFinished)
             return Task.FromCanceled<T>(new CancellationToken(true));
         // On the owning thread func runs immediately and its result is wrapped; an exception from
         // func propagates to the caller rather than faulting the task.
-        if (rc.CheckAccess())
+        if (dispatcher.CheckAccess())
             return Task.FromResult(func());
         else
         {
             try
             {
-                return rc.InvokeAsync(func).Task;
+                return dispatcher.InvokeAsync(func).Task;
             }
             catch (TaskCanceledException)
             {/* The dispatcher was shut down before the operation could complete. This is expected during app exit, so we can ignore it. */
                 return Task.FromCanceled<T>(new CancellationToken(true));
             }
-            catch (InvalidOperationException) when (rc.HasShutdownStarted || rc.HasShutdownFinished)
+            catch (InvalidOperationException) when (dispatcher.HasShutdownStarted || dispatcher.HasShutdownFinished)
             {/* The dispatcher was shut down before the operation could complete. This is expected during app exit, so we can ignore it. */
                 return Task.FromCanceled<T>(new CancellationToken(true));
             }
@@ -64,7 +64,7 @@ public sealed class WpfUiDispatcher : IUiDispatcher
     {
         // Unlike the generic overload, this one checks no shutdown state first, and a shutdown
         // failure ends as a completed task rather than a cancelled one.
-        if (rc.CheckAccess())
+        if (dispatcher.CheckAccess())
         {
             action();
             return Task.CompletedTask;
@@ -73,13 +73,13 @@ public sealed class WpfUiDispatcher : IUiDispatcher
         {
             try
             {
-                return rc.InvokeAsync(action).Task;
+                return dispatcher.InvokeAsync(action).Task;
             }
             catch (TaskCanceledException)
             {/* The dispatcher was shut down before the operation could complete. This is expected during app exit, so we can ignore it. */
                 return Task.CompletedTask;
             }
-            catch (InvalidOperationException) when (rc.HasShutdownStarted || rc.HasShutdownFinished)
+            catch (InvalidOperationException) when (dispatcher.HasShutdownStarted || dispatcher.HasShutdownFinished)
             {/* The dispatcher was shut down before the operation could complete. This is expected during app exit, so we can ignore it. */
                 return Task.CompletedTask;
             }
