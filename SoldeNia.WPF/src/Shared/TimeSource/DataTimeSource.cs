@@ -48,19 +48,19 @@ public class DataTimeSource : ITimeSourceService
 
     private void Parser_DataDefined(object? sender, Dictionary<string, string?> e)
     {
-        long maxUnixTicks = 253402300799; // 9999-12-31 23:59:59
+        long maxUnixSeconds = 253402300799; // 9999-12-31 23:59:59
         var dateTimeString = string.Empty;
-        var unixTicks = 0L;
+        var unixTime = 0L;
 
         if (e.ContainsKey("TimestampMillis")
             && !string.IsNullOrEmpty(e["TimestampMillis"])
-            && long.TryParse(e["TimestampMillis"], out unixTicks))
+            && long.TryParse(e["TimestampMillis"], out unixTime))
         {
             
         }
         else if (e.ContainsKey("Timestamp")
             && !string.IsNullOrEmpty(e["Timestamp"])
-            && long.TryParse(e["Timestamp"], out unixTicks))
+            && long.TryParse(e["Timestamp"], out unixTime))
         {
             
         }
@@ -84,17 +84,17 @@ public class DataTimeSource : ITimeSourceService
             return;
         }
 
-        if (unixTicks < maxUnixTicks)
+        if (unixTime < maxUnixSeconds)
         {
-            unixTicks = unixTicks * 1000;
+            unixTime = unixTime * 1000;
         }
 
         var newTimeFound = false;
         DateTime time;
 
-        if (unixTicks != 0)
+        if (unixTime != 0)
         {
-            time = DateTimeOffset.FromUnixTimeMilliseconds(unixTicks).DateTime;
+            time = DateTimeOffset.FromUnixTimeMilliseconds(unixTime).DateTime;
             newTimeFound = true;
         }
         // A data time without a zone is UTC, as the HHmmss path takes it.
