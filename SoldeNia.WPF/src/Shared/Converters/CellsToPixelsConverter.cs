@@ -27,15 +27,15 @@ public sealed class CellsToPixelsConverter : MarkupExtension, IMultiValueConvert
         // size fails the pattern match and yields 0 rather than being converted.
         if (!TryGetInt(values[0], out int cells)) return 0d;
         if (!TryGetDouble(values[1], out double grid)) return 0d;
-        if (!TryGetInt(values[2], out int cell)) return 0d;
+        if (!TryGetInt(values[2], out int div)) return 0d;
         // A zero or negative grid size or division count returns 0 instead of dividing by it or
         // producing a negative size.
-        if (grid <= 0 || cell <= 0) return 0d;
+        if (grid <= 0 || div <= 0) return 0d;
 
         // A negative cell count is clamped to 0. For example, cells 3, grid 300 and 12 divisions
         // give 25 pixels per cell and a length of 75.
         cells = Math.Max(0, cells);
-        double cellSize = grid / cell;
+        double cellSize = grid / div;
         return cells * cellSize;
     }
 
