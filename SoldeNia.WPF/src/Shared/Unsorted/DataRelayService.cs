@@ -15,13 +15,13 @@ public class DataRelayService :
     public void Add(ISenderReceiver<CommunicationData> notifier)
     {
         ArgumentNullException.ThrowIfNull(notifier);
-        notifier.DataReceived += Notifier_Notify;
+        notifier.DataReceived += Notifier_DataReceived;
     }
 
     public void Remove(ISenderReceiver<CommunicationData> notifier)
     {
         ArgumentNullException.ThrowIfNull(notifier);
-        notifier.DataReceived -= Notifier_Notify;
+        notifier.DataReceived -= Notifier_DataReceived;
     }
 
     public Task SendAsync(CommunicationData data)
@@ -31,7 +31,7 @@ public class DataRelayService :
         return Task.CompletedTask;
     }
 
-    private void Notifier_Notify(object? sender, string e)
+    private void Notifier_DataReceived(object? sender, string e)
     {
         // Individual incoming data strings can themselves contain sub-lines. Split them back
         // into actual lines so downstream consumers see one entry per line instead of one
@@ -63,7 +63,7 @@ public class DataRelayService :
         }
         catch (Exception ex)
         {
-            Console.WriteLine("DataRelayService.Notifier_Notify: delegate threw an exception.\n" + ex.ToString());
+            Console.WriteLine("DataRelayService.Notifier_DataReceived: delegate threw an exception.\n" + ex.ToString());
         }
     }
 }
