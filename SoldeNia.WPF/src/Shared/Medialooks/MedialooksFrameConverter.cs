@@ -17,7 +17,7 @@ public static class MedialooksFrameConverter
         if (mFrame == null)
             throw new ArgumentNullException(nameof(mFrame));
 
-        IMFrame frame = (IMFrame)mFrame;
+        IMFrame frame = mFrame;
 
         frame.FrameVideoGetBytes(out var size, out var buffer);
 
@@ -57,7 +57,7 @@ public static class MedialooksFrameConverter
     /// </summary>
     public static System.Drawing.Bitmap MFrame2Bitmap(ref MFrame mFrame)
     {
-        IMFrame frame = (IMFrame)mFrame;
+        IMFrame frame = mFrame;
 
         frame.FrameVideoGetBytes(out var size, out var buffer);
 
