@@ -208,8 +208,7 @@ namespace SoldeNia.WPF.Shared.Behaviors
             }
 
             // Ensure root has its own transform.
-            var existing = root.RenderTransform;
-            var tt = existing as TranslateTransform;
+            var tt = root.RenderTransform as TranslateTransform;
             if (tt == null)
             {
                 tt = new TranslateTransform();

@@ -39,8 +39,7 @@ public static class EventLogService
         string source = HasPermission ? Source : "Application";
         // CurrentDispatcher belongs to the calling thread and is created if needed, so Invoke runs
         // the write synchronously on that same thread.
-        var dispatcher = Dispatcher.CurrentDispatcher;
-        dispatcher.Invoke(() =>
+        Dispatcher.CurrentDispatcher.Invoke(() =>
         {
             using var eventLog = new EventLog("Application") { Source = source };
             bool useFallback = false;
@@ -99,8 +98,7 @@ public static class EventLogService
     // Kept apart from WriteCustomEntry for the same reason as Write.
     private static void WriteCustom(string source, string message, EventLogEntryType severity, int verbosity)
     {
-        var dispatcher = Dispatcher.CurrentDispatcher;
-        dispatcher.Invoke(() =>
+        Dispatcher.CurrentDispatcher.Invoke(() =>
         {
             try
             { EventLog.WriteEntry(source, message, severity); }

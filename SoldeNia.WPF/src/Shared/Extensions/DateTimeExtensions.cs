@@ -20,8 +20,7 @@ public static class DateTimeExtensions
     {
         // Subtracts one day fewer than the day number, e.g. day 17 at 10:30 minus 16 days gives
         // day 1 at 10:30; the time of day is kept.
-        int day = d.Day - 1;
-        return d - TimeSpan.FromDays(day);
+        return d - TimeSpan.FromDays(d.Day - 1);
     }
 
     public static bool IsMax(this DateTime dt)
@@ -33,8 +32,7 @@ public static class DateTimeExtensions
         catch
         {
             // The fallback treats any date in the maximum year as the maximum.
-            int year = DateTime.MaxValue.Year;
-            return dt.Year == year;
+            return dt.Year == DateTime.MaxValue.Year;
         }
     }
 
@@ -46,9 +44,7 @@ public static class DateTimeExtensions
         }
         catch
         {
-            int year = dto.Year;
-            int max = DateTime.MaxValue.Year;
-            return year == max;
+            return dto.Year == DateTime.MaxValue.Year;
         }
     }
 

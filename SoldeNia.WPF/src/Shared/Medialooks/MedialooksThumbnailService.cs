@@ -100,9 +100,7 @@ public class MedialooksThumbnailService : IThumbnailService
         {
             mFile.FileNameSet(videoPath, "");
             mFile.FileFrameGet(0, 0, out mFrame);
-            var thumbnail = MedialooksFrameConverter.MFrame2Bitmap(ref mFrame, out _, 160, 90);
-
-            return thumbnail;
+            return MedialooksFrameConverter.MFrame2Bitmap(ref mFrame, out _, 160, 90);
         }
         finally
         {

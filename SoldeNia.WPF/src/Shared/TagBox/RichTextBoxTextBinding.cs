@@ -109,11 +109,9 @@ public static class RichTextBoxTextBinding {
     }
 
     private static InlineUIContainer CreateTagInline(RichTextBox richTextBox, TagSuggestion suggestion) {
-        var inlineContainer = new InlineUIContainer(CreateTagPresenter(richTextBox, suggestion)) {
+        return new InlineUIContainer(CreateTagPresenter(richTextBox, suggestion)) {
             BaselineAlignment = BaselineAlignment.Center,
         };
-
-        return inlineContainer;
     }
 
     private static ContentControl CreateTagPresenter(RichTextBox richTextBox, TagSuggestion suggestion) {
@@ -347,8 +345,7 @@ public static class RichTextBoxTextBinding {
 
         if (e.Command == ApplicationCommands.Paste) {
             richTextBox.Dispatcher.BeginInvoke(() => {
-                var inlineText = GetDocumentText(richTextBox);
-                SetText(richTextBox, inlineText);
+                SetText(richTextBox, GetDocumentText(richTextBox));
                 RefreshDocument(richTextBox);
             });
             return;
@@ -366,8 +363,7 @@ public static class RichTextBoxTextBinding {
 
         try {
             SetIsUpdating(richTextBox, true);
-            var text = GetDocumentText(richTextBox);
-            SetText(richTextBox, text);
+            SetText(richTextBox, GetDocumentText(richTextBox));
         }
         finally {
             SetIsUpdating(richTextBox, false);

@@ -191,7 +191,7 @@ public static class TagInsertBehavior
             }
         };
 
-        var popup = new Popup
+        state.Popup = new Popup
         {
             PlacementTarget = richTextBox,
             Placement = PlacementMode.Relative,
@@ -200,7 +200,6 @@ public static class TagInsertBehavior
             Child = suggestionListBox
         };
 
-        state.Popup = popup;
         state.SuggestionListBox = suggestionListBox;
     }
 
@@ -394,8 +393,7 @@ public static class TagInsertBehavior
         var state = GetOrCreateState(richTextBox);
         EnsurePopup(richTextBox, state);
 
-        var suggestionListBox = state.SuggestionListBox!;
-        suggestionListBox.ItemsSource = GetSuggestions(richTextBox)?.Where(x => x.Hide == false);
+        state.SuggestionListBox!.ItemsSource = GetSuggestions(richTextBox)?.Where(x => x.Hide == false);
         state.SuggestionListBox!.SelectedIndex = 0;
 
         richTextBox.Dispatcher.BeginInvoke(() =>

@@ -142,9 +142,7 @@ public sealed class EfCoreProjectDataLogStore : IProjectDataLogStore
             }
         }
 
-        var distinctData = distinctDataBySensor.Select(d => d.Value);
-
-        return distinctData;
+        return distinctDataBySensor.Select(d => d.Value);
     }
 
     public async Task<IReadOnlyList<DataLog>> GetRangeAsync(DateTimeOffset start, DateTimeOffset end, CancellationToken cancellationToken = default)
