@@ -1,5 +1,5 @@
 /*
- * The inverse of the int comparison above: Visible only when every value equals the first. For
+ * The inverse of AreIntEqualToVisibility's int comparison: Visible only when every value equals the first. For
  * example, (5, 5, 5) gives Visible and (5, 6) gives Collapsed, while a single value or an empty
  * array gives Visible.
  */
