@@ -13,12 +13,12 @@ namespace SoldeNia.WPF.Infrastructure.Communication
         {
             CommunicatorAddress = communicatorAddress;
             Data = data;
-            // The dataType argument is exposed as MyStatusType.
-            MyStatusType = dataType;
+            // The dataType argument is exposed as MessageType.
+            MessageType = dataType;
         }
 
         public string CommunicatorAddress { get; private set; }
         public string Data { get; private set; }
-        public MessageTypes MyStatusType { get; private set; }
+        public MessageTypes MessageType { get; private set; }
     }
 }

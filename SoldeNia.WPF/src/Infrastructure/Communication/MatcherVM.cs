@@ -7,7 +7,7 @@ namespace SoldeNia.WPF.Infrastructure.Communication {
 
         private readonly IMatcher matcher = new NmeaMatcher([]);
         private string latestMatch = string.Empty;
-        private int savedOffset;
+        private int fileCaretPosition;
         private string cellsToMatch = string.Empty;
 
         private string headerToMatch = string.Empty;
@@ -28,8 +28,8 @@ namespace SoldeNia.WPF.Infrastructure.Communication {
             set => this.Set(nameof(CellsToMatch), ref cellsToMatch, value);
         }
 
-        public int FileCaretPosition { get => savedOffset;
-            set => this.Set(nameof(FileCaretPosition), ref savedOffset, value); }
+        public int FileCaretPosition { get => fileCaretPosition;
+            set => this.Set(nameof(FileCaretPosition), ref fileCaretPosition, value); }
 
         [Savable]
         public string Format { get => format;

@@ -23,10 +23,10 @@ public class SoldeNiaObservableTCPClient : ObservableObject, ICommunicator, ICom
     }
 
     private readonly SubCTCPClient client;
-    private string app = string.Empty;
+    private string append = string.Empty;
     private RelayCommand? connectCmd;
     private RelayCommand? disconnectCmd;
-    private string pre = string.Empty;
+    private string prepend = string.Empty;
 
     #region Events
     public event EventHandler<string>? DataReceived;
@@ -51,12 +51,12 @@ public class SoldeNiaObservableTCPClient : ObservableObject, ICommunicator, ICom
 
     public string? Append
     {
-        get => app;
+        get => append;
         set
         {
-            if (app != value)
+            if (append != value)
             {
-                app = value;
+                append = value;
                 client.Append = value;
             }
         }
@@ -127,12 +127,12 @@ public class SoldeNiaObservableTCPClient : ObservableObject, ICommunicator, ICom
 
     public string? Prepend
     {
-        get => pre;
+        get => prepend;
         set
         {
-            if (pre != value)
+            if (prepend != value)
             {
-                pre = value;
+                prepend = value;
                 client.Prepend = value;
             }
         }

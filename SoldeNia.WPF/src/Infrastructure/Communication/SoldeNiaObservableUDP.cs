@@ -23,10 +23,10 @@ public class SoldeNiaObservableUDP : ObservableObject, ICommunicator, ICommunica
     }
     
     private readonly SubCUDP client;
-    private string app = string.Empty;
+    private string append = string.Empty;
     private RelayCommand? connectCmd;
     private RelayCommand? disconnectCmd;
-    private string pre = string.Empty;
+    private string prepend = string.Empty;
 
     #region Event
     public event EventHandler<string>? DataReceived;
@@ -52,12 +52,12 @@ public class SoldeNiaObservableUDP : ObservableObject, ICommunicator, ICommunica
 
     public string? Append
     {
-        get => app;
+        get => append;
         set
         {
-            if (app != value)
+            if (append != value)
             {
-                app = value;
+                append = value;
                 client.Append = value;
             }
         }
@@ -126,12 +126,12 @@ public class SoldeNiaObservableUDP : ObservableObject, ICommunicator, ICommunica
 
     public string? Prepend
     {
-        get => pre;
+        get => prepend;
         set
         {
-            if (pre != value)
+            if (prepend != value)
             {
-                pre = value;
+                prepend = value;
                 client.Prepend = value;
             }
         }

@@ -91,7 +91,7 @@ namespace SoldeNia.WPF.Infrastructure.Communication
                 // that port, the exception is caught, the call returns false and IsConnected stays
                 // unchanged.
                 udpListener = new SubCUDPListener(Port);
-                udpListener.DataReceived += UpdListener_DataReceived!;
+                udpListener.DataReceived += UdpListener_DataReceived!;
                 udpListener.StartAsync();
                 IsConnected = true;
             }
@@ -119,7 +119,7 @@ namespace SoldeNia.WPF.Infrastructure.Communication
             }
 
             udpListener.Stop();
-            udpListener.DataReceived -= UpdListener_DataReceived!;
+            udpListener.DataReceived -= UdpListener_DataReceived!;
             IsConnected = false;
         }
 
@@ -130,7 +130,7 @@ namespace SoldeNia.WPF.Infrastructure.Communication
                 return;
             }
 
-            udpListener.DataReceived -= UpdListener_DataReceived!;
+            udpListener.DataReceived -= UdpListener_DataReceived!;
             udpListener.Dispose();
         }
 
@@ -154,7 +154,7 @@ namespace SoldeNia.WPF.Infrastructure.Communication
         /// must marshal to the UI thread before touching controls. The sender passed on is this
         /// source, so the relay names the source the data came from.
         /// </summary>
-        private void UpdListener_DataReceived(object? sender, (System.Net.IPEndPoint, string) e)
+        private void UdpListener_DataReceived(object? sender, (System.Net.IPEndPoint, string) e)
         {
             DataReceived?.Invoke(this, e.Item2);
             Notify?.Invoke(this, new NotifyEventArgs(e.Item2, MessageTypes.Receive));
