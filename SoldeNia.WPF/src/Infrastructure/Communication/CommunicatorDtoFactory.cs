@@ -58,7 +58,7 @@ namespace SoldeNia.WPF.Infrastructure.Communication
             // Address built by parsing IP; text that does not parse, such as an empty string,
             // gives IPAddress.None with the same port. The UDP and TCP kinds take both IP and
             // NetworkPort, while the two broadcast kinds take only NetworkPort.
-            ISenderReceiver<CommunicationData> communicator = dto.Type switch
+            return dto.Type switch
             {
                 "NamedUDPCommunicator" => new NamedUDPCommunicator
                 {
@@ -108,8 +108,6 @@ namespace SoldeNia.WPF.Infrastructure.Communication
                 },
                 _ => throw new NotSupportedException($"Unsupported communicator DTO type: {dto.Type}")
             };
-
-            return communicator;
         }
 
         /// <summary>

@@ -126,9 +126,9 @@ namespace SoldeNia.WPF.Infrastructure.Communication
 
             // The clone must be a DataIOCollectionVM; any other type throws InvalidCastException
             // here.
-            var dto = (DataIOCollectionVM)clone;
+            var saved = (DataIOCollectionVM)clone;
 
-            foreach (var item in dto.CommunicatorDtos)
+            foreach (var item in saved.CommunicatorDtos)
             {
 
                 var communicator = CommunicatorDtoFactory.FromDto(item);
@@ -149,9 +149,9 @@ namespace SoldeNia.WPF.Infrastructure.Communication
                     // The connection is started without awaiting, so this method returns before
                     // any source is connected; the catch sees only exceptions thrown before
                     // ConnectAsync returns its task.
-                    if (communicator is ICommunicator serial)
+                    if (communicator is ICommunicator toConnect)
                     {
-                        _ = serial.ConnectAsync();
+                        _ = toConnect.ConnectAsync();
                     }
                 }
                 catch { }
@@ -244,13 +244,10 @@ namespace SoldeNia.WPF.Infrastructure.Communication
         {
             // 5 s gives 5000 ms; AutoReset false makes the timer fire once per start, so the flag
             // clears only after a full interval with no restart.
-            double interval = TimeSpan.FromSeconds(5d).TotalMilliseconds;
-            bool autoReset = false;
-
             dataReceivedTimer = null;
-            dataReceivedTimer = new Timers.Timer(interval)
+            dataReceivedTimer = new Timers.Timer(TimeSpan.FromSeconds(5d).TotalMilliseconds)
             {
-                AutoReset = autoReset
+                AutoReset = false
             };
 
             // System.Timers raises Elapsed on a thread-pool thread, so IsReceivingData can change

@@ -123,7 +123,7 @@ public class NmeaMatcher : IMatcher, INotifyPropertyChanged {
         }
         LatestMatchTime = DateTime.Now;
 
-        LatestMatch = unescaped.ToString();
+        LatestMatch = unescaped;
         return LatestMatch;
     }
     public async Task ParseAsync(string data) {

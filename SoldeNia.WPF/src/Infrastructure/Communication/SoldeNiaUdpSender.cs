@@ -15,16 +15,15 @@ namespace SoldeNia.WPF.Infrastructure.Communication
 
         public static string SendSync(string data, EthernetAddress address, int timeout = DefaultTimeout)
         {
-            var clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp)
+            using var clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp)
             {
                 ReceiveTimeout = timeout,
             };
-            using var s = clientSocket;
             EndPoint endPoint = new IPEndPoint(address.Address, address.Port);
             try
             {
                 byte[] bytes = Encoding.ASCII.GetBytes(data);
-                s.SendTo(bytes, endPoint);
+                clientSocket.SendTo(bytes, endPoint);
             }
             catch (SocketException ex)
             {
@@ -38,8 +37,8 @@ namespace SoldeNia.WPF.Infrastructure.Communication
                 // makes ReceiveFrom throw a SocketException after half a second, and it is
                 // rethrown with the same error code. endPoint is overwritten with the replier's
                 // address, and at most 1024 bytes are read.
-                int received = s.ReceiveFrom(buffer, ref endPoint);
-                s.Close();
+                int received = clientSocket.ReceiveFrom(buffer, ref endPoint);
+                clientSocket.Close();
                 return received == 0 ? string.Empty : Encoding.ASCII.GetString(buffer, 0, received);
             }
             catch (SocketException ex)

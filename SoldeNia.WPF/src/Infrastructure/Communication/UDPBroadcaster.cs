@@ -66,11 +66,11 @@ namespace SoldeNia.WPF.Infrastructure.Communication
 
         public Task SendAsync(CommunicationData data)
         {
-            byte[] d = Encoding.UTF8.GetBytes(data.ToString());
+            byte[] bytes = Encoding.UTF8.GetBytes(data.ToString());
             // Each call builds the endpoint from the fixed address and the constructor's port. The
             // returned task completes when the datagram is handed to the socket, not when anyone
             // receives it.
-            return udpClient.SendAsync(d, d.Length, new IPEndPoint(address, port));
+            return udpClient.SendAsync(bytes, bytes.Length, new IPEndPoint(address, port));
         }
 
         public Task<string> SendSyncAsync(CommunicationData data)
