@@ -13,9 +13,9 @@ public class ConcurrentRepository<T>
     {
         if (!typeof(T).IsProperty("Id"))
             throw new TypeInitializationException(typeof(T).Name, new Exception("Type doesn't contain an id."));
-        var p = typeof(T).GetProperty("Id");
-        if (p == null) throw new Exception($"Type {typeof(T)} does not contain an Id property.");
-        if (p.PropertyType != typeof(int))
+        var idProperty = typeof(T).GetProperty("Id");
+        if (idProperty == null) throw new Exception($"Type {typeof(T)} does not contain an Id property.");
+        if (idProperty.PropertyType != typeof(int))
             throw new Exception($"Id is wrong type on {typeof(T)}. Must be int.");
     }
 
@@ -79,16 +79,16 @@ public class ConcurrentRepository<T>
 
     private static int GetId(T entry)
     {
-        var p = entry.GetProperty("Id");
-        if (p != null) return (int)p.GetValue(entry);
+        var idProperty = entry.GetProperty("Id");
+        if (idProperty != null) return (int)idProperty.GetValue(entry);
 
         throw new Exception($"Type {typeof(T)} does not contain an Id property.");
     }
 
     private static void SetId(int id, T entry)
     {
-        var p = entry.GetProperty("Id");
-        if (p == null) throw new Exception($"Type {typeof(T)} does not contain an Id property.");
-        p.SetValue(entry, id);
+        var idProperty = entry.GetProperty("Id");
+        if (idProperty == null) throw new Exception($"Type {typeof(T)} does not contain an Id property.");
+        idProperty.SetValue(entry, id);
     }
 }

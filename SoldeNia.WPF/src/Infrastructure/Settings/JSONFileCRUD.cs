@@ -200,8 +200,7 @@ public class JSONFileCRUD(FileInfo file, Func<string, JSONFileCRUD.TypeResolveRe
 		// Each entry is replaced under its runtime type, and the file is written once at the end.
 		foreach(var entry in entries.ToList())
 		{
-			var type = entry.GetType();
-			UpdateInternal(entry, type);
+			UpdateInternal(entry, entry.GetType());
 		}
 		Save();
 	}
@@ -260,8 +259,8 @@ public class JSONFileCRUD(FileInfo file, Func<string, JSONFileCRUD.TypeResolveRe
 	{
 		// An entry with the same key is removed first, so Create replaces an existing entry rather
 		// than adding a duplicate.
-		var pk = Read(entry, t);
-		if (pk != null) DeleteInternal(entry, t);
+		var existing = Read(entry, t);
+		if (existing != null) DeleteInternal(entry, t);
 
 		if (t.HasAttribute<ObfuscationAttribute>() == false) throw new Exception(t.Name + " must have [Obfuscation(Exclude = true)]");
 

@@ -42,35 +42,35 @@ public class SettingsService
 
         foreach (var setting in settings.ToList())
         {
-            var t = setting.GetType();
-            if (t is null)
+            var type = setting.GetType();
+            if (type is null)
             {
                 continue;
             }
 
-            if (t.GetConstructors().Length >= 2 && !t.GetConstructors().Any(c => c.GetCustomAttributes().Any(a => a.GetType().Name.Contains("JsonConstructor"))))
+            if (type.GetConstructors().Length >= 2 && !type.GetConstructors().Any(c => c.GetCustomAttributes().Any(a => a.GetType().Name.Contains("JsonConstructor"))))
             {
                 // HandyControl does not parse JsonIgnore for constructors, so without this craziness it will fail using default values.
                 continue;
             }
-            var obj = crud.Read(setting, t) as ISetting;
-            if (obj is null)
+            var clone = crud.Read(setting, type) as ISetting;
+            if (clone is null)
             {
                 continue;
             }
 
             try
             {
-                if (setting is not ISetting nv)
+                if (setting is not ISetting target)
                 {
                     continue;
                 }
 
-                await nv.ApplySettingsAsync(obj);
+                await target.ApplySettingsAsync(clone);
             }
             catch (Exception ex)
             {
-                ApplySettingsError?.Invoke(this, $"Error applying settings to {t.Name}: {ex.Message}.");
+                ApplySettingsError?.Invoke(this, $"Error applying settings to {type.Name}: {ex.Message}.");
             }
         }
     }
