@@ -156,8 +156,7 @@ public class SoldeNiaVersion: IEquatable<SoldeNiaVersion>, IComparable<SoldeNiaV
         if (input.StartsWith("v", StringComparison.InvariantCultureIgnoreCase))
             input = input.Substring(1);
 
-        var r = new Regex(Pattern);
-        var semVerMatch = r.Match(input ?? string.Empty);
+        var semVerMatch = new Regex(Pattern).Match(input ?? string.Empty);
 
         if (!semVerMatch.Success)
         {

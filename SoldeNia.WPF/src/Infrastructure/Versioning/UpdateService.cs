@@ -69,18 +69,18 @@ public class UpdateService : ObservableObject
 
     public static FileInfo GetLatestVersion(IEnumerable<FileInfo> files)
     {
-        var cr = files.FirstOrDefault();
-        if (cr is null)
+        var latest = files.FirstOrDefault();
+        if (latest is null)
             return new FileInfo(string.Empty);
-        foreach (var l in files)
-            if (IsLaterThan(l.Name, cr.Name))
-                cr = l;
+        foreach (var file in files)
+            if (IsLaterThan(file.Name, latest.Name))
+                latest = file;
 
-        MatchVersionNumber(cr.Name, VersionNumberPattern, out var success);
+        MatchVersionNumber(latest.Name, VersionNumberPattern, out var success);
 
         if (success == false)
-            cr = files.OrderByDescending(b => b.CreationTime).FirstOrDefault();
-        return cr ?? new FileInfo(string.Empty);
+            latest = files.OrderByDescending(b => b.CreationTime).FirstOrDefault();
+        return latest ?? new FileInfo(string.Empty);
     }
 
     public async Task<SoldeNiaVersion?> GetLatestVersionAsync(DateTime enddate)
