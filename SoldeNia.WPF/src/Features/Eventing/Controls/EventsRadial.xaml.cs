@@ -43,17 +43,17 @@ public partial class EventsRadial : UserControl , INotifyPropertyChanged
     public static readonly DependencyProperty HoverStrokeProperty = DependencyProperty.Register("HoverStroke", typeof(Brush), typeof(EventsRadial), new PropertyMetadata(Brushes.White));
     public static readonly DependencyProperty IsShownProperty = DependencyProperty.Register("IsShown", typeof(bool), typeof(EventsRadial), new PropertyMetadata(false, async (d, e) =>
     {
-        if (d is not EventsRadial w) { return; }
+        if (d is not EventsRadial radial) { return; }
 
         if ((bool)e.NewValue)
         {
-            w.ShowRadial();
+            radial.ShowRadial();
             return;
         }
-        w.HideRadial();
-        w.HideList();
+        radial.HideRadial();
+        radial.HideList();
         await Task.Delay(1000);
-        w.SelectedBlade = string.Empty;
+        radial.SelectedBlade = string.Empty;
     }));
     public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register("ItemsSource", typeof(ObservableCollection<ApertureTreeViewItem>), typeof(EventsRadial), new PropertyMetadata(new ObservableCollection<ApertureTreeViewItem>(), OnItemsChanged));
     public static readonly DependencyProperty SelectedColorProperty = DependencyProperty.Register("SelectedColor", typeof(Brush), typeof(EventsRadial), new PropertyMetadata(Brushes.DarkBlue));
@@ -79,9 +79,9 @@ public partial class EventsRadial : UserControl , INotifyPropertyChanged
                 }
                 sb.Begin();
             });
-            const double l = 2000;
-            const double u = 8000;
-            var newInterval = l + (Random.Shared.NextDouble() * (u - l));
+            const double minInterval = 2000;
+            const double maxInterval = 8000;
+            var newInterval = minInterval + (Random.Shared.NextDouble() * (maxInterval - minInterval));
             tweakTimer.Stop();
             tweakTimer.Interval = newInterval;
             tweakTimer.Start();
@@ -199,17 +199,15 @@ public partial class EventsRadial : UserControl , INotifyPropertyChanged
     }
     internal void RaiseBladeClicked(string bladeName)
     {
-        var args = new RoutedEventArgs( BladeClickedEvent, bladeName );
-        RaiseEvent(args);
+        RaiseEvent(new RoutedEventArgs( BladeClickedEvent, bladeName ));
     }
     internal void RaiseEventClicked(string eventName)
     {
         eventName ??= string.Empty;
         eventClicked = true;
-        var args = new RoutedEventArgs(EventClickedEvent, new Tuple<string, string>(eventName, SelectedBlade));
-        RaiseEvent(args);
+        RaiseEvent(new RoutedEventArgs(EventClickedEvent, new Tuple<string, string>(eventName, SelectedBlade)));
     }
-    private void Bd_PreviewMouseDown(object sender, MouseButtonEventArgs e)
+    private void EventItem_PreviewMouseDown(object sender, MouseButtonEventArgs e)
     {
         if(e.LeftButton != MouseButtonState.Pressed){return;}
   
@@ -232,7 +230,7 @@ public partial class EventsRadial : UserControl , INotifyPropertyChanged
         }
         radial.RefreshBlades();
     }
-    private void Lb_PreviewMouseDown(object sender, MouseButtonEventArgs e) => e.Handled = true;
+    private void EventsListBox_MouseDown(object sender, MouseButtonEventArgs e) => e.Handled = true;
     private void OnBladeClicked(object sender, RoutedEventArgs e)
     {
         if (!IsShown) { return; }
@@ -247,8 +245,7 @@ public partial class EventsRadial : UserControl , INotifyPropertyChanged
         IEnumerable<string>? children = item?.Children.Select(c => c.Value);
         if (children != null)
         {
-            ObservableCollection<string>? source = ListSource;
-            source?.AddRange(children);
+            ListSource?.AddRange(children);
         }
 
         ShowList();
