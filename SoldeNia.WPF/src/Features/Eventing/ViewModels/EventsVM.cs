@@ -229,9 +229,9 @@ public class EventsVM : ObservableObject, IDisposable, IAsyncDisposable, ISettin
 
     [Obfuscation(Exclude = true)]
     [JsonIgnore]
-    public RelayCommand<RoutedEventArgs> BladeClickedCmd => this.bladeClickedCmd ??= new RelayCommand<RoutedEventArgs>(async b =>
+    public RelayCommand<RoutedEventArgs> BladeClickedCmd => this.bladeClickedCmd ??= new RelayCommand<RoutedEventArgs>(async args =>
                                                                                                                         {
-                                                                                                                            if (b?.OriginalSource is not string bladeName || string.IsNullOrEmpty(bladeName))
+                                                                                                                            if (args?.OriginalSource is not string bladeName || string.IsNullOrEmpty(bladeName))
                                                                                                                             {
                                                                                                                                 return;
                                                                                                                             }
@@ -350,11 +350,11 @@ public class EventsVM : ObservableObject, IDisposable, IAsyncDisposable, ISettin
 
                                                                                                                             if (evt?.Item1.StartsWith("+", StringComparison.InvariantCultureIgnoreCase) ?? false)
                                                                                                                             {
-                                                                                                                                var sd = this.inputDialog.ShowDialog("SoldeNia Imaging", "Enter Event Description");
+                                                                                                                                var enteredDescription = this.inputDialog.ShowDialog("SoldeNia Imaging", "Enter Event Description");
 
-                                                                                                                                if (sd != null)
+                                                                                                                                if (enteredDescription != null)
                                                                                                                                 {
-                                                                                                                                    description = sd;
+                                                                                                                                    description = enteredDescription;
                                                                                                                                 }
                                                                                                                             }
 
@@ -387,10 +387,10 @@ public class EventsVM : ObservableObject, IDisposable, IAsyncDisposable, ISettin
                                                                                                                                              .SelectMany(a => a.fd.DefaultIfEmpty(),
                                                                                                                                                          (a, datum) => $"{a.dataField},{datum.Value}");
 
-                                                                                                                            var d = string.Join(",", data);
+                                                                                                                            var dataText = string.Join(",", data);
 
                                                                                                                             this.lastEvent.EventName = description;
-                                                                                                                            this.lastEvent.Data = d;
+                                                                                                                            this.lastEvent.Data = dataText;
                                                                                                                             await this.EventsService.UpdateLoggedEventAsync(this.lastEvent);
 
                                                                                                                             this.ApplyFilters();
@@ -491,9 +491,7 @@ public class EventsVM : ObservableObject, IDisposable, IAsyncDisposable, ISettin
 
                                                                                                                                   this.eventData.Clear();
 
-                                                                                                                                  Dictionary<string, string> fd = this.EventsService.GetDataForEventRecord();
-
-                                                                                                                                  this.eventData.Add(fd);
+                                                                                                                                                                                                                                                                    this.eventData.Add(this.EventsService.GetDataForEventRecord());
 
                                                                                                                                   this.ShowEventsRadial = true;
                                                                                                                               });
@@ -741,9 +739,9 @@ public class EventsVM : ObservableObject, IDisposable, IAsyncDisposable, ISettin
         }
     }
 
-    private int GetSeverity(EventRecord e)
+    private int GetSeverity(EventRecord eventRecord)
     {
-        return this.EventsService.GetAllEvents().FirstOrDefault(a => a.Name == e.EventName)?.Severity ?? 0;
+        return this.EventsService.GetAllEvents().FirstOrDefault(a => a.Name == eventRecord.EventName)?.Severity ?? 0;
     }
 
     private void PlaybackClock_CurrentRecordedTimeChanged(object? sender, DateTimeOffset? timestamp)
