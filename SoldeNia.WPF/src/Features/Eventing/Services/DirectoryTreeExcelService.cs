@@ -231,8 +231,7 @@ public sealed class DirectoryTreeExcelService
                 : Path.Combine(rootBasePath, name);
         }
 
-        var parentPath = parent.Directory.FullName;
-        return Path.Combine(parentPath, name);
+        return Path.Combine(parent.Directory.FullName, name);
     }
 
     private static DirectoryNode FindOrCreateNode(

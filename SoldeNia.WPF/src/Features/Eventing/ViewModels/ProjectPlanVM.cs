@@ -34,19 +34,19 @@ public sealed class ProjectPlanVM : ObservableObject, IOverlayNotifier
 
     private readonly DirectoryTreeExcelService directoryTreeExcelService = new();
     private readonly DirectoryTreeImportValidator directoryTreeImportValidator = new();
-    private readonly IInspectionDirectoryService recordingService;
+    private readonly IInspectionDirectoryService inspectionDirectoryService;
     public Dictionary<string, string> LastNotification { get; } = new Dictionary<string, string> { { "${ProjectPlanItem}", string.Empty } };
 
     public ProjectPlanVM(
-        IInspectionDirectoryService recordingService,
+        IInspectionDirectoryService inspectionDirectoryService,
         IDialogService dialogService
     )
     {
-        this.recordingService = recordingService;
+        this.inspectionDirectoryService = inspectionDirectoryService;
         this.dialogService = dialogService;
 
-        recordingService.RecordingStateChanged += (_, _) => RefreshCurrent();
-        recordingService.DirectorySet += (_, _) => RefreshCurrent();
+        inspectionDirectoryService.RecordingStateChanged += (_, _) => RefreshCurrent();
+        inspectionDirectoryService.DirectorySet += (_, _) => RefreshCurrent();
     }
 
     // --------------------
@@ -103,7 +103,7 @@ public sealed class ProjectPlanVM : ObservableObject, IOverlayNotifier
         {
             if (SetProperty(ref selectedNode, value))
             {
-                recordingService.SetInspectionDirectoryAsync(selectedNode?.Directory.FullName);
+                inspectionDirectoryService.SetInspectionDirectoryAsync(selectedNode?.Directory.FullName);
                 UpdateLastNotification();
                 RefreshCurrent();
             }
@@ -170,10 +170,10 @@ public sealed class ProjectPlanVM : ObservableObject, IOverlayNotifier
             return false;
         }
 
-        foreach (var d in segments)
+        foreach (var segment in segments)
         {
             node.LoadChildren();
-            var child = node.Children.FirstOrDefault(child => child.Name == d);
+            var child = node.Children.FirstOrDefault(child => child.Name == segment);
 
             if (child is null)
             {
@@ -191,9 +191,9 @@ public sealed class ProjectPlanVM : ObservableObject, IOverlayNotifier
             return false;
         }
 
-        foreach (var d in segments)
+        foreach (var segment in segments)
         {
-            var child = node.Children.FirstOrDefault(child => child.Name == d);
+            var child = node.Children.FirstOrDefault(child => child.Name == segment);
             if (child is null)
             {
                 return false;
@@ -300,17 +300,17 @@ public sealed class ProjectPlanVM : ObservableObject, IOverlayNotifier
         SelectedNode = newChild;
     }
 
-    private void DeleteDirectory(DirectoryNode? d)
+    private void DeleteDirectory(DirectoryNode? node)
     {
-        if (d == null)
+        if (node == null)
         {
             return;
         }
 
-        d.Children.Clear();
+        node.Children.Clear();
 
         // The folder itself is deleted, then the tree refreshes.
-        var path = d.Directory.FullName;
+        var path = node.Directory.FullName;
         if (Directory.Exists(path))
         {
             Directory.Delete(path, true);
@@ -394,9 +394,7 @@ public sealed class ProjectPlanVM : ObservableObject, IOverlayNotifier
             Multiselect = false,
         };
 
-        var result = dlg.ShowDialog();
-
-        if (result != true || string.IsNullOrWhiteSpace(dlg.FileName))
+        if (dlg.ShowDialog() != true || string.IsNullOrWhiteSpace(dlg.FileName))
         {
             return;
         }

@@ -53,7 +53,7 @@ namespace SoldeNia.WPF.Features.Eventing.Views
             // Find the expander toggle if present
             var toggle = FindParent<System.Windows.Controls.Primitives.ToggleButton>(source);
 
-            var dir = (clickedItem as FrameworkElement)?.DataContext as DirectoryNode;
+            var dir = clickedItem?.DataContext as DirectoryNode;
 
             if (dir == null)
                 return;
