@@ -10,7 +10,7 @@ namespace SoldeNia.WPF.Features.Eventing.Models
     {
         private RemoteDirectoryInfo dir;
         private bool expanded;
-        private bool sel;
+        private bool selected;
 
         public ObservableCollection<RemoteDirectoryTreeViewItem> SubDirectories { get; } = new();
 
@@ -35,8 +35,8 @@ namespace SoldeNia.WPF.Features.Eventing.Models
 
         public bool IsSelected
         {
-            get => sel;
-            set => Set(ref sel, value);
+            get => selected;
+            set => Set(ref selected, value);
         }
 
         public void SetSubdirectories(IEnumerable<RemoteDirectoryTreeViewItem> dirs)

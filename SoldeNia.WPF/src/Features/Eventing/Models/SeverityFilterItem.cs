@@ -6,21 +6,21 @@ namespace SoldeNia.WPF.Features.Eventing.Models
     {
         private bool isChecked;
         private string name;
-        private int v;
+        private int value;
 
-        public SeverityFilterItem(int val, string name) : this(val, name, false)
+        public SeverityFilterItem(int value, string name) : this(value, name, false)
         {
         }
 
-        public SeverityFilterItem(int val, string name, bool chk)
+        public SeverityFilterItem(int value, string name, bool isChecked)
         {
-            v = val;
+            this.value = value;
             this.name = name;
-            isChecked = chk;
+            this.isChecked = isChecked;
         }
 
         public bool IsChecked { get => isChecked; set => SetProperty(ref isChecked, value); }
         public string Name { get => name; set => SetProperty(ref name, value); }
-        public int Value { get => v; set => SetProperty(ref v, value); }
+        public int Value { get => this.value; set => SetProperty(ref this.value, value); }
     }
 }

@@ -38,6 +38,6 @@ public class RecordedDataSender : ISenderReceiver<CommunicationData>
         string? dataLog = await projectContext.DataLogs.GetDataAtTimeAsync(e.Value, TimeSpan.FromSeconds(1));
 
         if (dataLog is not null)
-            DataReceived?.Invoke(this, dataLog!.ToString()!);
+            DataReceived?.Invoke(this, dataLog);
     }
 }
