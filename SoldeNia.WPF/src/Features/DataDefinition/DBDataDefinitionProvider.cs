@@ -36,8 +36,7 @@ public class DBDataDefinitionProvider : IDataDefinitionProvider
     /// </summary>
     private async void LoadDataDefinitions()
     {
-        var definitions = await projectContext.DataDefinitions.GetAsync(CancellationToken.None);
-        dataDefinitions = definitions;
+        dataDefinitions = await projectContext.DataDefinitions.GetAsync(CancellationToken.None);
     }
 
     private void ProjectContext_ProjectChanged(object? sender, IProject e)

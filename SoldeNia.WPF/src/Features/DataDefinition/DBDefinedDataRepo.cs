@@ -30,9 +30,7 @@ public class DBDefinedDataRepo : IDefinedDataRepo
     {
         get
         {
-            var values = dataRepo?.GetData();
-
-            return values ?? Enumerable.Empty<KeyValuePair<string, string>>();
+            return dataRepo?.GetData() ?? Enumerable.Empty<KeyValuePair<string, string>>();
         }
     }
 
@@ -45,9 +43,9 @@ public class DBDefinedDataRepo : IDefinedDataRepo
     /// An empty result returns early, so a reading that matches no definition leaves the previous
     /// values in place.
     /// </summary>
-    private void DefineDataAndAdd(string e)
+    private void DefineDataAndAdd(string dataString)
     {
-        var data = dataDefiningService.DefineData(e);
+        var data = dataDefiningService.DefineData(dataString);
 
         if (data.Count == 0)
         { 

@@ -78,10 +78,10 @@ public class DefinedDataRepo : IDefinedDataRepo, IDataDefinitionParsingService
         // The sender is required because readings are stored under it.
         ArgumentNullException.ThrowIfNull(sender);
 
-        var d = dataDefiningService.DefineData(e);
+        var data = dataDefiningService.DefineData(e);
 
-        if (d.Count == 0) { return; }
-        var definedDataDict = new DefinedDataDictionary(d);
+        if (data.Count == 0) { return; }
+        var definedDataDict = new DefinedDataDictionary(data);
 
         var senderKey = sender;
 
