@@ -14,21 +14,21 @@ namespace SoldeNia.WPF.Features.DataLogging
         public DateTimeOffset Timestamp { get; }
         public static bool TryParse(string line, out DataLog record)
         {
-            Match m = Regex.Match(line, "([^,]*),(?:(.*))?$");
-            if (m.Success)
+            Match match = Regex.Match(line, "([^,]*),(?:(.*))?$");
+            if (match.Success)
             {
-                if (DateTime.TryParse(m.Groups[1].Value, out DateTime timestamp))
+                if (DateTime.TryParse(match.Groups[1].Value, out DateTime timestamp))
                 {
-                    record = new DataLog(timestamp, m.Groups[2].Value);
+                    record = new DataLog(timestamp, match.Groups[2].Value);
                 }
                 else
                 {
-                    Match m2 = Regex.Match(m.Groups[1].Value, @"(\d\d\d\d-\d\d-\d\d) (\d\d)(\d\d)(\d\d)\.(\d\d\d)");
-                    if (m2.Success)
+                    Match compactMatch = Regex.Match(match.Groups[1].Value, @"(\d\d\d\d-\d\d-\d\d) (\d\d)(\d\d)(\d\d)\.(\d\d\d)");
+                    if (compactMatch.Success)
                     {
-                        if (DateTime.TryParse($"{m2.Groups[1].Value} {m2.Groups[2].Value}:{m2.Groups[3].Value}:{m2.Groups[4].Value}.{m2.Groups[5].Value}",out DateTime timestamp2))
+                        if (DateTime.TryParse($"{compactMatch.Groups[1].Value} {compactMatch.Groups[2].Value}:{compactMatch.Groups[3].Value}:{compactMatch.Groups[4].Value}.{compactMatch.Groups[5].Value}",out DateTime compactTimestamp))
                         {
-                            record = new DataLog(timestamp2, m.Groups[2].Value);
+                            record = new DataLog(compactTimestamp, match.Groups[2].Value);
                         }
                         else
                         {
@@ -47,7 +47,7 @@ namespace SoldeNia.WPF.Features.DataLogging
             {
                 record = null;
             }
-            return m.Success;
+            return match.Success;
         }
         public override string ToString()
         {
