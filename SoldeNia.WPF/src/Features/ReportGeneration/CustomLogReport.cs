@@ -304,8 +304,8 @@ namespace SoldeNia.WPF.Features.ReportGeneration
                     var label = ColumnLabels.ToArray()[c];
                     if (label == "Time")
                     {
-                        var label2 = tz.BaseUtcOffset < TimeSpan.Zero ? "-" : "+";
-                        var tzName = tz.Id == "UTC" ? tz.Id : $"{label2}{tz.BaseUtcOffset:hh\\:mm}";
+                        var sign = tz.BaseUtcOffset < TimeSpan.Zero ? "-" : "+";
+                        var tzName = tz.Id == "UTC" ? tz.Id : $"{sign}{tz.BaseUtcOffset:hh\\:mm}";
                         label = label + " (" + tzName + ")";
                     }
                     TableSetValue(sheet, headerRow, c + 1, label);
@@ -555,18 +555,18 @@ namespace SoldeNia.WPF.Features.ReportGeneration
             if (titlesArray.Length > 0)
             {
                 SheetSetValue(sheet, 1, 2, 25, titlesArray[0]);
-                var c = sheet.Cells[1, 2];
-                c.Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
-                c.Style.Font.Size = 24;
-                c.Style.Font.Bold = true;
+                var cell = sheet.Cells[1, 2];
+                cell.Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
+                cell.Style.Font.Size = 24;
+                cell.Style.Font.Bold = true;
             }
             if (titlesArray.Length > 1)
             {
                 SheetSetValue(sheet, 2, 2, 25, titlesArray[1]);
-                var c = sheet.Cells[2, 2];
-                c.Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
-                c.Style.Font.Size = 18;
-                c.Style.Font.Bold = true;
+                var cell = sheet.Cells[2, 2];
+                cell.Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
+                cell.Style.Font.Size = 18;
+                cell.Style.Font.Bold = true;
             }
         }
 

@@ -277,9 +277,7 @@ public class EventsReportGenerator
             EventLogService.WriteEntry($"Project details may contain duplicate label: {ex}", EventLogEntryType.Information, 1);
         }
 
-        IEnumerable<OperationRecord> ops = [];
-
-        ops = await GetOperations(projectContext);
+        IEnumerable<OperationRecord> ops = await GetOperations(projectContext);
 
         if (preview)
             ops = ops.Take(50);

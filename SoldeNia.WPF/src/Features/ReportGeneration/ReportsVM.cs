@@ -359,13 +359,11 @@ public partial class ReportsVM : ObservableObject
         do
         {
             isPreviewPending = false;
-            var previewHtml = await reportGenerator.GeneratePreview(reportObject,
+            PreviewHTML = await reportGenerator.GeneratePreview(reportObject,
                 SelectedTemplate?.Name ?? string.Empty, Title, SubTitle,
                 projectContext.Project.ProjectDetails, projectContext,
                 SelectedTimeZone!, CustomReportColumns.ToDictionary(), CustomReportRows.ToDictionary(),
                 CustomReportDefined.Where(c => c.Value).Select(c => c.Key), 70);
-
-            PreviewHTML = previewHtml;
         }
         while (isPreviewPending);
 
