@@ -517,7 +517,7 @@ public partial class StageControl : UserControl
         return SnapMode.None;
     }
 
-    void GridRectangle_Loaded(object sender, RoutedEventArgs e)
+    void Tile_Loaded(object sender, RoutedEventArgs e)
     {
         if (sender is not VideoWindow item) return;
 
@@ -541,7 +541,7 @@ public partial class StageControl : UserControl
         }
     }
 
-    void GridRectangle_Unloaded(object sender, RoutedEventArgs e)
+    void Tile_Unloaded(object sender, RoutedEventArgs e)
     {
         if (sender is not VideoWindow item) return;
 
@@ -744,9 +744,9 @@ public partial class StageControl : UserControl
             var deltaX = Math.Abs(mousePos.X - dragStartMousePos.X);
             var deltaY = Math.Abs(mousePos.Y - dragStartMousePos.Y);
 
-            var emergencyThreshold = SystemParameters.MinimumHorizontalDragDistance;
-            var emergencyVThreshold = SystemParameters.MinimumVerticalDragDistance;
-            if (deltaX < emergencyThreshold && deltaY < emergencyVThreshold)
+            var horizontalDragThreshold = SystemParameters.MinimumHorizontalDragDistance;
+            var verticalDragThreshold = SystemParameters.MinimumVerticalDragDistance;
+            if (deltaX < horizontalDragThreshold && deltaY < verticalDragThreshold)
             {
                 return;
             }
@@ -757,9 +757,9 @@ public partial class StageControl : UserControl
             {
                 RestoreFromSnapUnderMouse(dragTarget, mousePos);
 
-                var m = GetCellSize();
-                dragGrabOffsetXPx = mousePos.X - dragTarget.CellX * m.CellW;
-                dragGrabOffsetYPx = mousePos.Y - dragTarget.CellY * m.CellH;
+                var metrics = GetCellSize();
+                dragGrabOffsetXPx = mousePos.X - dragTarget.CellX * metrics.CellW;
+                dragGrabOffsetYPx = mousePos.Y - dragTarget.CellY * metrics.CellH;
             }
         }
 
@@ -821,7 +821,7 @@ public partial class StageControl : UserControl
         _ = new Point(item.CellX * cellW, item.CellY * cellH);
     }
 
-    void MainWindow_Closed(object? sender, EventArgs e)
+    void HostWindow_Closed(object? sender, EventArgs e)
     {
         isUnloaded = true;
         DetachAllItemHandlers();
@@ -853,8 +853,8 @@ public partial class StageControl : UserControl
         var cellW = stageW / GridCount;
         var cellH = stageH / GridCount;
 
-        var colSpacer = GetBrush("TextFillColorTertiaryBrush", Brushes.Gray);
-        var colIntersect = GetBrush("HighlightBrush", Brushes.DodgerBlue);
+        var spacerBrush = GetBrush("TextFillColorTertiaryBrush", Brushes.Gray);
+        var intersectBrush = GetBrush("HighlightBrush", Brushes.DodgerBlue);
         const double sizeSpacer = 2.0;
         const double sizeIntersect = 4.0;
 
@@ -863,16 +863,16 @@ public partial class StageControl : UserControl
             for (var col = 0; col <= GridCount; col++)
             {
                 var isIntersect = (col % 3 == 0) && (row % 3 == 0);
-                var d = isIntersect ? sizeIntersect : sizeSpacer;
-                var fill = isIntersect ? colIntersect : colSpacer;
+                var diameter = isIntersect ? sizeIntersect : sizeSpacer;
+                var fill = isIntersect ? intersectBrush : spacerBrush;
 
                 var cx = col * cellW;
                 var cy = row * cellH;
 
                 var ellipse = new Ellipse
                 {
-                    Width = d,
-                    Height = d,
+                    Width = diameter,
+                    Height = diameter,
                     Fill = fill,
                     RenderTransform = new ScaleTransform(1, 1),
                     RenderTransformOrigin = new Point(0.5, 0.5),
@@ -880,8 +880,8 @@ public partial class StageControl : UserControl
                     IsHitTestVisible = false
                 };
 
-                Canvas.SetLeft(ellipse, cx - d / 2);
-                Canvas.SetTop(ellipse, cy - d / 2);
+                Canvas.SetLeft(ellipse, cx - diameter / 2);
+                Canvas.SetTop(ellipse, cy - diameter / 2);
                 RenderOptions.SetEdgeMode(ellipse, EdgeMode.Aliased);
                 GridOverlay.Children.Add(ellipse);
             }
@@ -921,16 +921,16 @@ public partial class StageControl : UserControl
 
     void RestoreFromSnapUnderMouse(VideoWindow tile, Point mousePos)
     {
-        var m = GetCellSize();
-        if (m.CellW <= 0 || m.CellH <= 0)
+        var metrics = GetCellSize();
+        if (metrics.CellW <= 0 || metrics.CellH <= 0)
         {
             return;
         }
 
-        var oldLeftPx = tile.CellX * m.CellW;
-        var oldTopPx = tile.CellY * m.CellH;
-        var snappedW = Math.Max(1, tile.CellsWide * m.CellW);
-        var snappedH = Math.Max(1, tile.CellsHigh * m.CellH);
+        var oldLeftPx = tile.CellX * metrics.CellW;
+        var oldTopPx = tile.CellY * metrics.CellH;
+        var snappedW = Math.Max(1, tile.CellsWide * metrics.CellW);
+        var snappedH = Math.Max(1, tile.CellsHigh * metrics.CellH);
 
         var ratioX = (mousePos.X - oldLeftPx) / snappedW;
         var ratioY = (mousePos.Y - oldTopPx) / snappedH;
@@ -945,8 +945,8 @@ public partial class StageControl : UserControl
         tile.CellY = tile.PreSnapCellY;
         tile.IsSnapped = false;
 
-        var restoredPixelW = Math.Max(1, tile.CellsWide * m.CellW);
-        var restoredPixelH = Math.Max(1, tile.CellsHigh * m.CellH);
+        var restoredPixelW = Math.Max(1, tile.CellsWide * metrics.CellW);
+        var restoredPixelH = Math.Max(1, tile.CellsHigh * metrics.CellH);
 
         var anchorDX = ratioX * restoredPixelW;
         var anchorDY = ratioY * restoredPixelH;
@@ -954,8 +954,8 @@ public partial class StageControl : UserControl
         var desiredLeftPx = mousePos.X - anchorDX;
         var desiredTopPx = mousePos.Y - anchorDY;
 
-        var newX = (int)Math.Round(desiredLeftPx / m.CellW);
-        var newY = (int)Math.Round(desiredTopPx / m.CellH);
+        var newX = (int)Math.Round(desiredLeftPx / metrics.CellW);
+        var newY = (int)Math.Round(desiredTopPx / metrics.CellH);
 
         newX = Math.Max(0, Math.Min(GridCount - restoredW, newX));
         newY = Math.Max(0, Math.Min(GridCount - restoredH, newY));
@@ -1148,8 +1148,8 @@ public partial class StageControl : UserControl
         hostWindow = Window.GetWindow(this);
         if (hostWindow is not null)
         {
-            hostWindow.Closed -= MainWindow_Closed;
-            hostWindow.Closed += MainWindow_Closed;
+            hostWindow.Closed -= HostWindow_Closed;
+            hostWindow.Closed += HostWindow_Closed;
         }
 
         StageWidth = StageCanvas.ActualWidth;
@@ -1173,7 +1173,7 @@ public partial class StageControl : UserControl
         DetachTiles();
         if (hostWindow is not null)
         {
-            hostWindow.Closed -= MainWindow_Closed;
+            hostWindow.Closed -= HostWindow_Closed;
             hostWindow = null;
         }
     }
