@@ -491,7 +491,7 @@ public class EventsVM : ObservableObject, IDisposable, IAsyncDisposable, ISettin
 
                                                                                                                                   this.eventData.Clear();
 
-                                                                                                                                                                                                                                                                    this.eventData.Add(this.EventsService.GetDataForEventRecord());
+                                                                                                                                  this.eventData.Add(this.EventsService.GetDataForEventRecord());
 
                                                                                                                                   this.ShowEventsRadial = true;
                                                                                                                               });
