@@ -265,14 +265,14 @@ public partial class ProjectVM : ObservableObject, IDisposable, IAsyncDisposable
 
             for (var index = 0; index < currentRecentProjects.Count; index++)
             {
-                var e = currentRecentProjects[index];
+                var entry = currentRecentProjects[index];
                 var item = RecentProjects[index];
 
-                item.Path = e.Path;
+                item.Path = entry.Path;
 
                 // Entries without a thumbnail value get every thumbnail field cleared and skip the
                 // video lookup.
-                if (string.IsNullOrWhiteSpace(e.Thumbnail))
+                if (string.IsNullOrWhiteSpace(entry.Thumbnail))
                 {
                     item.Thumbnail = null;
                     item.ThumbnailImage = null;
@@ -282,33 +282,33 @@ public partial class ProjectVM : ObservableObject, IDisposable, IAsyncDisposable
 
                 // Only the first ;-separated value is kept as the thumbnail video, so
                 // "a.mp4;b.mp4" gives "a.mp4".
-                var video = e.Thumbnail.Split(";")[0];
+                var video = entry.Thumbnail.Split(";")[0];
                 item.Thumbnail = video;
                 // A stored image path is used only if the file still exists on disk.
-                if (e.ThumbnailImage is not null && File.Exists(e.ThumbnailImage))
-                    item.ThumbnailImage = e.ThumbnailImage;
+                if (entry.ThumbnailImage is not null && File.Exists(entry.ThumbnailImage))
+                    item.ThumbnailImage = entry.ThumbnailImage;
                 else
                     item.ThumbnailImage = null;
 
-                // Combining the directory and file name rebuilds e.Path itself. The flag is
+                // Combining the directory and file name rebuilds entry.Path itself. The flag is
                 // therefore true when the first video is missing but the project file still
                 // exists.
                 item.HasMissingVideos = !File.Exists(video)
-                                        && File.Exists(Path.Combine(Path.GetDirectoryName(e.Path)!, Path.GetFileName(e.Path)));
+                                        && File.Exists(Path.Combine(Path.GetDirectoryName(entry.Path)!, Path.GetFileName(entry.Path)));
 
                 // The thumbnail service is only consulted when no existing image was found.
-                if (item.ThumbnailImage is not null || string.IsNullOrWhiteSpace(e.Thumbnail))
+                if (item.ThumbnailImage is not null || string.IsNullOrWhiteSpace(entry.Thumbnail))
                     continue;
 
                 // No ConfigureAwait(false) in this loop: the items and the filtered list are bound,
                 // so they are changed on the calling (UI) context.
-                var videos = await projectThumbnailService.GetVideosAsync(e.Thumbnail, cancellationToken);
+                var videos = await projectThumbnailService.GetVideosAsync(entry.Thumbnail, cancellationToken);
                 // An entry whose thumbnail value yields no videos keeps a null image.
                 if (videos.Count is 0)
                     continue;
 
                 var thumbnailImage =
-                    await projectThumbnailService.GetOrCreateThumbnailImageAsync(e.Path, videos, cancellationToken);
+                    await projectThumbnailService.GetOrCreateThumbnailImageAsync(entry.Path, videos, cancellationToken);
                 if (thumbnailImage is not null)
                     item.ThumbnailImage = thumbnailImage;
 
@@ -318,7 +318,7 @@ public partial class ProjectVM : ObservableObject, IDisposable, IAsyncDisposable
                 for (var videoIndex = 1; videoIndex < videos.Count; videoIndex++)
                 {
                     _ = await projectThumbnailService
-                        .GetOrCreateThumbnailImageAsync(e.Path, [videos[0], videos[videoIndex]], cancellationToken);
+                        .GetOrCreateThumbnailImageAsync(entry.Path, [videos[0], videos[videoIndex]], cancellationToken);
                 }
             }
 
