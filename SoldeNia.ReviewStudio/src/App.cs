@@ -26,7 +26,7 @@ public partial class App : Application
     /// </summary>
     public static bool IsShuttingDown { get; private set; }
 
-    // The.NET Generic Host provides dependency injection, configuration, logging, and other services.
+    // The .NET Generic Host provides dependency injection, configuration, logging, and other services.
     // https://docs.microsoft.com/dotnet/core/extensions/generic-host
     // https://docs.microsoft.com/dotnet/core/extensions/dependency-injection
     // https://docs.microsoft.com/dotnet/core/extensions/configuration
