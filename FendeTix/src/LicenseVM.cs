@@ -311,15 +311,15 @@ Static.CopyTextToClipboard($"\"{CMU32}\" --context {FirmCode} --serial {Selected
 
     public RelayCommand CreateContainerCmd => createContainerCmd ?? (createContainerCmd = new RelayCommand(delegate
 {
-string text = GetFirstInstalledProduct()?.InstallDirectory.FullName + "\\LicenseFiles";
-if ((string.IsNullOrEmpty(text)))
+string licenseFilesDirectory = GetFirstInstalledProduct()?.InstallDirectory.FullName + "\\LicenseFiles";
+if ((string.IsNullOrEmpty(licenseFilesDirectory)))
 {
 ConsoleOutput += "\nCould not find any installed products.\n";
 }
 else
 {
-string text2 = string.Empty;
-if (Directory.Exists(text))
+string output = string.Empty;
+if (Directory.Exists(licenseFilesDirectory))
 {
 bool isVirtualMachine = false;
 
@@ -334,21 +334,21 @@ ConsoleOutput += "\nAn error was encountered while assessing the system architec
 
 if (isVirtualMachine)
 {
-text2 = ExecuteCommand($"\"{CMU32}\" --import --file \"{text}\\SoldeNia_CmAct_VM.WibuCmLIF\"");
+output = ExecuteCommand($"\"{CMU32}\" --import --file \"{licenseFilesDirectory}\\SoldeNia_CmAct_VM.WibuCmLIF\"");
 }
 else
 {
-text2 = ExecuteCommand($"\"{CMU32}\" --import --file \"{text}\\SoldeNia_CmAct.WibuCmLIF\"");
-if (text2.Contains("failed") && text2.Contains("273"))
+output = ExecuteCommand($"\"{CMU32}\" --import --file \"{licenseFilesDirectory}\\SoldeNia_CmAct.WibuCmLIF\"");
+if (output.Contains("failed") && output.Contains("273"))
 {
 // Attempt to fix output 273 by importing the VM license. 
-text2 = ExecuteCommand($"\"{CMU32}\" --import --file \"{text}\\SoldeNia_CmAct_VM.WibuCmLIF\"");
+output = ExecuteCommand($"\"{CMU32}\" --import --file \"{licenseFilesDirectory}\\SoldeNia_CmAct_VM.WibuCmLIF\"");
 }
 }
 }
 
-var match = Regex.Match(text2, "Serial number (\\d+\\-\\d+)");
-if (text2.Contains("successful") && match.Success)
+var match = Regex.Match(output, "Serial number (\\d+\\-\\d+)");
+if (output.Contains("successful") && match.Success)
 {
 ReadLicenseContainers();
 }
@@ -360,8 +360,7 @@ MessageBox.Show("Failed to create license container");
 }, () => IsSoldeNiaApplicationInstalled && GetFirstInstalledProduct() != null));
     public RelayCommand CreateRaCCmd => createRaCCmd ?? (createRaCCmd = new RelayCommand(delegate
 {
-string text = $"\"{CMU32}\" --context {FirmCode} --serial {SelectedContainer.SerialNumber} --file \"{RaCPath}\"";
-ExecuteCommand(text);
+ExecuteCommand($"\"{CMU32}\" --context {FirmCode} --serial {SelectedContainer.SerialNumber} --file \"{RaCPath}\"");
 RaCFileExists = File.Exists(RaCPath);
 if (RaCFileExists)
 {
@@ -480,7 +479,7 @@ MessageBox.Show("Creating RaC file " + (RaCFileExists ? "succeeded" : "failed"))
         Directory.CreateDirectory("C:\\CmDust");
         cmDustFilename = "C:\\CmDust\\CmDust-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".log";
 
-        string text = ExecuteCommand($"\"{CMU32}\" --cmdust --file \"{cmDustFilename}\"");
+        ExecuteCommand($"\"{CMU32}\" --cmdust --file \"{cmDustFilename}\"");
         CmDustGenerated = true;
     }));
 
@@ -522,9 +521,8 @@ MessageBox.Show("Creating RaC file " + (RaCFileExists ? "succeeded" : "failed"))
     #endregion
     public RelayCommand ImportRaUCmd => importRaUCmd ?? (importRaUCmd = new RelayCommand(delegate
 {
-string text = $"\"{CMU32}\" --import --file \"{InputRaUPath}\"";
-string text2 = ExecuteCommand(text);
-MessageBox.Show("Importing licenses " + (text2.Contains("successful update") ? "succeeded" : ("failed.\n" + DecodeImportOutput(text2))));
+string output = ExecuteCommand($"\"{CMU32}\" --import --file \"{InputRaUPath}\"");
+MessageBox.Show("Importing licenses " + (output.Contains("successful update") ? "succeeded" : ("failed.\n" + DecodeImportOutput(output))));
 }, () => InputRaUFileExists));
 
     public string InputRaCPath
