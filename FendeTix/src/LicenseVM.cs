@@ -1072,57 +1072,57 @@ MessageBox.Show(RaCFileToolTip);
 
     private string DecodeCmBoxPgmOutput(string output)
     {
-        var foo = DecodeOutput(output);
-        if (foo.IndexOf("cmboxpgm has Version") >= 0)
+        var decoded = DecodeOutput(output);
+        if (decoded.IndexOf("cmboxpgm has Version") >= 0)
         {
-            foo = foo.Substring(foo.IndexOf("cmboxpgm has Version"));
+            decoded = decoded.Substring(decoded.IndexOf("cmboxpgm has Version"));
         }
 
-        if (foo.IndexOf("cmboxpgm finished") >= 0)
+        if (decoded.IndexOf("cmboxpgm finished") >= 0)
         {
-            foo = foo.Substring(0, foo.IndexOf("cmboxpgm finished"));
+            decoded = decoded.Substring(0, decoded.IndexOf("cmboxpgm finished"));
         }
 
-        return foo;
+        return decoded;
     }
 
     private string DecodeImportOutput(string output)
     {
-        var foo = DecodeOutput(output);
-        if (!foo.Contains("CodeMeter"))
+        var decoded = DecodeOutput(output);
+        if (!decoded.Contains("CodeMeter"))
         {
-            return foo;
+            return decoded;
         }
         try
         {
-            foo = foo.Substring(foo.IndexOf("CodeMeter Universal Support Tool"));
-            foo = foo.Substring(foo.IndexOf("CmActLicense binding information: FirmCode"));
+            decoded = decoded.Substring(decoded.IndexOf("CodeMeter Universal Support Tool"));
+            decoded = decoded.Substring(decoded.IndexOf("CmActLicense binding information: FirmCode"));
         }
         catch
         {
         }
 
-        string text = "\n";
-        var match = Regex.Match(foo, "FirmCode (\\d+)");
+        string description = "\n";
+        var match = Regex.Match(decoded, "FirmCode (\\d+)");
         if (match.Success)
         {
-            text = $"{text}FirmCode: {match.Groups[1].Value}\n";
+            description = $"{description}FirmCode: {match.Groups[1].Value}\n";
         }
 
-        match = Regex.Match(foo, "Serial number (\\d+-\\d+)");
+        match = Regex.Match(decoded, "Serial number (\\d+-\\d+)");
         if (match.Success)
         {
-            bool flag = Containers.Any((Container c) => c.SerialNumber == match.Groups[1].Value);
-            text = $"{text}Container: {match.Groups[1].Value}{((!flag) ? " NOT FOUND" : string.Empty)}\n";
+            bool containerFound = Containers.Any((Container c) => c.SerialNumber == match.Groups[1].Value);
+            description = $"{description}Container: {match.Groups[1].Value}{((!containerFound) ? " NOT FOUND" : string.Empty)}\n";
         }
 
-        match = Regex.Match(foo, "ERROR \\d+");
+        match = Regex.Match(decoded, "ERROR \\d+");
         if (match.Success)
         {
-            text = text + "\nThere was an error importing this license update: " + match.Value;
+            description = description + "\nThere was an error importing this license update: " + match.Value;
         }
 
-        return text;
+        return description;
     }
     private string DecodeOutput(string output)
     {
@@ -1131,21 +1131,21 @@ MessageBox.Show(RaCFileToolTip);
             return string.Empty;
         }
         byte[] bytes = Encoding.Unicode.GetBytes(output);
-        var result = Encoding.Unicode.GetString(bytes).Split(new char[] { (char)0 }, StringSplitOptions.RemoveEmptyEntries);
-        return string.Join("", result);
+        var parts = Encoding.Unicode.GetString(bytes).Split(new char[] { (char)0 }, StringSplitOptions.RemoveEmptyEntries);
+        return string.Join("", parts);
     }
     private string ExecuteCommand(string cmd, bool decode = false)
     {
         string currentDirectory = Directory.GetCurrentDirectory();
-        string text = Static.ExecuteCommand(cmd);
+        string output = Static.ExecuteCommand(cmd);
         if (decode)
         {
-            text = DecodeCmBoxPgmOutput(text);
+            output = DecodeCmBoxPgmOutput(output);
         }
 
-        text = text.Replace(currentDirectory + ">", string.Empty);
-        ConsoleOutput = ConsoleOutput + "\n" + text;
-        return text;
+        output = output.Replace(currentDirectory + ">", string.Empty);
+        ConsoleOutput = ConsoleOutput + "\n" + output;
+        return output;
     }
 
     private string GetErrorDescription(string error)
@@ -1215,10 +1215,10 @@ MessageBox.Show(RaCFileToolTip);
         return false;
     }
 
-    private string MatchProperty(string s, string propertyPattern)
+    private string MatchProperty(string text, string propertyPattern)
     {
         string result = string.Empty;
-        Match match = Regex.Match(s, propertyPattern);
+        Match match = Regex.Match(text, propertyPattern);
         if (match.Success)
         {
             result = match.Groups[1].Value;
@@ -1229,33 +1229,33 @@ MessageBox.Show(RaCFileToolTip);
     private LicenseDetails ParseProduct(string product)
     {
         LicenseDetails licenseDetails = new LicenseDetails();
-        string s = product.Substring(0, product.IndexOf("at "));
-        licenseDetails.ProductCode = int.Parse(s);
+        string productCode = product.Substring(0, product.IndexOf("at "));
+        licenseDetails.ProductCode = int.Parse(productCode);
          
-        string[] array = product.Split(new string[1] { "  - " }, StringSplitOptions.None);
-        foreach (string text in array)
+        string[] sections = product.Split(new string[1] { "  - " }, StringSplitOptions.None);
+        foreach (string section in sections)
         {
-            if (text != array.First())
+            if (section != sections.First())
             {
-                if (text.StartsWith("Expiration Time"))
+                if (section.StartsWith("Expiration Time"))
                 {
                     licenseDetails.IsTemporary = true;
 
-                    string input = MatchProperty(text, "(\\d+-\\d+-\\d+ \\d+:\\d+:\\d+) \\(UTC\\)");
-                    licenseDetails.ExpirationDate = DateTime.Parse(input);
+                    string expirationTime = MatchProperty(section, "(\\d+-\\d+-\\d+ \\d+:\\d+:\\d+) \\(UTC\\)");
+                    licenseDetails.ExpirationDate = DateTime.Parse(expirationTime);
                 }
                 
-                if (text.StartsWith("Maintenance Period"))
+                if (section.StartsWith("Maintenance Period"))
                 {
-                    string input2 = MatchProperty(text, "End   : (\\d+-\\d+-\\d+ \\d+:\\d+:\\d+) \\(UTC\\)");
-                    licenseDetails.MaintenancePeriod = DateTime.Parse(input2);
+                    string maintenancePeriodEnd = MatchProperty(section, "End   : (\\d+-\\d+-\\d+ \\d+:\\d+:\\d+) \\(UTC\\)");
+                    licenseDetails.MaintenancePeriod = DateTime.Parse(maintenancePeriodEnd);
                 }
                 
-                if (text.StartsWith("Feature Map"))
+                if (section.StartsWith("Feature Map"))
                 {
                     // The feature map is hexadecimal, digits A-F included.
-                    string input3 = MatchProperty(text, "(0x[0-9A-Fa-f]+)");
-                    licenseDetails.FeatureMap = Convert.ToInt32(input3, 16);
+                    string featureMapHex = MatchProperty(section, "(0x[0-9A-Fa-f]+)");
+                    licenseDetails.FeatureMap = Convert.ToInt32(featureMapHex, 16);
                 }
             }
         }
@@ -1530,39 +1530,37 @@ MessageBox.Show(RaCFileToolTip);
             RaCFileToolTip = string.Empty;
             return;
         }
-        string text = $"\"{CMBOXPGM_PATH}\" /f{FirmCode} /{((FirmCode == "101711") ? "ra" : "laf")}:\"{inputRaCPath}\" -l";
-        string text2 = ExecuteCommand(text, true);
-        if (text2.Contains("Error (9045)"))
+        string output = ExecuteCommand($"\"{CMBOXPGM_PATH}\" /f{FirmCode} /{((FirmCode == "101711") ? "ra" : "laf")}:\"{inputRaCPath}\" -l", true);
+        if (output.Contains("Error (9045)"))
         {
             RaCFileToolTip = "The file '" + inputRaCPath + "' does not contain valid CmFAS data matching the selected firm code.";
             return;
         }
 
-        if (text2.Contains("hipapi,"))
+        if (output.Contains("hipapi,"))
         {
-            text2 = text2.Substring(0, text2.IndexOf("hipapi,"));
+            output = output.Substring(0, output.IndexOf("hipapi,"));
         }
 
-        string input = MatchProperty(text2, "CmContainer (\\d+-\\d+)");
-        string input2 = MatchProperty(text2, "Firm Code (\\d+)");
-        if (text2.Contains("error CM3908"))
+        string serialNumber = MatchProperty(output, "CmContainer (\\d+-\\d+)");
+        string racFirmCode = MatchProperty(output, "Firm Code (\\d+)");
+        if (output.Contains("error CM3908"))
         {
-            input2 = "Not Found";
+            racFirmCode = "Not Found";
         }
 
-        string input3 = MatchProperty(text2, "Firm Access Counter\r\n  Data: (\\d+)\r\n");
-        string text3 = $"Current License Details:\n\nContainer: {input}\n  Firm Code: {input2}\n    Firm Access Counter: {input3}";
-        string[] array = text2.Split(new string[1] { "** Product Code " }, StringSplitOptions.None);
+        string firmAccessCounter = MatchProperty(output, "Firm Access Counter\r\n  Data: (\\d+)\r\n");
+        string details = $"Current License Details:\n\nContainer: {serialNumber}\n  Firm Code: {racFirmCode}\n    Firm Access Counter: {firmAccessCounter}";
+        string[] sections = output.Split(new string[1] { "** Product Code " }, StringSplitOptions.None);
         RemoveExpiry = false;
         RemoveExpiryIsEnabled = false;
-        string[] array2 = array;
-        foreach (string product in array2)
+        foreach (string product in sections)
         {
-            if (!(product == array.First()))
+            if (!(product == sections.First()))
             {
                 LicenseDetails licenseDetails = ParseProduct(product);
                 ExistingLicenses.Add(licenseDetails);
-                text3 = text3 + "\n" + licenseDetails;
+                details = details + "\n" + licenseDetails;
                 if (licenseDetails.IsTemporary)
                 {
                     RemoveExpiryIsEnabled = true;
@@ -1576,7 +1574,7 @@ MessageBox.Show(RaCFileToolTip);
             MessageBox.Show("Temporary license detected");
         }
 
-        RaCFileToolTip = text3;
+        RaCFileToolTip = details;
     }
 
     private void ReadRaMDetails(string path)
@@ -1586,20 +1584,19 @@ MessageBox.Show(RaCFileToolTip);
             RaMContents = string.Empty;
             return;
         }
-        string text = $"\"{CMBOXPGM_PATH}\" /f{FirmCode} /{((FirmCode == "101711") ? "ra" : "laf")}:\"{path}\" -l";
-        string text2 = ExecuteCommand(text, true);
-        if (text2.Contains("Error (9045)"))
+        string output = ExecuteCommand($"\"{CMBOXPGM_PATH}\" /f{FirmCode} /{((FirmCode == "101711") ? "ra" : "laf")}:\"{path}\" -l", true);
+        if (output.Contains("Error (9045)"))
         {
             RaCFileToolTip = "The file '" + path + "' does not contain valid CmFAS data matching the selected firm code.";
             return;
         }
 
-        if (text2.Contains("hipapi,"))
+        if (output.Contains("hipapi,"))
         {
-            text2 = text2.Substring(0, text2.IndexOf("hipapi,"));
+            output = output.Substring(0, output.IndexOf("hipapi,"));
         }
 
-        RaMContents = text2;
+        RaMContents = output;
     }
 
     private void RefreshSessions()
