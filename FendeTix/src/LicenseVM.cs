@@ -979,9 +979,9 @@ MessageBox.Show(RaCFileToolTip);
     #region Constructor
     public LicenseVM()
     {
-        string text = "C:\\Kestrel\\FendeTix";
-        CMU32 = (text + "\\CmUsDt.exe");
-        CMBOXPGM_PATH = (text + "\\CmBoxPgm.exe");
+        string toolDirectory = "C:\\Kestrel\\FendeTix";
+        CMU32 = (toolDirectory + "\\CmUsDt.exe");
+        CMBOXPGM_PATH = (toolDirectory + "\\CmBoxPgm.exe");
         cmActFirmCode = 3000056u;
         CMBOXPGM = "CmBoxPgm.exe";
 
@@ -1203,8 +1203,8 @@ MessageBox.Show(RaCFileToolTip);
                 foreach (ManagementBaseObject item in managementObjectCollection)
                 {
                     ConsoleOutput += $"Manufacturer:{item["Manufacturer"]} - Model:{item["Model"]}";
-                    var mStr = item["Manufacturer"].ToString().ToLower();
-                    if ((mStr == "microsoft corporation" && item["Model"].ToString().ToUpperInvariant().Contains("VIRTUAL")) || mStr.Contains("vmware") || item["Model"].ToString() == "VirtualBox")
+                    var manufacturer = item["Manufacturer"].ToString().ToLower();
+                    if ((manufacturer == "microsoft corporation" && item["Model"].ToString().ToUpperInvariant().Contains("VIRTUAL")) || manufacturer.Contains("vmware") || item["Model"].ToString() == "VirtualBox")
                     {
                         ConsoleOutput += "\nThis application is running on a virtual machine.\n";
                         return true;
@@ -1288,19 +1288,19 @@ MessageBox.Show(RaCFileToolTip);
             }
             else
             {
-                string foo = RaCFilename;
-                if (string.IsNullOrEmpty(foo))
+                string filename = RaCFilename;
+                if (string.IsNullOrEmpty(filename))
                 {
-                    foo = "LicenseRequest-" + DateTime.Now.ToString("yyyyMMdd");
+                    filename = "LicenseRequest-" + DateTime.Now.ToString("yyyyMMdd");
                 }
 
-                if (foo.Contains('.'))
+                if (filename.Contains('.'))
                 {
-                    foo = foo.Substring(0, foo.IndexOf('.'));
+                    filename = filename.Substring(0, filename.IndexOf('.'));
                 }
 
-                foo += ".WibuCmRaC";
-                RaCPath = RaCDirectory.FullName + "\\" + foo;
+                filename += ".WibuCmRaC";
+                RaCPath = RaCDirectory.FullName + "\\" + filename;
             }
 
             RaCFileExists = false;
@@ -1314,19 +1314,19 @@ MessageBox.Show(RaCFileToolTip);
             }
             else
             {
-                string foo = RaUFilename;
-                if (string.IsNullOrEmpty(foo))
+                string filename = RaUFilename;
+                if (string.IsNullOrEmpty(filename))
                 {
-                    foo = "LicenseRequest-" + DateTime.Now.ToString("yyyyMMdd");
+                    filename = "LicenseRequest-" + DateTime.Now.ToString("yyyyMMdd");
                 }
 
-                if (foo.Contains('.'))
+                if (filename.Contains('.'))
                 {
-                    foo = foo.Substring(0, foo.IndexOf('.'));
+                    filename = filename.Substring(0, filename.IndexOf('.'));
                 }
 
-                foo += ".WibuCmRaU";
-                RaUPath = RaUDirectory.FullName + "\\" + foo;
+                filename += ".WibuCmRaU";
+                RaUPath = RaUDirectory.FullName + "\\" + filename;
             }
 
             RaUFileExists = false;
@@ -1403,22 +1403,22 @@ MessageBox.Show(RaCFileToolTip);
         }
         else
         {
-            string text = string.Empty;
+            string remoteArguments = string.Empty;
             if (!IsPgmMethodLocal)
             {
                 if (FirmCode == "101711")
                 {
-                    text = $" -ra:\"{InputRaCPath}\",\"{RaUPath}\"";
+                    remoteArguments = $" -ra:\"{InputRaCPath}\",\"{RaUPath}\"";
                 }
                 else
                 {
-                    text = $" -laf:\"{InputRaCPath}\",\"{RaUPath}\" -lpn:\"{Product?.ProductName ?? "ERROR!"}\" -lpid:2000";
+                    remoteArguments = $" -laf:\"{InputRaCPath}\",\"{RaUPath}\" -lpn:\"{Product?.ProductName ?? "ERROR!"}\" -lpid:2000";
                 }
             }
 
             // The expiry's hour is on the 24-hour clock (HH).
             CmBoxPgm = 
-            $"\"{CMBOXPGM_PATH}\"{(IsPgmMethodLocal ? " -qs" + SelectedDongle?.SerialNumber : "")} -f{FirmCode} -fac0xffff -ft:\"SoldeNia Imaging Inc.\" -cau -p{Product?.ProductCode.ToString() ?? "ERROR!"} -pmpd{MaintenancePeriod:yyyy-MM-dd} -pfm{FeatureMap} -pt:\"{Product?.ProductName ?? "ERROR!"}\"{((!IsTemporary) ? string.Empty : (" -peta" + Expiration.ToString("yyyyMMMdd,HH:mm:ss", dtf) + "UTC"))}{(RemoveExpiry ? " -pet-" : string.Empty)} -cau{text}";
+            $"\"{CMBOXPGM_PATH}\"{(IsPgmMethodLocal ? " -qs" + SelectedDongle?.SerialNumber : "")} -f{FirmCode} -fac0xffff -ft:\"SoldeNia Imaging Inc.\" -cau -p{Product?.ProductCode.ToString() ?? "ERROR!"} -pmpd{MaintenancePeriod:yyyy-MM-dd} -pfm{FeatureMap} -pt:\"{Product?.ProductName ?? "ERROR!"}\"{((!IsTemporary) ? string.Empty : (" -peta" + Expiration.ToString("yyyyMMMdd,HH:mm:ss", dtf) + "UTC"))}{(RemoveExpiry ? " -pet-" : string.Empty)} -cau{remoteArguments}";
         }
     }
 
@@ -1470,15 +1470,15 @@ MessageBox.Show(RaCFileToolTip);
 
     private void ReadLicenseDetails(Container cont)
     {
-        StringTreeViewItem stringTreeViewItem = new StringTreeViewItem(cont.SerialNumber + " (" + ReadableContainerType(cont.Type) + ")");
-        LicenseDetails.Add(stringTreeViewItem);
+        StringTreeViewItem containerItem = new StringTreeViewItem(cont.SerialNumber + " (" + ReadableContainerType(cont.Type) + ")");
+        LicenseDetails.Add(containerItem);
         IEnumerable<uint> firmCodes = codemeter.GetFirmCodes(cont).Distinct();
         if (firmCodes != null && firmCodes.Any())
         {
             foreach (uint firmCode in firmCodes)
             {
-                StringTreeViewItem stringTreeViewItem2 = new StringTreeViewItem($"Firm Code: {firmCode}");
-                stringTreeViewItem.SubItems.Add(stringTreeViewItem2);
+                StringTreeViewItem firmCodeItem = new StringTreeViewItem($"Firm Code: {firmCode}");
+                containerItem.SubItems.Add(firmCodeItem);
                 IEnumerable<uint> productCodes = codemeter.GetProductCodes(cont, firmCode).Distinct();
                 if (productCodes != null && productCodes.Any())
                 {
@@ -1492,26 +1492,24 @@ MessageBox.Show(RaCFileToolTip);
                                 prodName = "Unknown";
                             }
 
-                            StringTreeViewItem stringTreeViewItem3 = new StringTreeViewItem($"Product Code: {prodCode} ({prodName})");
-                            stringTreeViewItem2.SubItems.Add(stringTreeViewItem3);
+                            StringTreeViewItem productItem = new StringTreeViewItem($"Product Code: {prodCode} ({prodName})");
+                            firmCodeItem.SubItems.Add(productItem);
                             IEnumerable<License> licenses = codemeter.GetLicenses(cont, firmCode, prodCode);
                             if (licenses != null && licenses.Any())
                             {
                                 foreach (License license in licenses)
                                 {
-                                    string text = Sessions.Any((s) => s.FirmCode == firmCode && s.ProductCode == prodCode) ? "(IN USE)" : string.Empty;
-                                    StringTreeViewItem stringTreeViewItem4 = new StringTreeViewItem("License " + text );
-                                    stringTreeViewItem3.SubItems.Add(stringTreeViewItem4);
-                                    stringTreeViewItem4.SubItems.Add(new StringTreeViewItem($"Firm Access Counter: {license.FirmAccessCounter}"));
-                                    stringTreeViewItem4.SubItems.Add(new StringTreeViewItem($"Feature Map: {license.GetFeatureMap()}"));
-                                    DateTime maintenancePeriodStart = license.GetMaintenancePeriodStart();
-                                    stringTreeViewItem4.SubItems.Add(new StringTreeViewItem($"Maintenance Period Start: {maintenancePeriodStart}"));
-                                    DateTime maintenancePeriodEnd = license.GetMaintenancePeriodEnd();
-                                    stringTreeViewItem4.SubItems.Add(new StringTreeViewItem($"Maintenance Period End: {maintenancePeriodEnd}"));
+                                    string inUse = Sessions.Any((s) => s.FirmCode == firmCode && s.ProductCode == prodCode) ? "(IN USE)" : string.Empty;
+                                    StringTreeViewItem licenseItem = new StringTreeViewItem("License " + inUse );
+                                    productItem.SubItems.Add(licenseItem);
+                                    licenseItem.SubItems.Add(new StringTreeViewItem($"Firm Access Counter: {license.FirmAccessCounter}"));
+                                    licenseItem.SubItems.Add(new StringTreeViewItem($"Feature Map: {license.GetFeatureMap()}"));
+                                    licenseItem.SubItems.Add(new StringTreeViewItem($"Maintenance Period Start: {license.GetMaintenancePeriodStart()}"));
+                                    licenseItem.SubItems.Add(new StringTreeViewItem($"Maintenance Period End: {license.GetMaintenancePeriodEnd()}"));
                                     DateTime expiration = license.GetExpiration();
                                     if (expiration.Year > 1)
                                     {
-                                        stringTreeViewItem4.SubItems.Add(new StringTreeViewItem($"Expiration: {expiration}"));
+                                        licenseItem.SubItems.Add(new StringTreeViewItem($"Expiration: {expiration}"));
                                     }
                                 }
                             }
@@ -1609,7 +1607,7 @@ MessageBox.Show(RaCFileToolTip);
     {
         try
         {
-            int num = 0;
+            int otherProductCount = 0;
             DriveInfo[] drives = DriveInfo.GetDrives();
             foreach (DriveInfo driveInfo in from d in drives
                                             where d.IsReady
@@ -1621,7 +1619,7 @@ MessageBox.Show(RaCFileToolTip);
                 {
                     if (!item.FullName.Contains("SoldeNia License") && new DirectoryInfo(Path.Combine(item.FullName, "LicenseFiles")).Exists)
                     {
-                        Products.Add(new Product((num += 1) + 1000, item.Name, item)
+                        Products.Add(new Product((otherProductCount += 1) + 1000, item.Name, item)
                         {
                             IsInstalled = true
                         });
@@ -1636,12 +1634,12 @@ MessageBox.Show(RaCFileToolTip);
 
     private void SetFeatureMap()
     {
-        int num = 0;
+        int featureMapValue = 0;
         for (int i = 0; i < 31; i++)
         {
-            num += FeatureMapBitwise[i] << i;
+            featureMapValue += FeatureMapBitwise[i] << i;
         }
-        FeatureMap = num;
+        FeatureMap = featureMapValue;
         FeatureMapChannels = (FeatureMap & 0xF);
         FeatureMapEdge = ((FeatureMap & 0x10) == 16);
     }
