@@ -12,10 +12,10 @@ public record LicenseDetails
 
     public override string ToString()
     {
-        string t = $"    Product Code: {ProductCode}\n      Maintenance Period End: {MaintenancePeriod}\n";
+        string text = $"    Product Code: {ProductCode}\n      Maintenance Period End: {MaintenancePeriod}\n";
         if (IsTemporary)
-            t += $"      Expiration Date: {ExpirationDate}\n";
-        t += $"      Feature Map: {FeatureMap}\n";
-        return t;
+            text += $"      Expiration Date: {ExpirationDate}\n";
+        text += $"      Feature Map: {FeatureMap}\n";
+        return text;
     }
 }
