@@ -311,15 +311,15 @@ Static.CopyTextToClipboard($"\"{CMU32}\" --context {FirmCode} --serial {Selected
 
     public RelayCommand CreateContainerCmd => createContainerCmd ?? (createContainerCmd = new RelayCommand(delegate
 {
-string text = GetFirstInstalledProduct()?.InstallDirectory.FullName + "\\LicenseFiles";
-if ((string.IsNullOrEmpty(text)))
+string licenseFilesDirectory = GetFirstInstalledProduct()?.InstallDirectory.FullName + "\\LicenseFiles";
+if ((string.IsNullOrEmpty(licenseFilesDirectory)))
 {
 ConsoleOutput += "\nCould not find any installed products.\n";
 }
 else
 {
-string text2 = string.Empty;
-if (Directory.Exists(text))
+string output = string.Empty;
+if (Directory.Exists(licenseFilesDirectory))
 {
 bool isVirtualMachine = false;
 
@@ -334,21 +334,21 @@ ConsoleOutput += "\nAn error was encountered while assessing the system architec
 
 if (isVirtualMachine)
 {
-text2 = ExecuteCommand($"\"{CMU32}\" --import --file \"{text}\\SoldeNia_CmAct_VM.WibuCmLIF\"");
+output = ExecuteCommand($"\"{CMU32}\" --import --file \"{licenseFilesDirectory}\\SoldeNia_CmAct_VM.WibuCmLIF\"");
 }
 else
 {
-text2 = ExecuteCommand($"\"{CMU32}\" --import --file \"{text}\\SoldeNia_CmAct.WibuCmLIF\"");
-if (text2.Contains("failed") && text2.Contains("273"))
+output = ExecuteCommand($"\"{CMU32}\" --import --file \"{licenseFilesDirectory}\\SoldeNia_CmAct.WibuCmLIF\"");
+if (output.Contains("failed") && output.Contains("273"))
 {
 // Attempt to fix output 273 by importing the VM license. 
-text2 = ExecuteCommand($"\"{CMU32}\" --import --file \"{text}\\SoldeNia_CmAct_VM.WibuCmLIF\"");
+output = ExecuteCommand($"\"{CMU32}\" --import --file \"{licenseFilesDirectory}\\SoldeNia_CmAct_VM.WibuCmLIF\"");
 }
 }
 }
 
-var match = Regex.Match(text2, "Serial number (\\d+\\-\\d+)");
-if (text2.Contains("successful") && match.Success)
+var match = Regex.Match(output, "Serial number (\\d+\\-\\d+)");
+if (output.Contains("successful") && match.Success)
 {
 ReadLicenseContainers();
 }
@@ -360,8 +360,7 @@ MessageBox.Show("Failed to create license container");
 }, () => IsSoldeNiaApplicationInstalled && GetFirstInstalledProduct() != null));
     public RelayCommand CreateRaCCmd => createRaCCmd ?? (createRaCCmd = new RelayCommand(delegate
 {
-string text = $"\"{CMU32}\" --context {FirmCode} --serial {SelectedContainer.SerialNumber} --file \"{RaCPath}\"";
-ExecuteCommand(text);
+ExecuteCommand($"\"{CMU32}\" --context {FirmCode} --serial {SelectedContainer.SerialNumber} --file \"{RaCPath}\"");
 RaCFileExists = File.Exists(RaCPath);
 if (RaCFileExists)
 {
@@ -480,7 +479,7 @@ MessageBox.Show("Creating RaC file " + (RaCFileExists ? "succeeded" : "failed"))
         Directory.CreateDirectory("C:\\CmDust");
         cmDustFilename = "C:\\CmDust\\CmDust-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".log";
 
-        string text = ExecuteCommand($"\"{CMU32}\" --cmdust --file \"{cmDustFilename}\"");
+        ExecuteCommand($"\"{CMU32}\" --cmdust --file \"{cmDustFilename}\"");
         CmDustGenerated = true;
     }));
 
@@ -522,9 +521,8 @@ MessageBox.Show("Creating RaC file " + (RaCFileExists ? "succeeded" : "failed"))
     #endregion
     public RelayCommand ImportRaUCmd => importRaUCmd ?? (importRaUCmd = new RelayCommand(delegate
 {
-string text = $"\"{CMU32}\" --import --file \"{InputRaUPath}\"";
-string text2 = ExecuteCommand(text);
-MessageBox.Show("Importing licenses " + (text2.Contains("successful update") ? "succeeded" : ("failed.\n" + DecodeImportOutput(text2))));
+string output = ExecuteCommand($"\"{CMU32}\" --import --file \"{InputRaUPath}\"");
+MessageBox.Show("Importing licenses " + (output.Contains("successful update") ? "succeeded" : ("failed.\n" + DecodeImportOutput(output))));
 }, () => InputRaUFileExists));
 
     public string InputRaCPath
@@ -981,9 +979,9 @@ MessageBox.Show(RaCFileToolTip);
     #region Constructor
     public LicenseVM()
     {
-        string text = "C:\\Kestrel\\FendeTix";
-        CMU32 = (text + "\\CmUsDt.exe");
-        CMBOXPGM_PATH = (text + "\\CmBoxPgm.exe");
+        string toolDirectory = "C:\\Kestrel\\FendeTix";
+        CMU32 = (toolDirectory + "\\CmUsDt.exe");
+        CMBOXPGM_PATH = (toolDirectory + "\\CmBoxPgm.exe");
         cmActFirmCode = 3000056u;
         CMBOXPGM = "CmBoxPgm.exe";
 
@@ -1074,57 +1072,57 @@ MessageBox.Show(RaCFileToolTip);
 
     private string DecodeCmBoxPgmOutput(string output)
     {
-        var foo = DecodeOutput(output);
-        if (foo.IndexOf("cmboxpgm has Version") >= 0)
+        var decoded = DecodeOutput(output);
+        if (decoded.IndexOf("cmboxpgm has Version") >= 0)
         {
-            foo = foo.Substring(foo.IndexOf("cmboxpgm has Version"));
+            decoded = decoded.Substring(decoded.IndexOf("cmboxpgm has Version"));
         }
 
-        if (foo.IndexOf("cmboxpgm finished") >= 0)
+        if (decoded.IndexOf("cmboxpgm finished") >= 0)
         {
-            foo = foo.Substring(0, foo.IndexOf("cmboxpgm finished"));
+            decoded = decoded.Substring(0, decoded.IndexOf("cmboxpgm finished"));
         }
 
-        return foo;
+        return decoded;
     }
 
     private string DecodeImportOutput(string output)
     {
-        var foo = DecodeOutput(output);
-        if (!foo.Contains("CodeMeter"))
+        var decoded = DecodeOutput(output);
+        if (!decoded.Contains("CodeMeter"))
         {
-            return foo;
+            return decoded;
         }
         try
         {
-            foo = foo.Substring(foo.IndexOf("CodeMeter Universal Support Tool"));
-            foo = foo.Substring(foo.IndexOf("CmActLicense binding information: FirmCode"));
+            decoded = decoded.Substring(decoded.IndexOf("CodeMeter Universal Support Tool"));
+            decoded = decoded.Substring(decoded.IndexOf("CmActLicense binding information: FirmCode"));
         }
         catch
         {
         }
 
-        string text = "\n";
-        var match = Regex.Match(foo, "FirmCode (\\d+)");
+        string description = "\n";
+        var match = Regex.Match(decoded, "FirmCode (\\d+)");
         if (match.Success)
         {
-            text = $"{text}FirmCode: {match.Groups[1].Value}\n";
+            description = $"{description}FirmCode: {match.Groups[1].Value}\n";
         }
 
-        match = Regex.Match(foo, "Serial number (\\d+-\\d+)");
+        match = Regex.Match(decoded, "Serial number (\\d+-\\d+)");
         if (match.Success)
         {
-            bool flag = Containers.Any((Container c) => c.SerialNumber == match.Groups[1].Value);
-            text = $"{text}Container: {match.Groups[1].Value}{((!flag) ? " NOT FOUND" : string.Empty)}\n";
+            bool containerFound = Containers.Any((Container c) => c.SerialNumber == match.Groups[1].Value);
+            description = $"{description}Container: {match.Groups[1].Value}{((!containerFound) ? " NOT FOUND" : string.Empty)}\n";
         }
 
-        match = Regex.Match(foo, "ERROR \\d+");
+        match = Regex.Match(decoded, "ERROR \\d+");
         if (match.Success)
         {
-            text = text + "\nThere was an error importing this license update: " + match.Value;
+            description = description + "\nThere was an error importing this license update: " + match.Value;
         }
 
-        return text;
+        return description;
     }
     private string DecodeOutput(string output)
     {
@@ -1133,21 +1131,21 @@ MessageBox.Show(RaCFileToolTip);
             return string.Empty;
         }
         byte[] bytes = Encoding.Unicode.GetBytes(output);
-        var result = Encoding.Unicode.GetString(bytes).Split(new char[] { (char)0 }, StringSplitOptions.RemoveEmptyEntries);
-        return string.Join("", result);
+        var parts = Encoding.Unicode.GetString(bytes).Split(new char[] { (char)0 }, StringSplitOptions.RemoveEmptyEntries);
+        return string.Join("", parts);
     }
     private string ExecuteCommand(string cmd, bool decode = false)
     {
         string currentDirectory = Directory.GetCurrentDirectory();
-        string text = Static.ExecuteCommand(cmd);
+        string output = Static.ExecuteCommand(cmd);
         if (decode)
         {
-            text = DecodeCmBoxPgmOutput(text);
+            output = DecodeCmBoxPgmOutput(output);
         }
 
-        text = text.Replace(currentDirectory + ">", string.Empty);
-        ConsoleOutput = ConsoleOutput + "\n" + text;
-        return text;
+        output = output.Replace(currentDirectory + ">", string.Empty);
+        ConsoleOutput = ConsoleOutput + "\n" + output;
+        return output;
     }
 
     private string GetErrorDescription(string error)
@@ -1205,8 +1203,8 @@ MessageBox.Show(RaCFileToolTip);
                 foreach (ManagementBaseObject item in managementObjectCollection)
                 {
                     ConsoleOutput += $"Manufacturer:{item["Manufacturer"]} - Model:{item["Model"]}";
-                    var mStr = item["Manufacturer"].ToString().ToLower();
-                    if ((mStr == "microsoft corporation" && item["Model"].ToString().ToUpperInvariant().Contains("VIRTUAL")) || mStr.Contains("vmware") || item["Model"].ToString() == "VirtualBox")
+                    var manufacturer = item["Manufacturer"].ToString().ToLower();
+                    if ((manufacturer == "microsoft corporation" && item["Model"].ToString().ToUpperInvariant().Contains("VIRTUAL")) || manufacturer.Contains("vmware") || item["Model"].ToString() == "VirtualBox")
                     {
                         ConsoleOutput += "\nThis application is running on a virtual machine.\n";
                         return true;
@@ -1217,10 +1215,10 @@ MessageBox.Show(RaCFileToolTip);
         return false;
     }
 
-    private string MatchProperty(string s, string propertyPattern)
+    private string MatchProperty(string text, string propertyPattern)
     {
         string result = string.Empty;
-        Match match = Regex.Match(s, propertyPattern);
+        Match match = Regex.Match(text, propertyPattern);
         if (match.Success)
         {
             result = match.Groups[1].Value;
@@ -1231,33 +1229,33 @@ MessageBox.Show(RaCFileToolTip);
     private LicenseDetails ParseProduct(string product)
     {
         LicenseDetails licenseDetails = new LicenseDetails();
-        string s = product.Substring(0, product.IndexOf("at "));
-        licenseDetails.ProductCode = int.Parse(s);
+        string productCode = product.Substring(0, product.IndexOf("at "));
+        licenseDetails.ProductCode = int.Parse(productCode);
          
-        string[] array = product.Split(new string[1] { "  - " }, StringSplitOptions.None);
-        foreach (string text in array)
+        string[] sections = product.Split(new string[1] { "  - " }, StringSplitOptions.None);
+        foreach (string section in sections)
         {
-            if (text != array.First())
+            if (section != sections.First())
             {
-                if (text.StartsWith("Expiration Time"))
+                if (section.StartsWith("Expiration Time"))
                 {
                     licenseDetails.IsTemporary = true;
 
-                    string input = MatchProperty(text, "(\\d+-\\d+-\\d+ \\d+:\\d+:\\d+) \\(UTC\\)");
-                    licenseDetails.ExpirationDate = DateTime.Parse(input);
+                    string expirationTime = MatchProperty(section, "(\\d+-\\d+-\\d+ \\d+:\\d+:\\d+) \\(UTC\\)");
+                    licenseDetails.ExpirationDate = DateTime.Parse(expirationTime);
                 }
                 
-                if (text.StartsWith("Maintenance Period"))
+                if (section.StartsWith("Maintenance Period"))
                 {
-                    string input2 = MatchProperty(text, "End   : (\\d+-\\d+-\\d+ \\d+:\\d+:\\d+) \\(UTC\\)");
-                    licenseDetails.MaintenancePeriod = DateTime.Parse(input2);
+                    string maintenancePeriodEnd = MatchProperty(section, "End   : (\\d+-\\d+-\\d+ \\d+:\\d+:\\d+) \\(UTC\\)");
+                    licenseDetails.MaintenancePeriod = DateTime.Parse(maintenancePeriodEnd);
                 }
                 
-                if (text.StartsWith("Feature Map"))
+                if (section.StartsWith("Feature Map"))
                 {
                     // The feature map is hexadecimal, digits A-F included.
-                    string input3 = MatchProperty(text, "(0x[0-9A-Fa-f]+)");
-                    licenseDetails.FeatureMap = Convert.ToInt32(input3, 16);
+                    string featureMapHex = MatchProperty(section, "(0x[0-9A-Fa-f]+)");
+                    licenseDetails.FeatureMap = Convert.ToInt32(featureMapHex, 16);
                 }
             }
         }
@@ -1290,19 +1288,19 @@ MessageBox.Show(RaCFileToolTip);
             }
             else
             {
-                string foo = RaCFilename;
-                if (string.IsNullOrEmpty(foo))
+                string filename = RaCFilename;
+                if (string.IsNullOrEmpty(filename))
                 {
-                    foo = "LicenseRequest-" + DateTime.Now.ToString("yyyyMMdd");
+                    filename = "LicenseRequest-" + DateTime.Now.ToString("yyyyMMdd");
                 }
 
-                if (foo.Contains('.'))
+                if (filename.Contains('.'))
                 {
-                    foo = foo.Substring(0, foo.IndexOf('.'));
+                    filename = filename.Substring(0, filename.IndexOf('.'));
                 }
 
-                foo += ".WibuCmRaC";
-                RaCPath = RaCDirectory.FullName + "\\" + foo;
+                filename += ".WibuCmRaC";
+                RaCPath = RaCDirectory.FullName + "\\" + filename;
             }
 
             RaCFileExists = false;
@@ -1316,19 +1314,19 @@ MessageBox.Show(RaCFileToolTip);
             }
             else
             {
-                string foo = RaUFilename;
-                if (string.IsNullOrEmpty(foo))
+                string filename = RaUFilename;
+                if (string.IsNullOrEmpty(filename))
                 {
-                    foo = "LicenseRequest-" + DateTime.Now.ToString("yyyyMMdd");
+                    filename = "LicenseRequest-" + DateTime.Now.ToString("yyyyMMdd");
                 }
 
-                if (foo.Contains('.'))
+                if (filename.Contains('.'))
                 {
-                    foo = foo.Substring(0, foo.IndexOf('.'));
+                    filename = filename.Substring(0, filename.IndexOf('.'));
                 }
 
-                foo += ".WibuCmRaU";
-                RaUPath = RaUDirectory.FullName + "\\" + foo;
+                filename += ".WibuCmRaU";
+                RaUPath = RaUDirectory.FullName + "\\" + filename;
             }
 
             RaUFileExists = false;
@@ -1405,22 +1403,22 @@ MessageBox.Show(RaCFileToolTip);
         }
         else
         {
-            string text = string.Empty;
+            string remoteArguments = string.Empty;
             if (!IsPgmMethodLocal)
             {
                 if (FirmCode == "101711")
                 {
-                    text = $" -ra:\"{InputRaCPath}\",\"{RaUPath}\"";
+                    remoteArguments = $" -ra:\"{InputRaCPath}\",\"{RaUPath}\"";
                 }
                 else
                 {
-                    text = $" -laf:\"{InputRaCPath}\",\"{RaUPath}\" -lpn:\"{Product?.ProductName ?? "ERROR!"}\" -lpid:2000";
+                    remoteArguments = $" -laf:\"{InputRaCPath}\",\"{RaUPath}\" -lpn:\"{Product?.ProductName ?? "ERROR!"}\" -lpid:2000";
                 }
             }
 
             // The expiry's hour is on the 24-hour clock (HH).
             CmBoxPgm = 
-            $"\"{CMBOXPGM_PATH}\"{(IsPgmMethodLocal ? " -qs" + SelectedDongle?.SerialNumber : "")} -f{FirmCode} -fac0xffff -ft:\"SoldeNia Imaging Inc.\" -cau -p{Product?.ProductCode.ToString() ?? "ERROR!"} -pmpd{MaintenancePeriod:yyyy-MM-dd} -pfm{FeatureMap} -pt:\"{Product?.ProductName ?? "ERROR!"}\"{((!IsTemporary) ? string.Empty : (" -peta" + Expiration.ToString("yyyyMMMdd,HH:mm:ss", dtf) + "UTC"))}{(RemoveExpiry ? " -pet-" : string.Empty)} -cau{text}";
+            $"\"{CMBOXPGM_PATH}\"{(IsPgmMethodLocal ? " -qs" + SelectedDongle?.SerialNumber : "")} -f{FirmCode} -fac0xffff -ft:\"SoldeNia Imaging Inc.\" -cau -p{Product?.ProductCode.ToString() ?? "ERROR!"} -pmpd{MaintenancePeriod:yyyy-MM-dd} -pfm{FeatureMap} -pt:\"{Product?.ProductName ?? "ERROR!"}\"{((!IsTemporary) ? string.Empty : (" -peta" + Expiration.ToString("yyyyMMMdd,HH:mm:ss", dtf) + "UTC"))}{(RemoveExpiry ? " -pet-" : string.Empty)} -cau{remoteArguments}";
         }
     }
 
@@ -1472,15 +1470,15 @@ MessageBox.Show(RaCFileToolTip);
 
     private void ReadLicenseDetails(Container cont)
     {
-        StringTreeViewItem stringTreeViewItem = new StringTreeViewItem(cont.SerialNumber + " (" + ReadableContainerType(cont.Type) + ")");
-        LicenseDetails.Add(stringTreeViewItem);
+        StringTreeViewItem containerItem = new StringTreeViewItem(cont.SerialNumber + " (" + ReadableContainerType(cont.Type) + ")");
+        LicenseDetails.Add(containerItem);
         IEnumerable<uint> firmCodes = codemeter.GetFirmCodes(cont).Distinct();
         if (firmCodes != null && firmCodes.Any())
         {
             foreach (uint firmCode in firmCodes)
             {
-                StringTreeViewItem stringTreeViewItem2 = new StringTreeViewItem($"Firm Code: {firmCode}");
-                stringTreeViewItem.SubItems.Add(stringTreeViewItem2);
+                StringTreeViewItem firmCodeItem = new StringTreeViewItem($"Firm Code: {firmCode}");
+                containerItem.SubItems.Add(firmCodeItem);
                 IEnumerable<uint> productCodes = codemeter.GetProductCodes(cont, firmCode).Distinct();
                 if (productCodes != null && productCodes.Any())
                 {
@@ -1494,26 +1492,24 @@ MessageBox.Show(RaCFileToolTip);
                                 prodName = "Unknown";
                             }
 
-                            StringTreeViewItem stringTreeViewItem3 = new StringTreeViewItem($"Product Code: {prodCode} ({prodName})");
-                            stringTreeViewItem2.SubItems.Add(stringTreeViewItem3);
+                            StringTreeViewItem productItem = new StringTreeViewItem($"Product Code: {prodCode} ({prodName})");
+                            firmCodeItem.SubItems.Add(productItem);
                             IEnumerable<License> licenses = codemeter.GetLicenses(cont, firmCode, prodCode);
                             if (licenses != null && licenses.Any())
                             {
                                 foreach (License license in licenses)
                                 {
-                                    string text = Sessions.Any((s) => s.FirmCode == firmCode && s.ProductCode == prodCode) ? "(IN USE)" : string.Empty;
-                                    StringTreeViewItem stringTreeViewItem4 = new StringTreeViewItem("License " + text );
-                                    stringTreeViewItem3.SubItems.Add(stringTreeViewItem4);
-                                    stringTreeViewItem4.SubItems.Add(new StringTreeViewItem($"Firm Access Counter: {license.FirmAccessCounter}"));
-                                    stringTreeViewItem4.SubItems.Add(new StringTreeViewItem($"Feature Map: {license.GetFeatureMap()}"));
-                                    DateTime maintenancePeriodStart = license.GetMaintenancePeriodStart();
-                                    stringTreeViewItem4.SubItems.Add(new StringTreeViewItem($"Maintenance Period Start: {maintenancePeriodStart}"));
-                                    DateTime maintenancePeriodEnd = license.GetMaintenancePeriodEnd();
-                                    stringTreeViewItem4.SubItems.Add(new StringTreeViewItem($"Maintenance Period End: {maintenancePeriodEnd}"));
+                                    string inUse = Sessions.Any((s) => s.FirmCode == firmCode && s.ProductCode == prodCode) ? "(IN USE)" : string.Empty;
+                                    StringTreeViewItem licenseItem = new StringTreeViewItem("License " + inUse );
+                                    productItem.SubItems.Add(licenseItem);
+                                    licenseItem.SubItems.Add(new StringTreeViewItem($"Firm Access Counter: {license.FirmAccessCounter}"));
+                                    licenseItem.SubItems.Add(new StringTreeViewItem($"Feature Map: {license.GetFeatureMap()}"));
+                                    licenseItem.SubItems.Add(new StringTreeViewItem($"Maintenance Period Start: {license.GetMaintenancePeriodStart()}"));
+                                    licenseItem.SubItems.Add(new StringTreeViewItem($"Maintenance Period End: {license.GetMaintenancePeriodEnd()}"));
                                     DateTime expiration = license.GetExpiration();
                                     if (expiration.Year > 1)
                                     {
-                                        stringTreeViewItem4.SubItems.Add(new StringTreeViewItem($"Expiration: {expiration}"));
+                                        licenseItem.SubItems.Add(new StringTreeViewItem($"Expiration: {expiration}"));
                                     }
                                 }
                             }
@@ -1532,39 +1528,37 @@ MessageBox.Show(RaCFileToolTip);
             RaCFileToolTip = string.Empty;
             return;
         }
-        string text = $"\"{CMBOXPGM_PATH}\" /f{FirmCode} /{((FirmCode == "101711") ? "ra" : "laf")}:\"{inputRaCPath}\" -l";
-        string text2 = ExecuteCommand(text, true);
-        if (text2.Contains("Error (9045)"))
+        string output = ExecuteCommand($"\"{CMBOXPGM_PATH}\" /f{FirmCode} /{((FirmCode == "101711") ? "ra" : "laf")}:\"{inputRaCPath}\" -l", true);
+        if (output.Contains("Error (9045)"))
         {
             RaCFileToolTip = "The file '" + inputRaCPath + "' does not contain valid CmFAS data matching the selected firm code.";
             return;
         }
 
-        if (text2.Contains("hipapi,"))
+        if (output.Contains("hipapi,"))
         {
-            text2 = text2.Substring(0, text2.IndexOf("hipapi,"));
+            output = output.Substring(0, output.IndexOf("hipapi,"));
         }
 
-        string input = MatchProperty(text2, "CmContainer (\\d+-\\d+)");
-        string input2 = MatchProperty(text2, "Firm Code (\\d+)");
-        if (text2.Contains("error CM3908"))
+        string serialNumber = MatchProperty(output, "CmContainer (\\d+-\\d+)");
+        string racFirmCode = MatchProperty(output, "Firm Code (\\d+)");
+        if (output.Contains("error CM3908"))
         {
-            input2 = "Not Found";
+            racFirmCode = "Not Found";
         }
 
-        string input3 = MatchProperty(text2, "Firm Access Counter\r\n  Data: (\\d+)\r\n");
-        string text3 = $"Current License Details:\n\nContainer: {input}\n  Firm Code: {input2}\n    Firm Access Counter: {input3}";
-        string[] array = text2.Split(new string[1] { "** Product Code " }, StringSplitOptions.None);
+        string firmAccessCounter = MatchProperty(output, "Firm Access Counter\r\n  Data: (\\d+)\r\n");
+        string details = $"Current License Details:\n\nContainer: {serialNumber}\n  Firm Code: {racFirmCode}\n    Firm Access Counter: {firmAccessCounter}";
+        string[] sections = output.Split(new string[1] { "** Product Code " }, StringSplitOptions.None);
         RemoveExpiry = false;
         RemoveExpiryIsEnabled = false;
-        string[] array2 = array;
-        foreach (string product in array2)
+        foreach (string product in sections)
         {
-            if (!(product == array.First()))
+            if (!(product == sections.First()))
             {
                 LicenseDetails licenseDetails = ParseProduct(product);
                 ExistingLicenses.Add(licenseDetails);
-                text3 = text3 + "\n" + licenseDetails;
+                details = details + "\n" + licenseDetails;
                 if (licenseDetails.IsTemporary)
                 {
                     RemoveExpiryIsEnabled = true;
@@ -1578,7 +1572,7 @@ MessageBox.Show(RaCFileToolTip);
             MessageBox.Show("Temporary license detected");
         }
 
-        RaCFileToolTip = text3;
+        RaCFileToolTip = details;
     }
 
     private void ReadRaMDetails(string path)
@@ -1588,20 +1582,19 @@ MessageBox.Show(RaCFileToolTip);
             RaMContents = string.Empty;
             return;
         }
-        string text = $"\"{CMBOXPGM_PATH}\" /f{FirmCode} /{((FirmCode == "101711") ? "ra" : "laf")}:\"{path}\" -l";
-        string text2 = ExecuteCommand(text, true);
-        if (text2.Contains("Error (9045)"))
+        string output = ExecuteCommand($"\"{CMBOXPGM_PATH}\" /f{FirmCode} /{((FirmCode == "101711") ? "ra" : "laf")}:\"{path}\" -l", true);
+        if (output.Contains("Error (9045)"))
         {
             RaCFileToolTip = "The file '" + path + "' does not contain valid CmFAS data matching the selected firm code.";
             return;
         }
 
-        if (text2.Contains("hipapi,"))
+        if (output.Contains("hipapi,"))
         {
-            text2 = text2.Substring(0, text2.IndexOf("hipapi,"));
+            output = output.Substring(0, output.IndexOf("hipapi,"));
         }
 
-        RaMContents = text2;
+        RaMContents = output;
     }
 
     private void RefreshSessions()
@@ -1614,7 +1607,7 @@ MessageBox.Show(RaCFileToolTip);
     {
         try
         {
-            int num = 0;
+            int otherProductCount = 0;
             DriveInfo[] drives = DriveInfo.GetDrives();
             foreach (DriveInfo driveInfo in from d in drives
                                             where d.IsReady
@@ -1626,7 +1619,7 @@ MessageBox.Show(RaCFileToolTip);
                 {
                     if (!item.FullName.Contains("SoldeNia License") && new DirectoryInfo(Path.Combine(item.FullName, "LicenseFiles")).Exists)
                     {
-                        Products.Add(new Product((num += 1) + 1000, item.Name, item)
+                        Products.Add(new Product((otherProductCount += 1) + 1000, item.Name, item)
                         {
                             IsInstalled = true
                         });
@@ -1641,12 +1634,12 @@ MessageBox.Show(RaCFileToolTip);
 
     private void SetFeatureMap()
     {
-        int num = 0;
+        int featureMapValue = 0;
         for (int i = 0; i < 31; i++)
         {
-            num += FeatureMapBitwise[i] << i;
+            featureMapValue += FeatureMapBitwise[i] << i;
         }
-        FeatureMap = num;
+        FeatureMap = featureMapValue;
         FeatureMapChannels = (FeatureMap & 0xF);
         FeatureMapEdge = ((FeatureMap & 0x10) == 16);
     }
