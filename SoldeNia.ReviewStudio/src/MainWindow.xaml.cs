@@ -194,8 +194,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, INotifyPropertyC
         }
         catch (Exception ex)
         {
-            // async init failed; mark classic UI available at least
-            // Optionally set a flag to show a warning.
+            // async init failed; the failure goes to debug output
             System.Diagnostics.Debug.WriteLine(ex);
         }
         finally
